@@ -1,0 +1,9 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Adds nothing to NewPopsMessageCell.
+/// </summary>
+public class GeneralMessageCell : NewPopsMessageCell {
+
+}
