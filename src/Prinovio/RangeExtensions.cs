@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
+using Range = UnityEngine.SocialPlatforms.Range;
 
 namespace Prinovio
 {
