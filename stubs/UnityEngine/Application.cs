@@ -16,7 +16,7 @@ namespace UnityEngine
 	public static class Application
 	{
 		internal static RuntimePlatform s_platform = RuntimePlatform.LinuxPlayer;
-		static string s_persistent, s_streaming, s_data;
+		static readonly Dictionary<string, string> s_found = new Dictionary<string, string>();
 		public static RuntimePlatform platform => s_platform;
 		public static bool isEditor => false;
 		public static bool isMobilePlatform => s_platform == RuntimePlatform.Android || s_platform == RuntimePlatform.IPhonePlayer;
@@ -28,24 +28,21 @@ namespace UnityEngine
 		public static int targetFrameRate { get; set; } = -1;
 		public static bool runInBackground { get; set; }
 
-		/// <summary>UNITY_PERSISTENT_DATA_PATH, else a folder under the system temp dir.</summary>
+		/// <summary>UNITY_PERSISTENT_DATA_PATH, else a folder under the system temp dir (created).</summary>
 		public static string persistentDataPath
 		{
 			get
 			{
-				if (s_persistent == null)
-				{
-					s_persistent = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-					if (string.IsNullOrEmpty(s_persistent)) s_persistent = Path.Combine(Path.GetTempPath(), "unity-persistent-data");
-					Directory.CreateDirectory(s_persistent);
-				}
-				return s_persistent;
+				var p = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+				if (string.IsNullOrEmpty(p)) p = Path.Combine(Path.GetTempPath(), "unity-persistent-data");
+				Directory.CreateDirectory(p);
+				return p;
 			}
 		}
 		/// <summary>UNITY_STREAMING_ASSETS_PATH, else the first StreamingAssets folder up from the working or base directory.</summary>
-		public static string streamingAssetsPath => s_streaming ??= FromEnvOrUp("UNITY_STREAMING_ASSETS_PATH", "StreamingAssets");
-		/// <summary>UNITY_DATA_PATH, else the folder holding the first StreamingAssets folder found.</summary>
-		public static string dataPath => s_data ??= FromEnvOrUp("UNITY_DATA_PATH", null) ?? Path.GetDirectoryName(streamingAssetsPath);
+		public static string streamingAssetsPath => FromEnvOrUp("UNITY_STREAMING_ASSETS_PATH", "StreamingAssets");
+		/// <summary>UNITY_DATA_PATH, else the folder holding streamingAssetsPath.</summary>
+		public static string dataPath => FromEnvOrUp("UNITY_DATA_PATH", null) ?? Path.GetDirectoryName(streamingAssetsPath);
 		public static string temporaryCachePath => Path.GetTempPath();
 
 		internal static string FromEnvOrUp(string env, string folder)
@@ -53,11 +50,13 @@ namespace UnityEngine
 			var v = Environment.GetEnvironmentVariable(env);
 			if (!string.IsNullOrEmpty(v)) return v;
 			if (folder == null) return null;
-			foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-				for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
-					if (Directory.Exists(Path.Combine(d.FullName, folder))) return Path.Combine(d.FullName, folder);
-			return Path.Combine(Directory.GetCurrentDirectory(), folder);
+			lock (s_found) if (s_found.TryGetValue(folder, out v)) return v;
+			v = new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory }.SelectMany(Up).Select(d => Path.Combine(d, folder))
+				.FirstOrDefault(Directory.Exists) ?? Path.Combine(Directory.GetCurrentDirectory(), folder);
+			lock (s_found) s_found[folder] = v;
+			return v;
 		}
+		static IEnumerable<string> Up(string start) { for (var d = new DirectoryInfo(start); d != null; d = d.Parent) yield return d.FullName; }
 
 		public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
 		public static void Quit()
@@ -118,8 +117,9 @@ namespace UnityEngine
 	public static class Time
 	{
 		static readonly Stopwatch s_clock = Stopwatch.StartNew();
-		public static float time { get; private set; }
-		public static float unscaledTime { get; private set; }
+		static double s_time, s_unscaledTime;
+		public static float time => (float)s_time;
+		public static float unscaledTime => (float)s_unscaledTime;
 		public static float deltaTime => Host.DeltaTime * timeScale;
 		public static float unscaledDeltaTime => Host.DeltaTime;
 		public static float fixedDeltaTime { get; set; } = Host.DeltaTime;
@@ -127,8 +127,8 @@ namespace UnityEngine
 		public static int frameCount { get; private set; }
 		public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
 		public static float timeSinceLevelLoad => time;
-		internal static void Advance() { time += deltaTime; unscaledTime += unscaledDeltaTime; frameCount++; }
-		internal static void Reset() { time = 0f; unscaledTime = 0f; frameCount = 0; timeScale = 1f; s_clock.Restart(); }
+		internal static void Advance() { s_time += 0.02 * timeScale; s_unscaledTime += 0.02; frameCount++; }
+		internal static void Reset() { s_time = 0; s_unscaledTime = 0; frameCount = 0; timeScale = 1f; s_clock.Restart(); }
 	}
 
 	public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -203,7 +203,7 @@ namespace UnityEngine
 		public static void Vibrate() { }
 	}
 
-	public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Menu = 319, Mouse0 = 323, Mouse1 = 324 }
+	public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Menu = 319, Mouse0 = 323, Mouse1 = 324 }
 	public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
 	public struct Touch
 	{

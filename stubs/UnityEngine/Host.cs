@@ -221,7 +221,12 @@ namespace UnityEngine
 				if (!more)
 				{
 					co.stack.Pop();
-					if (co.stack.Count == 0) { co.Stop(); return; }
+					if (co.stack.Count == 0)
+					{
+						co.Stop();
+						foreach (var w in routines.ToList()) if (w.waitOn == co && !w.done && w.owner) { w.waitOn = null; Step(w); }
+						return;
+					}
 					continue;
 				}
 				var y = top.Current;

@@ -103,7 +103,7 @@ namespace UnityEngine
 				bool engine = t.Assembly == typeof(Object).Assembly;
 				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsNotSerialized || (!engine && f.IsInitOnly)) continue;
+					if (f.IsDefined(typeof(NonSerializedAttribute), false) || (!engine && f.IsInitOnly)) continue;
 					if (!engine && !((f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Serializable(f.FieldType))) continue;
 					f.SetValue(to, CloneValue(f.GetValue(from), map, 0));
 				}

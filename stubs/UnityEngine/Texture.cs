@@ -191,11 +191,10 @@ namespace UnityEngine
 
 	public static class Resources
 	{
-		static string s_root;
 		static readonly string[] s_images = { ".png", ".jpg", ".jpeg" };
 		static readonly string[] s_texts = { ".txt", ".json", ".xml", ".bytes", ".csv", ".html", ".htm", ".yaml" };
 		/// <summary>UNITY_RESOURCES_PATH, else the first Resources folder up from the working or base directory.</summary>
-		static string Root => s_root ??= Application.FromEnvOrUp("UNITY_RESOURCES_PATH", "Resources");
+		static string Root => Application.FromEnvOrUp("UNITY_RESOURCES_PATH", "Resources");
 
 		public static Object Load(string path) => Load(path, typeof(Object));
 		public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
