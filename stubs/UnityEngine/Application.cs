@@ -11,7 +11,6 @@ namespace UnityEngine
 {
 	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
 	public enum UserAuthorization { WebCam = 1, Microphone = 2 }
-	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
 	public static class Application
 	{
@@ -19,14 +18,7 @@ namespace UnityEngine
 		static readonly Dictionary<string, string> s_found = new Dictionary<string, string>();
 		public static RuntimePlatform platform => s_platform;
 		public static bool isEditor => false;
-		public static bool isMobilePlatform => s_platform == RuntimePlatform.Android || s_platform == RuntimePlatform.IPhonePlayer;
 		public static string version => "1.0";
-		public static string productName => "App";
-		public static string identifier => "com.example.app";
-		public static SystemLanguage systemLanguage => SystemLanguage.English;
-		public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; }
 
 		/// <summary>UNITY_PERSISTENT_DATA_PATH, else a folder under the system temp dir (created).</summary>
 		public static string persistentDataPath
@@ -43,7 +35,6 @@ namespace UnityEngine
 		public static string streamingAssetsPath => FromEnvOrUp("UNITY_STREAMING_ASSETS_PATH", "StreamingAssets");
 		/// <summary>UNITY_DATA_PATH, else the folder holding streamingAssetsPath.</summary>
 		public static string dataPath => FromEnvOrUp("UNITY_DATA_PATH", null) ?? Path.GetDirectoryName(streamingAssetsPath);
-		public static string temporaryCachePath => Path.GetTempPath();
 
 		internal static string FromEnvOrUp(string env, string folder)
 		{
@@ -66,14 +57,9 @@ namespace UnityEngine
 			Engine.Broadcast("OnApplicationQuit", null);
 		}
 		public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) => new AsyncOperation();
-		public static bool HasUserAuthorization(UserAuthorization mode) => true;
 		public static void LoadLevel(int index) => SceneManagement.SceneManager.LoadScene(index);
 		public static void LoadLevel(string name) => SceneManagement.SceneManager.LoadScene(name);
-		public static int loadedLevel => SceneManagement.SceneManager.GetActiveScene().buildIndex;
-		public static string loadedLevelName => SceneManagement.SceneManager.GetActiveScene().name;
 	}
-
-	public enum SystemLanguage { Chinese = 6, English = 10, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
 
 	/// <summary>Kept in memory and in persistentDataPath/PlayerPrefs.json, loaded on first use.</summary>
 	public static class PlayerPrefs
@@ -122,16 +108,12 @@ namespace UnityEngine
 		public static float unscaledTime => (float)s_unscaledTime;
 		public static float deltaTime => Host.DeltaTime * timeScale;
 		public static float unscaledDeltaTime => Host.DeltaTime;
-		public static float fixedDeltaTime { get; set; } = Host.DeltaTime;
 		public static float timeScale { get; set; } = 1f;
 		public static int frameCount { get; private set; }
 		public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-		public static float timeSinceLevelLoad => time;
 		internal static void Advance() { s_time += 0.02 * timeScale; s_unscaledTime += 0.02; frameCount++; }
 		internal static void Reset() { s_time = 0; s_unscaledTime = 0; frameCount = 0; timeScale = 1f; s_clock.Restart(); }
 	}
-
-	public enum LogType { Error, Assert, Warning, Log, Exception }
 
 	public static class Debug
 	{
@@ -146,10 +128,8 @@ namespace UnityEngine
 		public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
 		public static void LogWarning(object message) => Write("Warning: ", message);
 		public static void LogWarning(object message, Object context) => Write("Warning: ", message);
-		public static void LogWarningFormat(string format, params object[] args) => Write("Warning: ", string.Format(format, args));
 		public static void LogError(object message) => Write("Error: ", message);
 		public static void LogError(object message, Object context) => Write("Error: ", message);
-		public static void LogErrorFormat(string format, params object[] args) => Write("Error: ", string.Format(format, args));
 		public static void LogException(Exception exception)
 		{
 			lock (Host.Exceptions) Host.Exceptions.Add(exception);
@@ -157,9 +137,6 @@ namespace UnityEngine
 		}
 		public static void LogException(Exception exception, Object context) => LogException(exception);
 		public static void Assert(bool condition, object message = null) { if (!condition) Write("Assertion failed: ", message); }
-		public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-		public static void Break() { }
-		public static bool isDebugBuild => true;
 	}
 
 	public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
@@ -176,8 +153,6 @@ namespace UnityEngine
 		public static bool autorotateToPortraitUpsideDown { get; set; } = true;
 		public static bool autorotateToLandscapeLeft { get; set; } = true;
 		public static bool autorotateToLandscapeRight { get; set; } = true;
-		public static int sleepTimeout { get; set; }
-		public static bool fullScreen { get; set; } = true;
 	}
 
 	public static class SystemInfo
@@ -186,9 +161,6 @@ namespace UnityEngine
 		/// <summary>Stable per machine: a hash of the machine and user names.</summary>
 		public static string deviceUniqueIdentifier => s_id ??= Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(
 			System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName))).ToLowerInvariant();
-		public static string deviceModel => "Stand-in Device";
-		public static string deviceName => Environment.MachineName;
-		public static string operatingSystem => Environment.OSVersion.ToString();
 	}
 
 	public enum FullScreenMovieControlMode { Full, Minimal, CancelOnInput, Hidden }
@@ -200,7 +172,6 @@ namespace UnityEngine
 			Debug.Log("Handheld.PlayFullScreenMovie: " + path);
 			return true;
 		}
-		public static void Vibrate() { }
 	}
 
 	public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Menu = 319, Mouse0 = 323, Mouse1 = 324 }
@@ -211,7 +182,6 @@ namespace UnityEngine
 		public Vector2 position { get; set; }
 		public Vector2 deltaPosition { get; set; }
 		public float deltaTime { get; set; }
-		public int tapCount { get; set; }
 		public TouchPhase phase { get; set; }
 	}
 
@@ -255,11 +225,8 @@ namespace UnityEngine
 		public static Touch[] touches => (Touch[])s_touches.Clone();
 		public static int touchCount => s_touches.Length;
 		public static Touch GetTouch(int index) => s_touches[index];
-		public static bool touchSupported => true;
-		public static bool multiTouchEnabled { get; set; } = true;
 		public static Vector3 acceleration => s_acceleration;
 		public static DeviceOrientation deviceOrientation => s_deviceOrientation;
-		public static string inputString => "";
 	}
 }
 
@@ -270,7 +237,6 @@ namespace UnityEngine.SceneManagement
 		internal Scene(string name, int buildIndex) { this.name = name; this.buildIndex = buildIndex; }
 		public string name { get; }
 		public int buildIndex { get; }
-		public bool IsValid() => name != null;
 	}
 	public enum LoadSceneMode { Single, Additive }
 	public static class SceneManager

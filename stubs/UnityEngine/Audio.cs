@@ -5,7 +5,6 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 	public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
 
 	public sealed class AudioClip : Object
@@ -15,9 +14,7 @@ namespace UnityEngine
 		public int channels { get; private set; }
 		public int frequency { get; private set; }
 		public float length => frequency > 0 ? (float)samples / frequency : 0f;
-		public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 		public bool isReadyToPlay => true;
-		public bool LoadAudioData() => true;
 
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
 			new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
@@ -64,19 +61,12 @@ namespace UnityEngine
 		float m_start = -1f;
 		public AudioClip clip { get; set; }
 		public bool loop { get; set; }
-		public bool mute { get; set; }
 		public bool playOnAwake { get; set; } = true;
-		public float volume { get; set; } = 1f;
-		public float pitch { get; set; } = 1f;
 		public float maxDistance { get; set; } = 500f;
-		public float time => isPlaying ? Time.unscaledTime - m_start : 0f;
 		/// <summary>Playing from Play() until the clip's length has passed (for ever when looping).</summary>
 		public bool isPlaying => m_start >= 0f && clip != null && (loop || Time.unscaledTime - m_start < clip.length);
 		public void Play() => m_start = clip != null ? Time.unscaledTime : -1f;
-		public void Play(ulong delay) => Play();
 		public void Stop() => m_start = -1f;
-		public void Pause() => m_start = -1f;
-		public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-		public void PlayOneShot(AudioClip clip, float volumeScale) => Debug.Log("AudioSource.PlayOneShot: " + clip?.name);
+		public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => Debug.Log("AudioSource.PlayOneShot: " + clip?.name);
 	}
 }

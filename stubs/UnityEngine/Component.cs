@@ -47,7 +47,6 @@ namespace UnityEngine
 	{
 		[NonSerialized] internal List<Coroutine> m_routines = new List<Coroutine>();
 		[NonSerialized] internal List<Engine.Invocation> m_invokes = new List<Engine.Invocation>();
-		public bool useGUILayout = true;
 
 		public static void print(object message) => Debug.Log(message);
 
@@ -145,7 +144,6 @@ namespace UnityEngine
 		internal bool m_done = true;
 		public bool isDone => m_done;
 		public float progress => m_done ? 1f : 0f;
-		public bool allowSceneActivation { get; set; } = true;
 		public int priority { get; set; }
 		public event Action<AsyncOperation> completed;
 		internal void Complete() { m_done = true; completed?.Invoke(this); }

@@ -19,7 +19,6 @@ namespace UnityEngine.Events
 		protected void Add(Delegate d) { if (d != null) m_calls.Add(d); }
 		protected void Remove(Delegate d) { int i = m_calls.FindLastIndex(x => Equals(x, d)); if (i >= 0) m_calls.RemoveAt(i); }
 		public void RemoveAllListeners() => m_calls.Clear();
-		public int GetPersistentEventCount() => 0;
 		protected void Fire(params object[] args)
 		{
 			foreach (var d in m_calls.ToList())

@@ -80,11 +80,9 @@ namespace UnityEngine
 		public string error { get; private set; }
 		public Dictionary<string, string> responseHeaders { get; private set; } = new Dictionary<string, string>();
 		public byte[] bytes => m_bytes;
-		public int bytesDownloaded => m_bytes.Length;
 		public string text => System.Text.Encoding.UTF8.GetString(m_bytes);
 		/// <summary>A new texture each time; an 8x8 blank one when the data is no image.</summary>
 		public Texture2D texture { get { var t = new Texture2D(8, 8); LoadImageIntoTexture(t); return t; } }
-		public Texture2D textureNonReadable => texture;
 		public void LoadImageIntoTexture(Texture2D tex) { if (!tex.LoadImage(m_bytes)) tex.Resize(8, 8); }
 		public AudioClip audioClip => GetAudioClip(false, false, AudioType.UNKNOWN);
 		public AudioClip GetAudioClip(bool threeD = false, bool stream = false, AudioType audioType = AudioType.UNKNOWN) =>

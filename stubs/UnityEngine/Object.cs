@@ -18,7 +18,6 @@ namespace UnityEngine
 
 		internal static int NewId() => System.Threading.Interlocked.Increment(ref s_nextId);
 		public virtual string name { get => m_name; set => m_name = value ?? ""; }
-		public HideFlags hideFlags { get; set; }
 		public int GetInstanceID() => m_id;
 		public override int GetHashCode() => m_id;
 		public override bool Equals(object o) => o is Object u ? this == u : o == null && m_destroyed;
@@ -192,12 +191,5 @@ namespace UnityEngine
 				foreach (var c in go.m_components) if (!Dead(c) && type.IsInstanceOfType(c)) yield return c;
 			}
 		}
-	}
-
-	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
-	public class ScriptableObject : Object
-	{
-		public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
 	}
 }

@@ -11,17 +11,12 @@ using StbImageWriteSharp;
 namespace UnityEngine
 {
 	public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
-	public enum FilterMode { Point, Bilinear, Trilinear }
-	public enum TextureWrapMode { Repeat, Clamp }
 
 	public class Texture : Object
 	{
 		internal int m_width, m_height;
 		public virtual int width { get => m_width; set => m_width = value; }
 		public virtual int height { get => m_height; set => m_height = value; }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode { get; set; }
-		public int anisoLevel { get; set; }
 	}
 
 	/// <summary>Pixels are kept bottom row first, as Unity does.</summary>
@@ -47,22 +42,11 @@ namespace UnityEngine
 			return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
 		}
 		public Color[] GetPixels() => m_pixels.Select(p => (Color)p).ToArray();
-		public Color[] GetPixels(int x, int y, int w, int h)
-		{
-			var r = new Color[w * h];
-			for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = m_pixels[(y + j) * m_width + x + i];
-			return r;
-		}
 		public void SetPixels(Color[] colors) { for (int i = 0; i < m_pixels.Length && i < colors.Length; i++) m_pixels[i] = colors[i]; }
-		public void SetPixels(int x, int y, int w, int h, Color[] colors)
-		{
-			for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) m_pixels[(y + j) * m_width + x + i] = colors[j * w + i];
-		}
 		public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
 		public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
 		public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 		public bool Resize(int width, int height) { m_width = width; m_height = height; m_pixels = new Color32[width * height]; return true; }
-		public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Resize(width, height); }
 		/// <summary>There is no rendered screen: the pixels read are blank (transparent black).</summary>
 		public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
 		{
@@ -108,29 +92,12 @@ namespace UnityEngine
 		}
 	}
 
-	public class RenderTexture : Texture
-	{
-		public RenderTexture(int width, int height, int depth) { m_width = width; m_height = height; }
-		public static RenderTexture active { get; set; }
-		public bool Create() => true;
-		public void Release() { }
-	}
-
-	public class WebCamTexture : Texture
-	{
-		public bool isPlaying { get; private set; }
-		public void Play() => isPlaying = true;
-		public void Stop() => isPlaying = false;
-	}
-
 	public sealed class Sprite : Object
 	{
 		public Texture2D texture { get; private set; }
 		public Rect rect { get; private set; }
-		public Rect textureRect => rect;
 		public Vector2 pivot { get; private set; }
 		public float pixelsPerUnit { get; private set; } = 100f;
-		public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
 		/// <summary>pivot is relative to the rect (0..1), kept in pixels as Unity reports it.</summary>
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
 			=> new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
@@ -157,36 +124,22 @@ namespace UnityEngine
 	public class Material : Object
 	{
 		public Material(Shader shader) { this.shader = shader; }
-		public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
 		public Shader shader { get; set; }
 		public Color color { get; set; } = Color.white;
 		public Texture mainTexture { get; set; }
-		public Vector2 mainTextureScale { get; set; } = Vector2.one;
-		public Vector2 mainTextureOffset { get; set; }
-		public void SetTexture(string name, Texture value) => mainTexture = value;
-		public void SetColor(string name, Color value) => color = value;
-		public void SetFloat(string name, float value) { }
 	}
 
-	/// <summary>A bundle read from a file on disk: its assets are blank placeholders named as asked.</summary>
+	/// <summary>A downloaded bundle: its assets are blank placeholders named as asked.</summary>
 	public class AssetBundle : Object
 	{
-		internal string m_path;
-		public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? new AssetBundle { m_path = path, name = Path.GetFileName(path) } : null;
 		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory" } : null;
-		public Object mainAsset => Resources.Placeholder(typeof(GameObject), name);
-		public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 		public Object LoadAsset(string name, Type type) => Resources.Placeholder(type, Path.GetFileNameWithoutExtension(name));
 		public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
 		public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
-		public AssetBundleRequest LoadAssetAsync<T>(string name) => LoadAssetAsync(name, typeof(T));
-		public Object[] LoadAllAssets() => new[] { mainAsset };
 		public string[] GetAllAssetNames() => new[] { name };
-		public bool isStreamedSceneAssetBundle => false;
 		public void Unload(bool unloadAllLoadedObjects) { }
 	}
-	public class ResourceRequest : AsyncOperation { public Object asset { get; internal set; } }
 	public class AssetBundleRequest : AsyncOperation { public Object asset { get; internal set; } }
 
 	public static class Resources
@@ -217,16 +170,7 @@ namespace UnityEngine
 			return asset;
 		}
 		static readonly Dictionary<string, Object> s_loaded = new Dictionary<string, Object>();
-		public static T[] LoadAll<T>(string path) where T : Object
-		{
-			var dir = Path.Combine(Root, path);
-			if (!Directory.Exists(dir)) return new T[0];
-			return Directory.GetFiles(dir).Where(f => !f.EndsWith(".meta")).OrderBy(f => f)
-				.Select(f => FromFile(f, typeof(T)) as T).Where(a => a != null).ToArray();
-		}
-		public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest { asset = Load(path, type) };
 		public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-		public static void UnloadAsset(Object assetToUnload) { }
 
 		static string FindFile(string path)
 		{

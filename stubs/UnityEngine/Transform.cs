@@ -56,8 +56,6 @@ namespace UnityEngine
 			return t;
 		}
 		public Transform FindChild(string path) => Find(path);
-		public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
-		public void DetachChildren() { foreach (var c in m_children.ToList()) c.SetParent(null); }
 		List<Transform> Siblings => m_parent != null ? m_parent.m_children : null;
 		public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? 0;
 		public void SetSiblingIndex(int index)
@@ -101,9 +99,6 @@ namespace UnityEngine
 			var s = localScale;
 			return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
 		}
-		public Vector3 TransformDirection(Vector3 d) => rotation * d;
-		public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-		public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
 		public void Translate(Vector3 v, Space space = Space.Self) => position += space == Space.Self ? rotation * v : v;
 		public void Translate(float x, float y, float z, Space space = Space.Self) => Translate(new Vector3(x, y, z), space);
@@ -122,8 +117,6 @@ namespace UnityEngine
 	/// with the default centred anchors and pivot, anchoredPosition is the local position).</summary>
 	public sealed class RectTransform : Transform
 	{
-		public enum Axis { Horizontal, Vertical }
-		public enum Edge { Left, Right, Top, Bottom }
 		Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f), m_pivot = new Vector2(0.5f, 0.5f);
 		Vector2 m_sizeDelta = new Vector2(100f, 100f), m_anchoredPosition;
 
@@ -187,12 +180,6 @@ namespace UnityEngine
 		{
 			get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
 			set { var o = value - offsetMax; sizeDelta += o; anchoredPosition += Vector2.Scale(o, pivot); }
-		}
-		public void SetSizeWithCurrentAnchors(Axis axis, float size)
-		{
-			int i = (int)axis; var sd = sizeDelta;
-			sd[i] = size - ParentRect.size[i] * (m_anchorMax[i] - m_anchorMin[i]);
-			sizeDelta = sd;
 		}
 		public void GetLocalCorners(Vector3[] corners)
 		{
