@@ -17,7 +17,7 @@ namespace UnityEngine.Events
 	{
 		internal List<Delegate> m_calls = new List<Delegate>();
 		protected void Add(Delegate d) { if (d != null) m_calls.Add(d); }
-		protected void Remove(Delegate d) { int i = m_calls.FindLastIndex(x => Equals(x, d)); if (i >= 0) m_calls.RemoveAt(i); }
+		protected void Remove(Delegate d) => m_calls.RemoveAll(x => Equals(x, d));
 		public void RemoveAllListeners() => m_calls.Clear();
 		protected void Fire(params object[] args)
 		{

@@ -44,14 +44,15 @@ namespace UnityEngine
 		public static void Post(Action action) => Engine.posted.Enqueue(action);
 
 		/// <summary>Destroys every object (DontDestroyOnLoad ones too) without calling scripts, and clears
-		/// prefabs, scenes, pending work, input, PlayerPrefs (memory and file), Time, Exceptions and Logs.</summary>
+		/// prefabs, scenes, pending work, input, PlayerPrefs (memory and file), Time, Exceptions and Logs;
+		/// screen size and platform go back to 1080x1920 and LinuxPlayer.</summary>
 		public static void Reset()
 		{
 			foreach (var go in Engine.objects.ToList()) Engine.Kill(go);
 			Engine.objects.Clear(); Engine.behaviours.Clear(); Engine.routines.Clear(); Engine.pendingDestroys.Clear();
 			while (Engine.posted.TryDequeue(out _)) { }
 			Engine.prefabs.Clear(); Engine.assets.Clear(); Resources.Clear(); Engine.scenes.Clear(); Engine.pendingScene = null; Engine.activeScene = default;
-			Input.Reset();
+			Input.Reset(); Screen.s_width = 1080; Screen.s_height = 1920; Application.s_platform = RuntimePlatform.LinuxPlayer;
 			PlayerPrefs.DeleteAll(); PlayerPrefs.Save();
 			Time.Reset();
 			Exceptions.Clear(); Logs.Clear(); QuitRequested = false;
@@ -261,7 +262,7 @@ namespace UnityEngine
 		internal static void Frame()
 		{
 			Input.BeginFrame();
-			while (posted.TryDequeue(out var action))
+			for (int n = posted.Count; n > 0 && posted.TryDequeue(out var action); n--)
 			{
 				try { action(); } catch (Exception e) { Debug.LogException(e); }
 			}
@@ -312,7 +313,7 @@ namespace UnityEngine
 		/// <summary>Builds (once) the asset of a registered prefab, or returns null.</summary>
 		internal static GameObject PrefabAsset(string path)
 		{
-			if (assets.TryGetValue(path, out var go)) return go;
+			if (assets.TryGetValue(path, out var go) && go) return go;
 			if (!prefabs.TryGetValue(path, out var build)) return null;
 			bool was = assetMode;
 			assetMode = true;

@@ -25,9 +25,9 @@ namespace UnityEngine
 	{
 		public const float StateLength = 0.3f;
 		static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
-		readonly Dictionary<int, object> m_params = new Dictionary<int, object>();
-		string m_state = "Idle", m_next;
-		float m_time = 1f;
+		[NonSerialized] Dictionary<int, object> m_params = new Dictionary<int, object>();
+		[NonSerialized] string m_state = "Idle", m_next;
+		[NonSerialized] float m_time = 1f;
 
 		public static int StringToHash(string name)
 		{
@@ -123,9 +123,15 @@ namespace UnityEngine
 
 	public class Renderer : Component
 	{
-		Material m_material;
+		[SerializeField] Material m_sharedMaterial;
+		[NonSerialized] Material m_material;
 		public bool enabled { get; set; } = true;
-		public Material material { get => m_material ??= new Material(Shader.Find("Standard")); set => m_material = value; }
+		/// <summary>This renderer's own copy of the shared material, made on first use, as Unity does.</summary>
+		public Material material
+		{
+			get => m_material ??= m_sharedMaterial != null ? Instantiate(m_sharedMaterial) : new Material(Shader.Find("Standard"));
+			set => m_material = m_sharedMaterial = value;
+		}
 		/// <summary>Nothing has a mesh: the bounds are a point at the object's position.</summary>
 		public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 	}

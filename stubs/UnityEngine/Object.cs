@@ -76,7 +76,6 @@ namespace UnityEngine
 			{
 				var ng = (GameObject)map[g];
 				ng.m_id = NewId(); ng.m_asset = asset; ng.m_dontDestroy = false;
-				foreach (var c in ng.m_components) { c.m_id = NewId(); }
 				if (!asset) Engine.objects.Add(ng);
 			}
 			if (parent != null) root.transform.SetParent(parent, worldStays);
@@ -115,7 +114,7 @@ namespace UnityEngine
 			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
 			if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
 			if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract || t == typeof(object) || t.IsGenericType) return false;
-			return t.Assembly == typeof(Object).Assembly || t.IsDefined(typeof(SerializableAttribute), false);
+			return t.Assembly == typeof(Object).Assembly || typeof(Events.UnityEventBase).IsAssignableFrom(t) || t.IsDefined(typeof(SerializableAttribute), false);
 		}
 
 		static object CloneValue(object v, Dictionary<object, object> map, int depth)

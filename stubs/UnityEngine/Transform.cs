@@ -50,7 +50,7 @@ namespace UnityEngine
 			var t = this;
 			foreach (var part in path.Split('/'))
 			{
-				t = part == ".." ? t.m_parent : t.m_children.FirstOrDefault(c => c.name == part);
+				t = t.m_children.FirstOrDefault(c => c.name == part);
 				if (t == null) return null;
 			}
 			return t;
