@@ -94,14 +94,6 @@ namespace UnityEngine
 			return list.ToArray();
 		}
 
-		public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-		{
-			bool found = false;
-			foreach (var c in m_components.OfType<MonoBehaviour>().ToList())
-				found |= Engine.Call(c, methodName, value);
-			if (!found && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-		}
-
 		// ---- find ----
 		public static GameObject Find(string name)
 		{
@@ -119,6 +111,4 @@ namespace UnityEngine
 		public static GameObject FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
 		public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.objects.Where(g => g.m_tag == tag && g.activeInHierarchy).ToArray();
 	}
-
-	public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 }
