@@ -226,7 +226,7 @@ namespace Backend
 			return d;
 		}
 
-		// Names that end a path as an action on an item (or, for the first three, on a collection).
+		// Last path segments naming an action: <collection>/<id>/<action>, or <collection>/<action> for search and annotate.
 		static readonly HashSet<string> CollectionActions = new HashSet<string> { "search", "search_from_image", "annotate" };
 		static readonly HashSet<string> ItemActions = new HashSet<string> {
 			"like", "view", "interested", "feel_interested", "subscribe_price_update", "create", "participate", "request_access",
@@ -270,10 +270,12 @@ namespace Backend
 					return Create(q, coll);
 				case "PUT":
 				case "PATCH":
+					NeedUser(q);
 					if (id == null) return Json(new JsonArray(Matching(q, coll).Select(r => (JsonNode)Render(coll, Patch(coll, r, q.Body, q.Caller), Tree.Empty)).ToArray()));
 					if (coll == "users" && id != q.Caller) throw Fail(403, "Only the user may change the user.");
 					return Json(Render(coll, Patch(coll, Need(coll, id), q.Body, q.Caller), Tree.Of(q.Body)));
 				case "DELETE":
+					NeedUser(q);
 					if (id == null) return Json(new JsonArray(Matching(q, coll).Select(r => { Remove(coll, r); return (JsonNode)Render(coll, r, Tree.Empty); }).ToArray()));
 					var row = Need(coll, id);
 					Remove(coll, row);
