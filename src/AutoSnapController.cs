@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System;
 using UnityEngine.UI;
 using SimpleJSON;
-using Main;
 using System.Text;
 using System.Linq;
 using BestHTTP;
@@ -14,7 +13,7 @@ using BestHTTP;
 /// pending, it runs a steadiness countdown and asks Main to capture, then shows one result
 /// thumbnail and removes it after a delay.
 /// </summary>
-public class AutoSnapController : MonoBehaviour, IAutoSnap {
+public class AutoSnapController : MonoBehaviour, Main.IAutoSnap {
 
 	/// <summary>
 	/// Maximum change in Input.acceleration, against the stored acceleration vector, that still
@@ -49,7 +48,7 @@ public class AutoSnapController : MonoBehaviour, IAutoSnap {
 	private List<AutoSnapItem> items;
 
     private bool isCapturedInAutoSnapMode = false;
-    public Main.Main main;
+    public Main main;
 
     private bool isPrintDistanceCoroutineRunning = false;
 
@@ -80,7 +79,7 @@ public class AutoSnapController : MonoBehaviour, IAutoSnap {
 		items = new List<AutoSnapItem>(5);
         isPrintDistanceCoroutineRunning = false;
 
-        main = cameraObject.GetComponent<Main.Main>();
+        main = cameraObject.GetComponent<Main>();
         main.SetAutoSnapInterface(this);
         ConfigureViewWithOrientation();
     }

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
 using SimpleJSON;
-using Main;
 
 /// <summary>
 /// Thumbnail for one auto-snap search: shows a spinner while inProgress, a badge with the match
@@ -107,7 +106,7 @@ public class AutoSnapItem : MonoBehaviour {
         }
 
         GameObject mainCamera = GameObject.FindGameObjectWithTag("MainCamera");
-		Main.Main main = mainCamera.GetComponent<Main.Main>();
+		Main main = mainCamera.GetComponent<Main>();
 		
 		main.ShowViewController("Prefabs/PopListPanel", delegate(GameObject gameObject) {
 			PopList popList = gameObject.GetComponent<PopList>();

@@ -2,7 +2,6 @@ using UnityEngine;
 using Video;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Main;
 
 /// <summary>
 /// Settings screen for the "enable_auto_snap" preference, stored as 1 (on) or 0 (off).

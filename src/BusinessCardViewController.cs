@@ -1,4 +1,3 @@
-using Main;
 using SimpleJSON;
 using System;
 using System.Collections.Generic;

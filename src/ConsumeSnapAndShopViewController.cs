@@ -95,7 +95,7 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 		// The three post formats are checked in turn. For OpenGraphPost and SinglePhotoStory the
 		// spinner is left showing once the share call is made; it is hidden here only on an empty
 		// image URL or NoPost.
-		if (_facebookShareData.Postformat == FacebookManager.PostFormat.OpenGraphPost) {
+		if (_facebookShareData.Postformat == FacebookManager.PostFormat.CustomOpenGraphStory) {
 			Dictionary<string, object> sharingParams = new Dictionary<string, object> () {
 				{ "sharing_type", TalmeRenFacebookUtils.SharingType.SnapAndShopPop },
 				{ "action_type", TalmeRenFacebookUtils.FACEBOOK_CUSTOM_OPEN_GRAPH_STORY_ACTION_SHARE }, 

@@ -31,7 +31,7 @@ public class CreatePopManager : MonoBehaviour {
     CreatePop(popType, popPopActions, _permittedJsonData, _tagsJsonData, imageJsonData, _isShareToFacebook, _isPublic, popAttributes, theDelegate);
   }
 
-  public void CreatePop(Main.POP_TYPE popType, LitJson.JsonData popPopActions, LitJson.JsonData imageJsonData, LitJson.JsonData popAttributes) {
+  public void CreatePop(Main.POP_TYPE popType, LitJson.JsonData popPopActions, LitJson.JsonData imageJsonData, LitJson.JsonData popAttributes = null) {
 
     CreatePop(popType, popPopActions, _permittedJsonData, _tagsJsonData, imageJsonData, _isShareToFacebook, _isPublic, popAttributes, delegate(HTTPRequest theReq, HTTPResponse theResp) {
       Main main = FindObjectOfType<Main>();

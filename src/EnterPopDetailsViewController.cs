@@ -84,7 +84,9 @@ public class EnterPopDetailsViewController : ListViewDownloader, ITableViewDataS
 
 	bool _clicked = false;
 
-	string TEMP_FOLDER = Application.persistentDataPath + "/temp_image_folder";
+	string TEMP_FOLDER { get { return Application.persistentDataPath + "/temp_image_folder"; } }
+
+	HTTPRequest aer;
 
 	private bool _atTop = true;
 

@@ -489,7 +489,7 @@ public class FacebookManager : MonoBehaviour
 	private string GetCreatorDisplayName(JSONNode node) 
 	{
 		string aCreatorDisplayName = string.Empty;
-		if (PlayerPrefs.GetInt("user_type") == (int)UserLoginFlowController.UserType.Guest) 
+		if (PlayerPrefs.GetInt("user_type") == (int)Global.UserType.Anonymous) 
 		{
             aCreatorDisplayName = GUEST_DISPLAY_NAME;
 		}
@@ -598,7 +598,7 @@ public class FacebookManager : MonoBehaviour
 		this.UnregisterPublicActionsPermissionVerifyEvents();
         if (this.creatorUsername == PlayerPrefs.GetString("username"))
 		{
-			if (PlayerPrefs.GetInt("user_type") != (int)UserLoginFlowController.UserType.Guest) 
+			if (PlayerPrefs.GetInt("user_type") != (int)Global.UserType.Anonymous) 
 			{
 				string aDisplayName = PlayerPrefs.GetString("display_name");
 				if (string.IsNullOrEmpty(aDisplayName))

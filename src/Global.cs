@@ -311,6 +311,8 @@ public static class Global
     public const bool DEBUG_BUILD = false;
 
     public const string BASE_URL = "https://api.popservice.example/platform/";
+    public const string DOMAIN_URL = "https://api.popservice.example/";
+    public const string HostPath = "https://api.popservice.example/platform/peeppop/1.0/";
     public const string PING_URL = "https://api.popservice.example/platform/ping";
 
     public const string API = "peeppop/1.0/";

@@ -25,6 +25,8 @@ public class Main : MonoBehaviour
     private const string PRODUCT_VARIANTS_URI = "https://api.peeppop.example/platform/product_variants";
     private const string PURCHASABLE_ITEMS_URI = "https://api.peeppop.example/platform/peeppop/1.0/purchasable_items";
     private const float THRESHOLD_OF_DISTANCE = 0.2f;
+    public const string ROOT = "https://api.popservice.example/platform/peeppop/1.0";
+    public const string GET_HISTORIES_API_ID = Global.VOCAB_ID_ACTION_TYPE_INTERESTED;
     private const string accessControlRequestQueryFormat = "?state[in]={0}&primary_reference_id={1}&$expand=user/profile_image/file";
 
 

@@ -302,7 +302,7 @@ public class NavigationController : MonoBehaviour
 		}
 	}
 
-	public void PushGameObject(string path, bool isAnimated)
+	public void PushGameObject(string path, bool isAnimated = true)
 	{
 		PushGameObject(path, isAnimated, null);
 	}
@@ -469,7 +469,7 @@ public class NavigationController : MonoBehaviour
 		}
 	}
 
-	public void PopGameObject(bool isAnimated)
+	public void PopGameObject(bool isAnimated = true)
 	{
 		PopGameObject(isAnimated, null);
 	}
@@ -698,7 +698,7 @@ public class NavigationController : MonoBehaviour
 		}
 	}
 	
-	public void PopToRootGameObject(bool isAnimated)
+	public void PopToRootGameObject(bool isAnimated = true)
 	{
 		PopToRootGameObject(isAnimated, null);
 	}

@@ -5,6 +5,24 @@ using UnityEngine.UI;
 /// Modal dialog built from a prefab; the delegate receives 0 for cancel and 1 for action.
 /// </summary>
 public class Popup : MonoBehaviour {
+	// JSON keys of the gallery's pop actions, as Global names them.
+	public const string FIELD_POP_ACTION_ID = Global.POP_ACTION_FIELD_POP_ACTION_ID;
+	public const string FIELD_POP_ACTION_FILES = Global.POP_ACTION_FIELD_POP_ACTION_FILES;
+	public const string FIELD_FILE = Global.POP_ACTION_FILE_FIELD_FILE;
+	public const string FIELD_FILE_URL = Global.FILE_FIELD_FILE_URL;
+	public const string FIELD_PREVIEW_IMAGE = Global.FILE_FIELD_PREVIEW_IMAGE;
+	public const string FIELD_VIEW_COUNT = Global.POP_ACTION_FIELD_VIEW_COUNT;
+	public const string FIELD_LIKE_COUNT = Global.POP_ACTION_FIELD_LIKE_COUNT;
+	public const string FIELD_OWNER = Global.POP_ACTION_FIELD_OWNER;
+	public const string FIELD_TYPE = Global.USER_FIELD_TYPE;
+	public const string FIELD_POP_ID = Global.POP_FIELD_POP_ID;
+	public const string FIELD_POP = Global.POP_POP_ACTION_FIELD_POP;
+	public const string FIELD_PROFILE_IMAGE = Global.USER_FIELD_PROFILE_IMAGE;
+	public const string FIELD_POP_ACTION = Global.POP_POP_ACTION_FIELD_POP_ACTION;
+	public const string FIELD_ACCESS_CONTROL_ENTRIES = Global.POP_ACTION_FIELD_ACCESS_CONTROL_ENTRIES;
+	public const string FIELD_CREATEDDATE = "createddate";
+	public const string NEED_PERMISSION_GALLERY_IMAGE_MESSAGE = "GalleryImageNeedPermissionMessage";
+
 	private Popup.ButtonTappedDelegate _buttonTappedDelegate;
 
 	public GameObject popup;
@@ -48,7 +66,7 @@ public class Popup : MonoBehaviour {
 		return popup;
 	}
 
-	public Popup Init(string message, string cancelButtonText, string actionButtonText, string canvasName, Popup.ButtonTappedDelegate theDelegate, bool shouldShowDefaultCancelButton = true) {
+	public Popup Init(string message, string cancelButtonText, string actionButtonText = null, string canvasName = null, Popup.ButtonTappedDelegate theDelegate = null, bool shouldShowDefaultCancelButton = true) {
 		if (this != null) {
 
 			// A null canvas name falls back to "Canvas"; if no object by that name exists the
@@ -83,7 +101,7 @@ public class Popup : MonoBehaviour {
 		return this;
 	}
 	
-	public Popup Init(string text, bool isShowDismissButton, Popup.ButtonTappedDelegate theDelegate) {
+	public Popup Init(string text, bool isShowDismissButton, Popup.ButtonTappedDelegate theDelegate = null) {
 		return Init(text, isShowDismissButton, theDelegate, "Canvas");
 	}
 

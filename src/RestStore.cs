@@ -16,6 +16,8 @@ public class RestStore : MonoBehaviour
     private object lockThis = new object();
     private List<RestStoreRequestProperties> requestQueue;
 
+    public static string serverUrlV1_0 = "https://api.popservice.example/platform/peeppop/1.0/";
+
     private static RestStore mInstance = null;
     public static RestStore Instance
     {

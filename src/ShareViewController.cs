@@ -860,7 +860,7 @@ public class ShareViewController : ViewController, ITableViewDataSource
 	{
 		// Open Graph posts the whole pop action with the stored texture size. A single photo story
 		// posts only the file URL and the caption. Any other format posts nothing.
-		if(_facebookShareData.Postformat == FacebookManager.PostFormat.OpenGraph)
+		if(_facebookShareData.Postformat == FacebookManager.PostFormat.CustomOpenGraphStory)
 		{
 			FacebookManager.Instance.ShareGalleryImageToFB(popActionNode, galleryTextureWidth, galleryTextureHeight);
 		}

@@ -135,7 +135,7 @@ public class SnapAndShopDetailViewController : ViewController
 
         // _facebookShareData is only created in DetermineShowFacebookButton, so that must run
         // before this button can be tapped.
-        if (_facebookShareData.Postformat == FacebookManager.PostFormat.Post)
+        if (_facebookShareData.Postformat == FacebookManager.PostFormat.CustomOpenGraphStory)
         {
             Dictionary<string, object> paramsDict = new Dictionary<string, object>();
             paramsDict.Add("sharing_type", TalmeRenFacebookUtils.SharingType.SnapAndShopPop);

@@ -296,7 +296,7 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
     tableView.ReloadData();
   }
 
-  AbortableHTTPRequest aer = null;
+  HTTPRequest aer = null;
 
   /////////////////////////////////////////////////
   public void OnButtonClicked(int index) {

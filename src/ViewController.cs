@@ -81,7 +81,7 @@ public class ViewController : MonoBehaviour {
 		return navigationController.GetParentGameObject(gameObject);
 	}
 
-	public void PopGameObject(bool isAnimated, NavigationController.OnGameObjectDismissed theDelegate = null) {
+	public void PopGameObject(bool isAnimated = true, NavigationController.OnGameObjectDismissed theDelegate = null) {
 		if (shouldPopToRoot) {
 			navigationController.PopToRootGameObject(isAnimated, theDelegate);
 		} else { 
