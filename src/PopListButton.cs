@@ -26,6 +26,6 @@ public class PopListButton : MonoBehaviour
 		RectTransform rect = scoringImage.GetComponent<RectTransform> ();  
 		// A score of 0 to 100 sets the right offset: 75 on a reference width of 1080 gives an
 		// offset of -270, so the bar fills 75%.
-		rect.offsetMax = new Vector2 ((-1 * (Utilities.Instance.referenceResolutionWidth * ((100 - score) / 100))), rect.offsetMax.y);
+		rect.offsetMax = new Vector2 ((-1 * (Utilities.Instance.canvasReferenceWidth * ((100 - score) / 100))), rect.offsetMax.y);
 	}
 }
