@@ -1,5 +1,4 @@
 using UnityEngine;
-using Video;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Main;

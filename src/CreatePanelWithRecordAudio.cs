@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using LitJson;
-using AudioRecorder;
 /// <summary>
 /// Holds a record flag and a back action that pops this screen.
 /// </summary>

@@ -5,7 +5,6 @@ using Prinovio;
 using UnityEngine.UI;
 using BestHTTP;
 using SimpleJSON;
-using DG.Tweening;
 
 /// <summary>
 /// Lets the user pick which of their own earlier posts a new message goes to; posts load ten per

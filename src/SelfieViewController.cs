@@ -3,18 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using BestHTTP;
 using Facebook.Unity;
-using Moving.Holographic.Gallery;
-using Moving.Holographic.Save;
-using Moving.Holographic.Share;
-using SyvoDex.Moving.Utilities;
 using SimpleJSON;
-using SPUtility;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Vuforia;
-using Vectrosity;
-using Xft;
 using LitJson;
 
 public class SelfieViewController : PopDetailViewController {

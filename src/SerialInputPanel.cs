@@ -1,19 +1,10 @@
 using System;
 using BestHTTP;
-using Facebook.Unity;
-using Moving.Holographic;
 using SimpleJSON;
-using SPUtility;
-using ThreeDISevenZeroR.UnityGifDecoder;
-using UI;
-using UI.ImageCrop;
-using UI.Social;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Vuforia;
-using SyvoDex;
-using SyvoDex.Moving.Utilities;
 
 public class SerialInputPanel: ViewController {
 

@@ -1,5 +1,4 @@
 #pragma warning disable 219, 414
-using Facebook.Unity;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BestHTTP;
 using SimpleJSON;
-using SocketIO;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
