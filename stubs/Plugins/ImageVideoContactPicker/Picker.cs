@@ -1,29 +1,30 @@
 // Stand-in for the ImageVideoContactPicker plug-in: no gallery to pick from. Browsing answers at once
-// with the next path a host or test queued through QueueImage/QueueVideo, or as cancelled.
+// with the next path a host or test queued through QueueImage/QueueVideo, or as cancelled. The listener
+// is in the global namespace (its callers name it without the plug-in's namespace), the picker in it.
 using System;
 using System.Collections.Generic;
 
+public static class PickerEventListener
+{
+	public static event Action<string> onImageSelect;
+	public static event Action<string> onVideoSelect;
+	public static event Action<string> onError;
+	public static event Action onCancel;
+
+	/// <summary>A null path: the user cancelled.</summary>
+	internal static void Picked(string path, bool isVideo)
+	{
+		if (path == null)
+			onCancel?.Invoke();
+		else if (isVideo)
+			onVideoSelect?.Invoke(path);
+		else
+			onImageSelect?.Invoke(path);
+	}
+}
+
 namespace ImageVideoContactPicker
 {
-	public static class PickerEventListener
-	{
-		public static event Action<string> onImageSelect;
-		public static event Action<string> onVideoSelect;
-		public static event Action<string> onError;
-		public static event Action onCancel;
-
-		/// <summary>A null path: the user cancelled.</summary>
-		internal static void Picked(string path, bool isVideo)
-		{
-			if (path == null)
-				onCancel?.Invoke();
-			else if (isVideo)
-				onVideoSelect?.Invoke(path);
-			else
-				onImageSelect?.Invoke(path);
-		}
-	}
-
 	public static class AndroidPicker
 	{
 		static readonly Queue<string> images = new Queue<string>();
