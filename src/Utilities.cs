@@ -358,8 +358,16 @@ public class Utilities : MonoBehaviour
 		int width = Mathf.Clamp(Mathf.RoundToInt((finder[2].x - finder[0].x) * scaleX), 1, texture.width - x);
 		int height = Mathf.Clamp(Mathf.RoundToInt((finder[2].y - finder[0].y) * scaleY), 1, texture.height - y);
 
+		Color[] colors = new Color[width * height];
+		for (int j = 0; j < height; j++)
+		{
+			for (int i = 0; i < width; i++)
+			{
+				colors[j * width + i] = texture.GetPixel(x + i, y + j);
+			}
+		}
 		Texture2D cropped = new Texture2D(width, height);
-		cropped.SetPixels(texture.GetPixels(x, y, width, height));
+		cropped.SetPixels(colors);
 		cropped.Apply();
 		return cropped;
 	}
