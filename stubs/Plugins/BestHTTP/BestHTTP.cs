@@ -372,6 +372,9 @@ namespace BestHTTP
 		internal static void CheckInstance()
 		{
 			if (instance == null) {
+				// Work left from a delegator that was destroyed belongs to a world that is gone.
+				Action stale;
+				while (queue.TryDequeue(out stale)) { }
 				GameObject go = new GameObject("HTTP Update Delegator");
 				DontDestroyOnLoad(go);
 				instance = go.AddComponent<HTTPUpdateDelegator>();

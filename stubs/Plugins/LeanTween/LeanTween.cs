@@ -1,7 +1,7 @@
 // Working replacement for the LeanTween library: written from its callers in src/.
 // Each call starts a linear tween from the current value to the target; a hidden LeanTween
-// MonoBehaviour advances the active tweens by Time.deltaTime in its Update, from the frame after
-// the call (a zero duration completes then), and calls the tween's onComplete at the end. A tween
+// MonoBehaviour advances the active tweens by Time.deltaTime in its next Update (so a zero duration
+// completes there, never during the call) and calls the tween's onComplete at the end. A tween
 // whose object has been destroyed is dropped.
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,6 @@ public class LTDescr
 	internal Action<float> apply;
 	internal float duration;
 	internal float elapsed;
-	internal int startFrame;
 	internal Action onComplete;
 
 	public LTDescr setOnComplete(Action onComplete)
@@ -86,7 +85,7 @@ public class LeanTween : MonoBehaviour
 			DontDestroyOnLoad(go);
 			instance = go.AddComponent<LeanTween>();
 		}
-		LTDescr tween = new LTDescr { target = target, apply = apply, duration = time, startFrame = Time.frameCount };
+		LTDescr tween = new LTDescr { target = target, apply = apply, duration = time };
 		tweens.Add(tween);
 		return tween;
 	}
@@ -95,7 +94,7 @@ public class LeanTween : MonoBehaviour
 	{
 		// A copy, since an onComplete may start new tweens.
 		foreach (LTDescr tween in tweens.ToArray()) {
-			if (tween.startFrame != Time.frameCount && tween.Step(Time.deltaTime)) {
+			if (tween.Step(Time.deltaTime)) {
 				tweens.Remove(tween);
 				if (tween.onComplete != null && tween.target != null)
 					tween.onComplete();
