@@ -38,7 +38,7 @@ namespace Endgame
 			string text;
 			Color? backColor, foreColor;
 
-			public ListViewSubItem(string text) { this.text = text ?? ""; }
+			internal ListViewSubItem(string text) { this.text = text ?? ""; }
 			public string Text { get { return text; } set { text = value ?? ""; Changed(); } }
 			public Color BackColor { get { return backColor ?? (item != null ? item.BackColor : Color.clear); } set { backColor = value; Changed(); } }
 			public Color ForeColor { get { return foreColor ?? (item != null ? item.ForeColor : Color.black); } set { foreColor = value; Changed(); } }
@@ -56,7 +56,7 @@ namespace Endgame
 		Color? foreColor;
 
 		public List<ListViewSubItem> SubItems { get; private set; }
-		public Button.ButtonClickedEvent OnClick { get; private set; }
+		internal Button.ButtonClickedEvent OnClick { get; private set; }
 		public Color BackColor { get { return backColor; } set { backColor = value; Changed(); } }
 		/// <summary>The list's ForeColor until set.</summary>
 		public Color ForeColor { get { return foreColor ?? (owner != null ? owner.ForeColor : Color.black); } set { foreColor = value; Changed(); } }
@@ -82,7 +82,7 @@ namespace Endgame
 	{
 		public class ColumnClickEventArgs : EventArgs
 		{
-			public ColumnClickEventArgs(int column) { Column = column; }
+			internal ColumnClickEventArgs(int column) { Column = column; }
 			public int Column { get; private set; }
 		}
 
@@ -108,7 +108,7 @@ namespace Endgame
 		}
 
 		public event ColumnClickEventHandler ColumnClick;
-		public float RowHeight = 30f;
+		const float RowHeight = 30f;
 
 		OwnedCollection<ColumnHeader> columns;
 		OwnedCollection<ListViewItem> items;
@@ -164,7 +164,7 @@ namespace Endgame
 		/// <summary>Called by the list's CustomSelectable when it gains or loses focus.</summary>
 		public void OnSelect(bool selected) { focused = selected; }
 
-		public void Sort()
+		void Sort()
 		{
 			if (sorter == null)
 				return;

@@ -1,14 +1,13 @@
 // Working replacement for the SimpleJSON library: written from its callers in src/.
-// Parses JSON text into JSONNode trees (JSONClass objects, JSONArray arrays, JSONData leaves)
-// and writes them back as compact JSON text; empty text parses to null. Leaves keep their source text: strings are written
-// quoted, numbers, true, false and null as they were read (null reads back as the text "null").
-// A missing key or index reads as a JSONLazyCreator that compares equal to null, whose Value is "",
-// and which attaches itself to its parent once something is assigned to it.
+// Parses JSON text into JSONNode trees (JSONClass objects, JSONArray arrays, JSONData leaves; empty
+// text gives null) and writes them back as compact JSON text. Leaves keep their source text:
+// strings are written quoted, numbers, true, false and null as they were read (null reads back as
+// the text "null"). A missing key or index reads as a JSONLazyCreator that compares equal to null,
+// whose Value is "", and which attaches itself to its parent once something is assigned to it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 
 namespace SimpleJSON
@@ -17,29 +16,22 @@ namespace SimpleJSON
 	{
 		public virtual JSONNode this[int aIndex] { get { return null; } set { } }
 		public virtual JSONNode this[string aKey] { get { return null; } set { } }
-		public virtual string Value { get { return ""; } set { } }
+		public virtual string Value { get { return ""; } }
 		public virtual int Count { get { return 0; } }
 
 		public virtual void Add(string aKey, JSONNode aItem) { }
 		public virtual void Add(JSONNode aItem) { Add("", aItem); }
 
-		public virtual IEnumerable<JSONNode> Childs { get { yield break; } }
-
-		public virtual int AsInt {
+		public int AsInt {
 			get { int v; return int.TryParse(Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : (int)AsDouble; }
-			set { Value = value.ToString(CultureInfo.InvariantCulture); }
 		}
-		public virtual float AsFloat {
-			get { return (float)AsDouble; }
-			set { Value = value.ToString("R", CultureInfo.InvariantCulture); }
-		}
-		public virtual double AsDouble {
+		public float AsFloat { get { return (float)AsDouble; } }
+		public double AsDouble {
 			get { double v; return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0.0; }
-			set { Value = value.ToString("R", CultureInfo.InvariantCulture); }
 		}
-		public virtual bool AsBool {
+		/// <summary>true/false as written, else whether the value is a non-zero number (so "null" is false).</summary>
+		public bool AsBool {
 			get { bool v; return bool.TryParse(Value, out v) ? v : AsDouble != 0.0; }
-			set { Value = value ? "true" : "false"; }
 		}
 		public JSONArray AsArray { get { return this as JSONArray; } }
 		public JSONClass AsObject { get { return this as JSONClass; } }
@@ -239,7 +231,6 @@ namespace SimpleJSON
 		}
 		public override int Count { get { return m_List.Count; } }
 		public override void Add(string aKey, JSONNode aItem) { m_List.Add(aItem); }
-		public override IEnumerable<JSONNode> Childs { get { return m_List; } }
 		public IEnumerator GetEnumerator() { return m_List.GetEnumerator(); }
 
 		internal override void WriteTo(StringBuilder sb)
@@ -265,20 +256,8 @@ namespace SimpleJSON
 			}
 			set { m_Dict[aKey] = value; }
 		}
-		public override JSONNode this[int aIndex] {
-			get {
-				if (aIndex < 0 || aIndex >= m_Dict.Count)
-					return null;
-				return m_Dict.ElementAt(aIndex).Value;
-			}
-			set {
-				if (aIndex >= 0 && aIndex < m_Dict.Count)
-					m_Dict[m_Dict.ElementAt(aIndex).Key] = value;
-			}
-		}
 		public override int Count { get { return m_Dict.Count; } }
 		public override void Add(string aKey, JSONNode aItem) { m_Dict[aKey ?? ""] = aItem; }
-		public override IEnumerable<JSONNode> Childs { get { return m_Dict.Values; } }
 		public IEnumerator GetEnumerator() { return m_Dict.GetEnumerator(); }
 
 		internal override void WriteTo(StringBuilder sb)
@@ -303,17 +282,10 @@ namespace SimpleJSON
 		bool m_Quoted;
 
 		public JSONData(string aData) : this(aData, true) { }
-		public JSONData(float aData) { AsFloat = aData; }
-		public JSONData(double aData) { AsDouble = aData; }
-		public JSONData(bool aData) { AsBool = aData; }
-		public JSONData(int aData) { AsInt = aData; }
+		public JSONData(int aData) : this(aData.ToString(CultureInfo.InvariantCulture), false) { }
 		internal JSONData(string aData, bool quoted) { m_Data = aData; m_Quoted = quoted; }
 
-		public override string Value { get { return m_Data; } set { m_Data = value; m_Quoted = true; } }
-		public override int AsInt { set { m_Data = value.ToString(CultureInfo.InvariantCulture); m_Quoted = false; } }
-		public override float AsFloat { set { m_Data = value.ToString("R", CultureInfo.InvariantCulture); m_Quoted = false; } }
-		public override double AsDouble { set { m_Data = value.ToString("R", CultureInfo.InvariantCulture); m_Quoted = false; } }
-		public override bool AsBool { set { m_Data = value ? "true" : "false"; m_Quoted = false; } }
+		public override string Value { get { return m_Data; } }
 
 		internal override void WriteTo(StringBuilder sb)
 		{
@@ -371,11 +343,6 @@ namespace SimpleJSON
 			tmp.Add(aKey, aItem);
 			Set(tmp);
 		}
-		public override string Value { set { Set(new JSONData(value)); } }
-		public override int AsInt { set { Set(new JSONData(value)); } }
-		public override float AsFloat { set { Set(new JSONData(value)); } }
-		public override double AsDouble { set { Set(new JSONData(value)); } }
-		public override bool AsBool { set { Set(new JSONData(value)); } }
 
 		public override bool Equals(object obj) { return obj == null || ReferenceEquals(this, obj); }
 		public override int GetHashCode() { return 0; }
