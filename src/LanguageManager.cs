@@ -153,6 +153,8 @@ public class LanguageManager : MonoBehaviour {
             // upgrade
             string filePath = Application.streamingAssetsPath + "/Languages/";
             TryCollectLanguages(filePath);
+            LoadLanguage(GetSelectedLanguage());
+            FinishedCopyingFiles = true;
         }
 
         // The manager outlives scene loads so texts keep their language.
