@@ -324,7 +324,6 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 			cell = GameObject.Instantiate(shopCellPrefab) as ShopCell;
 			cell.name = "VisibleCounterCellInstance_" + (++numInstancesOfCell).ToString();
 		}
-		cell.row = index;
 		return cell;
 	}
 
@@ -340,7 +339,7 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 
 		shopCell.RefreshContent (item);
 
-		var rowInt = row;
+		shopCell.row = row;
 
 		if (shopCell.button != null) {
 			// Cells are reused for other rows, so old listeners are removed; otherwise one tap
@@ -470,7 +469,7 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 	#region TableView handlers
 	public override int GetNumberOfRowsForTableView(TableView tableView)
 	{
-		List<System.Object> popJsonArray = _sourceObjectArrArr [_index];
+		List<System.Object> popJsonArray = dataArray [_index];
 		return popJsonArray.Count;
 	}
 	#endregion
@@ -534,7 +533,7 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 	protected override void AfterReceiveJson (int index)
 	{
 		if(index == 0){
-			List<object> sourceArr = _sourceObjectArrArr [index];
+			List<object> sourceArr = dataArray [index];
 			// With no quotes, the header texts keep their previous values, but the content height
 			// is still recomputed for zero rows.
 			if(sourceArr.Count > 0){
@@ -553,9 +552,9 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 				// Sort the quotes by price ascending so row 0 is the cheapest; the lowest-price
 				// text and place name below read index 0 after this sort, so they must come after
 				// it.
-				_sourceObjectArrArr[index] = sourceArr.OrderBy(obj => ((ShopItem)obj).price).ToList();
+				dataArray[index] = sourceArr.OrderBy(obj => ((ShopItem)obj).price).ToList();
 
-				ShopItem lowestPriceItem = (ShopItem)_sourceObjectArrArr[index][0];
+				ShopItem lowestPriceItem = (ShopItem)dataArray[index][0];
 
 				if(lowestPriceValueText != null){
 					lowestPriceValueText.text = "HKD $" + string.Format("{0:0.##}", lowestPriceItem.price);

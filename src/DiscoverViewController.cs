@@ -61,7 +61,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 
 		Initialize();
 
-		// The three entries match the three tabs; rowsList below is sized the same.
+		// The three entries match the three tabs; dataArray below is sized the same.
 		_didGetContentRangeArray = new bool[3];
 
 		int i = 0;
@@ -106,9 +106,9 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 		}
 
 		// initialize values
-		rowsList = new List<List<object>>();
+		dataArray = new List<List<object>>();
 		for(int ind = 0;ind < 3;ind++) {
-			rowsList.Add( new List<object>() );
+			dataArray.Add( new List<object>() );
 		}
 	}
 
@@ -144,7 +144,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 		{
 			// The index refers to the tab active when the post was opened; it is reset to -1 right
 			// after the request starts, so counts are fetched only once per return.
-			object item = rowsList[_index][_presentingItemIndex];
+			object item = dataArray[_index][_presentingItemIndex];
             Utilities.Instance.GetViewAndLike(((DiscoverPopItem)item).popID, delegate(HTTPRequest getReq, HTTPResponse getResp)
 			{
 				if (getResp != null)
@@ -285,7 +285,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 								// the old list stays on screen until new data arrives rather than
 								// blanking when the refresh starts.
 								_tableViews[index].scrollY = 0;
-								rowsList[index].Clear();
+								dataArray[index].Clear();
 								_tableViewStateArray[index].currentPage = 0;
 								_tableViewStateArray[index].nextPage = 0;
 								_didGetContentRangeArray[index] = true;
@@ -402,7 +402,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 			return;
 		}
 
-        List<object> itemsArray = rowsList[index];
+        List<object> itemsArray = dataArray[index];
 
 		for(int i = 0, count = json.Count; i < count; i++)
 		{
@@ -521,7 +521,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 
 		// A tab loads data only if it is empty or marked stale, and only when subclasses allow
 		// loading on tab change.
-		if (rowsList[index].Count == 0 || _tableViewStateArray[_index].shouldGetPops)
+		if (dataArray[index].Count == 0 || _tableViewStateArray[_index].shouldGetPops)
 		{
 			if (_shouldGetPopsWhenChangeTab)
 			{
@@ -588,7 +588,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 
 	private int GetNumberOfRows(int index)
 	{
-		List<object> itemsArray = rowsList[index];
+		List<object> itemsArray = dataArray[index];
 		
 		return (int)Mathf.CeilToInt((float)itemsArray.Count/(float)GetNumberOfItemsPerRow());
 	}
@@ -602,7 +602,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 	{
 		int index = _tableViews.IndexOf(tableView);
 
-		List<object> itemsArray = rowsList[index];
+		List<object> itemsArray = dataArray[index];
 		TableViewStates tableViewStateInfo = _tableViewStateArray[index];
 		
 		int theNumberOfRows = GetNumberOfRows(index);
@@ -623,8 +623,8 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 		
 		if (cell == null)
 		{
-			// Counters are indexed by the row index passed in, not by table, and are kept only for
-			// naming and numbering new cell instances.
+			// Counters are indexed by the table's index passed in, and are kept only for naming
+			// and numbering new cell instances.
 			int numInstancesCreated = _numInstancesCreatedArray[index];
 			int cellIndex = _cellIndexArray[index];
 
@@ -665,7 +665,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 		TableViewCell cell = null;
 		int index = _tableViews.IndexOf(tableView);
 		TableViewStates tableViewStateInfo = _tableViewStateArray[index];
-		List<object> itemsArray  = rowsList[index];
+		List<object> itemsArray  = dataArray[index];
 		
 		if (tableViewStateInfo.currentPage < tableViewStateInfo.numberOfPages-1 && row == GetNumberOfRowsWithLoadMore(index)-1 && !isDisablePaging)
 		{
@@ -792,7 +792,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 
 		string theId = null;
 
-        List<object> itemsArray = rowsList[_index];
+        List<object> itemsArray = dataArray[_index];
 		object theItem = itemsArray[index];
         theId = ((DiscoverPopItem)theItem).popID;
 
@@ -854,7 +854,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 			{
 				if (isVisible)
 				{
-					List<object> itemsArray  = rowsList[_index];
+					List<object> itemsArray  = dataArray[_index];
 					
 					object theItem = null;
 				
@@ -920,7 +920,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 	public void OnDiscoverCellThumbnailTapped(DiscoverCell cell)
 	{
 		int row = cell.row;
-		List<object> itemsArray = rowsList[_index];
+		List<object> itemsArray = dataArray[_index];
 		
 		if (row < itemsArray.Count)
 		{

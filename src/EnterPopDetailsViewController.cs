@@ -945,6 +945,7 @@ public class EnterPopDetailsViewController : ListViewDownloader, ITableViewDataS
 		}
 
 		cell.SetItemType(item.type);
+		cell.index = row;
 
 		if (item.type == 0 || item.type == 2) {
 			cell.mediaTypeImage.sprite = _videoTypeSprite;
@@ -1566,8 +1567,8 @@ public class EnterPopDetailsViewController : ListViewDownloader, ITableViewDataS
 
 	public void OnEnterPopDetailCellYoutubeLinkInputFieldEndEdit(EnterPopDetailsCell cell, string text)
 	{
-		// The index comes from the cell's creation order, not from the row it now shows. Edits are
-		// ignored when that index is past the end of the list.
+		// The index is the row the cell last showed. Edits are ignored when that index is past the
+		// end of the list.
 		int indexPos = cell.index;
 		if (indexPos < _itemList.Count)
 		{

@@ -374,9 +374,10 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
 
     public float GetHeightForRowInTableView(TableView tableView, int row)
     {
-        // This uses the current tab and compares with numberOfPages rather than numberOfPages - 1,
-        // unlike the row count and cell creation.
-        if (_tableViewStateArray[_index].currentPage < _tableViewStateArray[_index].numberOfPages && row == _itemList[_index].Count) {
+        // This compares with numberOfPages rather than numberOfPages - 1, unlike the row count and
+        // cell creation.
+        int tableViewIndex = _tableViews.IndexOf(tableView);
+        if (_tableViewStateArray[tableViewIndex].currentPage < _tableViewStateArray[tableViewIndex].numberOfPages && row == _itemList[tableViewIndex].Count) {
             Rect rect = (loadMoreCellPrefab.transform as RectTransform).rect;
             return rect.height;
         }
@@ -404,16 +405,16 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
             {
                 // Instance counters are tracked per tab so cell names and indexes stay unique
                 // within each table view.
-                int itemCount = _numInstancesCreatedArray[_index];
-                int itemIndex = _cellIndexArray[_index];
+                int itemCount = _numInstancesCreatedArray[tableViewIndex];
+                int itemIndex = _cellIndexArray[tableViewIndex];
 
                 cell = Instantiate(cellPrefab) as FriendListItem;
                 cell.name = "VisibleCounterCellInstance_" + (++itemCount);
                 (cell as FriendListItem).index = itemIndex;
                 itemIndex++;
 
-                _numInstancesCreatedArray[_index] = itemCount;
-                _cellIndexArray[_index] = itemIndex;
+                _numInstancesCreatedArray[tableViewIndex] = itemCount;
+                _cellIndexArray[tableViewIndex] = itemIndex;
             }
 
             (cell as FriendListItem).rightButtonImage.sprite = tableViewIndex == 0 ? unfriendImage : tickImage;
@@ -478,7 +479,6 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
             GoToProfile(item);
         });
 
-        cell.rightButtonImage.sprite = (_index == 0 ? unfriendImage : tickImage);
 
         cell.requestFriendButton.onClick.RemoveAllListeners();
         cell.requestFriendButton.onClick.AddListener(() =>

@@ -104,7 +104,7 @@ public class GalleryViewController : DiscoverViewController {
 	
 	public void OnGalleryCellSubCellTapped(GalleryCell cell, int indexOfSubCell) {
 		
-		List<object> listItem = _dataArray [_index];
+		List<object> listItem = dataArray [_index];
 		int itemIndex = cell.row * GetNumberOfItemsPerRow() + indexOfSubCell;
 		if (itemIndex < listItem.Count) {
 			GalleryItem item = (GalleryItem)listItem[itemIndex];
@@ -144,7 +144,7 @@ public class GalleryViewController : DiscoverViewController {
 	protected override void RefreshViewsOrLikes() {
 		if (_index == 0) {
 			if (_presentingItemIndex != -1) {
-				var item = _dataArray [_index] [_presentingItemIndex];
+				var item = dataArray [_index] [_presentingItemIndex];
 
 				Utilities.Instance.GetViewAndLike (((GalleryItem)item).popActionId, delegate(HTTPRequest getReq, HTTPResponse getResp) {
 					if (getResp != null && getResp.StatusCode.ToString ().StartsWith ("2")) {

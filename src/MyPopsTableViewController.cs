@@ -208,7 +208,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 		// 20 to 29.
 		int skip = _tableViewStateArray[index].nextPage * NUM_OF_ITEMS_PER_PAGE;
 
-		currentRequest = RestStore.Instance.SendJSONRequest (GetURI (index) + "&$top=" + count + "&$skip=" + skip, HTTPMethods.Get, null, null, delegate(HTTPRequest theReq, HTTPResponse theResp) {
+		_currentRequest = RestStore.Instance.SendJSONRequest (GetURI (index) + "&$top=" + count + "&$skip=" + skip, HTTPMethods.Get, null, null, delegate(HTTPRequest theReq, HTTPResponse theResp) {
 
 			JSONNode jsonPage = null;
 			Main main = FindObjectOfType<Main> ();
@@ -978,7 +978,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 		if (PopIAPManager.Instance != null && _itemBuyTime != null) {
 			LockTableViews(true);
 			Spinner.ShowStatic(true);
-			currentRequest = PopIAPManager.Instance.RequestProducts(_itemBuyTime.popType);
+			_currentRequest = PopIAPManager.Instance.RequestProducts(_itemBuyTime.popType);
 		}
 	}
 
@@ -1107,7 +1107,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 				jsonData["enabled"]	= new JsonData(!item.enabled);
 				string jsonString = JsonMapper.ToJson(jsonData);
 
-				currentRequest = RestStore.Instance.SendJSONRequest ( Main.ROOT + "/pops/" + popID, HTTPMethods.Put, null, Encoding.Default.GetBytes (jsonString), delegate(HTTPRequest theReq, HTTPResponse theResp) {
+				_currentRequest = RestStore.Instance.SendJSONRequest ( Main.ROOT + "/pops/" + popID, HTTPMethods.Put, null, Encoding.Default.GetBytes (jsonString), delegate(HTTPRequest theReq, HTTPResponse theResp) {
 
 					Main main = FindObjectOfType<Main> ();
 
@@ -1191,7 +1191,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 			_presentingPopIndex = index;
 
             Spinner.ShowStatic(true);
-            currentRequest = Main.Instance.GetSinglePopFromServer(popID, OnFinishGetSinglePop);            
+            _currentRequest = Main.Instance.GetSinglePopFromServer(popID, OnFinishGetSinglePop);            
 		}
 	}
 
@@ -1472,9 +1472,9 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	/// Cancels any request in flight first, so its callback cannot change the screen after leaving.
 	/// </summary>
 	public override void TabBarItemMenuButtonTapped(){
-		if (currentRequest != null) {
-			currentRequest.Abort ();
-			currentRequest = null;
+		if (_currentRequest != null) {
+			_currentRequest.Abort ();
+			_currentRequest = null;
 		}
 		Spinner.HideStatic ();
 		base.TabBarItemMenuButtonTapped ();
