@@ -97,8 +97,8 @@ namespace Prinovio
 			{
 				m_rowTops[row + 1] = m_rowTops[row] + m_dataSource.GetHeightForRowInTableView(this, row);
 			}
-			RectTransform content = Content;
-			content.sizeDelta = new Vector2(content.sizeDelta.x, m_rowTops[numberOfRows]);
+			// The content is as wide as the table and as tall as all rows.
+			Content.sizeDelta = new Vector2(0f, m_rowTops[numberOfRows]);
 			m_isUpdating = false;
 
 			RefreshVisibleRows();
@@ -167,13 +167,14 @@ namespace Prinovio
 		}
 
 		/// <summary>
-		/// Rows that meet the viewport, the height of this object, below scrollY. With rows of 100
-		/// and a viewport of 250 at scrollY 120, rows 1 to 3 show.
+		/// Rows that meet the viewport (the ScrollRect's, or this object) below scrollY. With rows
+		/// of 100 and a viewport of 250 at scrollY 120, rows 1 to 3 show.
 		/// </summary>
 		private Range GetRowsInViewport()
 		{
 			float top = scrollY;
-			float bottom = top + ((RectTransform)transform).rect.height;
+			RectTransform viewport = m_scrollRect.viewport != null ? m_scrollRect.viewport : (RectTransform)transform;
+			float bottom = top + viewport.rect.height;
 			int numberOfRows = m_rowTops.Length - 1;
 
 			int first = 0;
