@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using BestHTTP;
 using SimpleJSON;
@@ -61,13 +62,13 @@ public class LogManager {
 
 	public void Scan(double imageId) {
 		JSONClass record = new JSONClass();
-		record.Add("image_id", new JSONData(imageId));
+		record["image_id"] = imageId.ToString(CultureInfo.InvariantCulture);
 		Send("scan", LogReference.Event.Scan, record);
 	}
 
 	public void TakeSelfie(double imageId, string backdropUrl) {
 		JSONClass record = new JSONClass();
-		record.Add("image_id", new JSONData(imageId));
+		record["image_id"] = imageId.ToString(CultureInfo.InvariantCulture);
 		record["backdrop_url"] = backdropUrl;
 		Send("take_selfie", LogReference.Event.TakeSelfie, record);
 	}
