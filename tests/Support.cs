@@ -1,0 +1,102 @@
+// Test support: the host's part for every test. Each test gets a fresh engine world, a fresh
+// backend stand-in on loopback (BACKEND_URL points the app's HTTP at it) and its own persistent
+// data folder; prefabs that many screens share are registered as their prefabs would hold them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using Backend;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class JobTest : IDisposable
+{
+	protected readonly BackendServer Server = new BackendServer();
+	readonly string dataPath = Path.Combine(Path.GetTempPath(), "popapp-tests", Guid.NewGuid().ToString("N"));
+
+	protected JobTest()
+	{
+		Directory.CreateDirectory(dataPath);
+		Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dataPath);
+		Host.Reset();
+		Server.Start();
+		Environment.SetEnvironmentVariable("BACKEND_URL", Server.Url);
+		SharedPrefabs();
+	}
+
+	public virtual void Dispose()
+	{
+		Host.Reset();
+		Server.Dispose();
+		try { Directory.Delete(dataPath, true); } catch (IOException) { }
+	}
+
+	/// <summary>The scene's "Canvas" and the camera tagged MainCamera holding Main, as the main scene has them.</summary>
+	protected static Main MainScene()
+	{
+		var canvas = new GameObject("Canvas");
+		canvas.AddComponent<Canvas>();
+		canvas.AddComponent<CanvasScaler>();
+		var camera = new GameObject("Main Camera");
+		camera.tag = "MainCamera";
+		camera.AddComponent<Camera>();
+		camera.AddComponent<AudioSource>();
+		return camera.AddComponent<Main>();
+	}
+
+	/// <summary>Signs a stored user in the way LoginManager stores the token endpoint's answer.</summary>
+	protected void SignIn(string username, string password = "secret", string displayName = null, int type = 0)
+	{
+		if (Server.Get("users", username) == null)
+			Server.Add("users", new JsonObject { ["username"] = username, ["email"] = username + "@mail.example", ["password"] = password, ["display_name"] = displayName ?? username, ["type"] = type });
+		using var http = new HttpClient();
+		var answer = http.PostAsync(Server.Url + "/cynero/auth", new FormUrlEncodedContent(new Dictionary<string, string> {
+			["grant_type"] = "password", ["username"] = username, ["password"] = password })).Result;
+		string json = answer.Content.ReadAsStringAsync().Result;
+		Assert.True(answer.IsSuccessStatusCode, json);
+		LoginManager loginManager = GameObject.Find("Login Manager")?.GetComponent<LoginManager>() ?? new GameObject("Login Manager").AddComponent<LoginManager>();
+		loginManager.StoreAuthenticationInfo(json);
+	}
+
+	/// <summary>Runs frames until done() holds, failing the test when it does not within the time.</summary>
+	protected static void Until(Func<bool> done, float seconds = 10f)
+	{
+		Assert.True(Host.RunUntil(done, seconds), "timed out");
+	}
+
+	protected static T Child<T>(GameObject parent, string name) where T : Component
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent.transform);
+		return go.AddComponent<T>();
+	}
+
+	/// <summary>Prefabs/PopupPanel and Prefabs/spinner, which most screens open.</summary>
+	static void SharedPrefabs()
+	{
+		Host.Prefab("Prefabs/PopupPanel", root => {
+			var popup = root.AddComponent<Popup>();
+			popup.popup = new GameObject("Popup");
+			popup.popup.transform.SetParent(root.transform);
+			Child<Text>(popup.popup, "Text");
+			Child<Text>(popup.popup, "Vertically Centered Text");
+			var cancel = Child<Button>(popup.popup, "Cancel Button");
+			var action = Child<Button>(popup.popup, "Action Button");
+			cancel.onClick.AddListener(popup.OnCancelButtonTapped);
+			action.onClick.AddListener(popup.OnActionButtonTapped);
+			popup.cancelButton = cancel.gameObject;
+			popup.actionButton = action.gameObject;
+			popup.cancelButtonTextGameObject = Child<Text>(popup.cancelButton, "Text").gameObject;
+			popup.actionButtonTextGameObject = Child<Text>(popup.actionButton, "Text").gameObject;
+		});
+		Host.Prefab("Prefabs/spinner", root => {
+			root.AddComponent<Image>();
+			root.AddComponent<CanvasGroup>();
+			Child<Image>(root, "Spinner").gameObject.AddComponent<Spinner>();
+		});
+	}
+}
