@@ -1,0 +1,4 @@
+public class TagItem
+{
+	public string textValue;
+}
