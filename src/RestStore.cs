@@ -254,6 +254,12 @@ public class RestStore : MonoBehaviour
         return SendJSONRequest(prop);
     }
 
+    // Answers are never cached (DisableCache above), so every call fetches anew whatever the interval.
+    public HTTPRequest SendJSONRequest(String URIString, HTTPMethods method, Hashtable headers, byte[] rawData, OnRequestFinishedDelegate callback, eBISForceUpdateTimeIntervalType forceUpdateTimeInterval)
+    {
+        return SendJSONRequest(URIString, method, headers, rawData, callback);
+    }
+
 
     public IEnumerator CheckInternetConnection(System.Action<bool> theAction)
     {
