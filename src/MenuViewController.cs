@@ -1,0 +1,56 @@
+using UnityEngine;
+
+/// <summary>
+/// The menu (Prefabs/MenuPanel) that slides over the tab bar: one cell per screen and a camera
+/// button, with the view-history and message counts the tab bar last fetched. A tap closes the menu
+/// and is announced through the static events; the tab bar switches tabs before the menu is gone,
+/// so the chosen tab gets the appear calls when the tab bar shows again.
+/// </summary>
+public class MenuViewController : ViewController
+{
+	public delegate void OnMenuCellButtonTapped(int index);
+	public static event OnMenuCellButtonTapped OnMenuCellButtonTappedEvent;
+
+	public delegate void OnMenuCameraButtonTapped();
+	public static event OnMenuCameraButtonTapped OnMenuCameraButtonTappedEvent;
+
+	public int popHistoryCount;
+	public int messageCenterCount;
+
+	public Badge popHistoryCountBadge;
+	public Badge messageCenterCountBadge;
+
+	public override void ViewWillAppear()
+	{
+		base.ViewWillAppear();
+
+		popHistoryCountBadge.SetBadgeNumber(popHistoryCount);
+		messageCenterCountBadge.SetBadgeNumber(messageCenterCount);
+	}
+
+	/// <summary>
+	/// Cells in menu order: 0 discover, 1 friends, 2 my pops, 3 messages, 4 settings.
+	/// </summary>
+	public void MenuCellButtonTapped(int index)
+	{
+		if (OnMenuCellButtonTappedEvent != null)
+		{
+			OnMenuCellButtonTappedEvent(index);
+		}
+		PopGameObject();
+	}
+
+	public void CameraButtonTapped()
+	{
+		if (OnMenuCameraButtonTappedEvent != null)
+		{
+			OnMenuCameraButtonTappedEvent();
+		}
+		PopGameObject();
+	}
+
+	public void CloseButtonTapped()
+	{
+		PopGameObject();
+	}
+}
