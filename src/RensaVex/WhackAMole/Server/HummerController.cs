@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections;
+using MoleController = RensaVex.WhackAMole.Player.MoleController;
 
 namespace RensaVex.WhackAMole.Server
 {
