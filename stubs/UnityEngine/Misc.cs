@@ -77,6 +77,8 @@ namespace UnityEngine
 	}
 	public class AndroidJavaClass : AndroidJavaObject { public AndroidJavaClass(string className) : base(className) { } }
 
+	public class UnityException : Exception { public UnityException(string message) : base(message) { } }
+
 	/// <summary>No download cache: nothing is ever cached.</summary>
 	public static class Caching
 	{

@@ -231,7 +231,8 @@ namespace SimpleJSON
 		}
 		public override int Count { get { return m_List.Count; } }
 		public override void Add(string aKey, JSONNode aItem) { m_List.Add(aItem); }
-		public IEnumerator GetEnumerator() { return m_List.GetEnumerator(); }
+		public IEnumerator<JSONNode> GetEnumerator() { return m_List.GetEnumerator(); }
+		IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
 		internal override void WriteTo(StringBuilder sb)
 		{
@@ -258,7 +259,8 @@ namespace SimpleJSON
 		}
 		public override int Count { get { return m_Dict.Count; } }
 		public override void Add(string aKey, JSONNode aItem) { m_Dict[aKey ?? ""] = aItem; }
-		public IEnumerator GetEnumerator() { return m_Dict.GetEnumerator(); }
+		public IEnumerator<KeyValuePair<string, JSONNode>> GetEnumerator() { return m_Dict.GetEnumerator(); }
+		IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
 		internal override void WriteTo(StringBuilder sb)
 		{
