@@ -47,7 +47,6 @@ public class BusinessCardViewController : ConsumeMultimediaPopPanel, ITableViewD
 
     public override void PopulateDataToUi()
     {
-        base.PopulateDataToUi();
         // Only the pop action with this type id carries the card data, held as a JSON string in
         // json_attributes that is parsed a second time.
         JSONNode json = GetPopActionOfType("dbcfe430-4d00-4501-a491-058771a6d120");
@@ -121,33 +120,27 @@ public class BusinessCardViewController : ConsumeMultimediaPopPanel, ITableViewD
                 }
             }
         }
+        // Last, as a pop without media reloads the table here and cells keep what they first show.
+        base.PopulateDataToUi();
     }
 
     public int GetNumberOfRowsForTableView(TableView tableView)
     {
-        // Fixed row count of 11 regardless of which fields are present.
-        return 11;
+        // Fixed row count of 10 (rows 0-9) regardless of which fields are present.
+        return 10;
     }
 
     /// <summary>
-    /// The row height lookup shifts the email row down by one when media exist, while
-    /// RefreshCellContentFromItem always fills emails in row 4.
+    /// RefreshCellContentFromItem always fills emails in row 4 and phones in row 5, with or
+    /// without media.
     /// </summary>
     private int GetEmailRow()
     {
-        if (_medias.Count == 0)
-        {
-            return 3;
-        }
         return 4;
     }
 
     private int GetPhoneRow()
     {
-        if (_medias.Count == 0)
-        {
-            return 4;
-        }
         return 5;
     }
 

@@ -517,10 +517,10 @@ public class ConsumeMultimediaPopPanel : SharePopViewController {
     }
 
     public void LoadData(bool isAutoLoad, bool next) {
-        // Guards against stepping past either end of the list; with currentIndex equal to the
-        // count, nothing loads, but a manual step from the last item to count is not caught before
-        // indexing.
-        if (currentIndex < 0 || currentIndex == _medias.Count) {
+        // Guards against stepping past either end of the list: a step that would leave it loads
+        // nothing and keeps the current item.
+        int step = isAutoLoad ? 0 : (next ? 1 : -1);
+        if (currentIndex + step < 0 || currentIndex + step >= _medias.Count) {
             return;
         }
         

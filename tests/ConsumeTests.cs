@@ -1,0 +1,288 @@
+// The pop screens (issue 7, jobs 9-17): each pop is stored in the backend stand-in, fetched as the
+// app fetches it and opened through Utilities.GoToPopDetail; the prefabs are built with the fields
+// their inspectors set.
+using System;
+using System.Linq;
+using System.Text.Json.Nodes;
+using SimpleJSON;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class ConsumeTests : JobTest
+{
+	const string Image = "edebdf9a-c94e-4139-8b66-f01473aeafa0", Detail = "8fabfbdb-87f1-4071-a86e-6b9a58f26657";
+
+	NavigationController navigation;
+
+
+	/// <summary>The main scene with "ada" signed in, the tab bar at the root.</summary>
+	NavigationController Scene()
+	{
+		MainScene();
+		SignIn("ada");
+		Until(() => Main.Instance.navigationController != null && Main.Instance.navigationController.topGameObject != null);
+		return navigation = Main.Instance.navigationController;
+	}
+
+	/// <summary>The top screen has moved in: the screens under it are hidden.</summary>
+	bool Shown()
+	{
+		for (int i = 0; navigation.GameObjectAtIndex(i) != navigation.topGameObject; i++)
+			if (navigation.GameObjectAtIndex(i).activeSelf) return false;
+		return navigation.topGameObject != null;
+	}
+
+	T Top<T>() where T : Component
+	{
+		return navigation.topGameObject == null ? null : navigation.topGameObject.GetComponent<T>();
+	}
+
+	/// <summary>A pop action as stored: type, json_attributes (as the text the app parses) and an optional file.</summary>
+	static JsonObject Act(string type, string attributes = null, JsonObject file = null)
+	{
+		var action = new JsonObject { ["pop_action_type"] = type, ["owner"] = "ada" };
+		if (attributes != null) action["json_attributes"] = attributes;
+		if (file != null) action["pop_action_files"] = new JsonArray(new JsonObject { ["file"] = file["file_id"].GetValue<string>() });
+		return new JsonObject { ["pop_action"] = action };
+	}
+
+	string Pop(string type, params JsonObject[] actions)
+	{
+		return Server.Add("pops", new JsonObject { ["pop_type"] = type, ["owner"] = "ada", ["pop_pop_actions"] = new JsonArray(actions) })["pop_id"].GetValue<string>();
+	}
+
+	JsonObject Png(string name)
+	{
+		return Server.AddFile(name, new Texture2D(4, 4).EncodeToPNG());
+	}
+
+	/// <summary>Fetches the pop as Main does and opens it; returns when its screen is on top.</summary>
+	T Open<T>(string popId) where T : Component
+	{
+		JSONNode pop = null;
+		Main.Instance.GetSinglePopFromServer(popId, (req, resp) => pop = JSON.Parse(resp.DataAsText));
+		Until(() => pop != null);
+		PlayerPrefs.SetString("current_pop_id", popId);
+		Utilities.GoToPopDetail(pop);
+		Until(() => Top<T>() != null && Shown());
+		return Top<T>();
+	}
+
+	static byte[] Zip(int files)
+	{
+		var bytes = new System.IO.MemoryStream();
+		using (var zip = new System.IO.Compression.ZipArchive(bytes, System.IO.Compression.ZipArchiveMode.Create))
+			for (int i = 0; i < files; i++)
+				using (var w = new System.IO.StreamWriter(zip.CreateEntry("frame" + i + ".png").Open())) w.Write("frame " + i);
+		return bytes.ToArray();
+	}
+
+	/// <summary>The text of the newest popup still open.</summary>
+	static string PopupText()
+	{
+		Popup popup = UnityEngine.Object.FindObjectsOfType<Popup>().LastOrDefault(p => p.popup != null);
+		return popup == null ? null : popup.GetText();
+	}
+
+	// ---- prefabs ----
+
+	static Text Label(GameObject parent, string name)
+	{
+		var text = Child<Text>(parent, name);
+		text.gameObject.AddComponent<LocalizedText>();
+		return text;
+	}
+
+	/// <summary>What the multimedia pop prefab holds (also under the business card).</summary>
+	static ConsumeMultimediaPopPanel Multimedia(GameObject root, ConsumeMultimediaPopPanel p)
+	{
+		p.navigationBar = Child<Image>(root, "Navigation Bar").gameObject;
+		p.navigationBarRectTransform = p.navigationBar.GetComponent<RectTransform>();
+		p.navigationBarTitle = Label(p.navigationBar, "Title");
+		p.likeButton = Child<Button>(root, "Like Button");
+		Child<Image>(p.likeButton.gameObject, "Image");
+		p.likesValueText = Child<Text>(root, "Likes");
+		p.viewsValueText = Child<Text>(root, "Views");
+		p.authorSection = Child<Image>(root, "Author Section").gameObject;
+		p.authorImage = Child<Image>(p.authorSection, "Author Image");
+		p.authorText = Child<Text>(p.authorSection, "Author");
+		p.userTypeImage = Child<Image>(p.authorSection, "User Type");
+		Child<Text>(p.userTypeImage.gameObject, "Text");
+		p.popTypeImage = Child<Image>(Child<Image>(p.authorSection, "Pop Type Frame").gameObject, "Pop Type");
+		p.interestedButton = Child<Button>(p.authorSection, "Interested Button");
+		p.interestedButton.gameObject.AddComponent<Image>();
+		p.interestedText = Child<Text>(p.interestedButton.gameObject, "Interested");
+		p.iAmInterestedText = Child<Text>(p.interestedButton.gameObject, "I Am Interested");
+		p.iAmInterestedText.enabled = false;
+		p.downloadButton = Child<Button>(root, "Download Button");
+		p.downloadButton.gameObject.AddComponent<Image>();
+		Label(p.downloadButton.gameObject, "Text");
+		p.cancelDownloadButton = Child<Button>(root, "Cancel Download Button");
+		p.fileSizeText = Child<Text>(root, "File Size");
+		p.numberOfPagesText = Child<Text>(root, "Pages");
+		p.numberOfPagesLabel = Child<Text>(root, "Pages Label");
+		p.textSection = Child<ScrollRect>(root, "Text Section").gameObject;
+		p.textView = Child<Text>(p.textSection, "Text");
+		p.multimediaPanel = Child<Image>(root, "Multimedia").gameObject;
+		p.previewObject = Child<Button>(p.multimediaPanel, "Video").gameObject;
+		p.videoPreviewImage = Child<RawImage>(p.previewObject, "Preview");
+		p.imageObject = Child<Image>(p.multimediaPanel, "Image").gameObject;
+		GameObject arrows = Child<Image>(p.multimediaPanel, "Arrows").gameObject;
+		p.nextButton = Child<Button>(arrows, "Next");
+		p.prevButton = Child<Button>(arrows, "Previous");
+		p.shareButton = Child<Button>(root, "Share Button");
+		return p;
+	}
+
+	/// <summary>A table as tall as the screen, so every row has its cell.</summary>
+	static Prinovio.TableView Table(GameObject parent, string name)
+	{
+		var scroll = Child<ScrollRect>(parent, name);
+		scroll.content = Child<Image>(scroll.gameObject, "Content").rectTransform;
+		scroll.GetComponent<RectTransform>().sizeDelta = new Vector2(1080, 4000);
+		return scroll.gameObject.AddComponent<Prinovio.TableView>();
+	}
+
+	// ---- job 9: multimedia pop ----
+
+	[Fact]
+	public void MultimediaPopStepsThroughItsMediaAndTogglesInterest()
+	{
+		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		Scene();
+		string popId = Pop(Global.VOCAB_ID_POSTER, Act(Image, file: Png("b.png")), Act(Image, file: Png("a.png")),
+			Act(Global.VOCAB_ID_POP_ACTION_TEXT, "{\"text\":\"Hello\"}"));
+		var panel = Open<ConsumeMultimediaPopPanel>(popId);
+
+		Assert.Equal("Hello", panel.textView.text);
+		Assert.False(panel.prevButton.gameObject.activeSelf);
+		Until(() => panel.imageObject.GetComponent<Image>().sprite != null);
+		panel.LoadData(true);
+		Assert.True(panel.prevButton.gameObject.activeSelf);
+		Assert.False(panel.nextButton.gameObject.activeSelf);
+		panel.LoadData(true);
+		panel.LoadData(false);
+		Assert.False(panel.prevButton.gameObject.activeSelf);
+
+		panel.InterestedButtonTapped();
+		Until(() => panel.iAmInterestedText.enabled);
+		Assert.Single(Server.All("histories"), h => (string)h["action_type"] == Global.VOCAB_ID_ACTION_TYPE_INTERESTED && (string)h["primary_reference_id"] == popId);
+		panel.InterestedButtonTapped();
+		Until(() => panel.interestedText.enabled);
+		Assert.DoesNotContain(Server.All("histories"), h => (string)h["action_type"] == Global.VOCAB_ID_ACTION_TYPE_INTERESTED);
+	}
+
+	[Fact]
+	public void ArPopDownloadsItsBundleThenOpensTheArPanelAndAWebPopShowsItsPage()
+	{
+		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		Scene();
+		var bundle = Server.AddFile("bundle.zip", Zip(2));
+		var panel = Open<ConsumeMultimediaPopPanel>(Pop(Global.VOCAB_ID_AUGMENTED_REALITY, Act(Global.VOCAB_ID_POP_ACTION_AR_BUNDLE_UNITY5_3_5_IOS, file: bundle)));
+		LocalizedText label = panel.downloadButton.GetComponentInChildren<LocalizedText>();
+		Assert.True(panel.downloadButton.gameObject.activeSelf);
+		Assert.False(panel.interestedButton.gameObject.activeSelf);
+
+		panel.DownloadButtonTapped();
+		Assert.Equal("Downloading", label.localizedID);
+		Until(() => label.localizedID == "ViewAr");
+		Assert.True(System.IO.File.Exists(Application.persistentDataPath + "/ar/bundle/frame1.png"));
+		panel.DownloadButtonTapped();
+		Until(() => navigation.topGameObject.name == "AugmentedRealityPanelNew(Clone)" && Shown());
+
+		var web = Open<ConsumeMultimediaPopPanel>(Pop(Global.VOCAB_ID_POSTER, Act(Detail, "{\"web\":\"shop.example/offers\"}")));
+		UniWebView view = web.GetComponent<UniWebView>();
+		Until(() => view.currentUrl == "http://shop.example/offers");
+		Assert.True(view.Visible);
+		Assert.False(web.multimediaPanel.activeSelf);
+	}
+
+	[Fact]
+	public void LuckyDrawOpensTheWheelAndALockedDeviceGoesBackToThePop()
+	{
+		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		Host.Prefab("Prefabs/WheelOfFortune", root => {
+			var manager = root.AddComponent<WheelOfFortunePanel>().manager = root.AddComponent<FortuneWheelManager>();
+			manager.wheel = Child<Image>(root, "Wheel").transform;
+			manager.goButton = Child<Button>(root, "Go").gameObject;
+		});
+		Host.Prefab("Prefabs/SerialInputPanel", root => {
+			var serial = root.AddComponent<SerialInputPanel>();
+			serial.serialField = Child<InputField>(root, "Serial");
+			serial.currentSerialText = Child<Text>(root, "Current");
+			serial.inputSerialLabels = new[] { Child<Text>(root, "Serial Label") };
+			serial.inputUnlockSerialLables = new[] { Child<Text>(root, "Unlock Label") };
+		});
+		Scene();
+		string popId = Pop(Global.VOCAB_ID_LUCKY_DRAW, Act(Global.VOCAB_ID_POP_ACTION_WHEEL_OF_FORTUNE),
+			Act(Global.VOCAB_ID_ARCHIVE_POP, file: Server.AddFile("frames.zip", Zip(18))));
+		var panel = Open<ConsumeMultimediaPopPanel>(popId);
+		Assert.Equal("JoinNow", panel.downloadButton.GetComponentInChildren<LocalizedText>().localizedID);
+
+		panel.DownloadButtonTapped();
+		Until(() => panel.downloadButton.GetComponentInChildren<LocalizedText>().localizedID == "EnterWheelOfFortune");
+		panel.DownloadButtonTapped();
+		Until(() => Top<WheelOfFortunePanel>() != null && Shown());
+		Assert.Equal(Application.persistentDataPath + "/frame/frames", Top<WheelOfFortunePanel>().path);
+
+		navigation.PushGameObject("Prefabs/SerialInputPanel");
+		Until(() => Top<SerialInputPanel>() != null && Shown());
+		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "S-1", ["json_attributes"] = "{\"serial_key\":\"S-1\",\"unlock_key\":\"4321\",\"pop_id\":\"" + popId + "\"}" });
+		Top<SerialInputPanel>().serialField.text = "S-1";
+		Top<SerialInputPanel>().Submit();
+		Until(() => PopupText() == "The serial code has been recorded successfully. ");
+		UnityEngine.Object.FindObjectsOfType<Popup>().Last(p => p.popup != null).OnCancelButtonTapped();
+		Until(() => Top<ConsumeMultimediaPopPanel>() != null && Shown() && navigation.GameObjectAtIndex(2) == null);
+
+		Top<ConsumeMultimediaPopPanel>().BackButtonTapped();
+		Until(() => Top<SerialInputPanel>() != null && Shown());
+		var unlock = Top<SerialInputPanel>();
+		Assert.True(unlock.inputUnlockSerialLables[0].gameObject.activeSelf);
+		unlock.serialField.text = "1111";
+		unlock.Submit();
+		Assert.Equal("The serial code is not valid. ", PopupText());
+		unlock.BackButtonTapped();
+		Until(() => Top<ConsumeMultimediaPopPanel>() != null && Shown());
+		Assert.Equal(popId, Top<ConsumeMultimediaPopPanel>().popNode["pop_id"].Value);
+		Top<ConsumeMultimediaPopPanel>().BackButtonTapped();
+		Until(() => Top<SerialInputPanel>() != null && Shown());
+		Top<SerialInputPanel>().serialField.text = "4321";
+		Top<SerialInputPanel>().Submit();
+		Until(() => navigation.topGameObject.name == "TabBar(Clone)" && Shown());
+	}
+
+	// ---- job 10: business card ----
+
+	[Fact]
+	public void BusinessCardListsItsRowsAndAddsToContacts()
+	{
+		Host.Prefab("Prefabs/BusinessCardViewController", root => {
+			var card = (BusinessCardViewController)Multimedia(root, root.AddComponent<BusinessCardViewController>());
+			card.tableView = Table(root, "Table");
+			card.authorCell = Child<Prinovio.TableViewCell>(root, "Author Cell");
+			card.mediaCell = Child<Prinovio.TableViewCell>(root, "Media Cell");
+			card.cellPrefab = Child<ConsumeBusinessCardCell>(root, "Cell");
+			card.cellPrefab.gameObject.AddComponent<LayoutElement>();
+			card.cellPrefab.titleLocalizedText = Label(card.cellPrefab.gameObject, "Title").GetComponent<LocalizedText>();
+			card.cellPrefab.valueText = Child<Text>(card.cellPrefab.gameObject, "Value Text");
+		});
+		Scene();
+		var card = Open<BusinessCardViewController>(Pop(Global.VOCAB_ID_BUSINESS_CARD, Act(Global.VOCAB_ID_POP_ACTION_BUSINESS_CARD,
+			"{\"name\":\"Ada Lovelace\",\"company_name\":\"Engines\",\"emails\":[\"ada@engines.example\",\"ada@home.example\"],\"phone_numbers\":[\"555 0101\"],\"skype_id\":\"ada.l\"}")));
+		Until(() => card.tableView.GetCellAtRow(9) != null);
+
+		var rows = Enumerable.Range(2, 8).Select(r => (ConsumeBusinessCardCell)card.tableView.GetCellAtRow(r)).ToList();
+		Assert.Equal(new[] { "NameColon", "CompanyNameColon", "EmailColon", "PhoneColon", "OfficeAddress", "SkypeId", "LinkedInId", "Website" },
+			rows.Select(c => c.titleLocalizedText.localizedID));
+		Assert.Equal("Ada Lovelace", rows[0].valueText.text);
+		Assert.Equal(new[] { "ada@engines.example", "ada@home.example" }, rows[2].GetComponentsInChildren<Text>().Where(t => t.name.StartsWith("Value Text")).Select(t => t.text));
+		Assert.Equal(170, rows[2].GetComponent<RectTransform>().sizeDelta.y);
+		Assert.Equal(120, rows[1].GetComponent<RectTransform>().sizeDelta.y);
+		Assert.Equal("ada.l", rows[5].valueText.text);
+		Assert.Null(card.tableView.GetCellAtRow(10));
+
+		card.AddToContactsButtonTapped();
+		Assert.Contains("CRBinding: add contact Ada Lovelace (Engines) emails ada@engines.example, ada@home.example phones 555 0101 address  skype ada.l linkedin  website ", Host.Logs);
+	}
+}
