@@ -1,6 +1,7 @@
 // Stand-in for the app's REST backend: the token endpoint (unsigned JWTs), users, uploads served back
 // as files, search by picture, and the action endpoints (like, view, request_access, friend_request,
-// extend, issue, redeem, ...), each recorded in the store the way the app reads it back.
+// extend, issue, redeem, ...), each recorded in the store the way the app reads it back; and the
+// Facebook Graph API posts the app sends over HTTP (they come here like every request).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -389,6 +390,15 @@ namespace Backend
 				["payment_processor"] = Str(q.Body["payment_processor"]) ?? Str(q.Body["payment_method"]) }, me);
 			pop["expire_date"] = Math.Max((long)Num(pop["expire_date"]), NowSeconds()) + (long)(days * 86400);
 			return Json(Render("pops", pop, Tree.Empty));
+		}
+
+		/// <summary>A Graph API post (photo, Open Graph object or action, app link host), told by the access_token in
+		/// its query: kept in "graph_posts" with its path and fields, answered with its id.</summary>
+		Reply Graph(Req q)
+		{
+			var post = new JsonObject { ["path"] = string.Join("/", q.Path) };
+			foreach (var kv in q.Query) if (kv.Key != "access_token") post[kv.Key] = kv.Value;
+			return Json(new JsonObject { ["id"] = Str(Insert("graph_posts", post, null)["graph_post_id"]) });
 		}
 
 		// ---- pictures and files ----
