@@ -21,7 +21,7 @@ public class ShareTests : JobTest
 	{
 		var errors = Host.Exceptions.Select(e => e.ToString()).ToList();
 		base.Dispose();
-		Assert.Empty(errors);
+		Assert.True(errors.Count == 0, string.Join("\n", errors));
 	}
 
 	/// <summary>Main with ann signed in (the tab bar is the root screen) and the screens' prefabs.</summary>
@@ -82,6 +82,8 @@ public class ShareTests : JobTest
 
 	static void Prefabs()
 	{
+		// the shared popup's cancel button, as every button, draws an Image (SetCancelButtonImage sets it)
+		((GameObject)Resources.Load("Prefabs/PopupPanel")).GetComponent<Popup>().cancelButton.AddComponent<Image>();
 		Host.Prefab("Prefabs/SharePanel", root => {
 			var vc = root.AddComponent<ShareViewController>();
 			vc.m_tableView = Table(root);
@@ -264,5 +266,194 @@ public class ShareTests : JobTest
 		Assert.Equal("AccessControlAddSuccess", PopupText());
 		Assert.Equal(3, State(popId, "cat"));
 		Assert.True((bool)Server.Get("pops", popId)["restricted"]);
+	}
+
+	[Fact]
+	public void Job9_GalleryPopActionModeAddsTheSelfieToTheGalleryAndPostsTheStory()
+	{
+		Start();
+		string galleryPopId = Pop("ann", GalleryPopType);
+		var selfie = Selfie(Mode.CREATE_GALLERY_POP_ACTION, FacebookManager.PostFormat.CustomOpenGraphStory);
+		selfie.GalleryPopId = galleryPopId;
+		var vc = Push<ShareViewController>("Prefabs/SharePanel", v => v.Selfie = selfie);
+		Until(() => Rows(vc.m_tableView).Count == 1);
+		vc.ShareOnFacebookYesButtonTapped();
+		vc.ShareButtonTapped();
+
+		Until(() => GraphPost(":share") != null);
+		var action = Server.All("pop_actions").Single();
+		var galleryLink = Server.All("pop_pop_actions").Single();
+		Assert.Equal(galleryPopId, (string)galleryLink["pop"]);
+		Assert.Equal((string)action["pop_action_id"], (string)galleryLink["pop_action"]);
+		Assert.False((bool)action["restricted"]);
+		var file = Server.All("files").Single();
+		var story = JsonNode.Parse((string)GraphPost("talmeren_production:gallery_photo")["object"]);
+		Assert.Equal("Ann's Gallery Image by TalmeRen", (string)story["title"]);
+		Assert.Equal((string)file["file_url"], (string)story["image"]);
+		Assert.Equal(4, (int)story["og:image:width"]);
+		Assert.Contains("talmeren://pages/view_pop_actions/" + action["pop_action_id"], (string)GraphPost("app_link_hosts")["android"]);
+		Until(() => PopupText() == "FacebookShareSucceeded");
+		Until(() => Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
+		Assert.Equal("Saved", Object.FindObjectOfType<SaveImageSuccessPopup>().titleText.text);
+		Assert.Null(nav.topGameObject.GetComponent<ShareViewController>());
+	}
+
+	[Fact]
+	public void Job9_FacebookOnlyModePostsTheImageAsASinglePhoto()
+	{
+		Start();
+		var vc = Push<ShareViewController>("Prefabs/SharePanel", v => v.Selfie = Selfie(Mode.SHARE_TO_FACEBOOK_ONLY, FacebookManager.PostFormat.SinglePhotoStory));
+		Until(() => !vc.m_tableView.transform.parent.gameObject.activeSelf);
+		vc.ShareOnFacebookYesButtonTapped();
+		vc.ShareButtonTapped();
+
+		Until(() => GraphPost("me/photos") != null);
+		var photo = GraphPost("me/photos");
+		Assert.Equal((string)Server.All("files").Single()["file_url"], (string)photo["url"]);
+		Assert.Equal("My selfie", (string)photo["caption"]);
+		Assert.Single(Server.All("images"));
+		Until(() => PopupText() == "FacebookShareSucceeded");
+	}
+
+	[Fact]
+	public void Job10_WhoHasAccessListsRevokesApprovesAndRejects()
+	{
+		User("bob");
+		User("dan");
+		User("eve");
+		Start();
+		string popId = Pop("ann", null, "ann", "bob");
+		foreach (var asker in new[] { "dan", "eve" })
+			Server.Add("access_control_entries", new JsonObject { ["resource"] = "e324020a-232b-4b5a-b70e-5c96d71addef", ["primary_reference_id"] = popId, ["user"] = asker, ["state"] = 0 });
+		var vc = Push<ShareSettingViewController>("Prefabs/ShareSettingPanel", v => v.PopOverview = JSON.Parse("{\"pop_id\":\"" + popId + "\"}"));
+		var table = vc.m_tableView;
+		Until(() => Rows(table).Count == 1);
+		Assert.Equal("BOB", Rows(table)[0].friendName.text);
+
+		Tick(table, "BOB");
+		vc.RemoveButtonTapped();
+		Until(() => Rows(table).Count == 0);
+		Assert.Equal(4, State(popId, "bob"));
+
+		vc.RequestAccessSegmentControlButtonTapped();
+		Until(() => Rows(table).Count == 2);
+		Tick(table, "DAN");
+		vc.ApproveButtonTapped();
+		Until(() => Rows(table).Count == 1);
+		Tick(table, "EVE");
+		vc.RejectButtonTapped();
+		Until(() => Rows(table).Count == 0);
+		Assert.Equal(1, State(popId, "dan"));
+		Assert.Equal(2, State(popId, "eve"));
+
+		vc.WhoHasAccessSegmentControlButtonTapped();
+		Until(() => Rows(table).Count == 1);
+		Assert.Equal("DAN", Rows(table)[0].friendName.text);
+	}
+
+	[Fact]
+	public void AccessChangesNeedATickedUserAndAGrantTheServerTakes()
+	{
+		User("dan");
+		Friend("cat");
+		Start();
+		string popId = Pop("ann", null, "ann");
+		Server.Add("access_control_entries", new JsonObject { ["resource"] = "e324020a-232b-4b5a-b70e-5c96d71addef", ["primary_reference_id"] = popId, ["user"] = "dan", ["state"] = 0 });
+		var setting = Push<ShareSettingViewController>("Prefabs/ShareSettingPanel", v => v.PopOverview = JSON.Parse("{\"pop_id\":\"" + popId + "\"}"));
+		setting.RequestAccessSegmentControlButtonTapped();
+		Until(() => Rows(setting.m_tableView).Count == 1);
+		setting.ApproveButtonTapped();
+		Assert.Equal("NoUserSelected", PopupText());
+		Assert.Equal(0, State(popId, "dan"));
+
+		// the server cannot be reached when the grant is sent: nobody gets access, the button works again
+		var vc = Push<ShareViewController>("Prefabs/SharePanel", v => {
+			v.shareViewControllerMode = Mode.GRANT_ACCESS;
+			v.popOverview = JSON.Parse("{\"pop_id\":\"" + popId + "\"}");
+		});
+		Until(() => Rows(vc.m_tableView).Count == 3);
+		Tick(vc.m_tableView, "CAT");
+		Server.Stop();
+		vc.ShareButtonTapped();
+		Assert.False(vc.shareButton.interactable);
+		Until(() => vc.shareButton.interactable);
+		Assert.NotEqual("NoUserSelected", PopupText());
+		Assert.DoesNotContain(Entries(popId), e => (string)e["user"] == "cat");
+		Assert.Same(vc.gameObject, nav.topGameObject);
+	}
+
+	/// <summary>A pop of ann's with an 8x6 picture, as CreatePopManager reads it back before posting the story.</summary>
+	SimpleJSON.JSONNode PictureAndPop(out string popId)
+	{
+		string fileId = (string)Server.AddFile("pop.png", new Texture2D(8, 6).EncodeToPNG())["file_id"];
+		string imageId = Server.Add("images", new JsonObject { ["file"] = fileId })["image_id"].ToString();
+		popId = (string)Server.Add("pops", new JsonObject { ["owner"] = "ann", ["pop_images"] = new JsonArray(new JsonObject { ["image"] = imageId }) })["pop_id"];
+		string json = new System.Net.Http.HttpClient().GetStringAsync(Server.Url + "/pops/" + popId + "?$expand=owner/profile_image/file,pop_images/image/file").Result;
+		return JSON.Parse(json);
+	}
+
+	static Dictionary<string, object> CreateStory()
+	{
+		return new Dictionary<string, object> {
+			["sharing_type"] = TalmeRenFacebookUtils.SharingType.MessageBoardPop, ["action_type"] = TalmeRenFacebookUtils.FACEBOOK_CUSTOM_OPEN_GRAPH_STORY_ACTION_CREATE,
+			["object_type"] = TalmeRenFacebookUtils.FACEBOOK_OPEN_GRAPH_STORY_OBJECT_TYPE_POPS, ["url_template"] = TalmeRenFacebookUtils.FIELD_VALUE_VIEW_POPS_URL_TEMPLATE };
+	}
+
+	[Fact]
+	public void Job11_SharePopToFBPostsAnAppLinkAStoryObjectAndTheAction()
+	{
+		Start();
+		var pop = PictureAndPop(out string popId);
+		FacebookManager.Instance.SharePopToFB(pop, CreateStory(), null);
+
+		Until(() => PopupText() == "FacebookShareSucceeded");
+		var host = GraphPost("app/app_link_hosts");
+		Assert.Equal(popId, (string)host["name"]);
+		Assert.Contains("talmeren://pages/view_pops/" + popId, (string)host["android"]);
+		var created = GraphPost("me/objects/talmeren_production:pops");
+		var story = JsonNode.Parse((string)created["object"]);
+		Assert.Equal("Ann's Say Something Pop by TalmeRen", (string)story["title"]);
+		Assert.Equal("http://fb.me/" + host["graph_post_id"], (string)story["url"]);
+		Assert.Equal((string)Server.All("files").Single()["file_url"], (string)story["image"]);
+		Assert.Equal(8, (int)story["og:image:width"]);
+		var action = GraphPost("me/talmeren_production:create");
+		Assert.Equal((string)created["graph_post_id"], (string)action["pops"]);
+		Assert.True(Facebook.Unity.AccessToken.CurrentAccessToken.Permissions.Contains("publish_actions"));
+	}
+
+	[Fact]
+	public void FacebookStoryThatCannotBePostedIsReportedAsFailed()
+	{
+		Start();
+		var pop = PictureAndPop(out string popId);
+		Server.Stop();
+		FacebookManager.Instance.SharePopToFB(pop, CreateStory(), null);
+
+		Until(() => PopupText() != null && PopupText().StartsWith("FacebookShareFailed"));
+		Assert.Empty(Server.All("graph_posts"));
+		Assert.False(Spinner.Instance.IsShowing());
+	}
+
+	[Fact]
+	public void Job12_SelfieSharePageShowsTheInstructionsAndSharesThePhoto()
+	{
+		Start();
+		var pop = PictureAndPop(out string popId);
+		Facebook.Unity.IShareResult shared = null;
+		var vc = Push<ShareViewControllerV2>("Prefabs/ShareViewControllerV2", v => {
+			v.popNode = pop;
+			v.Selfie = new SelfieData { SelfieTexture = new Texture2D(4, 3), Hashtag = "#pops", ShareInstructionUrl = "https://pages.example/how-to-share" };
+			v.fbShareDelegate = result => shared = result;
+		});
+		Until(() => vc.GetComponent<UniWebView>() != null && vc.GetComponent<UniWebView>().currentUrl != null);
+		Assert.Equal("https://pages.example/how-to-share", vc.GetComponent<UniWebView>().currentUrl);
+		Assert.Equal("Ann", vc.GetComponentInChildren<PopInfoBar>().authorText.text);
+
+		vc.BottomBarRightButtonTapped();
+		Until(() => shared != null);
+		Assert.Null(shared.Error);
+		Assert.Contains("postId", shared.RawResult);
+		Assert.True(System.IO.File.Exists(Application.persistentDataPath + "/shareTex.png"));
+		Until(() => nav.topGameObject != vc.gameObject);
 	}
 }
