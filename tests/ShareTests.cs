@@ -162,6 +162,11 @@ public class ShareTests : JobTest
 		return Rows(table).Single(c => c.friendName.text == name).tickButtonImage.sprite == tick;
 	}
 
+	static string L(string key)
+	{
+		return LanguageManager.Instance.Get(key);
+	}
+
 	static string PopupText()
 	{
 		var popup = Object.FindObjectsOfType<Popup>().LastOrDefault();
@@ -207,7 +212,7 @@ public class ShareTests : JobTest
 			v.onFinishSelectShareOptionsDelegate = (c, p, pub, fb) => { permitted = p; isPublic = pub; };
 		});
 		Until(() => Rows(vc.m_tableView).Count == 4);
-		Assert.Equal(new[] { "Public", "All", "BOB", "CAT" }, Rows(vc.m_tableView).Select(c => c.friendName.text));
+		Assert.Equal(new[] { L("Public"), L("All"), "BOB", "CAT" }, Rows(vc.m_tableView).Select(c => c.friendName.text));
 
 		Tick(vc.m_tableView, "BOB");
 		vc.ShareButtonTapped();
@@ -234,14 +239,14 @@ public class ShareTests : JobTest
 		var tick = vc.tickSprite;
 		Until(() => Rows(table).Count == 4);
 		// the caller's friends come preselected, so "All" is too
-		Assert.True(Ticked(table, "All", tick) && Ticked(table, "CAT", tick) && !Ticked(table, "Public", tick));
+		Assert.True(Ticked(table, L("All"), tick) && Ticked(table, "CAT", tick) && !Ticked(table, L("Public"), tick));
 
 		Tick(table, "CAT");
-		Assert.False(Ticked(table, "All", tick));
-		Tick(table, "Public");
+		Assert.False(Ticked(table, L("All"), tick));
+		Tick(table, L("Public"));
 		Assert.False(Ticked(table, "BOB", tick));
-		Tick(table, "All");
-		Assert.True(Ticked(table, "BOB", tick) && Ticked(table, "CAT", tick) && !Ticked(table, "Public", tick));
+		Tick(table, L("All"));
+		Assert.True(Ticked(table, "BOB", tick) && Ticked(table, "CAT", tick) && !Ticked(table, L("Public"), tick));
 	}
 
 	[Fact]
@@ -258,12 +263,12 @@ public class ShareTests : JobTest
 		var vc = Top<ShareViewController>();
 		Until(() => Rows(vc.m_tableView).Count == 3);
 		// bob already has access, so only cat is offered
-		Assert.Equal(new[] { "Public", "All", "CAT" }, Rows(vc.m_tableView).Select(c => c.friendName.text));
+		Assert.Equal(new[] { L("Public"), L("All"), "CAT" }, Rows(vc.m_tableView).Select(c => c.friendName.text));
 		Tick(vc.m_tableView, "CAT");
 		vc.ShareButtonTapped();
 
 		Until(() => nav.topGameObject == setting.gameObject && Rows(setting.m_tableView).Count == 2);
-		Assert.Equal("AccessControlAddSuccess", PopupText());
+		Assert.Equal(L("AccessControlAddSuccess"), PopupText());
 		Assert.Equal(3, State(popId, "cat"));
 		Assert.True((bool)Server.Get("pops", popId)["restricted"]);
 	}
@@ -292,9 +297,9 @@ public class ShareTests : JobTest
 		Assert.Equal((string)file["file_url"], (string)story["image"]);
 		Assert.Equal(4, (int)story["og:image:width"]);
 		Assert.Contains("talmeren://pages/view_pop_actions/" + action["pop_action_id"], (string)GraphPost("app_link_hosts")["android"]);
-		Until(() => PopupText() == "FacebookShareSucceeded");
+		Until(() => PopupText() == L("FacebookShareSucceeded"));
 		Until(() => Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
-		Assert.Equal("Saved", Object.FindObjectOfType<SaveImageSuccessPopup>().titleText.text);
+		Assert.Equal(L("Saved"), Object.FindObjectOfType<SaveImageSuccessPopup>().titleText.text);
 		Assert.Null(nav.topGameObject.GetComponent<ShareViewController>());
 	}
 
@@ -312,7 +317,7 @@ public class ShareTests : JobTest
 		Assert.Equal((string)Server.All("files").Single()["file_url"], (string)photo["url"]);
 		Assert.Equal("My selfie", (string)photo["caption"]);
 		Assert.Single(Server.All("images"));
-		Until(() => PopupText() == "FacebookShareSucceeded");
+		Until(() => PopupText() == L("FacebookShareSucceeded"));
 	}
 
 	[Fact]
@@ -363,7 +368,7 @@ public class ShareTests : JobTest
 		setting.RequestAccessSegmentControlButtonTapped();
 		Until(() => Rows(setting.m_tableView).Count == 1);
 		setting.ApproveButtonTapped();
-		Assert.Equal("NoUserSelected", PopupText());
+		Assert.Equal(L("NoUserSelected"), PopupText());
 		Assert.Equal(0, State(popId, "dan"));
 
 		// the server cannot be reached when the grant is sent: nobody gets access, the button works again
@@ -377,7 +382,7 @@ public class ShareTests : JobTest
 		vc.ShareButtonTapped();
 		Assert.False(vc.shareButton.interactable);
 		Until(() => vc.shareButton.interactable);
-		Assert.NotEqual("NoUserSelected", PopupText());
+		Assert.NotEqual(L("NoUserSelected"), PopupText());
 		Assert.DoesNotContain(Entries(popId), e => (string)e["user"] == "cat");
 		Assert.Same(vc.gameObject, nav.topGameObject);
 	}
@@ -406,7 +411,7 @@ public class ShareTests : JobTest
 		var pop = PictureAndPop(out string popId);
 		FacebookManager.Instance.SharePopToFB(pop, CreateStory(), null);
 
-		Until(() => PopupText() == "FacebookShareSucceeded");
+		Until(() => PopupText() == L("FacebookShareSucceeded"));
 		var host = GraphPost("app/app_link_hosts");
 		Assert.Equal(popId, (string)host["name"]);
 		Assert.Contains("talmeren://pages/view_pops/" + popId, (string)host["android"]);
@@ -429,7 +434,7 @@ public class ShareTests : JobTest
 		Server.Stop();
 		FacebookManager.Instance.SharePopToFB(pop, CreateStory(), null);
 
-		Until(() => PopupText() != null && PopupText().StartsWith("FacebookShareFailed"));
+		Until(() => PopupText() != null && PopupText().StartsWith(L("FacebookShareFailed")));
 		Assert.Empty(Server.All("graph_posts"));
 		Assert.False(Spinner.Instance.IsShowing());
 	}
