@@ -42,8 +42,8 @@ public class SPBlurEffect : MonoBehaviour
 	{
 		lock (queueLock) 
 		{
-			// execute callbacks on the main thread
-			if (taskQueue.Count > 0)
+			// execute callbacks on the main thread, once the worker has ended
+			if (taskQueue.Count > 0 && isDone)
 			{
 				// At most one callback runs per frame.
 				taskQueue.Dequeue()(texture);

@@ -71,7 +71,7 @@ public abstract class JobTest : IDisposable
 	protected static T Child<T>(GameObject parent, string name) where T : Component
 	{
 		var go = new GameObject(name);
-		go.transform.SetParent(parent.transform);
+		go.transform.SetParent(parent.transform, false);
 		return go.AddComponent<T>();
 	}
 

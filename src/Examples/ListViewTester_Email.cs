@@ -44,6 +44,7 @@ namespace Examples
         public void Start ()
         {
 			AddColumns();
+			ListView.ColumnClick += OnColumnClick;
 			// These are the widths a header click cycles through, indexed by that column's entry
 			// in columnWidthStates.
 			columnWidths[0] = 100;

@@ -249,6 +249,7 @@ namespace Backend
 			if (n >= 2 && p[n - 2] == "token" && last == "revoke") return Revoke(q);
 			if (n >= 3 && p[n - 3] == "contents" && p[n - 2] == "files") return ServeNamedFile(last);
 			if (n >= 3 && p[n - 3] == "files" && q.Method == "GET" && blobs.ContainsKey(p[n - 2])) return ServeBlob(p[n - 2]);
+			if (n >= 3 && p[n - 3] == "youtube") return Youtube(q, last);
 			if (q.TokenRejected) throw Fail(401, "The access token is invalid or has expired.", "invalid_token");
 
 			string coll, id = null, action = null;
