@@ -82,8 +82,6 @@ public class ShareTests : JobTest
 
 	static void Prefabs()
 	{
-		// the shared popup's cancel button, as every button, draws an Image (SetCancelButtonImage sets it)
-		((GameObject)Resources.Load("Prefabs/PopupPanel")).GetComponent<Popup>().cancelButton.AddComponent<Image>();
 		Host.Prefab("Prefabs/SharePanel", root => {
 			var vc = root.AddComponent<ShareViewController>();
 			vc.m_tableView = Table(root);

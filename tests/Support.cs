@@ -86,6 +86,7 @@ public abstract class JobTest : IDisposable
 			Child<Text>(popup.popup, "Vertically Centered Text");
 			var cancel = Child<Button>(popup.popup, "Cancel Button");
 			var action = Child<Button>(popup.popup, "Action Button");
+			cancel.gameObject.AddComponent<Image>();
 			cancel.onClick.AddListener(popup.OnCancelButtonTapped);
 			action.onClick.AddListener(popup.OnActionButtonTapped);
 			popup.cancelButton = cancel.gameObject;
