@@ -50,9 +50,21 @@ public class WidgetTests : JobTest
 		listObject.transform.Find("Item 3").GetComponent<Button>().onClick.Invoke();
 		tester.OnChangeItemBackgroundColorButtonClicked();
 		Assert.Equal(new Color(0.68f, 0.27f, 0.27f), list.SelectedItems[0].BackColor);
+		listObject.GetComponent<Selectable>().OnSelect(null);
+		Host.PressKey(KeyCode.DownArrow);
+		Host.Frames(2);
+		Assert.Equal(4, list.SelectedIndices[0]);
+		Assert.Same(listObject.GetComponent<Selectable>(), listObject.GetComponent<Selectable>().FindSelectableOnDown());
 		tester.OnRemoveItemAtCurrentPositionButtonClicked();
 		Assert.Equal(9, list.Items.Count);
-		Assert.DoesNotContain(list.Items, item => item.SubItems[3].Text == "6");
+		Assert.DoesNotContain(list.Items, item => item.SubItems[3].Text == "7");
+
+		var button = new GameObject("Button").AddComponent<Endgame.CustomButton>();
+		bool pressed = false;
+		button.onPointerDown = new Endgame.CustomButton.PointerDownEvent();
+		button.onPointerDown.AddListener(() => pressed = true);
+		button.OnPointerDown(new PointerEventData(null));
+		Assert.True(pressed);
 	}
 
 	[Fact]
