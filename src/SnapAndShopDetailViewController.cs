@@ -76,6 +76,8 @@ public class SnapAndShopDetailViewController : ViewController
                 addressValueText.text = item.address;
             }
         }
+
+        DetermineShowFacebookButton();
     }
 
     public override void ViewDidAppear()

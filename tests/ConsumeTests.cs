@@ -15,6 +15,21 @@ public class ConsumeTests : JobTest
 
 	NavigationController navigation;
 
+	public override void Dispose()
+	{
+		Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", null);
+		base.Dispose();
+	}
+
+	/// <summary>Art the code loads by path without a type, as Unity finds it among the project's Resources.</summary>
+	static void Art(string path)
+	{
+		string root = System.IO.Path.Combine(Application.persistentDataPath, "Resources");
+		Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", root);
+		System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(root, path)));
+		System.IO.File.WriteAllBytes(System.IO.Path.Combine(root, path + ".png"), new Texture2D(4, 4).EncodeToPNG());
+	}
+
 
 	/// <summary>The main scene with "ada" signed in, the tab bar at the root.</summary>
 	NavigationController Scene()
@@ -142,6 +157,24 @@ public class ConsumeTests : JobTest
 		scroll.content = Child<Image>(scroll.gameObject, "Content").rectTransform;
 		scroll.GetComponent<RectTransform>().sizeDelta = new Vector2(1080, 4000);
 		return scroll.gameObject.AddComponent<Prinovio.TableView>();
+	}
+
+	/// <summary>The tabs of a list screen (DiscoverViewController): a tab with or without its table, and its indicator.</summary>
+	static Prinovio.TableView[] Tabs(ListViewDownloader list, params bool[] tables)
+	{
+		list.tableViewGameObjectArray = new GameObject[tables.Length];
+		list.indicators = new GameObject[tables.Length];
+		var found = new System.Collections.Generic.List<Prinovio.TableView>();
+		for (int i = 0; i < tables.Length; i++)
+		{
+			list.tableViewGameObjectArray[i] = Child<CanvasGroup>(list.gameObject, "Tab " + i).gameObject;
+			list.tableViewGameObjectArray[i].AddComponent<Image>();
+			list.indicators[i] = Child<CanvasRenderer>(list.gameObject, "Indicator " + i).gameObject;
+			list.indicators[i].AddComponent<Image>();
+			if (tables[i]) found.Add(Table(list.tableViewGameObjectArray[i], "Table"));
+		}
+		list.loadMoreCellPrefab = Child<LoadMoreCell>(list.gameObject, "Load More");
+		return found.ToArray();
 	}
 
 	// ---- job 9: multimedia pop ----
@@ -285,4 +318,150 @@ public class ConsumeTests : JobTest
 		card.AddToContactsButtonTapped();
 		Assert.Contains("CRBinding: add contact Ada Lovelace (Engines) emails ada@engines.example, ada@home.example phones 555 0101 address  skype ada.l linkedin  website ", Host.Logs);
 	}
+
+	// ---- job 11: rich image ----
+
+	[Fact]
+	public void RichImageShowsItsPriceAndBuysThroughThePaymentPage()
+	{
+		Host.Prefab("Prefabs/ConsumeRichImageViewController", root => {
+			var rich = root.AddComponent<ConsumeRichImageViewController>();
+			rich.likesValueText = Child<Text>(root, "Likes");
+			rich.viewsValueText = Child<Text>(root, "Views");
+			rich.authorImage = Child<Image>(root, "Author Image");
+			rich.popTypeImage = Child<Image>(root, "Pop Type");
+			rich.authorText = Child<Text>(root, "Author");
+			rich.fileSizeText = Child<Text>(root, "File Size");
+			rich.videoThumbnailImage = Child<RawImage>(root, "Thumbnail");
+			rich.textInputField = Child<InputField>(root, "Text");
+			rich.productDescriptionGameObject = Child<Image>(root, "Product").gameObject;
+			rich.productDescriptionInputField = Child<InputField>(rich.productDescriptionGameObject, "Description");
+			rich.buyGameObject = Child<Image>(root, "Buy").gameObject;
+			rich.buyButton = Child<Button>(rich.buyGameObject, "Buy Button");
+			Child<Text>(rich.buyButton.gameObject, "Text");
+		});
+		Art("Graphics/demo/2x/type-richimage");
+		Scene();
+		Server.Add("products", new JsonObject { ["product_id"] = "print", ["product_variants"] = new JsonArray(new JsonObject { ["payment_processor_item_id"] = "print-a4" }) });
+		Server.Add("purchasable_items", new JsonObject { ["purchasable_item_id"] = "print-a4", ["description"] = "An A4 print", ["price"] = "4.99", ["currency"] = "USD" });
+		var rich = Open<ConsumeRichImageViewController>(Pop(Global.VOCAB_ID_RICH_IMAGE, Act(Global.VOCAB_ID_POP_ACTION_TEXT, "{\"text\":\"Sunset\"}"),
+			Act(Global.VOCAB_ID_POP_ACTION_BUY_BUTTON, "{\"product_id\":\"print\"}")));
+		Text buy = rich.buyButton.GetComponentInChildren<Text>();
+		Until(() => buy.text == "Buy (USD4.99)");
+		Assert.Equal("An A4 print", rich.productDescriptionInputField.text);
+		Assert.Equal("Sunset", rich.textInputField.text);
+
+		rich.BuyButtonTapped();
+		Until(() => rich.GetComponent<UniWebView>() != null && rich.GetComponent<UniWebView>().currentUrl != null);
+		var payment = Server.All("payments").Single();
+		Assert.Equal(rich.pop.GetPopAction(Global.VOCAB_ID_POP_ACTION_BUY_BUTTON)["pop_action_id"].Value, (string)payment["pop_action"]);
+		UniWebView page = rich.GetComponent<UniWebView>();
+		Assert.True(page.Visible);
+		page.SimulateNavigation(Server.Url + "/payments/ok.html");
+		Until(() => !page.Visible);
+		Assert.Equal("Payment is successful", PopupText());
+	}
+
+	// ---- job 12: snap and shop ----
+
+	static JsonObject Quote(string owner, string price, string place)
+	{
+		return Act("quote", "{\"price\":\"" + price + "\",\"place_name\":\"" + place + "\",\"product_title\":\"Kettle\",\"item_description\":\"Steel\",\"address\":\"1 Harbour Road\"}").Let(a => a["pop_action"]["owner"] = owner);
+	}
+
+	static void SnapAndShopPrefabs()
+	{
+		Host.Prefab("Prefabs/ConsumeSnapAndShopViewController", root => {
+			var shop = root.AddComponent<ConsumeSnapAndShopViewController>();
+			var detail = root.AddComponent<PopDetailViewController>();
+			detail.likeButton = Child<Button>(root, "Like Button");
+			detail.likesValueText = Child<Text>(root, "Likes");
+			detail.viewsValueText = Child<Text>(root, "Views");
+			Tabs(shop, true, false);
+			shop.shopCellPrefab = Child<ShopCell>(root, "Shop Cell");
+			shop.shopCellPrefab.aspectImage = Child<RawImage>(shop.shopCellPrefab.gameObject, "Picture");
+			shop.shopCellPrefab.button = shop.shopCellPrefab.gameObject.AddComponent<Button>();
+			shop.shopCellPrefab.userTypeImage = Child<Image>(shop.shopCellPrefab.gameObject, "User Type");
+			shop.shopCellPrefab.nameText = Child<Text>(shop.shopCellPrefab.gameObject, "Name");
+			shop.shopCellPrefab.placeNameText = Child<Text>(shop.shopCellPrefab.gameObject, "Place");
+			shop.shopCellPrefab.priceText = Child<Text>(shop.shopCellPrefab.gameObject, "Price");
+			foreach (var name in new[] { "scrollContentRectTransform", "tableViewAndSortBarRectTransform", "sortBarRectTransform" })
+				typeof(ConsumeSnapAndShopViewController).GetField(name).SetValue(shop, Child<Image>(root, name).rectTransform);
+			shop.productTitleText = Child<Text>(root, "Product");
+			shop.lowestPriceValueText = Child<Text>(root, "Lowest Price");
+			shop.placeNameText = Child<Text>(root, "Place");
+			shop.aboutText = Child<Text>(root, "About");
+			shop.subscribeButton = Child<Button>(root, "Subscribe");
+			shop.subscribeCheckmarkImage = Child<Image>(shop.subscribeButton.gameObject, "Checkmark");
+			shop.checkmarkCheckedSprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
+			shop.checkmarkUncheckedSprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
+			shop.userTypeImage = Child<Image>(root, "User Type");
+			shop.authorText = Child<Text>(root, "Author");
+			shop.popImage = Child<Image>(root, "Pop Image");
+			shop.authorImage = Child<Image>(root, "Author Image");
+			shop.facebookButtonGameObject = Child<Button>(root, "Facebook").gameObject;
+		});
+		Host.Prefab("Prefabs/SnapAndShopDetailViewController", root => {
+			var detail = root.AddComponent<SnapAndShopDetailViewController>();
+			detail.priceValueText = Child<Text>(root, "Price");
+			detail.placeNameValueText = Child<Text>(root, "Place");
+			detail.addressValueText = Child<Text>(root, "Address");
+			detail.facebookButtonGameObject = Child<Button>(root, "Facebook").gameObject;
+		});
+	}
+
+	[Fact]
+	public void SnapAndShopListsQuotesByPriceSubscribesAndShowsAQuote()
+	{
+		SnapAndShopPrefabs();
+		Scene();
+		SignIn("bea");
+		SignIn("ada");
+		var shop = Open<ConsumeSnapAndShopViewController>(Pop(Global.VOCAB_ID_SNAP_AND_SHOP, Quote("ada", "30", "Kiosk"), Quote("bea", "12.5", "Market"), Quote("ada", "19", "Mall")));
+		Prinovio.TableView table = shop.tableViewGameObjectArray[0].GetComponentInChildren<Prinovio.TableView>();
+		Until(() => table.GetCellAtRow(2) != null);
+		Assert.Equal(new[] { "HKD $12.5", "HKD $19", "HKD $30" }, Enumerable.Range(0, 3).Select(r => ((ShopCell)table.GetCellAtRow(r)).priceText.text));
+		Assert.Equal("bea", ((ShopCell)table.GetCellAtRow(0)).nameText.text);
+		Assert.Equal("HKD $12.5", shop.lowestPriceValueText.text);
+		Assert.Equal("Market", shop.placeNameText.text);
+		Assert.Equal("Kettle", shop.productTitleText.text);
+
+		Until(() => shop.subscribeButton.interactable);
+		shop.SubscribePriceUpdateTapped();
+		Until(() => shop.subscribeCheckmarkImage.sprite == shop.checkmarkCheckedSprite);
+		Assert.Single(Server.All("histories"), h => (string)h["action_type"] == Global.VOCAB_ID_ACTION_TYPE_SUBSCRIBE_PRICE_UPDATE);
+
+		((ShopCell)table.GetCellAtRow(1)).button.onClick.Invoke();
+		Until(() => Top<SnapAndShopDetailViewController>() != null);
+		var detail = Top<SnapAndShopDetailViewController>();
+		Assert.Equal("HKD $19", detail.priceValueText.text);
+		Assert.Equal("Mall", detail.placeNameValueText.text);
+		Assert.Equal("1 Harbour Road", detail.addressValueText.text);
+		Assert.Equal("HKD $12.5", detail.lowestPrice);
+	}
+
+	[Fact]
+	public void SnapAndShopRefusesAnEmptyAboutTabAndHidesFacebookWhenThePopSaysNoPost()
+	{
+		SnapAndShopPrefabs();
+		Scene();
+		var shop = Open<ConsumeSnapAndShopViewController>(Pop(Global.VOCAB_ID_SNAP_AND_SHOP, Act(Detail, "{\"facebook_post_format\":2}")));
+		Prinovio.TableView table = shop.tableViewGameObjectArray[0].GetComponentInChildren<Prinovio.TableView>();
+		Until(() => table.GetCellAtRow(0) != null);
+		Assert.False(shop.facebookButtonGameObject.activeSelf);
+		shop.TabButtonTapped(1);
+		Assert.Equal(LanguageManager.Instance.Get("AboutEmpty"), PopupText());
+
+		((ShopCell)table.GetCellAtRow(0)).button.onClick.Invoke();
+		Until(() => Top<SnapAndShopDetailViewController>() != null);
+		var detail = Top<SnapAndShopDetailViewController>();
+		Assert.False(detail.facebookButtonGameObject.activeSelf);
+		detail.FacebookButtonTapped();
+		Assert.False(Spinner.Instance.IsShowing());
+	}
+}
+
+static class JsonLet
+{
+	public static JsonObject Let(this JsonObject o, Action<JsonObject> change) { change(o); return o; }
 }
