@@ -93,6 +93,21 @@ public class ConsumeTests : JobTest
 		return bytes.ToArray();
 	}
 
+	/// <summary>Half a second of silence as 16-bit mono PCM.</summary>
+	static byte[] Wav()
+	{
+		var bytes = new System.IO.MemoryStream();
+		var w = new System.IO.BinaryWriter(bytes);
+		w.Write("RIFF".ToCharArray()); w.Write(36 + 8000); w.Write("WAVEfmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+		w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(8000); w.Write(new byte[8000]);
+		return bytes.ToArray();
+	}
+
+	static Sprite Art()
+	{
+		return Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
+	}
+
 	/// <summary>The text of the newest popup still open.</summary>
 	static string PopupText()
 	{
@@ -393,8 +408,8 @@ public class ConsumeTests : JobTest
 			shop.aboutText = Child<Text>(root, "About");
 			shop.subscribeButton = Child<Button>(root, "Subscribe");
 			shop.subscribeCheckmarkImage = Child<Image>(shop.subscribeButton.gameObject, "Checkmark");
-			shop.checkmarkCheckedSprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
-			shop.checkmarkUncheckedSprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
+			shop.checkmarkCheckedSprite = Art();
+			shop.checkmarkUncheckedSprite = Art();
 			shop.userTypeImage = Child<Image>(root, "User Type");
 			shop.authorText = Child<Text>(root, "Author");
 			shop.popImage = Child<Image>(root, "Pop Image");
@@ -458,6 +473,156 @@ public class ConsumeTests : JobTest
 		Assert.False(detail.facebookButtonGameObject.activeSelf);
 		detail.FacebookButtonTapped();
 		Assert.False(Spinner.Instance.IsShowing());
+	}
+
+	// ---- job 13: message board ----
+
+	static TimerLayout Timer(GameObject parent, string name)
+	{
+		return Child<Text>(parent, name).gameObject.AddComponent<TimerLayout>();
+	}
+
+	static void MessageBoardPrefabs()
+	{
+		Host.Prefab("Prefabs/ActionPanel", root => {
+			var board = root.AddComponent<ActionPanel>();
+			board.likeButton = Child<Button>(root, "Like Button");
+			board.likesValueText = Child<Text>(root, "Likes");
+			board.viewsValueText = Child<Text>(root, "Views");
+			board.userTypeImage = Child<Image>(root, "User Type");
+			board.popImage = Child<Image>(root, "Pop Image");
+			board.authorImage = Child<Image>(root, "Author Image");
+			board.popTypeImage = Child<Image>(root, "Pop Type");
+			board.authorText = Child<Text>(root, "Author");
+			board.timer = Timer(root, "Timer");
+			board.playButton = Child<Button>(root, "Play Button");
+			board.playButtonImage = board.playButton.gameObject.AddComponent<Image>();
+			board.playButtonSprite = Art();
+			board.stopButtonSprite = Art();
+			board.m_tableView = Table(root, "Messages");
+			var cell = board.m_cellPrefab = Child<MessageBoardButtonPrefab>(root, "Message Cell");
+			cell.authorImage = Child<Image>(cell.gameObject, "Author Image");
+			cell.userTypeImage = Child<Image>(cell.gameObject, "User Type");
+			cell.authorName = Child<Text>(cell.gameObject, "Author");
+			cell.viewCountValueText = Child<Text>(cell.gameObject, "Views");
+			cell.likeCountValueText = Child<Text>(cell.gameObject, "Likes");
+			cell.timeStampText = Child<Text>(cell.gameObject, "Date");
+			cell.timerLayout = Timer(cell.gameObject, "Length");
+			cell.button = cell.gameObject.AddComponent<Button>();
+		});
+		Host.Prefab("Prefabs/MessagePanel", root => {
+			var message = root.AddComponent<MessageViewController>();
+			message.likeButton = Child<Button>(root, "Like Button");
+			message.likeIcon = Child<Image>(message.likeButton.gameObject, "Icon");
+			message.likeSprite = Art();
+			message.likedSprite = Art();
+			message.likesValueText = Child<Text>(root, "Likes");
+			message.viewsValueText = Child<Text>(root, "Views");
+			message.lengthText = Child<Text>(root, "Length");
+			message.authorImage = Child<Image>(root, "Author Image");
+			message.popTypeImage = Child<Image>(root, "Pop Type");
+			message.authorText = Child<Text>(root, "Author");
+			message.playButton = Child<Button>(root, "Play Button");
+			message.playButtonImage = message.playButton.gameObject.AddComponent<Image>();
+			message.playButtonSprite = Art();
+			message.stopButtonSprite = Art();
+			message.timer = Timer(root, "Timer");
+			message.deleteButton = Child<Button>(root, "Delete Button");
+		});
+	}
+
+	[Fact]
+	public void MessageBoardPlaysTheAuthorsMessageThenAMessageIsPlayedLikedAndDeleted()
+	{
+		MessageBoardPrefabs();
+		Scene();
+		SignIn("bea");
+		SignIn("ada");
+		const string Message = Global.VOCAB_ID_POP_ACTION_MESSAGE_BOARD_MESSAGES;
+		string popId = Pop(Global.VOCAB_ID_MESSAGE_BOARD, Act(Message, file: Server.AddFile("hello.wav", Wav())).Let(a => a["pop_action"]["owner"] = "bea"),
+			Act(Message, file: Server.AddFile("reply.wav", Wav())));
+		var board = Open<ActionPanel>(popId);
+		Until(() => board.m_tableView.GetCellAtRow(1) != null && Main.Instance.GetAudioSource().isPlaying);
+		Assert.Equal(new[] { "ada", "bea" }, Enumerable.Range(0, 2).Select(r => ((MessageBoardButtonPrefab)board.m_tableView.GetCellAtRow(r)).authorName.text));
+		string[] messageIds = Server.All("pop_actions").Select(a => (string)a["pop_action_id"]).ToArray();
+		Until(() => Server.All("histories").Any(h => (string)h["primary_reference_id"] == messageIds[0]));
+		Until(() => !Main.Instance.GetAudioSource().isPlaying);
+
+		((MessageBoardButtonPrefab)board.m_tableView.GetCellAtRow(0)).button.onClick.Invoke();
+		Until(() => Top<MessageViewController>() != null && Shown());
+		var message = Top<MessageViewController>();
+		Until(() => Server.All("histories").Any(h => (string)h["primary_reference_id"] == messageIds[1]));
+		Assert.Equal("1", message.viewsValueText.text);
+		Assert.True(message.deleteButton.gameObject.activeSelf);
+		message.LikePopActionButtonTapped();
+		Until(() => message.likeIcon.sprite == message.likeSprite);
+		Until(() => message.likesValueText.text == "1");
+		Assert.Equal(1L, (long)Server.Get("pop_actions", messageIds[1])["like_count"]);
+
+		Until(() => System.IO.File.Exists(SavWav.GetLocalPath("audio/reply.wav")));
+		message.DeleteAudio();
+		Until(() => Top<ActionPanel>() != null && Shown());
+		Assert.Null(Server.Get("pop_actions", messageIds[1]));
+		Until(() => board.m_tableView.GetCellAtRow(0) != null && board.m_tableView.GetCellAtRow(1) == null);
+		Assert.Equal("bea", ((MessageBoardButtonPrefab)board.m_tableView.GetCellAtRow(0)).authorName.text);
+	}
+
+	// ---- job 14: report ----
+
+	static void ReportPrefabs()
+	{
+		Action<GameObject> sheet = root => {
+			var dialog = root.AddComponent<ReportDialog>();
+			dialog.reportButton = Child<Button>(root, "Report").gameObject;
+			dialog.deleteButton = Child<Button>(root, "Delete").gameObject;
+			dialog.shareButton = Child<Button>(root, "Share").gameObject;
+			dialog.seeMoreButton = Child<Button>(root, "See More").gameObject;
+		};
+		Host.Prefab("Prefabs/ReportDialog", sheet);
+		Host.Prefab("Prefabs/ReportDialog2", sheet);
+		Host.Prefab("Prefabs/ReportPanel", root => {
+			root.AddComponent<ReportPanel>();
+			Label(root, "Spam").GetComponent<LocalizedText>().localizedID = "Spam";
+		});
+	}
+
+	static void Tap(int button)
+	{
+		Popup popup = UnityEngine.Object.FindObjectsOfType<Popup>().Last(p => p.popup != null);
+		if (button == 0) popup.OnCancelButtonTapped(); else popup.OnActionButtonTapped();
+	}
+
+	[Fact]
+	public void ReportDialogReportsThePopWithTheChosenReason()
+	{
+		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		ReportPrefabs();
+		Scene();
+		string popId = Pop(Global.VOCAB_ID_POSTER, Act(Global.VOCAB_ID_POP_ACTION_TEXT, "{\"text\":\"Hello\"}"));
+		var panel = Open<ConsumeMultimediaPopPanel>(popId);
+		panel.PushReportDialog();
+		Host.Frame();
+		var dialog = UnityEngine.Object.FindObjectOfType<ReportDialog>();
+		Assert.Equal(new[] { true, false, true, false }, new[] { dialog.reportButton, dialog.deleteButton, dialog.shareButton, dialog.seeMoreButton }.Select(b => b.activeSelf));
+		dialog.CancelButtonTapped();
+		Host.Frame();
+		Assert.Null(UnityEngine.Object.FindObjectOfType<ReportDialog>());
+		Assert.Same(panel, Top<ConsumeMultimediaPopPanel>());
+
+		panel.PushReportDialog();
+		UnityEngine.Object.FindObjectOfType<ReportDialog>().ReportButtonTapped();
+		Until(() => Top<ReportPanel>() != null && Shown());
+		Top<ReportPanel>().ItemClick(Top<ReportPanel>().GetComponentInChildren<LocalizedText>());
+		Assert.Equal(LanguageManager.Instance.Get("ReportDialogMessage"), PopupText());
+		Tap(1);
+		Until(() => PopupText() == LanguageManager.Instance.Get("ReportSuccess"));
+		var report = Server.All("reports").Single();
+		Assert.Equal(popId, (string)report["pop"]);
+		Assert.Equal("Spam", (string)report["report_message"]);
+		Assert.Equal(Global.VOCAB_ID_POSTER, (string)report["pop_type"]);
+		Assert.Equal("ada", (string)report["reporting_user_display_name"]);
+		Tap(0);
+		Until(() => navigation.topGameObject.name == "TabBar(Clone)" && Shown());
 	}
 }
 
