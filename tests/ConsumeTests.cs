@@ -624,6 +624,99 @@ public class ConsumeTests : JobTest
 		Tap(0);
 		Until(() => navigation.topGameObject.name == "TabBar(Clone)" && Shown());
 	}
+
+	// ---- job 15: coupons ----
+
+	static void CouponPrefab()
+	{
+		Host.Prefab("Prefabs/CouponPanel", root => {
+			var coupon = root.AddComponent<CouponViewController>();
+			coupon.likeButton = Child<Button>(root, "Like Button");
+			coupon.likesValueText = Child<Text>(root, "Likes");
+			coupon.viewsValueText = Child<Text>(root, "Views");
+			coupon.titleText = Label(root, "Title");
+			coupon.defaultMessageLocalizedText = Label(root, "No Coupon").GetComponent<LocalizedText>();
+			coupon.image = Child<Image>(root, "Image");
+			coupon.image.gameObject.AddComponent<WebImageBehaviour>().image = coupon.image;
+			coupon.storeCodeInputField = Child<InputField>(root, "Store Code");
+			coupon.redeemButton = Child<Button>(root, "Redeem");
+		});
+	}
+
+	/// <summary>A coupon pop: templates won at a score of at least 100 (gold) or 50 (silver), else the default.</summary>
+	string CouponPop(string defaultCoupon)
+	{
+		if (Server.Get("coupon_templates", "gold") == null)
+			foreach (var id in new[] { "gold", "silver" })
+				Server.Add("coupon_templates", new JsonObject { ["coupon_template_id"] = id, ["description"] = id == "gold" ? "Gold coupon" : "Silver coupon", ["store_code"] = "STORE-1" });
+		string image = (string)Png("gold.png")["file_url"];
+		string coupon = "{\"type\":2,\"coupon_templates\":[{\"coupon_template_id\":\"gold\",\"title\":\"Gold\",\"image\":\"" + image
+			+ "\",\"conditions\":[{\"name\":\"score\",\"condition\":\">=\",\"value\":100}]},{\"coupon_template_id\":\"silver\",\"title\":\"Silver\",\"conditions\":[{\"name\":\"score\",\"condition\":\">=\",\"value\":50}]}],\"default\":" + defaultCoupon + "}";
+		return Pop(Global.VOCAB_ID_COUPON, Act(Detail, new JsonObject { ["coupon"] = JsonNode.Parse(coupon) }.ToJsonString()));
+	}
+
+	CouponViewController ShowCoupon(string popId, int score)
+	{
+		GameObject shown = navigation.topGameObject;
+		CouponViewController.ShowCouponPop(popId, score);
+		Until(() => Top<CouponViewController>() != null && navigation.topGameObject != shown && Shown());
+		return Top<CouponViewController>();
+	}
+
+	[Fact]
+	public void CouponIsIssuedByScoreRedeemedWithTheStoreCodeAndRestored()
+	{
+		CouponPrefab();
+		Scene();
+		string popId = CouponPop("null");
+		var coupon = ShowCoupon(popId, 120);
+		Until(() => coupon.titleText.text == "Gold" && coupon.image.sprite != null);
+		var issued = Server.All("coupon_instances").Single();
+		Assert.Equal("gold", (string)issued["coupon_template"]);
+		Assert.Equal("ada", (string)issued["owner"]);
+		Assert.True(Coupon.HasSavedCoupon(popId));
+
+		coupon.RedeemButtonTapped();
+		Assert.True(coupon.storeCodeInputField.gameObject.activeSelf);
+		coupon.storeCodeInputField.text = "STORE-1";
+		coupon.OnStoreCodeInputFieldEndEdit(coupon.storeCodeInputField.text);
+		Until(() => PopupText() == LanguageManager.Instance.Get("RedeemSuccess"));
+		Assert.Equal("redeemed", (string)Server.All("coupon_instances").Single()["status"]);
+		Assert.Equal("redeemed", Coupon.NewFromPlayerPrefs(popId).Status);
+		Tap(0);
+
+		coupon = ShowCoupon(popId, 0);
+		Until(() => coupon.titleText.text == "Gold");
+		Coupon.ClearSavedCoupons();
+		coupon = ShowCoupon(popId, 0);
+		Until(() => coupon.titleText.text == "Gold coupon");
+		Assert.Single(Server.All("coupon_instances"));
+		Assert.Equal("redeemed", Coupon.NewFromPlayerPrefs(popId).Status);
+	}
+
+	[Fact]
+	public void CouponLosersGetTheDefaultOrNothingAndAWrongStoreCodeIsRefused()
+	{
+		CouponPrefab();
+		Scene();
+		var coupon = ShowCoupon(CouponPop("{\"title\":\"Thanks for playing\"}"), 10);
+		Until(() => coupon.titleText.text == "Thanks for playing");
+		Assert.False(coupon.redeemButton.gameObject.activeSelf);
+		Assert.Empty(Server.All("coupon_instances"));
+
+		coupon = ShowCoupon(CouponPop("null"), 60);
+		Until(() => Server.All("coupon_instances").Any());
+		Assert.Equal("silver", (string)Server.All("coupon_instances").Single()["coupon_template"]);
+		coupon.RedeemButtonTapped();
+		coupon.OnStoreCodeInputFieldEndEdit("");
+		Assert.Equal(LanguageManager.Instance.Get("StoreCodeEmpty"), PopupText());
+		Tap(0);
+		coupon.RedeemButtonTapped();
+		coupon.storeCodeInputField.text = "WRONG";
+		coupon.OnStoreCodeInputFieldEndEdit(coupon.storeCodeInputField.text);
+		Until(() => PopupText() != null && PopupText().Contains("Invalid store code"));
+		Assert.Equal("issued", (string)Server.All("coupon_instances").Single()["status"]);
+	}
 }
 
 static class JsonLet
