@@ -717,6 +717,80 @@ public class ConsumeTests : JobTest
 		Until(() => PopupText() != null && PopupText().Contains("Invalid store code"));
 		Assert.Equal("issued", (string)Server.All("coupon_instances").Single()["status"]);
 	}
+
+	// ---- job 16: snap and win ----
+
+	static string En(string text)
+	{
+		return "[{\"language\":\"en\",\"text\":\"" + text + "\"}]";
+	}
+
+	[Fact]
+	public void SnapAndWinTakesAnAnswerAndTheDetailsThenParticipatesOnce()
+	{
+		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		Host.Prefab("Prefabs/SnapAndWinViewController", root => {
+			var quiz = root.AddComponent<SnapAndWinViewController>();
+			Tabs(quiz, true, true);
+			quiz.questionText = Child<Text>(root, "Question");
+			quiz.agreeButtonImage = Child<Image>(root, "Agree");
+			quiz.checkedSprite = Art();
+			quiz.uncheckedSprite = Art();
+			quiz.submittButton = Child<Button>(root, "Submit");
+			Label(quiz.submittButton.gameObject, "Text");
+			var answer = quiz.answerCellPrefab = Child<AnswerCell>(root, "Answer Cell");
+			answer.answerText = Child<Text>(answer.gameObject, "Answer");
+			answer.checkButtonImage = Child<Image>(answer.gameObject, "Check");
+			var field = quiz.inputFieldCellPrefab = Child<InputFieldCell>(root, "Field Cell");
+			field.localizedText = Label(field.gameObject, "Placeholder").GetComponent<LocalizedText>();
+			field.inputField = Child<InputField>(field.gameObject, "Field");
+			field.activateButton = Child<Button>(field.gameObject, "Activate");
+		});
+		Host.Prefab("Prefabs/TCPanel", root => root.AddComponent<TCViewController>().text = Child<Text>(root, "Text"));
+		Scene();
+		PlayerPrefs.SetString("language", LanguageManager.ENGLISH_LANGUAGE);
+		string popId = Pop(Global.VOCAB_ID_LUCKY_DRAW,
+			Act(Global.VOCAB_ID_POP_ACTION_MULTIPLE_CHOICE, "[{\"question\":" + En("Which colour?") + ",\"answers\":[" + En("Red") + "," + En("Blue") + "]}]"),
+			Act(Detail, "{\"description\":" + En("Win a kettle") + ",\"terms_and_conditions\":" + En("One entry each")
+				+ ",\"required_user_information\":[{\"key\":\"email\",\"placeholder_text\":" + En("E-mail") + "}]}"));
+		var panel = Open<ConsumeMultimediaPopPanel>(popId);
+		Assert.Equal("Win a kettle", panel.textView.text);
+		panel.DownloadButtonTapped();
+		Until(() => Top<SnapAndWinViewController>() != null && Shown());
+		var quiz = Top<SnapAndWinViewController>();
+		Prinovio.TableView answers = quiz.tableViewGameObjectArray[0].GetComponentInChildren<Prinovio.TableView>();
+		Prinovio.TableView fields = quiz.tableViewGameObjectArray[1].GetComponentInChildren<Prinovio.TableView>();
+		Until(() => answers.GetCellAtRow(1) != null && fields.GetCellAtRow(0) != null);
+		Assert.Equal(LanguageManager.Instance.Get("QuestionColon") + "\nWhich colour?", quiz.questionText.text);
+		Assert.Equal("Blue", ((AnswerCell)answers.GetCellAtRow(1)).answerText.text);
+		Assert.Equal("E-mail", ((InputFieldCell)fields.GetCellAtRow(0)).localizedText.GetComponent<Text>().text);
+
+		quiz.SubmitButtonTapped();
+		Assert.Equal(LanguageManager.Instance.Get("NoAnswerSelectedMessage"), PopupText());
+		((AnswerCell)answers.GetCellAtRow(1)).CheckButtonTapped();
+		quiz.TCAgreeButtonTapped();
+		quiz.SubmitButtonTapped();
+		Assert.Equal(LanguageManager.Instance.Get("NotAgreeTcMessage"), PopupText());
+		quiz.TCAgreeButtonTapped();
+		quiz.SubmitButtonTapped();
+		Assert.Equal(LanguageManager.Instance.Get("MissingFieldsMessage"), PopupText());
+
+		quiz.TCButtonTapped();
+		Until(() => Top<TCViewController>() != null && Shown());
+		Assert.Equal("One entry each", Top<TCViewController>().text.text);
+		Top<TCViewController>().BackButtonTapped();
+		Until(() => Top<SnapAndWinViewController>() != null && Shown());
+
+		var email = (InputFieldCell)fields.GetCellAtRow(0);
+		email.inputField.text = "ada@mail.example";
+		email.OnInputFieldFinishEdit();
+		quiz.SubmitButtonTapped();
+		Until(() => PopupText() == LanguageManager.Instance.Get("SuccessfullyParticipatedMessage"));
+		var entry = Server.All("histories").Single(h => (string)h["primary_reference_id"] == popId && (string)h["action_type"] == "participate");
+		Assert.Equal("{\"personal_information\":{\"email\":\"ada@mail.example\"},\"answers\":[1]}", entry["json_attributes"].ToJsonString());
+		quiz.SubmitButtonTapped();
+		Until(() => PopupText() == LanguageManager.Instance.Get("CanOnlyParticipateOnceMessage"));
+	}
 }
 
 static class JsonLet
