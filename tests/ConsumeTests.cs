@@ -388,6 +388,7 @@ public class ConsumeTests : JobTest
 	{
 		Host.Prefab("Prefabs/ConsumeSnapAndShopViewController", root => {
 			var shop = root.AddComponent<ConsumeSnapAndShopViewController>();
+			root.AddComponent<CanvasGroup>();
 			var detail = root.AddComponent<PopDetailViewController>();
 			detail.likeButton = Child<Button>(root, "Like Button");
 			detail.likesValueText = Child<Text>(root, "Likes");
@@ -790,6 +791,98 @@ public class ConsumeTests : JobTest
 		Assert.Equal("{\"personal_information\":{\"email\":\"ada@mail.example\"},\"answers\":[1]}", entry["json_attributes"].ToJsonString());
 		quiz.SubmitButtonTapped();
 		Until(() => PopupText() == LanguageManager.Instance.Get("CanOnlyParticipateOnceMessage"));
+	}
+
+	// ---- job 17: gallery ----
+
+	static void GalleryPrefabs()
+	{
+		Host.Prefab("Prefabs/GalleryViewController", root => {
+			var gallery = root.AddComponent<GalleryViewController>();
+			root.AddComponent<CanvasGroup>();
+			var likes = root.AddComponent<GalleryPopDetailViewController>();
+			likes.likeButton = Child<Button>(root, "Like Button");
+			likes.likesValueText = Child<Text>(root, "Likes");
+			likes.viewsValueText = Child<Text>(root, "Views");
+			Tabs(gallery, true, true);
+			var cell = gallery.galleryCellPrefab = Child<GalleryCell>(root, "Gallery Cell");
+			cell.subCells = new System.Collections.Generic.List<GallerySubCell>();
+			for (int i = 0; i < 3; i++)
+			{
+				var sub = Child<GallerySubCell>(cell.gameObject, "Photo " + i);
+				sub.aspectImage = Child<RawImage>(sub.gameObject, "Picture");
+				sub.viewCount = Child<Text>(sub.gameObject, "Views");
+				sub.likeCount = Child<Text>(sub.gameObject, "Likes");
+				sub.permitImage = Child<Image>(sub.gameObject, "Permit");
+				sub.galleryInfoImage = Child<Image>(sub.gameObject, "Info");
+				sub.lockImage = Child<Image>(sub.gameObject, "Lock");
+				cell.subCells.Add(sub);
+			}
+		});
+		Host.Prefab("Prefabs/GalleryDetailViewController", root => {
+			var detail = root.AddComponent<GalleryDetailViewController>();
+			detail.likeButton = Child<Button>(root, "Like Button");
+			detail.likeButton.gameObject.AddComponent<Image>();
+			detail.likesValueText = Child<Text>(root, "Likes");
+			detail.viewsValueText = Child<Text>(root, "Views");
+			detail.image = Child<Image>(root, "Photo");
+			detail.ownerImage = Child<Image>(root, "Owner Image");
+			detail.ownerNameText = Child<Text>(root, "Owner");
+			detail.userTypeImage = Child<Image>(root, "User Type");
+			detail.navigationBarTitle = Child<Text>(root, "Title");
+			detail.exportButton = Child<Button>(root, "Export");
+		});
+	}
+
+	[Fact]
+	public void GalleryOpensAPhotoThatIsLikedAndTheOwnersOwnIsDeleted()
+	{
+		GalleryPrefabs();
+		ReportPrefabs();
+		Scene();
+		SignIn("bea");
+		SignIn("ada");
+		Func<string, JsonObject> photo = owner => Act(Image, file: Png(owner + ".png")).Let(a => a["pop_action"]["owner"] = owner);
+		string popId = Pop(Global.VOCAB_ID_GALLERY, photo("bea"), photo("cy").Let(a => a["pop_action"]["restricted"] = true), photo("ada"));
+		string[] photos = Server.All("pop_actions").Select(a => (string)a["pop_action_id"]).ToArray();
+		var gallery = Open<GalleryViewController>(popId);
+		Prinovio.TableView grid = gallery.tableViewGameObjectArray[0].GetComponentInChildren<Prinovio.TableView>();
+		Until(() => grid.GetCellAtRow(0) != null && ((GalleryCell)grid.GetCellAtRow(0)).subCells[2].gameObject.activeSelf);
+		Host.Frame();
+		var row = ((GalleryCell)grid.GetCellAtRow(0)).subCells;
+		Assert.Equal(new[] { false, true, false }, row.Select(c => c.lockImage.gameObject.activeSelf));
+
+		row[1].ButtonTapped();
+		Assert.Equal(LanguageManager.Instance.Get(Popup.NEED_PERMISSION_GALLERY_IMAGE_MESSAGE), PopupText());
+		Tap(1);
+		Until(() => Server.All("access_control_entries").Any(e => (string)e["primary_reference_id"] == photos[1] && (string)e["user"] == "ada"));
+
+		row[2].ButtonTapped();
+		Until(() => Top<GalleryDetailViewController>() != null && Shown());
+		var detail = Top<GalleryDetailViewController>();
+		Until(() => detail.image.sprite != null && detail.viewsValueText.text == "1");
+		Assert.Equal("Photo by bea", detail.navigationBarTitle.text);
+		Until(() => detail.likeButton.interactable);
+		detail.LikeButtonTapped();
+		Until(() => detail.likesValueText.text == "1");
+		detail.ShowReportDialog();
+		Host.Frame();
+		var dialog = UnityEngine.Object.FindObjectOfType<ReportDialog>();
+		Assert.False(dialog.deleteButton.activeSelf);
+		Assert.False(dialog.reportButton.activeSelf);
+		dialog.CancelButtonTapped();
+		detail.BackButtonTapped();
+		Until(() => Top<GalleryViewController>() != null && Shown() && row[2].likeCount.text == "1");
+
+		row[0].ButtonTapped();
+		Until(() => Top<GalleryDetailViewController>() != null && Shown());
+		Top<GalleryDetailViewController>().ShowReportDialog();
+		Host.Frame();
+		dialog = UnityEngine.Object.FindObjectOfType<ReportDialog>();
+		Assert.True(dialog.deleteButton.activeSelf);
+		dialog.DeleteButtonTapped();
+		Until(() => Top<GalleryViewController>() != null && Shown());
+		Assert.Null(Server.Get("pop_actions", photos[2]));
 	}
 }
 
