@@ -37,6 +37,7 @@ public class ConsumeTests : JobTest
 		MainScene();
 		SignIn("ada");
 		Until(() => Main.Instance.navigationController != null && Main.Instance.navigationController.topGameObject != null);
+		Host.Frames(20);  // the tab bar's slide-in (0.3 s) ends; its end would count as the next screen's too
 		return navigation = Main.Instance.navigationController;
 	}
 
@@ -705,8 +706,9 @@ public class ConsumeTests : JobTest
 		Assert.False(coupon.redeemButton.gameObject.activeSelf);
 		Assert.Empty(Server.All("coupon_instances"));
 
-		coupon = ShowCoupon(CouponPop("null"), 60);
-		Until(() => Server.All("coupon_instances").Any());
+		string silverPop = CouponPop("null");
+		coupon = ShowCoupon(silverPop, 60);
+		Until(() => Coupon.HasSavedCoupon(silverPop));
 		Assert.Equal("silver", (string)Server.All("coupon_instances").Single()["coupon_template"]);
 		coupon.RedeemButtonTapped();
 		coupon.OnStoreCodeInputFieldEndEdit("");
@@ -872,9 +874,11 @@ public class ConsumeTests : JobTest
 		Assert.False(dialog.reportButton.activeSelf);
 		dialog.CancelButtonTapped();
 		detail.BackButtonTapped();
-		Until(() => Top<GalleryViewController>() != null && Shown() && row[2].likeCount.text == "1");
+		Until(() => Top<GalleryViewController>() != null && Shown() && grid.GetCellAtRow(0) != null && ((GalleryCell)grid.GetCellAtRow(0)).subCells[0].likeCount.text == "1");
+		Host.Frame();
+		row = ((GalleryCell)grid.GetCellAtRow(0)).subCells;
 
-		row[0].ButtonTapped();
+		row[1].ButtonTapped();
 		Until(() => Top<GalleryDetailViewController>() != null && Shown());
 		Top<GalleryDetailViewController>().ShowReportDialog();
 		Host.Frame();
