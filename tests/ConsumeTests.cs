@@ -3,6 +3,7 @@
 // their inspectors set.
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using SimpleJSON;
 using UnityEngine;
@@ -125,45 +126,44 @@ public class ConsumeTests : JobTest
 		return text;
 	}
 
-	/// <summary>What the multimedia pop prefab holds (also under the business card).</summary>
-	static ConsumeMultimediaPopPanel Multimedia(GameObject root, ConsumeMultimediaPopPanel p)
+	/// <summary>What a prefab's inspector holds: each public UI field still unset gets a child named after it (a
+	/// button or plain object with its Image, a LocalizedText or TimerLayout on a Text), each Sprite a blank one.</summary>
+	static T Inspect<T>(T c) where T : Component
 	{
-		p.navigationBar = Child<Image>(root, "Navigation Bar").gameObject;
-		p.navigationBarRectTransform = p.navigationBar.GetComponent<RectTransform>();
-		p.navigationBarTitle = Label(p.navigationBar, "Title");
-		p.likeButton = Child<Button>(root, "Like Button");
-		Child<Image>(p.likeButton.gameObject, "Image");
-		p.likesValueText = Child<Text>(root, "Likes");
-		p.viewsValueText = Child<Text>(root, "Views");
-		p.authorSection = Child<Image>(root, "Author Section").gameObject;
-		p.authorImage = Child<Image>(p.authorSection, "Author Image");
-		p.authorText = Child<Text>(p.authorSection, "Author");
-		p.userTypeImage = Child<Image>(p.authorSection, "User Type");
-		Child<Text>(p.userTypeImage.gameObject, "Text");
-		p.popTypeImage = Child<Image>(Child<Image>(p.authorSection, "Pop Type Frame").gameObject, "Pop Type");
-		p.interestedButton = Child<Button>(p.authorSection, "Interested Button");
-		p.interestedButton.gameObject.AddComponent<Image>();
-		p.interestedText = Child<Text>(p.interestedButton.gameObject, "Interested");
-		p.iAmInterestedText = Child<Text>(p.interestedButton.gameObject, "I Am Interested");
-		p.iAmInterestedText.enabled = false;
-		p.downloadButton = Child<Button>(root, "Download Button");
-		p.downloadButton.gameObject.AddComponent<Image>();
-		Label(p.downloadButton.gameObject, "Text");
-		p.cancelDownloadButton = Child<Button>(root, "Cancel Download Button");
-		p.fileSizeText = Child<Text>(root, "File Size");
-		p.numberOfPagesText = Child<Text>(root, "Pages");
-		p.numberOfPagesLabel = Child<Text>(root, "Pages Label");
-		p.textSection = Child<ScrollRect>(root, "Text Section").gameObject;
-		p.textView = Child<Text>(p.textSection, "Text");
-		p.multimediaPanel = Child<Image>(root, "Multimedia").gameObject;
-		p.previewObject = Child<Button>(p.multimediaPanel, "Video").gameObject;
-		p.videoPreviewImage = Child<RawImage>(p.previewObject, "Preview");
-		p.imageObject = Child<Image>(p.multimediaPanel, "Image").gameObject;
-		GameObject arrows = Child<Image>(p.multimediaPanel, "Arrows").gameObject;
+		var ui = new[] { typeof(Graphic), typeof(Selectable), typeof(LocalizedText), typeof(TimerLayout), typeof(GameObject), typeof(RectTransform) };
+		foreach (var f in c.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => f.GetValue(c) == null))
+		{
+			Type t = f.FieldType;
+			if (t == typeof(Sprite)) f.SetValue(c, Art());
+			if (!ui.Any(u => u.IsAssignableFrom(t))) continue;
+			var go = new GameObject(f.Name);
+			go.transform.SetParent(c.transform);
+			bool onText = t == typeof(LocalizedText) || t == typeof(TimerLayout);
+			Component part = go.AddComponent(typeof(Graphic).IsAssignableFrom(t) ? t : onText ? typeof(Text) : typeof(Image));
+			if (onText || typeof(Selectable).IsAssignableFrom(t)) part = go.AddComponent(t);
+			f.SetValue(c, t == typeof(GameObject) ? go : t == typeof(RectTransform) ? go.transform : (object)part);
+		}
+		return c;
+	}
+
+	/// <summary>The multimedia pop prefab (also under the business card).</summary>
+	static ConsumeMultimediaPopPanel Multimedia(ConsumeMultimediaPopPanel p)
+	{
+		GameObject arrows = Child<Image>(p.gameObject, "Arrows").gameObject;
 		p.nextButton = Child<Button>(arrows, "Next");
 		p.prevButton = Child<Button>(arrows, "Previous");
-		p.shareButton = Child<Button>(root, "Share Button");
+		p.likeButton = Child<Button>(p.gameObject, "Like Button");
+		Child<Image>(p.likeButton.gameObject, "Image");
+		p.downloadButton = Child<Button>(p.gameObject, "Download Button");
+		p.downloadButton.gameObject.AddComponent<Image>();
+		Label(p.downloadButton.gameObject, "Text");
+		Inspect(p).iAmInterestedText.enabled = false;
 		return p;
+	}
+
+	static void MultimediaPrefab()
+	{
+		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root.AddComponent<ConsumeMultimediaPopPanel>()));
 	}
 
 	/// <summary>A table as tall as the screen, so every row has its cell.</summary>
@@ -198,7 +198,7 @@ public class ConsumeTests : JobTest
 	[Fact]
 	public void MultimediaPopStepsThroughItsMediaAndTogglesInterest()
 	{
-		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		MultimediaPrefab();
 		Scene();
 		string popId = Pop(Global.VOCAB_ID_POSTER, Act(Image, file: Png("b.png")), Act(Image, file: Png("a.png")),
 			Act(Global.VOCAB_ID_POP_ACTION_TEXT, "{\"text\":\"Hello\"}"));
@@ -225,7 +225,7 @@ public class ConsumeTests : JobTest
 	[Fact]
 	public void ArPopDownloadsItsBundleThenOpensTheArPanelAndAWebPopShowsItsPage()
 	{
-		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		MultimediaPrefab();
 		Scene();
 		var bundle = Server.AddFile("bundle.zip", Zip(2));
 		var panel = Open<ConsumeMultimediaPopPanel>(Pop(Global.VOCAB_ID_AUGMENTED_REALITY, Act(Global.VOCAB_ID_POP_ACTION_AR_BUNDLE_UNITY5_3_5_IOS, file: bundle)));
@@ -250,16 +250,12 @@ public class ConsumeTests : JobTest
 	[Fact]
 	public void LuckyDrawOpensTheWheelAndALockedDeviceGoesBackToThePop()
 	{
-		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		MultimediaPrefab();
 		Host.Prefab("Prefabs/WheelOfFortune", root => {
-			var manager = root.AddComponent<WheelOfFortunePanel>().manager = root.AddComponent<FortuneWheelManager>();
-			manager.wheel = Child<Image>(root, "Wheel").transform;
-			manager.goButton = Child<Button>(root, "Go").gameObject;
+			Inspect(root.AddComponent<WheelOfFortunePanel>().manager = root.AddComponent<FortuneWheelManager>()).wheel = Child<Image>(root, "Wheel").transform;
 		});
 		Host.Prefab("Prefabs/SerialInputPanel", root => {
-			var serial = root.AddComponent<SerialInputPanel>();
-			serial.serialField = Child<InputField>(root, "Serial");
-			serial.currentSerialText = Child<Text>(root, "Current");
+			var serial = Inspect(root.AddComponent<SerialInputPanel>());
 			serial.inputSerialLabels = new[] { Child<Text>(root, "Serial Label") };
 			serial.inputUnlockSerialLables = new[] { Child<Text>(root, "Unlock Label") };
 		});
@@ -307,14 +303,15 @@ public class ConsumeTests : JobTest
 	public void BusinessCardListsItsRowsAndAddsToContacts()
 	{
 		Host.Prefab("Prefabs/BusinessCardViewController", root => {
-			var card = (BusinessCardViewController)Multimedia(root, root.AddComponent<BusinessCardViewController>());
+			var card = root.AddComponent<BusinessCardViewController>();
 			card.tableView = Table(root, "Table");
 			card.authorCell = Child<Prinovio.TableViewCell>(root, "Author Cell");
 			card.mediaCell = Child<Prinovio.TableViewCell>(root, "Media Cell");
 			card.cellPrefab = Child<ConsumeBusinessCardCell>(root, "Cell");
 			card.cellPrefab.gameObject.AddComponent<LayoutElement>();
-			card.cellPrefab.titleLocalizedText = Label(card.cellPrefab.gameObject, "Title").GetComponent<LocalizedText>();
 			card.cellPrefab.valueText = Child<Text>(card.cellPrefab.gameObject, "Value Text");
+			Inspect(card.cellPrefab);
+			Multimedia(card);
 		});
 		Scene();
 		var card = Open<BusinessCardViewController>(Pop(Global.VOCAB_ID_BUSINESS_CARD, Act(Global.VOCAB_ID_POP_ACTION_BUSINESS_CARD,
@@ -342,19 +339,9 @@ public class ConsumeTests : JobTest
 	{
 		Host.Prefab("Prefabs/ConsumeRichImageViewController", root => {
 			var rich = root.AddComponent<ConsumeRichImageViewController>();
-			rich.likesValueText = Child<Text>(root, "Likes");
-			rich.viewsValueText = Child<Text>(root, "Views");
-			rich.authorImage = Child<Image>(root, "Author Image");
-			rich.popTypeImage = Child<Image>(root, "Pop Type");
-			rich.authorText = Child<Text>(root, "Author");
-			rich.fileSizeText = Child<Text>(root, "File Size");
-			rich.videoThumbnailImage = Child<RawImage>(root, "Thumbnail");
-			rich.textInputField = Child<InputField>(root, "Text");
-			rich.productDescriptionGameObject = Child<Image>(root, "Product").gameObject;
-			rich.productDescriptionInputField = Child<InputField>(rich.productDescriptionGameObject, "Description");
-			rich.buyGameObject = Child<Image>(root, "Buy").gameObject;
-			rich.buyButton = Child<Button>(rich.buyGameObject, "Buy Button");
+			rich.buyButton = Child<Button>(root, "Buy Button");
 			Child<Text>(rich.buyButton.gameObject, "Text");
+			Inspect(rich);
 		});
 		Art("Graphics/demo/2x/type-richimage");
 		Scene();
@@ -388,43 +375,13 @@ public class ConsumeTests : JobTest
 	static void SnapAndShopPrefabs()
 	{
 		Host.Prefab("Prefabs/ConsumeSnapAndShopViewController", root => {
-			var shop = root.AddComponent<ConsumeSnapAndShopViewController>();
+			var shop = Inspect(root.AddComponent<ConsumeSnapAndShopViewController>());
 			root.AddComponent<CanvasGroup>();
-			var detail = root.AddComponent<PopDetailViewController>();
-			detail.likeButton = Child<Button>(root, "Like Button");
-			detail.likesValueText = Child<Text>(root, "Likes");
-			detail.viewsValueText = Child<Text>(root, "Views");
+			Inspect(root.AddComponent<PopDetailViewController>());
 			Tabs(shop, true, false);
-			shop.shopCellPrefab = Child<ShopCell>(root, "Shop Cell");
-			shop.shopCellPrefab.aspectImage = Child<RawImage>(shop.shopCellPrefab.gameObject, "Picture");
-			shop.shopCellPrefab.button = shop.shopCellPrefab.gameObject.AddComponent<Button>();
-			shop.shopCellPrefab.userTypeImage = Child<Image>(shop.shopCellPrefab.gameObject, "User Type");
-			shop.shopCellPrefab.nameText = Child<Text>(shop.shopCellPrefab.gameObject, "Name");
-			shop.shopCellPrefab.placeNameText = Child<Text>(shop.shopCellPrefab.gameObject, "Place");
-			shop.shopCellPrefab.priceText = Child<Text>(shop.shopCellPrefab.gameObject, "Price");
-			foreach (var name in new[] { "scrollContentRectTransform", "tableViewAndSortBarRectTransform", "sortBarRectTransform" })
-				typeof(ConsumeSnapAndShopViewController).GetField(name).SetValue(shop, Child<Image>(root, name).rectTransform);
-			shop.productTitleText = Child<Text>(root, "Product");
-			shop.lowestPriceValueText = Child<Text>(root, "Lowest Price");
-			shop.placeNameText = Child<Text>(root, "Place");
-			shop.aboutText = Child<Text>(root, "About");
-			shop.subscribeButton = Child<Button>(root, "Subscribe");
-			shop.subscribeCheckmarkImage = Child<Image>(shop.subscribeButton.gameObject, "Checkmark");
-			shop.checkmarkCheckedSprite = Art();
-			shop.checkmarkUncheckedSprite = Art();
-			shop.userTypeImage = Child<Image>(root, "User Type");
-			shop.authorText = Child<Text>(root, "Author");
-			shop.popImage = Child<Image>(root, "Pop Image");
-			shop.authorImage = Child<Image>(root, "Author Image");
-			shop.facebookButtonGameObject = Child<Button>(root, "Facebook").gameObject;
+			shop.shopCellPrefab = Inspect(Child<ShopCell>(root, "Shop Cell"));
 		});
-		Host.Prefab("Prefabs/SnapAndShopDetailViewController", root => {
-			var detail = root.AddComponent<SnapAndShopDetailViewController>();
-			detail.priceValueText = Child<Text>(root, "Price");
-			detail.placeNameValueText = Child<Text>(root, "Place");
-			detail.addressValueText = Child<Text>(root, "Address");
-			detail.facebookButtonGameObject = Child<Button>(root, "Facebook").gameObject;
-		});
+		Host.Prefab("Prefabs/SnapAndShopDetailViewController", root => Inspect(root.AddComponent<SnapAndShopDetailViewController>()));
 	}
 
 	[Fact]
@@ -479,58 +436,15 @@ public class ConsumeTests : JobTest
 
 	// ---- job 13: message board ----
 
-	static TimerLayout Timer(GameObject parent, string name)
-	{
-		return Child<Text>(parent, name).gameObject.AddComponent<TimerLayout>();
-	}
-
 	static void MessageBoardPrefabs()
 	{
 		Host.Prefab("Prefabs/ActionPanel", root => {
 			var board = root.AddComponent<ActionPanel>();
-			board.likeButton = Child<Button>(root, "Like Button");
-			board.likesValueText = Child<Text>(root, "Likes");
-			board.viewsValueText = Child<Text>(root, "Views");
-			board.userTypeImage = Child<Image>(root, "User Type");
-			board.popImage = Child<Image>(root, "Pop Image");
-			board.authorImage = Child<Image>(root, "Author Image");
-			board.popTypeImage = Child<Image>(root, "Pop Type");
-			board.authorText = Child<Text>(root, "Author");
-			board.timer = Timer(root, "Timer");
-			board.playButton = Child<Button>(root, "Play Button");
-			board.playButtonImage = board.playButton.gameObject.AddComponent<Image>();
-			board.playButtonSprite = Art();
-			board.stopButtonSprite = Art();
 			board.m_tableView = Table(root, "Messages");
-			var cell = board.m_cellPrefab = Child<MessageBoardButtonPrefab>(root, "Message Cell");
-			cell.authorImage = Child<Image>(cell.gameObject, "Author Image");
-			cell.userTypeImage = Child<Image>(cell.gameObject, "User Type");
-			cell.authorName = Child<Text>(cell.gameObject, "Author");
-			cell.viewCountValueText = Child<Text>(cell.gameObject, "Views");
-			cell.likeCountValueText = Child<Text>(cell.gameObject, "Likes");
-			cell.timeStampText = Child<Text>(cell.gameObject, "Date");
-			cell.timerLayout = Timer(cell.gameObject, "Length");
-			cell.button = cell.gameObject.AddComponent<Button>();
+			board.m_cellPrefab = Inspect(Child<MessageBoardButtonPrefab>(root, "Message Cell"));
+			Inspect(board);
 		});
-		Host.Prefab("Prefabs/MessagePanel", root => {
-			var message = root.AddComponent<MessageViewController>();
-			message.likeButton = Child<Button>(root, "Like Button");
-			message.likeIcon = Child<Image>(message.likeButton.gameObject, "Icon");
-			message.likeSprite = Art();
-			message.likedSprite = Art();
-			message.likesValueText = Child<Text>(root, "Likes");
-			message.viewsValueText = Child<Text>(root, "Views");
-			message.lengthText = Child<Text>(root, "Length");
-			message.authorImage = Child<Image>(root, "Author Image");
-			message.popTypeImage = Child<Image>(root, "Pop Type");
-			message.authorText = Child<Text>(root, "Author");
-			message.playButton = Child<Button>(root, "Play Button");
-			message.playButtonImage = message.playButton.gameObject.AddComponent<Image>();
-			message.playButtonSprite = Art();
-			message.stopButtonSprite = Art();
-			message.timer = Timer(root, "Timer");
-			message.deleteButton = Child<Button>(root, "Delete Button");
-		});
+		Host.Prefab("Prefabs/MessagePanel", root => Inspect(root.AddComponent<MessageViewController>()));
 	}
 
 	[Fact]
@@ -573,13 +487,7 @@ public class ConsumeTests : JobTest
 
 	static void ReportPrefabs()
 	{
-		Action<GameObject> sheet = root => {
-			var dialog = root.AddComponent<ReportDialog>();
-			dialog.reportButton = Child<Button>(root, "Report").gameObject;
-			dialog.deleteButton = Child<Button>(root, "Delete").gameObject;
-			dialog.shareButton = Child<Button>(root, "Share").gameObject;
-			dialog.seeMoreButton = Child<Button>(root, "See More").gameObject;
-		};
+		Action<GameObject> sheet = root => Inspect(root.AddComponent<ReportDialog>());
 		Host.Prefab("Prefabs/ReportDialog", sheet);
 		Host.Prefab("Prefabs/ReportDialog2", sheet);
 		Host.Prefab("Prefabs/ReportPanel", root => {
@@ -597,7 +505,7 @@ public class ConsumeTests : JobTest
 	[Fact]
 	public void ReportDialogReportsThePopWithTheChosenReason()
 	{
-		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		MultimediaPrefab();
 		ReportPrefabs();
 		Scene();
 		string popId = Pop(Global.VOCAB_ID_POSTER, Act(Global.VOCAB_ID_POP_ACTION_TEXT, "{\"text\":\"Hello\"}"));
@@ -632,16 +540,8 @@ public class ConsumeTests : JobTest
 	static void CouponPrefab()
 	{
 		Host.Prefab("Prefabs/CouponPanel", root => {
-			var coupon = root.AddComponent<CouponViewController>();
-			coupon.likeButton = Child<Button>(root, "Like Button");
-			coupon.likesValueText = Child<Text>(root, "Likes");
-			coupon.viewsValueText = Child<Text>(root, "Views");
-			coupon.titleText = Label(root, "Title");
-			coupon.defaultMessageLocalizedText = Label(root, "No Coupon").GetComponent<LocalizedText>();
-			coupon.image = Child<Image>(root, "Image");
+			var coupon = Inspect(root.AddComponent<CouponViewController>());
 			coupon.image.gameObject.AddComponent<WebImageBehaviour>().image = coupon.image;
-			coupon.storeCodeInputField = Child<InputField>(root, "Store Code");
-			coupon.redeemButton = Child<Button>(root, "Redeem");
 		});
 	}
 
@@ -731,25 +631,14 @@ public class ConsumeTests : JobTest
 	[Fact]
 	public void SnapAndWinTakesAnAnswerAndTheDetailsThenParticipatesOnce()
 	{
-		Host.Prefab("Prefabs/ConsumeMultimediaPopPanel", root => Multimedia(root, root.AddComponent<ConsumeMultimediaPopPanel>()));
+		MultimediaPrefab();
 		Host.Prefab("Prefabs/SnapAndWinViewController", root => {
-			var quiz = root.AddComponent<SnapAndWinViewController>();
+			var quiz = Inspect(root.AddComponent<SnapAndWinViewController>());
 			Tabs(quiz, true, true);
-			quiz.questionText = Child<Text>(root, "Question");
-			quiz.agreeButtonImage = Child<Image>(root, "Agree");
-			quiz.checkedSprite = Art();
-			quiz.uncheckedSprite = Art();
-			quiz.submittButton = Child<Button>(root, "Submit");
-			Label(quiz.submittButton.gameObject, "Text");
-			var answer = quiz.answerCellPrefab = Child<AnswerCell>(root, "Answer Cell");
-			answer.answerText = Child<Text>(answer.gameObject, "Answer");
-			answer.checkButtonImage = Child<Image>(answer.gameObject, "Check");
-			var field = quiz.inputFieldCellPrefab = Child<InputFieldCell>(root, "Field Cell");
-			field.localizedText = Label(field.gameObject, "Placeholder").GetComponent<LocalizedText>();
-			field.inputField = Child<InputField>(field.gameObject, "Field");
-			field.activateButton = Child<Button>(field.gameObject, "Activate");
+			quiz.answerCellPrefab = Inspect(Child<AnswerCell>(root, "Answer Cell"));
+			quiz.inputFieldCellPrefab = Inspect(Child<InputFieldCell>(root, "Field Cell"));
 		});
-		Host.Prefab("Prefabs/TCPanel", root => root.AddComponent<TCViewController>().text = Child<Text>(root, "Text"));
+		Host.Prefab("Prefabs/TCPanel", root => Inspect(root.AddComponent<TCViewController>()));
 		Scene();
 		PlayerPrefs.SetString("language", LanguageManager.ENGLISH_LANGUAGE);
 		string popId = Pop(Global.VOCAB_ID_LUCKY_DRAW,
@@ -800,40 +689,14 @@ public class ConsumeTests : JobTest
 	static void GalleryPrefabs()
 	{
 		Host.Prefab("Prefabs/GalleryViewController", root => {
-			var gallery = root.AddComponent<GalleryViewController>();
+			var gallery = Inspect(root.AddComponent<GalleryViewController>());
 			root.AddComponent<CanvasGroup>();
-			var likes = root.AddComponent<GalleryPopDetailViewController>();
-			likes.likeButton = Child<Button>(root, "Like Button");
-			likes.likesValueText = Child<Text>(root, "Likes");
-			likes.viewsValueText = Child<Text>(root, "Views");
+			Inspect(root.AddComponent<GalleryPopDetailViewController>());
 			Tabs(gallery, true, true);
 			var cell = gallery.galleryCellPrefab = Child<GalleryCell>(root, "Gallery Cell");
-			cell.subCells = new System.Collections.Generic.List<GallerySubCell>();
-			for (int i = 0; i < 3; i++)
-			{
-				var sub = Child<GallerySubCell>(cell.gameObject, "Photo " + i);
-				sub.aspectImage = Child<RawImage>(sub.gameObject, "Picture");
-				sub.viewCount = Child<Text>(sub.gameObject, "Views");
-				sub.likeCount = Child<Text>(sub.gameObject, "Likes");
-				sub.permitImage = Child<Image>(sub.gameObject, "Permit");
-				sub.galleryInfoImage = Child<Image>(sub.gameObject, "Info");
-				sub.lockImage = Child<Image>(sub.gameObject, "Lock");
-				cell.subCells.Add(sub);
-			}
+			cell.subCells = Enumerable.Range(0, 3).Select(i => Inspect(Child<GallerySubCell>(cell.gameObject, "Photo " + i))).ToList();
 		});
-		Host.Prefab("Prefabs/GalleryDetailViewController", root => {
-			var detail = root.AddComponent<GalleryDetailViewController>();
-			detail.likeButton = Child<Button>(root, "Like Button");
-			detail.likeButton.gameObject.AddComponent<Image>();
-			detail.likesValueText = Child<Text>(root, "Likes");
-			detail.viewsValueText = Child<Text>(root, "Views");
-			detail.image = Child<Image>(root, "Photo");
-			detail.ownerImage = Child<Image>(root, "Owner Image");
-			detail.ownerNameText = Child<Text>(root, "Owner");
-			detail.userTypeImage = Child<Image>(root, "User Type");
-			detail.navigationBarTitle = Child<Text>(root, "Title");
-			detail.exportButton = Child<Button>(root, "Export");
-		});
+		Host.Prefab("Prefabs/GalleryDetailViewController", root => Inspect(root.AddComponent<GalleryDetailViewController>()));
 	}
 
 	[Fact]
