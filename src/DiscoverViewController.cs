@@ -231,7 +231,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
             return historyUri;
 		}
 			                    
-		return "https://api.pops.example/studio/peeppop/1.0/pops?$expand=pop_pop_actions/pop_action/pop_action_files/file/preview_image/file,pop_pop_actions/pop_action/owner/profile_image/file,owner/profile_image/file,pop_images/image/file,pop_attributes,pop_pop_actions/pop_action/pop_action_contents/ar_file_content" + GetQuery(index) + "&$top=" + top + "&$skip=" + skip + "&$expand=access_control_entries";
+		return Global.POP_OVERVIEW_URI + "?" + GetQuery(index) + "&$top=" + top + "&$skip=" + skip;
 	}
 
 	protected void ResetTable(int index)

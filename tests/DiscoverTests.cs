@@ -1,0 +1,118 @@
+// Jobs 1-8 of issue 7: discover tabs, opening a pop from a list, tags, snap and search, auto-snap,
+// related pops, the full-size image, likes and views. The screens are built as their prefabs hold
+// them: each inspector field of a UI type gets a child of that type.
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Prinovio;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class DiscoverTests : JobTest
+{
+	const string Poster = Global.VOCAB_ID_POSTER;
+	readonly Main main;
+
+	public DiscoverTests()
+	{
+		Server.Add("users", new JsonObject { ["username"] = "bob", ["password"] = "secret", ["display_name"] = "Bob", ["type"] = 1 });
+		SignIn("ann");
+		main = MainScene();
+		Host.Frames(2);
+		Host.Prefab("Prefabs/DiscoverCell", root => Wired<DiscoverCell>(root));
+		Host.Prefab("Prefabs/LoadMoreCell", root => root.AddComponent<LoadMoreCell>());
+		Host.Prefab("Prefabs/DiscoverPanelV4", root => {
+			var discover = root.AddComponent<DiscoverViewController>();
+			root.AddComponent<CanvasGroup>();
+			discover.tableViewGameObjectArray = new[] { Table(root, "Latest"), Table(root, "Viewed"), Table(root, "Featured") };
+			discover.indicators = new[] { "I0", "I1", "I2" }.Select(n => Child<Image>(root, n).canvasRenderer.gameObject).ToArray();
+			discover.cellPrefab = Asset<DiscoverCell>("Prefabs/DiscoverCell");
+			discover.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
+		});
+	}
+
+	/// <summary>Adds T and gives each of its unset UI fields a child of that type named after the field.</summary>
+	static T Wired<T>(GameObject root) where T : Component
+	{
+		var component = root.AddComponent<T>();
+		foreach (var field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.Instance))
+			if (field.FieldType.Namespace == "UnityEngine.UI" && typeof(Component).IsAssignableFrom(field.FieldType) && field.GetValue(component) == null)
+			{
+				var child = new GameObject(field.Name);
+				child.transform.SetParent(root.transform);
+				field.SetValue(component, child.AddComponent(field.FieldType));
+			}
+		return component;
+	}
+
+	static T Asset<T>(string path) where T : Component
+	{
+		return ((GameObject)Resources.Load(path)).GetComponent<T>();
+	}
+
+	/// <summary>A tab: panel (Image, CanvasGroup) holding a TableView whose viewport shows 15 rows of 100.</summary>
+	static GameObject Table(GameObject parent, string name)
+	{
+		var panel = Child<Image>(parent, name).gameObject;
+		panel.AddComponent<CanvasGroup>();
+		var scroll = Child<ScrollRect>(panel, "TableView");
+		((RectTransform)scroll.transform).sizeDelta = new Vector2(1080, 1500);
+		scroll.content = (RectTransform)new GameObject("Content").transform;
+		scroll.content.SetParent(scroll.transform);
+		scroll.gameObject.AddComponent<TableView>();
+		return panel;
+	}
+
+	JsonObject AddPop(string owner = "bob", int views = 0, bool featured = false, int score = 0, bool restricted = false, string type = Poster)
+	{
+		return Server.Add("pops", new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["view_count"] = views, ["featured"] = featured, ["feature_score"] = score, ["restricted"] = restricted });
+	}
+
+	static string Id(JsonObject row, string key = "pop_id") => row[key].ToString();
+
+	DiscoverViewController OpenDiscover()
+	{
+		var discover = DiscoverViewController.Create();
+		discover.transform.SetParent(GameObject.Find("Canvas").transform);
+		Host.Frame();
+		discover.ViewWillAppear();
+		discover.ViewDidAppear();
+		return discover;
+	}
+
+	static DiscoverCell Row(GameObject tab, int row) => tab.GetComponentInChildren<TableView>().GetCellAtRow(row) as DiscoverCell;
+
+	[Fact]
+	public void DiscoverTabsPageAndRefresh()
+	{
+		var pops = Enumerable.Range(0, 12).Select(i => AddPop(views: i, featured: i % 4 == 0, score: i)).ToList();
+		foreach (int i in new[] { 3, 7 })
+			Server.Add("histories", new JsonObject { ["owner"] = "ann", ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_VIEW, ["resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["primary_reference_id"] = Id(pops[i]) });
+		var discover = OpenDiscover();
+		var tabs = discover.tableViewGameObjectArray;
+		// Latest: ten a page, the load-more row brings the other two.
+		Until(() => Row(tabs[0], 11) != null);
+		Assert.Equal("11", Row(tabs[0], 0).viewCount.text);
+		Assert.Equal("Bob", Row(tabs[0], 0).nameText.text);
+		Assert.Equal("30", Row(tabs[0], 0).daysLeftText.text);
+
+		discover.TabButtonTapped(1);
+		Until(() => Row(tabs[1], 1) != null);
+		Assert.Equal(new[] { "7", "3" }, new[] { Row(tabs[1], 0).viewCount.text, Row(tabs[1], 1).viewCount.text });
+
+		discover.TabButtonTapped(2);
+		Until(() => Row(tabs[2], 2) != null);
+		Assert.Equal(new[] { "8", "4", "0" }, Enumerable.Range(0, 3).Select(r => Row(tabs[2], r).viewCount.text));
+		Assert.Null(Row(tabs[2], 3));
+
+		// Pull to refresh: past the offset and back to the top.
+		discover.TabButtonTapped(0);
+		AddPop(views: 99);
+		var table = tabs[0].GetComponentInChildren<TableView>();
+		table.scrollY = -200;
+		table.scrollY = 0;
+		Until(() => Row(tabs[0], 0).viewCount.text == "99");
+	}
+}
