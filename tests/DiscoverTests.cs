@@ -20,9 +20,24 @@ public class DiscoverTests : JobTest
 		Server.Add("users", new JsonObject { ["username"] = "bob", ["password"] = "secret", ["display_name"] = "Bob", ["type"] = 1 });
 		SignIn("ann");
 		main = MainScene();
-		Host.Frames(2);
+		Host.Frames(20); // the tab bar slides in
 		Host.Prefab("Prefabs/DiscoverCell", root => Wired<DiscoverCell>(root));
 		Host.Prefab("Prefabs/LoadMoreCell", root => root.AddComponent<LoadMoreCell>());
+		Host.Prefab("Prefabs/TagCell", root => Wired<TagCell>(root).checkBox = Child<CheckBox>(root, "checkBox"));
+		Host.Prefab("Prefabs/SelectTagPanel", root => {
+			var tags = Wired<SearchTagViewController>(root);
+			tags.tableViewGameObject = Table(root, "Tags");
+			tags.cellPrefab = Asset<TagCell>("Prefabs/TagCell");
+			tags.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
+		});
+		Host.Prefab("Prefabs/SearchResult", root => {
+			var result = root.AddComponent<SearchResult>();
+			result.tableViewGameObjects = Table(root, "Pops");
+			result.resultGameObject = Child<Image>(root, "Result").gameObject;
+			result.noResultGameObject = Child<Image>(root, "No Result").gameObject;
+			result.cellPrefab = Asset<DiscoverCell>("Prefabs/DiscoverCell");
+			result.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
+		});
 		Host.Prefab("Prefabs/DiscoverPanelV4", root => {
 			var discover = root.AddComponent<DiscoverViewController>();
 			root.AddComponent<CanvasGroup>();
@@ -65,9 +80,10 @@ public class DiscoverTests : JobTest
 		return panel;
 	}
 
-	JsonObject AddPop(string owner = "bob", int views = 0, bool featured = false, int score = 0, bool restricted = false, string type = Poster)
+	JsonObject AddPop(string owner = "bob", int views = 0, bool featured = false, int score = 0, bool restricted = false, string type = Poster, string tag = "none")
 	{
-		return Server.Add("pops", new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["view_count"] = views, ["featured"] = featured, ["feature_score"] = score, ["restricted"] = restricted });
+		return Server.Add("pops", new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["view_count"] = views, ["featured"] = featured, ["feature_score"] = score, ["restricted"] = restricted,
+			["tags"] = new JsonArray(new JsonObject { ["value"] = tag }) });
 	}
 
 	static string Id(JsonObject row, string key = "pop_id") => row[key].ToString();
@@ -114,5 +130,53 @@ public class DiscoverTests : JobTest
 		table.scrollY = -200;
 		table.scrollY = 0;
 		Until(() => Row(tabs[0], 0).viewCount.text == "99");
+	}
+
+	static void Tap(string buttonName)
+	{
+		UnityEngine.Object.FindObjectsOfType<Button>().Last(b => b.name == buttonName).onClick.Invoke();
+	}
+
+	string Top => main.navigationController.topGameObject?.name;
+
+	[Fact]
+	public void OpenPopFromListOrAskForAccess()
+	{
+		var open = AddPop(views: 1);
+		var locked = AddPop(restricted: true);
+		var tab = OpenDiscover().tableViewGameObjectArray[0];
+		Until(() => Row(tab, 1) != null);
+		Assert.True(Row(tab, 0).permitImage.gameObject.activeSelf);
+
+		Row(tab, 0).button.onClick.Invoke();
+		Tap("Action Button");
+		Until(() => Server.All("access_control_entries").Any(e => e["user"]?.ToString() == "ann" && e["primary_reference_id"]?.ToString() == Id(locked)));
+
+		Row(tab, 1).button.onClick.Invoke();
+		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
+		Assert.Equal(Id(open), PlayerPrefs.GetString("current_pop_id"));
+	}
+
+	[Fact]
+	public void TagsListAndSearchByTag()
+	{
+		foreach (var (label, tag) in new[] { ("predefined_tag", "food"), ("predefined_tag", "sport"), ("colour", "red") })
+			Server.Add("vocabularies", new JsonObject { ["term"] = new JsonObject { ["label"] = label }, ["text_value"] = tag });
+		AddPop(views: 5, tag: "food");
+		AddPop(views: 6, tag: "sport");
+		OpenDiscover().SearchButtonTapped();
+		Until(() => Top == "SelectTagPanel(Clone)");
+		var tags = main.navigationController.topGameObject.GetComponentInChildren<TableView>();
+		Until(() => tags.GetCellAtRow(1) != null);
+		Assert.Equal(new[] { "food", "sport" }, new[] { 0, 1 }.Select(r => ((TagCell)tags.GetCellAtRow(r)).tagName.text));
+		Assert.Null(tags.GetCellAtRow(2));
+
+		((TagCell)tags.GetCellAtRow(0)).button.onClick.Invoke();
+		Until(() => Top == "SearchResult(Clone)");
+		var result = main.navigationController.topGameObject.GetComponent<SearchResult>();
+		Until(() => Row(result.tableViewGameObjects, 0) != null);
+		Assert.Equal("5", Row(result.tableViewGameObjects, 0).viewCount.text);
+		Assert.Equal("Bob", Row(result.tableViewGameObjects, 0).nameText.text);
+		Assert.Null(Row(result.tableViewGameObjects, 1));
 	}
 }
