@@ -2,6 +2,7 @@
 // related pops, the full-size image, likes and views. The screens are built as their prefabs hold
 // them: each inspector field of a UI type gets a child of that type.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -38,11 +39,29 @@ public class DiscoverTests : JobTest
 			result.cellPrefab = Asset<DiscoverCell>("Prefabs/DiscoverCell");
 			result.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
 		});
+		Host.Prefab("Prefabs/PopListCell", root => Wired<PopListCell>(root));
+		Host.Prefab("Prefabs/PopListCapturedImageCell", root => Wired<PopListCapturedImageCell>(root));
+		Host.Prefab("Prefabs/PopListPanel", root => {
+			root.AddComponent<CanvasGroup>();
+			var list = root.AddComponent<PopList>();
+			list.tableView = Table(root, "Pops").GetComponentInChildren<TableView>(true);
+			list.itemList = new List<Item>();
+			var blur = Child<Image>(root, "Blur").gameObject;
+			list.blurredImage = Child<RawImage>(blur, "Blurred");
+			list.aspectImage = Child<RawImage>(blur, "Aspect");
+			list.navigationTitle = Child<Text>(root, "Title").gameObject.AddComponent<LocalizedText>();
+			list.crossBackButton = Child<Button>(root, "Cross");
+			list.arrowBackButton = Child<Button>(root, "Arrow");
+			list.cellPrefab = Asset<PopListCell>("Prefabs/PopListCell");
+			list.discoverCellPrefab = Asset<DiscoverCell>("Prefabs/DiscoverCell");
+			list.capturedImageCellPrefab = Asset<PopListCapturedImageCell>("Prefabs/PopListCapturedImageCell");
+			list.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
+		});
 		Host.Prefab("Prefabs/DiscoverPanelV4", root => {
 			var discover = root.AddComponent<DiscoverViewController>();
 			root.AddComponent<CanvasGroup>();
 			discover.tableViewGameObjectArray = new[] { Table(root, "Latest"), Table(root, "Viewed"), Table(root, "Featured") };
-			discover.indicators = new[] { "I0", "I1", "I2" }.Select(n => Child<Image>(root, n).canvasRenderer.gameObject).ToArray();
+			discover.indicators = new[] { "I0", "I1", "I2" }.Select(n => Child<Image>(root, n).gameObject).ToArray();
 			discover.cellPrefab = Asset<DiscoverCell>("Prefabs/DiscoverCell");
 			discover.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
 		});
@@ -84,6 +103,26 @@ public class DiscoverTests : JobTest
 	{
 		return Server.Add("pops", new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["view_count"] = views, ["featured"] = featured, ["feature_score"] = score, ["restricted"] = restricted,
 			["tags"] = new JsonArray(new JsonObject { ["value"] = tag }) });
+	}
+
+	/// <summary>A pop whose picture is the one sent: the camera's blank 100 x 100 frame, through the JPG file the list writes.</summary>
+	JsonObject PicturePop(bool unique)
+	{
+		var picture = new Texture2D(2, 2);
+		picture.LoadImage(new Texture2D(100, 100).EncodeToJPG());
+		var file = Server.AddFile("picture.png", picture.EncodeToPNG());
+		var image = Server.Add("images", new JsonObject { ["file"] = Id(file, "file_id"), ["unique"] = unique, ["unique_threshold"] = 0 });
+		return Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Poster, ["pop_images"] = new JsonArray(new JsonObject { ["image"] = Id(image, "image_id") }) });
+	}
+
+	/// <summary>The camera panel's view finder: a 100 x 100 frame in a screen-sized picture.</summary>
+	static CropControl ViewFinder()
+	{
+		var panel = new GameObject("Camera Panel");
+		((RectTransform)panel.transform).sizeDelta = new Vector2(1080, 1920);
+		var crop = panel.AddComponent<CropControl>();
+		crop.viewFinder = Child<Image>(panel, "View Finder").gameObject;
+		return crop;
 	}
 
 	static string Id(JsonObject row, string key = "pop_id") => row[key].ToString();
@@ -178,5 +217,16 @@ public class DiscoverTests : JobTest
 		Assert.Equal("5", Row(result.tableViewGameObjects, 0).viewCount.text);
 		Assert.Equal("Bob", Row(result.tableViewGameObjects, 0).nameText.text);
 		Assert.Null(Row(result.tableViewGameObjects, 1));
+	}
+
+	[Fact]
+	public void SnapAndSearchOpensUniqueMatch()
+	{
+		ViewFinder();
+		var pop = PicturePop(unique: true);
+		main.SearchButtonTapped();
+		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
+		Assert.Equal(Id(pop), PlayerPrefs.GetString("current_pop_id"));
+		Assert.NotNull(main.navigationController.GameObjectAtIndex(1).GetComponent<PopList>());
 	}
 }
