@@ -50,6 +50,8 @@ public class DiscoverTests : JobTest
 			list.blurredImage = Child<RawImage>(blur, "Blurred");
 			list.aspectImage = Child<RawImage>(blur, "Aspect");
 			list.navigationTitle = Child<Text>(root, "Title").gameObject.AddComponent<LocalizedText>();
+			list.slideAnimationImage = Child<Image>(root, "Slide");
+			list.slideAnimationImage.gameObject.AddComponent<CanvasGroup>();
 			list.crossBackButton = Child<Button>(root, "Cross");
 			list.arrowBackButton = Child<Button>(root, "Arrow");
 			list.cellPrefab = Asset<PopListCell>("Prefabs/PopListCell");
@@ -105,12 +107,18 @@ public class DiscoverTests : JobTest
 			["tags"] = new JsonArray(new JsonObject { ["value"] = tag }) });
 	}
 
-	/// <summary>A pop whose picture is the one sent: the camera's blank 100 x 100 frame, through the JPG file the list writes.</summary>
-	JsonObject PicturePop(bool unique)
+	/// <summary>The camera's blank 100 x 100 frame as the search sends it: through the JPG file the list writes, or straight.</summary>
+	static byte[] Shot(bool viaJpg)
 	{
-		var picture = new Texture2D(2, 2);
-		picture.LoadImage(new Texture2D(100, 100).EncodeToJPG());
-		var file = Server.AddFile("picture.png", picture.EncodeToPNG());
+		var picture = new Texture2D(100, 100);
+		if (viaJpg) picture.LoadImage(picture.EncodeToJPG());
+		return picture.EncodeToPNG();
+	}
+
+	/// <summary>A pop whose picture is the one sent.</summary>
+	JsonObject PicturePop(byte[] png, bool unique)
+	{
+		var file = Server.AddFile("picture.png", png);
 		var image = Server.Add("images", new JsonObject { ["file"] = Id(file, "file_id"), ["unique"] = unique, ["unique_threshold"] = 0 });
 		return Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Poster, ["pop_images"] = new JsonArray(new JsonObject { ["image"] = Id(image, "image_id") }) });
 	}
@@ -223,10 +231,72 @@ public class DiscoverTests : JobTest
 	public void SnapAndSearchOpensUniqueMatch()
 	{
 		ViewFinder();
-		var pop = PicturePop(unique: true);
+		var pop = PicturePop(Shot(viaJpg: true), unique: true);
 		main.SearchButtonTapped();
 		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
 		Assert.Equal(Id(pop), PlayerPrefs.GetString("current_pop_id"));
 		Assert.NotNull(main.navigationController.GameObjectAtIndex(1).GetComponent<PopList>());
+	}
+
+	[Fact]
+	public void AutoSnapWhenSteadyThenOpensResultList()
+	{
+		new GameObject("Device Change").AddComponent<DeviceChange>();
+		new GameObject("Main Panel") { tag = "MainPanel" }.AddComponent<CanvasGroup>();
+		ViewFinder();
+		PicturePop(Shot(viaJpg: false), unique: false);
+		Host.Prefab("Prefabs/AutoSnapImageItem", root => {
+			var item = Wired<AutoSnapItem>(root);
+			item.progressBar = Child<Image>(root, "Progress").gameObject;
+			item.badge = Wired<Badge>(Child<Image>(root, "Badge").gameObject);
+		});
+		Host.Prefab("Test/AutoSnap", root => {
+			var snap = root.AddComponent<AutoSnapController>();
+			snap.progressBar = Child<Image>(root, "Progress").gameObject.AddComponent<ProgressBar>();
+			snap.horizontalLayoutGroup = (RectTransform)Child<Image>(root, "Row").transform;
+			snap.verticalLayoutGroup = (RectTransform)Child<Image>(root, "Column").transform;
+		});
+		UnityEngine.Object.Instantiate(Resources.Load("Test/AutoSnap"));
+		PlayerPrefs.SetInt("enable_auto_snap", 1);
+
+		Host.Acceleration(new Vector3(2, 0, 0));
+		Host.Frames(150);
+		Assert.Null(UnityEngine.Object.FindObjectOfType<AutoSnapItem>());
+		Host.Acceleration(Vector3.zero);
+		Until(() => UnityEngine.Object.FindObjectOfType<AutoSnapItem>()?.json != null);
+		var found = UnityEngine.Object.FindObjectOfType<AutoSnapItem>();
+		Assert.Equal("1", found.badge.badge.text);
+
+		found.ImageItemClick();
+		Until(() => Top == "PopListPanel(Clone)");
+		var list = main.navigationController.topGameObject.GetComponent<PopList>();
+		Until(() => list.tableView.GetCellAtRow(0) is PopListCell);
+		Assert.Equal("Bob", ((PopListCell)list.tableView.GetCellAtRow(0)).nameText.text);
+		Assert.IsType<PopListCapturedImageCell>(list.tableView.GetCellAtRow(1));
+	}
+
+	[Fact]
+	public void PopsByImageIdAfterTheSlideAnimation()
+	{
+		var pop = PicturePop(Shot(viaJpg: false), unique: false);
+		AddPop(views: 3);
+		string slide = Server.AddFile("slide.png", Shot(viaJpg: false))["file_url"].ToString();
+		// As TabBarViewController.PushPopListSearchWithImageId opens it for a scanned picture.
+		main.navigationController.PushGameObject("Prefabs/PopListPanel", true, null, go => {
+			var pushed = go.GetComponent<PopList>();
+			pushed._mode = PopList.POP_LIST_MODE.SEARCH_WITH_IMAGE_ID;
+			pushed.imageIdToSearchPopWith = double.Parse(Server.All("images").Single()["image_id"].ToString());
+			pushed.shouldShowSlideAnimation = true;
+			pushed.animationUri = slide;
+		});
+		var list = main.navigationController.topGameObject.GetComponent<PopList>();
+		Until(() => list.slideAnimationImage.GetComponent<CanvasGroup>().alpha == 1f);
+		Assert.Null(list.tableView.GetCellAtRow(0));
+		Until(() => list.tableView.GetCellAtRow(0) is DiscoverCell);
+		Assert.Null(list.tableView.GetCellAtRow(1));
+
+		((DiscoverCell)list.tableView.GetCellAtRow(0)).button.onClick.Invoke();
+		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
+		Assert.Equal(Id(pop), PlayerPrefs.GetString("current_pop_id"));
 	}
 }
