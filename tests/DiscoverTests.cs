@@ -59,6 +59,7 @@ public class DiscoverTests : JobTest
 			list.capturedImageCellPrefab = Asset<PopListCapturedImageCell>("Prefabs/PopListCapturedImageCell");
 			list.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
 		});
+		Host.Prefab("Prefabs/FullSizeImagePanel", root => Wired<FullSizeImageViewController>(root));
 		Host.Prefab("Prefabs/DiscoverPanelV4", root => {
 			var discover = root.AddComponent<DiscoverViewController>();
 			root.AddComponent<CanvasGroup>();
@@ -186,6 +187,8 @@ public class DiscoverTests : JobTest
 
 	string Top => main.navigationController.topGameObject?.name;
 
+	static bool PopupSays(string key) => UnityEngine.Object.FindObjectsOfType<Popup>().Any(p => p.popup != null && p.GetText().Contains(key));
+
 	[Fact]
 	public void OpenPopFromListOrAskForAccess()
 	{
@@ -298,5 +301,96 @@ public class DiscoverTests : JobTest
 		((DiscoverCell)list.tableView.GetCellAtRow(0)).button.onClick.Invoke();
 		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
 		Assert.Equal(Id(pop), PlayerPrefs.GetString("current_pop_id"));
+	}
+
+	[Fact]
+	public void FullSizeImageFromTheThumbnail()
+	{
+		PicturePop(Shot(viaJpg: false), unique: false);
+		var tab = OpenDiscover().tableViewGameObjectArray[0];
+		Until(() => Row(tab, 0) != null);
+		Row(tab, 0).OnThumbnailTapped();
+		Until(() => Top == "FullSizeImagePanel(Clone)");
+		var image = main.navigationController.topGameObject.GetComponent<FullSizeImageViewController>().image;
+		Until(() => image.sprite != null);
+		Assert.Equal(100, image.sprite.texture.width);
+	}
+
+	[Fact]
+	public void ViewsCountedAndLikeToggled()
+	{
+		var pop = AddPop(views: 4);
+		PlayerPrefs.SetString("current_pop_id", Id(pop));
+		Host.Prefab("Test/PopDetail", root => Wired<PopDetailViewController>(root).likeButton.gameObject.AddComponent<Image>());
+		main.navigationController.PushGameObject("Test/PopDetail");
+		var detail = main.navigationController.topGameObject.GetComponent<PopDetailViewController>();
+		Until(() => detail.viewsValueText.text == "5" && detail.likeButton.interactable);
+		Assert.Equal("0", detail.likesValueText.text);
+		Assert.Single(Server.All("histories"), h => h["user"].ToString() == "ann" && h["action_type"].ToString() == Global.VOCAB_ID_ACTION_TYPE_VIEW);
+
+		detail.LikeButtonTapped();
+		Until(() => detail.likesValueText.text == "1" && detail.likeButton.interactable);
+		Assert.Equal("btn-liked-author", detail.likeButton.GetComponent<Image>().sprite.name);
+
+		// The info bar over a shared picture reads the same counts and takes the like back.
+		var bar = Wired<PopInfoBar>(new GameObject("Info Bar"));
+		bar.primaryReferenceId = Id(pop);
+		bar.resourceName = "pops";
+		Until(() => bar.likesValueText.text == "1 Likes" && bar.likeButton.interactable);
+		bar.LikeButtonTapped();
+		Until(() => bar.likesValueText.text == "0 Likes");
+		Assert.Equal("5 Views", bar.viewsValueText.text);
+		Assert.Equal(0, Server.Get("pops", Id(pop))["like_count"].GetValue<long>());
+	}
+
+	[Fact]
+	public void ListsLeaveOutExpiredPopsAndLockRestrictedOnes()
+	{
+		Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Poster, ["expire_date"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60 });
+		var shared = AddPop(restricted: true);
+		Server.Add("access_control_entries", new JsonObject { ["resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["primary_reference_id"] = Id(shared), ["user"] = "ann", ["state"] = 1 });
+		AddPop(restricted: true);
+		var tab = OpenDiscover().tableViewGameObjectArray[0];
+		Until(() => Row(tab, 1) != null);
+		Assert.Null(Row(tab, 2));
+		Assert.True(Row(tab, 0).permitImage.gameObject.activeSelf);
+		Assert.False(Row(tab, 1).permitImage.gameObject.activeSelf);
+
+		// Asking twice for the same pop: the second answer says it was asked already.
+		Row(tab, 0).button.onClick.Invoke();
+		Tap("Action Button");
+		Until(() => PopupSays("AccessSuccessfullyRequested"));
+		Row(tab, 0).button.onClick.Invoke();
+		Tap("Action Button");
+		Until(() => PopupSays("AlreadyRequestedAccess"));
+	}
+
+	[Fact]
+	public void SearchesWithoutResults()
+	{
+		// A tag typed in that no pop carries: the empty state.
+		main.navigationController.PushGameObject("Prefabs/SelectTagPanel");
+		var field = main.navigationController.topGameObject.GetComponent<SearchTagViewController>().searchField;
+		field.text = "nothing";
+		field.onEndEdit.Invoke(field.text);
+		Until(() => Top == "SearchResult(Clone)");
+		var result = main.navigationController.topGameObject.GetComponent<SearchResult>();
+		Until(() => result.noResultGameObject.activeSelf && !result.resultGameObject.activeSelf);
+
+		// A snapped picture on no pop: only the captured picture's row, to make a pop of it.
+		ViewFinder();
+		main.SearchButtonTapped();
+		Until(() => Top == "PopListPanel(Clone)");
+		var list = main.navigationController.topGameObject.GetComponent<PopList>();
+		Until(() => list.tableView.GetCellAtRow(0) is PopListCapturedImageCell);
+		Assert.Null(list.tableView.GetCellAtRow(1));
+
+		// An image id with no pops: told so, and the list closes.
+		main.navigationController.PushGameObject("Prefabs/PopListPanel", true, null, go => {
+			go.GetComponent<PopList>()._mode = PopList.POP_LIST_MODE.SEARCH_WITH_IMAGE_ID;
+			go.GetComponent<PopList>().imageIdToSearchPopWith = 42;
+		});
+		Until(() => PopupSays("NoResultFound"));
+		Until(() => Top == "PopListPanel(Clone)" && main.navigationController.topGameObject == list.gameObject);
 	}
 }
