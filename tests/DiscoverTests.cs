@@ -187,7 +187,7 @@ public class DiscoverTests : JobTest
 
 	string Top => main.navigationController.topGameObject?.name;
 
-	static bool PopupSays(string key) => UnityEngine.Object.FindObjectsOfType<Popup>().Any(p => p.popup != null && p.GetText().Contains(key));
+	static bool PopupSays(string key) => UnityEngine.Object.FindObjectsOfType<Popup>().Any(p => p.popup != null && p.GetText().Contains(LanguageManager.Instance.Get(key)));
 
 	[Fact]
 	public void OpenPopFromListOrAskForAccess()
@@ -336,10 +336,10 @@ public class DiscoverTests : JobTest
 		var bar = Wired<PopInfoBar>(new GameObject("Info Bar"));
 		bar.primaryReferenceId = Id(pop);
 		bar.resourceName = "pops";
-		Until(() => bar.likesValueText.text == "1 Likes" && bar.likeButton.interactable);
+		Until(() => bar.likesValueText.text == "1 " + LanguageManager.Instance.Get("Likes") && bar.likeButton.interactable);
 		bar.LikeButtonTapped();
-		Until(() => bar.likesValueText.text == "0 Likes");
-		Assert.Equal("5 Views", bar.viewsValueText.text);
+		Until(() => bar.likesValueText.text == "0 " + LanguageManager.Instance.Get("Likes"));
+		Assert.Equal("5 " + LanguageManager.Instance.Get("Views"), bar.viewsValueText.text);
 		Assert.Equal(0, Server.Get("pops", Id(pop))["like_count"].GetValue<long>());
 	}
 
