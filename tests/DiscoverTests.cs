@@ -102,9 +102,9 @@ public class DiscoverTests : JobTest
 		return panel;
 	}
 
-	JsonObject AddPop(string owner = "bob", int views = 0, bool featured = false, int score = 0, bool restricted = false, string type = Poster, string tag = "none")
+	JsonObject AddPop(int views = 0, bool featured = false, int score = 0, bool restricted = false, string tag = "none")
 	{
-		return Server.Add("pops", new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["view_count"] = views, ["featured"] = featured, ["feature_score"] = score, ["restricted"] = restricted,
+		return Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Poster, ["view_count"] = views, ["featured"] = featured, ["feature_score"] = score, ["restricted"] = restricted,
 			["tags"] = new JsonArray(new JsonObject { ["value"] = tag }) });
 	}
 
@@ -125,13 +125,11 @@ public class DiscoverTests : JobTest
 	}
 
 	/// <summary>The camera panel's view finder: a 100 x 100 frame in a screen-sized picture.</summary>
-	static CropControl ViewFinder()
+	static void ViewFinder()
 	{
 		var panel = new GameObject("Camera Panel");
 		((RectTransform)panel.transform).sizeDelta = new Vector2(1080, 1920);
-		var crop = panel.AddComponent<CropControl>();
-		crop.viewFinder = Child<Image>(panel, "View Finder").gameObject;
-		return crop;
+		panel.AddComponent<CropControl>().viewFinder = Child<Image>(panel, "View Finder").gameObject;
 	}
 
 	static string Id(JsonObject row, string key = "pop_id") => row[key].ToString();
