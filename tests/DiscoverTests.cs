@@ -70,6 +70,13 @@ public class DiscoverTests : JobTest
 		});
 	}
 
+	/// <summary>The camera panel's scripts leave DeviceChange's and AutoSnapItem's static events, as they do when disabled.</summary>
+	public override void Dispose()
+	{
+		foreach (var name in new[] { "Camera Panel", "AutoSnap(Clone)" }) GameObject.Find(name)?.SetActive(false);
+		base.Dispose();
+	}
+
 	/// <summary>Adds T and gives each of its unset UI fields a child of that type named after the field.</summary>
 	static T Wired<T>(GameObject root) where T : Component
 	{
