@@ -1255,6 +1255,11 @@ public class AugmentedRealityPanel : PopDetailViewController
         }
       }
     }
+    if (jsonAttributes["arbrand"] != null)
+    {
+      this.arBrandPanel.SetActive(true);
+      this.arBrandPanel.GetComponent<RensaVex.WhackAMole.Player.ARBrandController>().Setup(jsonAttributes);
+    }
   }
 
   private bool IsAnimationEligible(JSONNode bookDetail, string theAnimation)

@@ -178,7 +178,7 @@ namespace UnityEngine
 		public void Stop() => isPlaying = false;
 	}
 
-	// ---- immediate-mode GUI: nothing is drawn and nothing is clicked ----
+	// ---- immediate-mode GUI: nothing is drawn; a button is clicked by the mouse released inside it ----
 	public class GUIStyleState { public Texture2D background; public Color textColor; }
 	public class GUIStyle { public GUIStyleState normal = new GUIStyleState(); }
 	public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
@@ -187,8 +187,10 @@ namespace UnityEngine
 	{
 		public delegate void WindowFunction(int id);
 		public static void Label(Rect position, string text) { }
-		public static bool Button(Rect position, string text) => false;
-		public static bool Button(Rect position, string text, GUIStyle style) => false;
+		public static bool Button(Rect position, string text) => Button(position, text, null);
+		/// <summary>GUI positions count from the screen's top, the mouse's from its bottom.</summary>
+		public static bool Button(Rect position, string text, GUIStyle style) =>
+			Input.GetMouseButtonUp(0) && position.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y));
 		public static string TextField(Rect position, string text, int maxLength) => text;
 		public static void DrawTexture(Rect position, Texture image) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }

@@ -129,11 +129,12 @@ namespace UnityEngine
 		public Texture mainTexture { get; set; }
 	}
 
-	/// <summary>A downloaded bundle: its assets are blank placeholders named as asked.</summary>
+	/// <summary>A downloaded bundle: its assets are the prefabs registered under their names (Host.Prefab),
+	/// blank placeholders named as asked otherwise.</summary>
 	public class AssetBundle : Object
 	{
 		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory" } : null;
-		public Object LoadAsset(string name, Type type) => Resources.Placeholder(type, Path.GetFileNameWithoutExtension(name));
+		public Object LoadAsset(string name, Type type) => type.IsAssignableFrom(typeof(GameObject)) && Engine.PrefabAsset(name) != null ? Engine.PrefabAsset(name) : Resources.Placeholder(type, Path.GetFileNameWithoutExtension(name));
 		public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
 		public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };

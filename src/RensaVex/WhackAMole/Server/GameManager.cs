@@ -169,6 +169,8 @@ namespace RensaVex.WhackAMole.Server
 
 		IEnumerator ConnectPhotonAndDismissSpinner()
 		{
+			yield return new WaitUntil(() => finishSetup);
+
 			// connect
 			photonManager.ConnectPhoton();
 
@@ -248,6 +250,7 @@ namespace RensaVex.WhackAMole.Server
 				photonManager.CloseRoom ();
 				userScoreMap.Clear ();
 				userDisplayNameMap.Clear ();
+				ScoreManager.score = 0;
 				
 			} else if (currentState == State.PLAY) {
 				moleManager.StartGenerate();
@@ -316,6 +319,7 @@ namespace RensaVex.WhackAMole.Server
 			Texture2D imageTexture = null;
 			brandsManager.brandTextures.TryGetValue(brandId, out imageTexture);
 			soumatou.Enqueue(displayName, imageTexture);
+			ScoreManager.score++;
 
 			if (userDisplayNameMap.ContainsKey(username))
 			{
