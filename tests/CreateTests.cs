@@ -1,0 +1,166 @@
+// Jobs of the create screens (issue 8, jobs 1-8): each test builds the screens as their prefabs hold
+// them, calls the handler the button calls, runs frames and checks what the backend stand-in stored.
+using System.Linq;
+using System.Text.Json.Nodes;
+using Prinovio;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class CreateTests : JobTest
+{
+	Main main;
+
+	/// <summary>Signs in, starts the main scene (its tab bar slides in) and registers the create screens.</summary>
+	void Start()
+	{
+		SignIn("ann");
+		main = MainScene();
+		Host.Prefab("Prefabs/ChoosePopTypePanel", root => CreatePanelPrefab(root));
+		Host.Prefab("Prefabs/CreateSaySomethingViewController", root => CreatePanelPrefab(root));
+		Host.Prefab("Prefabs/EnterPopDetailsPanel", root => root.AddComponent<EnterPopDetailsViewController>());
+		Host.Prefab("Prefabs/CreateSnapAndShopViewController", SnapAndShopPrefab);
+		Host.Prefab("Cells/InputFieldCell", root => InputCell(root.AddComponent<InputFieldCell>()));
+		Host.Prefab("Cells/AddressInputFieldCell", root => InputCell(root.AddComponent<AddressInputFieldCell>()));
+		Host.Prefab("Cells/MultiLineInputFieldCell", root => InputCell(root.AddComponent<MultiLineInputFieldCell>()));
+		// The popup's buttons carry an Image, as a Button's object does (Popup.InitPopCreatedPopup sets it).
+		Resources.Load<GameObject>("Prefabs/PopupPanel").GetComponent<Popup>().cancelButton.AddComponent<Image>();
+		Host.Frames(20);
+	}
+
+	public override void Dispose()
+	{
+		foreach (var e in Host.Exceptions) System.Console.WriteLine("EXC " + e);
+		base.Dispose();
+	}
+
+	static T Cell<T>(string path) where T : Component => Resources.Load<GameObject>(path).GetComponent<T>();
+
+	static void Managed(GameObject root)
+	{
+		var manager = root.AddComponent<CreatePopManager>();
+		manager.tagsButtonText = Child<Text>(root, "Tags");
+		manager.tagsButtonGameObject = manager.tagsButtonText.gameObject;
+		manager.shareButtonText = Child<Text>(root, "Share");
+		manager.shareButtonGameObject = manager.shareButtonText.gameObject;
+	}
+
+	static void CreatePanelPrefab(GameObject root)
+	{
+		var panel = root.AddComponent<CreatePanel>();
+		Managed(root);
+		panel.navigationBarText = Child<Text>(root, "Title");
+		panel.navigationBarText.gameObject.AddComponent<LocalizedText>();
+		panel.stars = Enumerable.Range(0, 5).Select(i => Child<Image>(root, "Star" + i).gameObject).ToArray();
+		panel.timer = Child<Text>(root, "Timer").gameObject.AddComponent<TimerLayout>();
+		panel.deleteButton = Child<Button>(root, "Delete");
+	}
+
+	static TableView Table(GameObject parent, string name)
+	{
+		var scroll = Child<ScrollRect>(parent, name);
+		((RectTransform)scroll.transform).sizeDelta = new Vector2(1080, 1500);
+		scroll.content = (RectTransform)new GameObject("Content").transform;
+		scroll.content.SetParent(scroll.transform);
+		return scroll.gameObject.AddComponent<TableView>();
+	}
+
+	static void InputCell(InputFieldCell cell)
+	{
+		cell.inputField = Child<InputField>(cell.gameObject, "InputField");
+		cell.activateButton = Child<Button>(cell.gameObject, "Activate");
+		cell.localizedText = Child<Text>(cell.gameObject, "Placeholder").gameObject.AddComponent<LocalizedText>();
+		cell.inputField.onEndEdit.AddListener(text => cell.OnInputFieldFinishEdit());
+	}
+
+	static void SnapAndShopPrefab(GameObject root)
+	{
+		var vc = root.AddComponent<CreateSnapAndShopViewController>();
+		Managed(root);
+		vc.tableViewGameObject = Table(root, "Table").gameObject;
+		vc.inputFieldCellPrefab = Cell<InputFieldCell>("Cells/InputFieldCell");
+		vc.addressInputFieldCellPrefab = Cell<AddressInputFieldCell>("Cells/AddressInputFieldCell");
+		vc.multiLineInputFieldCellPrefab = Cell<MultiLineInputFieldCell>("Cells/MultiLineInputFieldCell");
+	}
+
+	T Top<T>() where T : Component => main.navigationController.topGameObject.GetComponent<T>();
+
+	static void Type(InputField field, string text)
+	{
+		field.text = text;
+		field.onEndEdit.Invoke(text);
+	}
+
+	static InputField Field(GameObject screen, string placeholderKey) =>
+		screen.GetComponentsInChildren<InputFieldCell>().Single(c => c.localizedText.localizedID == placeholderKey).inputField;
+
+	static string[] Popups() => Object.FindObjectsOfType<Popup>().Select(p => p.GetText()).ToArray();
+
+	static JsonObject Attributes(JsonObject popAction) => JsonNode.Parse((string)popAction["json_attributes"]).AsObject();
+
+	static byte[] Png(int size)
+	{
+		var texture = new Texture2D(size, size);
+		for (int y = 0; y < size; y++)
+			for (int x = 0; x < size; x++)
+				texture.SetPixel(x, y, new Color(x * 7 % 256 / 255f, y * 13 % 256 / 255f, x * y % 256 / 255f));
+		return texture.EncodeToPNG();
+	}
+
+	[Fact]
+	public void CapturedImageIsUploadedRatedAndRoutedToTheChosenScreen()
+	{
+		Start();
+		byte[] png = Png(64);
+		main.navigationController.PushGameObject("Prefabs/ChoosePopTypePanel", true, null, go => go.GetComponent<CreatePanel>().capturedImagePngData = png);
+		var panel = Top<CreatePanel>();
+		Until(() => panel.imageJsonData != null);
+
+		var image = Server.All("images").Single();
+		int features = (int)image["extracted_features"];
+		int lit = panel.stars.Count(s => s.GetComponent<Image>().sprite.name.EndsWith("star-on"));
+		Assert.Equal(features > 2500 ? 0 : Mathf.Max(1, Mathf.CeilToInt(features / 500f)), lit);
+
+		panel.SnapAndShopButtonTapped();
+		Until(() => Top<CreateSnapAndShopViewController>() != null);
+		Assert.Equal((long)image["image_id"], (long)Top<CreateSnapAndShopViewController>().imageJsonData["image_id"]);
+	}
+
+	[Fact]
+	public void SnapAndShopPopAndQuoteAreCreated()
+	{
+		Start();
+		var popImage = Server.Add("images", new JsonObject { ["owner"] = "ann" });
+		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null,
+			go => go.GetComponent<CreateSnapAndShopViewController>().imageJsonData = LitJson.JsonMapper.ToObject(popImage.ToJsonString()));
+		var screen = Top<CreateSnapAndShopViewController>().gameObject;
+		Until(() => screen.GetComponentsInChildren<InputFieldCell>().Length == 5);
+		Type(Field(screen, "EnterPrice"), "12.5");
+		Type(Field(screen, "EnterPlaceName"), "Corner shop");
+		screen.GetComponent<CreateSnapAndShopViewController>().SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+
+		var pop = Server.All("pops")[0];
+		Assert.Equal(Global.GetVocabId(Main.POP_TYPE.shop), (string)pop["pop_type"]);
+		Assert.Equal("Corner shop", (string)Attributes(Server.All("pop_actions").Single())["place_name"]);
+		Until(() => Top<CreateSnapAndShopViewController>() == null);
+
+		// A quote added to that pop (the lite mode the shop screen opens).
+		bool quoted = false;
+		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null, go => {
+			var vc = go.GetComponent<CreateSnapAndShopViewController>();
+			vc.isLiteMode = true;
+			vc.popId = (string)pop["pop_id"];
+			vc.onFinishAddQuotedPriceDelegate += () => quoted = true;
+		});
+		screen = Top<CreateSnapAndShopViewController>().gameObject;
+		Until(() => screen.GetComponentsInChildren<InputFieldCell>().Length == 3);
+		Type(Field(screen, "EnterPrice"), "9");
+		Type(Field(screen, "EnterPlaceName"), "Market");
+		screen.GetComponent<CreateSnapAndShopViewController>().SubmitButtonTapped();
+		Until(() => quoted);
+		var quote = Server.All("pop_actions").Last();
+		Assert.Equal("9", (string)Attributes(quote)["price"]);
+		Assert.Equal((string)pop["pop_id"], (string)Server.All("pop_pop_actions").Single(p => (string)p["pop_action"] == (string)quote["pop_action_id"])["pop"]);
+	}
+}
