@@ -569,7 +569,7 @@ public class CreatePanel : ViewController {
 			
 
 			
-			// Builds a one-element array holding {"pop_action": ...} for a new message board pop.
+			// Builds a one-element array holding {"pop_action": ...} for a new pop of the chosen type.
 			JsonData jsonData = new JsonData();
 			
 			JsonData messageBoardMessagesPopAction = main.CreateMessageBoardMessagesPopAction();
@@ -585,7 +585,7 @@ public class CreatePanel : ViewController {
 				// Delete is disabled until the create-pop success or failure handler turns it back
 				// on.
 				SetDeleteButtonInteractable(false);
-				createPopManager.CreatePop(Main.POP_TYPE.message_board, jsonData, imageJsonData);
+				createPopManager.CreatePop(popType, jsonData, imageJsonData);
 			}
 			
 			LogManager.Instance.ButtonClick(LogReference.Event.ButtonSaySomethingNext);

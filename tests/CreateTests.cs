@@ -54,6 +54,36 @@ public class CreateTests : JobTest
 		panel.stars = Enumerable.Range(0, 5).Select(i => Child<Image>(root, "Star" + i).gameObject).ToArray();
 		panel.timer = Child<Text>(root, "Timer").gameObject.AddComponent<TimerLayout>();
 		panel.deleteButton = Child<Button>(root, "Delete");
+		var record = Child<AudioSource>(root, "Record").gameObject.AddComponent<RecordButton>();
+		panel.recordButton = record;
+		record.timer = panel.timer;
+		record.audioSubPanel = Child<CreateAudioSubPanel>(root, "Audio");
+		record.audioSubPanel.mCreatePanel = panel;
+		record.playButtonImage = Child<Image>(root, "Play");
+		record.noFile = Child<Text>(root, "No file").gameObject;
+		record.recordUiButton = Child<Button>(root, "Hold to record").gameObject;
+		record.recordingUiButton = Child<Button>(root, "Recording").gameObject;
+		record.playAudioButton = record.playButtonImage.gameObject;
+		record.deleteButton = panel.deleteButton.gameObject;
+	}
+
+	/// <summary>Holds the record button down for the seconds given (game time) and lets it go.</summary>
+	static void Record(CreatePanel panel, float seconds)
+	{
+		panel.recordButton.OnTouchButton();
+		Host.Frames(Mathf.RoundToInt(seconds / Host.DeltaTime));
+		panel.recordButton.OnReleaseButton();
+		Host.Frames(2);
+	}
+
+	/// <summary>The capture screen after a picture was taken, once the picture is uploaded.</summary>
+	CreatePanel Captured()
+	{
+		byte[] png = Png(64);
+		main.navigationController.PushGameObject("Prefabs/ChoosePopTypePanel", true, null, go => go.GetComponent<CreatePanel>().capturedImagePngData = png);
+		var panel = Top<CreatePanel>();
+		Until(() => panel.imageJsonData != null);
+		return panel;
 	}
 
 	static TableView Table(GameObject parent, string name)
@@ -94,7 +124,9 @@ public class CreateTests : JobTest
 	static InputField Field(GameObject screen, string placeholderKey) =>
 		screen.GetComponentsInChildren<InputFieldCell>().Single(c => c.localizedText.localizedID == placeholderKey).inputField;
 
-	static string[] Popups() => Object.FindObjectsOfType<Popup>().Select(p => p.GetText()).ToArray();
+	static Popup[] Shown() => Object.FindObjectsOfType<Popup>().Where(p => p.popup).ToArray();
+
+	static string[] Popups() => Shown().Select(p => p.GetText()).ToArray();
 
 	static JsonObject Attributes(JsonObject popAction) => JsonNode.Parse((string)popAction["json_attributes"]).AsObject();
 
@@ -111,11 +143,7 @@ public class CreateTests : JobTest
 	public void CapturedImageIsUploadedRatedAndRoutedToTheChosenScreen()
 	{
 		Start();
-		byte[] png = Png(64);
-		main.navigationController.PushGameObject("Prefabs/ChoosePopTypePanel", true, null, go => go.GetComponent<CreatePanel>().capturedImagePngData = png);
-		var panel = Top<CreatePanel>();
-		Until(() => panel.imageJsonData != null);
-
+		var panel = Captured();
 		var image = Server.All("images").Single();
 		int features = (int)image["extracted_features"];
 		int lit = panel.stars.Count(s => s.GetComponent<Image>().sprite.name.EndsWith("star-on"));
@@ -162,5 +190,62 @@ public class CreateTests : JobTest
 		var quote = Server.All("pop_actions").Last();
 		Assert.Equal("9", (string)Attributes(quote)["price"]);
 		Assert.Equal((string)pop["pop_id"], (string)Server.All("pop_pop_actions").Single(p => (string)p["pop_action"] == (string)quote["pop_action_id"])["pop"]);
+	}
+
+	[Fact]
+	public void VoiceMessagePopAndReplyAreCreated()
+	{
+		Start();
+		Captured().LuckyDrawButtonTapped();
+		Until(() => Top<CreatePanel>()?.popType == Main.POP_TYPE.lucky_draw);
+		var panel = Top<CreatePanel>();
+		Host.Frames(20);
+		Record(panel, 2f);
+		panel.SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+		var pop = Server.All("pops")[0];
+		Assert.Equal(Global.GetVocabId(Main.POP_TYPE.lucky_draw), (string)pop["pop_type"]);
+		var voice = Server.All("files").Last();
+		Assert.Equal("audio/x-wav", (string)voice["content_type"]);
+		Until(() => Top<CreatePanel>() == null && Popups().Contains("PopCreated"));
+
+		// A reply on the pop's message board (ActionPanel opens the screen in that mode).
+		PlayerPrefs.SetString("current_pop_id", (string)pop["pop_id"]);
+		main.navigationController.PushGameObject("Prefabs/CreateSaySomethingViewController", true, null, go => go.GetComponent<CreatePanel>().isMessageBoardMode = true);
+		panel = Top<CreatePanel>();
+		Host.Frames(20);
+		Record(panel, 3f);
+		panel.SubmitButtonTapped();
+		Until(() => Server.All("pop_actions").Count == 2 && Top<CreatePanel>() == null);
+		var reply = Server.All("pop_actions").Last();
+		Assert.Equal((string)pop["pop_id"], (string)Server.All("pop_pop_actions").Single(p => (string)p["pop_action"] == (string)reply["pop_action_id"])["pop"]);
+	}
+
+	[Fact]
+	public void VoiceMessageNeedsAClipOfOneToThirtySeconds()
+	{
+		Start();
+		Captured().SaySomethingButtonTapped();
+		Until(() => Top<CreatePanel>()?.popType == Main.POP_TYPE.message_board);
+		var panel = Top<CreatePanel>();
+		Host.Frames(20);
+		panel.SubmitButtonTapped();
+		Assert.Equal(new[] { "PleaseRecordAudio" }, Popups());
+		Shown()[0].OnCancelButtonTapped();
+
+		Record(panel, 0.5f);
+		Assert.Equal(new[] { "AudioTooShort" }, Popups());
+		panel.SubmitButtonTapped();
+		Assert.Equal(new[] { "AudioTooShort", "AudioTooShort" }, Popups());
+		foreach (var popup in Shown()) popup.OnCancelButtonTapped();
+		Host.Frames(2);
+		Assert.False(panel.didRecordAudio);
+		Assert.True(panel.recordButton.recordUiButton.activeSelf);
+
+		Record(panel, 31f);
+		Assert.Equal(new[] { "AudioTooLong" }, Popups());
+		panel.SubmitButtonTapped();
+		Host.Frames(20);
+		Assert.Empty(Server.All("pops"));
 	}
 }
