@@ -17,7 +17,7 @@ public class MediaDialog : MonoBehaviour {
 
     public Animator animator;
 
-    private int mOpenParameterId;
+    private int mOpenParameterId = Animator.StringToHash(kOpenStateName);
 
     void Start ()
     {

@@ -18,7 +18,31 @@ public class CreateTests : JobTest
 		main = MainScene();
 		Host.Prefab("Prefabs/ChoosePopTypePanel", root => CreatePanelPrefab(root));
 		Host.Prefab("Prefabs/CreateSaySomethingViewController", root => CreatePanelPrefab(root));
-		Host.Prefab("Prefabs/EnterPopDetailsPanel", root => root.AddComponent<EnterPopDetailsViewController>());
+		Host.Prefab("Prefabs/EnterPopDetailsPanel", EnterPopDetailsPrefab);
+		Host.Prefab("Prefabs/MediaDialog", root => root.AddComponent<MediaDialog>().animator = root.AddComponent<Animator>());
+		Host.Prefab("Cells/EnterPopDetailsCell", root => {
+			var cell = root.AddComponent<EnterPopDetailsCell>();
+			cell.mediaTypeImage = Child<Image>(root, "Type");
+			cell.trashButton = Child<Button>(root, "Trash");
+			cell.mediaNameText = Child<Text>(root, "Name");
+			cell.arrowButton = Child<Button>(root, "Arrow");
+			cell.youtubeLinkInputField = Child<InputField>(root, "Link");
+			cell.youtubeLinkInputField.onEndEdit.AddListener(cell.OnYoutubeLinkInputFieldEndEdit);
+		});
+		Host.Prefab("Cells/UploadCell", root => root.AddComponent<UploadCell>().button = Child<Button>(root, "Upload"));
+		Host.Prefab("Cells/AddItemCell", root => {
+			var cell = root.AddComponent<AddItemTableViewCell>();
+			Child<Text>(root, "Label").gameObject.AddComponent<LocalizedText>();
+		});
+		Host.Prefab("Cells/NewItemCell", root => {
+			var cell = root.AddComponent<NewItemTableViewCell>();
+			cell.inputField = Child<InputField>(root, "InputField");
+			cell.activateButton = Child<Button>(root, "Activate");
+			cell.inputFieldText = Child<Text>(root, "Text");
+			cell.inputFieldPlaceholderLocalizedText = Child<Text>(root, "Placeholder").gameObject.AddComponent<LocalizedText>();
+			cell.inputField.onEndEdit.AddListener(cell.OnInputFieldFinishEdit);
+		});
+		Host.Prefab("Cells/LoadMoreCell", root => root.AddComponent<LoadMoreCell>());
 		Host.Prefab("Prefabs/CreateSnapAndShopViewController", SnapAndShopPrefab);
 		Host.Prefab("Cells/InputFieldCell", root => InputCell(root.AddComponent<InputFieldCell>()));
 		Host.Prefab("Cells/AddressInputFieldCell", root => InputCell(root.AddComponent<AddressInputFieldCell>()));
@@ -111,6 +135,41 @@ public class CreateTests : JobTest
 		vc.inputFieldCellPrefab = Cell<InputFieldCell>("Cells/InputFieldCell");
 		vc.addressInputFieldCellPrefab = Cell<AddressInputFieldCell>("Cells/AddressInputFieldCell");
 		vc.multiLineInputFieldCellPrefab = Cell<MultiLineInputFieldCell>("Cells/MultiLineInputFieldCell");
+	}
+
+	static void EnterPopDetailsPrefab(GameObject root)
+	{
+		var vc = root.AddComponent<EnterPopDetailsViewController>();
+		root.AddComponent<CanvasGroup>();
+		Managed(root);
+		var media = Child<CanvasGroup>(root, "Media tab");
+		vc._tableView = Table(media.gameObject, "Table");
+		vc.tableViewGameObjectArray = new[] { media.gameObject, Child<CanvasGroup>(root, "Text tab").gameObject, Child<CanvasGroup>(root, "URL tab").gameObject };
+		Child<InputField>(vc.tableViewGameObjectArray[1], "Text");
+		Child<InputField>(vc.tableViewGameObjectArray[2], "URL");
+		vc.indicators = Enumerable.Range(0, 3).Select(i => Child<Image>(root, "Indicator" + i).gameObject).ToArray();
+		foreach (var indicator in vc.indicators) indicator.AddComponent<CanvasRenderer>();
+		vc.tabBarButtons = Enumerable.Range(0, 3).Select(i => Child<Button>(root, "Tab" + i).gameObject).ToArray();
+		vc.businessCardTableView = Child<CanvasGroup>(root, "Card tab").gameObject;
+		Table(vc.businessCardTableView, "Table");
+		vc.cellPrefab = Cell<EnterPopDetailsCell>("Cells/EnterPopDetailsCell");
+		vc.uploadCellPrefab = Cell<UploadCell>("Cells/UploadCell");
+		vc.addItemTableViewCellPrefab = Cell<AddItemTableViewCell>("Cells/AddItemCell");
+		vc.newItemTableViewCellPrefab = Cell<NewItemTableViewCell>("Cells/NewItemCell");
+		vc.inputFieldCellPrefab = Cell<InputFieldCell>("Cells/InputFieldCell");
+		vc.loadMoreCellPrefab = Cell<LoadMoreCell>("Cells/LoadMoreCell");
+	}
+
+	/// <summary>Taps the media table's upload row and the dialog's option, the picker answering with the file queued.</summary>
+	static void AddMedia(GameObject screen, System.Action<MediaDialog> option)
+	{
+		int count = screen.GetComponentsInChildren<EnterPopDetailsCell>().Length;
+		screen.GetComponentInChildren<UploadCell>().button.onClick.Invoke();
+		var dialog = Object.FindObjectOfType<MediaDialog>();
+		Host.Frames(1);
+		Assert.True(dialog.animator.GetBool("Open"));
+		option(dialog);
+		Until(() => screen.GetComponentsInChildren<EnterPopDetailsCell>().Length == count + 1);
 	}
 
 	T Top<T>() where T : Component => main.navigationController.topGameObject.GetComponent<T>();
@@ -247,5 +306,33 @@ public class CreateTests : JobTest
 		panel.SubmitButtonTapped();
 		Host.Frames(20);
 		Assert.Empty(Server.All("pops"));
+	}
+
+	[Fact]
+	public void MultimediaPopIsCreatedWithItsActions()
+	{
+		Start();
+		Captured().ExtendedMultiMediaButtonTapped();
+		Until(() => Top<EnterPopDetailsViewController>() != null);
+		var screen = Top<EnterPopDetailsViewController>().gameObject;
+		Until(() => screen.GetComponentInChildren<UploadCell>() != null);
+		string picture = System.IO.Path.Combine(Application.persistentDataPath, "picked.png");
+		System.IO.File.WriteAllBytes(picture, Png(32));
+		ImageVideoContactPicker.AndroidPicker.QueueImage(picture);
+		AddMedia(screen, dialog => dialog.PickImage());
+		AddMedia(screen, dialog => dialog.EnterYoutubeLink());
+		Type(screen.GetComponentsInChildren<EnterPopDetailsCell>().Single(c => c.youtubeLinkInputField.gameObject.activeSelf).youtubeLinkInputField, "https://youtu.be/abc123");
+		var vc = screen.GetComponent<EnterPopDetailsViewController>();
+		vc.TabButtonTapped(1);
+		vc.tableViewGameObjectArray[1].GetComponentInChildren<InputField>().text = "Hello";
+		vc.SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+
+		Assert.Equal(Global.GetVocabId(Main.POP_TYPE.rich_image), (string)Server.All("pops")[0]["pop_type"]);
+		var actions = Server.All("pop_actions");
+		Assert.Equal(new[] { Global.VOCAB_ID_POP_ACTION_IMAGE, Global.VOCAB_ID_POP_ACTION_VIDEO, Global.VOCAB_ID_POP_ACTION_TEXT }, actions.Select(a => (string)a["pop_action_type"]));
+		Assert.Equal("image/png", (string)Server.Get("files", (string)Server.All("pop_action_files")[0]["file"])["content_type"]);
+		Assert.Equal("https://i1.ytimg.com/vi/abc123/hqdefault.jpg", (string)Attributes(actions[1])["video_links"][0]["preview_url"]);
+		Assert.Equal("Hello", (string)Attributes(actions[2])["text"]);
 	}
 }
