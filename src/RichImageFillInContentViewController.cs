@@ -115,9 +115,12 @@ public class RichImageFillInContentViewController : ViewController {
 
                 shareViewController.popPopActions = popActions;
                 shareViewController.sharePopType = Main.POP_TYPE.rich_image;
+                // Create mode hands back the chosen share options; the pop is created with them.
+                shareViewController.onFinishSelectShareOptionsDelegate = delegate(ShareViewController vc, JsonData permitted, bool isPublic, bool isShared) {
+                    vc.CreatePop(vc.sharePopType, vc.popPopActions, permitted, isShared, isPublic, null, null);
+                };
+                shareViewController.shareViewControllerMode = ShareViewController.SHARE_VIEW_CONTROLLER_MODE.CREATE;
             }
-
-            shareViewController.shareViewControllerMode = ShareViewController.SHARE_VIEW_CONTROLLER_MODE.CREATE;
 
         });
     }

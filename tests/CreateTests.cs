@@ -43,6 +43,17 @@ public class CreateTests : JobTest
 			cell.inputField.onEndEdit.AddListener(cell.OnInputFieldFinishEdit);
 		});
 		Host.Prefab("Cells/LoadMoreCell", root => root.AddComponent<LoadMoreCell>());
+		Host.Prefab("Prefabs/CreateRichImagePanel", RichImagePrefab);
+		Host.Prefab("Prefabs/SharePanel", SharePanelPrefab);
+		Host.Prefab("Cells/ShareCell", root => {
+			var cell = root.AddComponent<ShareCellPrefab>();
+			cell.friendName = Child<Text>(root, "Name");
+			cell.friendRawImage = Child<RawImage>(root, "Picture");
+			cell.letter = Child<Text>(root, "Letter");
+			cell.personalBusinessImage = Child<Image>(root, "Type");
+			cell.tickButton = Child<Button>(root, "Tick");
+			cell.tickButtonImage = cell.tickButton.gameObject.AddComponent<Image>();
+		});
 		Host.Prefab("Prefabs/CreateSnapAndShopViewController", SnapAndShopPrefab);
 		Host.Prefab("Cells/InputFieldCell", root => InputCell(root.AddComponent<InputFieldCell>()));
 		Host.Prefab("Cells/AddressInputFieldCell", root => InputCell(root.AddComponent<AddressInputFieldCell>()));
@@ -158,6 +169,43 @@ public class CreateTests : JobTest
 		vc.newItemTableViewCellPrefab = Cell<NewItemTableViewCell>("Cells/NewItemCell");
 		vc.inputFieldCellPrefab = Cell<InputFieldCell>("Cells/InputFieldCell");
 		vc.loadMoreCellPrefab = Cell<LoadMoreCell>("Cells/LoadMoreCell");
+	}
+
+	static void RichImagePrefab(GameObject root)
+	{
+		var vc = root.AddComponent<RichImageFillInContentViewController>();
+		vc.videoView = Child<CanvasGroup>(root, "Video").gameObject;
+		vc.textView = Child<CanvasGroup>(root, "Text").gameObject;
+		vc.buySomethingView = Child<CanvasGroup>(root, "Buy").gameObject;
+		vc.fileSizeText = Child<Text>(vc.videoView, "Size");
+		vc.textInputField = Child<InputField>(vc.textView, "Text");
+		vc.textPanelActionButton = Child<Button>(vc.textView, "Next");
+		vc.textPanelActionButtonText = Child<Text>(vc.textPanelActionButton.gameObject, "Label");
+		vc.priceInputField = Child<InputField>(vc.buySomethingView, "Price");
+		vc.productDescriptionInputField = Child<InputField>(vc.buySomethingView, "Description");
+		vc.currencyText = Child<Text>(vc.buySomethingView, "Currency");
+		vc.currencyText.text = "HKD";
+		var buySwitch = Child<Switch>(vc.buySomethingView, "Switch");
+		buySwitch.slider = Child<Slider>(buySwitch.gameObject, "Slider");
+		buySwitch.slider.value = 1f;
+		vc.buySwitchGameObject = buySwitch.gameObject;
+		vc.pointerText = Child<Text>(root, "Pointer");
+		vc.stepSelectorRectTransform = (RectTransform)Child<Image>(root, "Step").transform;
+		Child<Button>(root, "Button (Buy Something)");
+	}
+
+	static void SharePanelPrefab(GameObject root)
+	{
+		var vc = root.AddComponent<ShareViewController>();
+		vc.shareButton = Child<Button>(root, "Share");
+		Child<Text>(vc.shareButton.gameObject, "Label").gameObject.AddComponent<LocalizedText>();
+		vc.shareOnFacebookYesButtonText = Child<Text>(root, "Yes");
+		vc.shareOnFacebookNoButtonText = Child<Text>(root, "No");
+		vc.shareOnFacebookYesButtonUnderlineText = Child<Text>(root, "Yes line");
+		vc.shareOnFacebookNoButtonUnderlineText = Child<Text>(root, "No line");
+		vc.shareOnFacebookPanel = Child<CanvasGroup>(root, "Facebook").gameObject;
+		vc.m_tableView = Table(Child<CanvasGroup>(root, "Friends").gameObject, "Table");
+		vc.m_cellPrefab = Cell<ShareCellPrefab>("Cells/ShareCell");
 	}
 
 	/// <summary>Taps the media table's upload row and the dialog's option, the picker answering with the file queued.</summary>
@@ -334,5 +382,35 @@ public class CreateTests : JobTest
 		Assert.Equal("image/png", (string)Server.Get("files", (string)Server.All("pop_action_files")[0]["file"])["content_type"]);
 		Assert.Equal("https://i1.ytimg.com/vi/abc123/hqdefault.jpg", (string)Attributes(actions[1])["video_links"][0]["preview_url"]);
 		Assert.Equal("Hello", (string)Attributes(actions[2])["text"]);
+	}
+
+	[Fact]
+	public void RichImagePopIsCreatedWithItsActions()
+	{
+		Start();
+		PlayerPrefs.SetInt(USER_SETTINGS.user_type.ToString(), 1);
+		main.navigationController.PushGameObject("Prefabs/CreateRichImagePanel", true, null, go => go.GetComponent<RichImageFillInContentViewController>().Init());
+		var vc = Top<RichImageFillInContentViewController>();
+		Host.Frames(20);
+		string clip = System.IO.Path.Combine(Application.persistentDataPath, "clip.mp4");
+		System.IO.File.WriteAllBytes(clip, new byte[2048]);
+		ImageVideoContactPicker.AndroidPicker.QueueVideo(clip);
+		vc.BrowseVideoButtonTapped();
+		vc.NextButtonTapped();
+		vc.textInputField.text = "Look at this";
+		vc.NextButtonTapped();
+		vc.priceInputField.text = "20";
+		vc.productDescriptionInputField.text = "Mug";
+		vc.SubmitButtonTapped();
+		Until(() => Top<ShareViewController>()?.m_tableView.GetCellAtRow(0) != null);
+		Top<ShareViewController>().ShareButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+
+		var actions = Server.All("pop_actions");
+		Assert.Equal(new[] { Global.VOCAB_ID_POP_ACTION_VIDEO, Global.VOCAB_ID_POP_ACTION_TEXT, Global.VOCAB_ID_POP_ACTION_BUY_BUTTON }, actions.Select(a => (string)a["pop_action_type"]));
+		Assert.Equal("video/mp4", (string)Server.Get("files", (string)Server.All("pop_action_files")[0]["file"])["content_type"]);
+		Assert.Equal("Look at this", (string)Attributes(actions[1])["text"]);
+		Assert.Contains("\"price\":20", (string)actions[2]["json_attributes"]);
+		Until(() => Top<RichImageFillInContentViewController>() == null && Popups().Contains("PopCreated"));
 	}
 }
