@@ -413,4 +413,36 @@ public class CreateTests : JobTest
 		Assert.Contains("\"price\":20", (string)actions[2]["json_attributes"]);
 		Until(() => Top<RichImageFillInContentViewController>() == null && Popups().Contains("PopCreated"));
 	}
+
+	[Fact]
+	public void BusinessCardPopIsCreatedFromTheCardTable()
+	{
+		Start();
+		Captured().BusinessCardButtonTapped();
+		Until(() => Top<EnterPopDetailsViewController>() != null);
+		var screen = Top<EnterPopDetailsViewController>().gameObject;
+		var card = screen.GetComponent<EnterPopDetailsViewController>().businessCardTableView;
+		Until(() => card.GetComponentsInChildren<AddItemTableViewCell>().Length == 2 && !Spinner.Instance.IsShowing());
+		Type(Field(card, "EnterNameAndSurname"), "Ann Lee");
+		Type(Field(card, "EnterCompanyName"), "Lee Ltd");
+		card.GetComponentsInChildren<AddItemTableViewCell>().Single(c => c.GetComponentInChildren<LocalizedText>().localizedID == "AddEmail").AddButtonTapped();
+		Until(() => card.GetComponentInChildren<NewItemTableViewCell>() != null);
+		Type(card.GetComponentInChildren<NewItemTableViewCell>().inputField, "ann@lee.example");
+		card.GetComponentsInChildren<AddItemTableViewCell>().Single(c => c.GetComponentInChildren<LocalizedText>().localizedID == "AddPhoneNumber").AddButtonTapped();
+		Until(() => card.GetComponentsInChildren<NewItemTableViewCell>().Length == 2);
+		Type(card.GetComponentsInChildren<NewItemTableViewCell>().Single(c => c.inputFieldPlaceholderLocalizedText.localizedID == "EnterPhoneNumber").inputField, "5550100");
+		Type(Field(card, "EnterCompanyWebsite"), "lee.example");
+		screen.GetComponent<EnterPopDetailsViewController>().SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+
+		var pop = Server.All("pops")[0];
+		Assert.Equal(Global.GetVocabId(Main.POP_TYPE.business_card), (string)pop["pop_type"]);
+		var attributes = Attributes(Server.All("pop_actions").Single());
+		Assert.Equal("Ann Lee", (string)attributes["name"]);
+		Assert.Equal("ann@lee.example", (string)attributes["emails"][0]);
+		Assert.Equal("5550100", (string)attributes["phone_numbers"][0]);
+		Assert.Equal("lee.example", (string)attributes["company_website"]);
+		Assert.Equal("Lee", (string)pop["pop_attributes"].AsArray().Single(a => (string)a["name"] == "last_name")["value"]);
+		Assert.Contains(Host.Logs, line => line.StartsWith("Annotate response"));
+	}
 }
