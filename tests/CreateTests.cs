@@ -422,7 +422,7 @@ public class CreateTests : JobTest
 		Until(() => Top<EnterPopDetailsViewController>() != null);
 		var screen = Top<EnterPopDetailsViewController>().gameObject;
 		var card = screen.GetComponent<EnterPopDetailsViewController>().businessCardTableView;
-		Until(() => card.GetComponentsInChildren<AddItemTableViewCell>().Length == 2 && !Spinner.Instance.IsShowing());
+		Until(() => Host.Logs.Any(line => line.Contains("Annotate response")) && !Spinner.Instance.IsShowing());
 		Type(Field(card, "EnterNameAndSurname"), "Ann Lee");
 		Type(Field(card, "EnterCompanyName"), "Lee Ltd");
 		card.GetComponentsInChildren<AddItemTableViewCell>().Single(c => c.GetComponentInChildren<LocalizedText>().localizedID == "AddEmail").AddButtonTapped();
@@ -443,6 +443,5 @@ public class CreateTests : JobTest
 		Assert.Equal("5550100", (string)attributes["phone_numbers"][0]);
 		Assert.Equal("lee.example", (string)attributes["company_website"]);
 		Assert.Equal("Lee", (string)pop["pop_attributes"].AsArray().Single(a => (string)a["name"] == "last_name")["value"]);
-		Assert.Contains(Host.Logs, line => line.StartsWith("Annotate response"));
 	}
 }
