@@ -44,6 +44,39 @@ public class CreateTests : JobTest
 		});
 		Host.Prefab("Cells/LoadMoreCell", root => root.AddComponent<LoadMoreCell>());
 		Host.Prefab("Prefabs/CreateRichImagePanel", RichImagePrefab);
+		Host.Prefab("Prefabs/CropPanel", CropPanelPrefab);
+		Host.Prefab("Prefabs/PopListPanel", root => {
+			var popList = root.AddComponent<PopList>();
+			popList.navigationTitle = Child<Text>(root, "Title").gameObject.AddComponent<LocalizedText>();
+			popList.crossBackButton = Child<CanvasGroup>(root, "Close").gameObject.AddComponent<Button>();
+			popList.arrowBackButton = Child<CanvasGroup>(root, "Back").gameObject.AddComponent<Button>();
+			popList.aspectImage = Child<RawImage>(root, "Picture");
+			popList.blurredImage = Child<RawImage>(root, "Blurred");
+		});
+		Host.Prefab("Prefabs/AddTagPanel", root => root.AddComponent<AddTagViewController>().textInputField = Child<InputField>(root, "Tags"));
+		Host.Prefab("Prefabs/SendMessagePanel", root => {
+			EnterPopDetailsPrefab(root);
+			var vc = root.GetComponent<EnterPopDetailsViewController>();
+			vc.titleCell = Child<InputField>(root, "Title").gameObject;
+			vc.shortMessageCell = Child<InputField>(root, "Short message").gameObject;
+			vc.sendButton = Child<Button>(root, "Send");
+		});
+		Host.Prefab("Prefabs/SelectMessageRecipientPanel", root => {
+			var vc = root.AddComponent<SelectMessageRecipientViewController>();
+			vc.tableView = Table(root, "Table");
+			vc.cellPrefab = Cell<MyPopsSimpleCell>("Cells/MyPopsSimpleCell");
+			vc.loadMoreCellPrefab = Cell<LoadMoreCell>("Cells/LoadMoreCell");
+		});
+		Host.Prefab("Cells/MyPopsSimpleCell", root => {
+			var cell = root.AddComponent<MyPopsSimpleCell>();
+			cell.aspectImage = Child<RawImage>(root, "Image");
+			cell.popTypeText = Child<Text>(root, "Type");
+			cell.popTypeImage = Child<Image>(root, "Type icon");
+			cell.checkImage = Child<Image>(root, "Check");
+			cell.viewCount = Child<Text>(root, "Views");
+			cell.likeCount = Child<Text>(root, "Likes");
+			cell.daysLeftText = Child<Text>(root, "Days");
+		});
 		Host.Prefab("Prefabs/SharePanel", SharePanelPrefab);
 		Host.Prefab("Cells/ShareCell", root => {
 			var cell = root.AddComponent<ShareCellPrefab>();
@@ -192,6 +225,32 @@ public class CreateTests : JobTest
 		vc.pointerText = Child<Text>(root, "Pointer");
 		vc.stepSelectorRectTransform = (RectTransform)Child<Image>(root, "Step").transform;
 		Child<Button>(root, "Button (Buy Something)");
+	}
+
+	static RectTransform Stretched(RectTransform rect)
+	{
+		rect.anchorMin = Vector2.zero;
+		rect.anchorMax = Vector2.one;
+		rect.sizeDelta = Vector2.zero;
+		return rect;
+	}
+
+	static RectTransform TopLeft(RectTransform rect)
+	{
+		rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+		return rect;
+	}
+
+	static void CropPanelPrefab(GameObject root)
+	{
+		var vc = root.AddComponent<CropViewController>();
+		Stretched((RectTransform)root.transform);
+		vc.rawImage = Child<RawImage>(root, "Picture");
+		Stretched(vc.rawImage.rectTransform);
+		vc.viewFinderParent = TopLeft((RectTransform)Child<CanvasGroup>(vc.rawImage.gameObject, "Finder area").transform).gameObject;
+		vc.viewFinder = TopLeft((RectTransform)Child<Image>(vc.viewFinderParent, "Finder").transform).gameObject;
+		vc.bottomBar = Child<Image>(root, "Bottom bar").gameObject;
+		((RectTransform)vc.bottomBar.transform).sizeDelta = new Vector2(1080, 200);
 	}
 
 	static void SharePanelPrefab(GameObject root)
@@ -443,5 +502,104 @@ public class CreateTests : JobTest
 		Assert.Equal("5550100", (string)attributes["phone_numbers"][0]);
 		Assert.Equal("lee.example", (string)attributes["company_website"]);
 		Assert.Equal("Lee", (string)pop["pop_attributes"].AsArray().Single(a => (string)a["name"] == "last_name")["value"]);
+	}
+
+	[Fact]
+	public void MessageGoesToTheViewersOfTheChosenPops()
+	{
+		Start();
+		string view = "16a43d76-5cd4-4776-b723-42ff76978e11";
+		var parent = Server.Add("pops", new JsonObject { ["owner"] = "ann", ["pop_type"] = Global.VOCAB_ID_MESSAGE_BOARD });
+		var other = Server.Add("pops", new JsonObject { ["owner"] = "ann", ["pop_type"] = Global.VOCAB_ID_POSTER });
+		foreach (var (user, pop) in new[] { ("bob", parent), ("cat", other) })
+		{
+			Server.Add("users", new JsonObject { ["username"] = user, ["display_name"] = user });
+			Server.Add("histories", new JsonObject { ["user"] = user, ["action_type"] = view, ["primary_reference_id"] = (string)pop["pop_id"] });
+		}
+		var item = new MyPopsItem { popID = (string)parent["pop_id"], popType = Global.VOCAB_ID_MESSAGE_BOARD };
+		main.navigationController.PushGameObject("Prefabs/SelectMessageRecipientPanel", true, null, go => go.GetComponent<SelectMessageRecipientViewController>().parentMyPopsItem = item);
+		var recipients = Top<SelectMessageRecipientViewController>();
+		Until(() => recipients.GetComponentInChildren<MyPopsSimpleCell>() != null);
+		Assert.Single(recipients.GetComponentsInChildren<MyPopsSimpleCell>());
+		recipients.GetComponentInChildren<MyPopsSimpleCell>().MainButtonTapped();
+		recipients.NextButtonTapped();
+		Until(() => Top<EnterPopDetailsViewController>() != null);
+		var vc = Top<EnterPopDetailsViewController>();
+		Host.Frames(20);
+		vc.titleCell.GetComponent<InputField>().text = "Sale";
+		vc.shortMessageCell.GetComponent<InputField>().text = "Half price";
+		vc.tableViewGameObjectArray[1].GetComponentInChildren<InputField>().text = "All week";
+		vc.SendButtonTapped();
+		Until(() => Server.All("messages").Count == 2 && Popups().Contains("MessageSent"));
+
+		var child = Server.All("pops").Single(p => (string)p["pop_type"] == Global.GetVocabId(Main.POP_TYPE.imageless));
+		Assert.Equal(new[] { "bob", "cat" }, Server.All("messages").Select(m => (string)m["user"]).OrderBy(u => u));
+		Assert.All(Server.All("messages"), m => Assert.Equal((string)child["pop_id"], (string)m["child_primary_reference_id"]));
+		Assert.Equal("Half price", (string)Server.All("messages")[0]["content"]);
+	}
+
+	[Fact]
+	public void TagsComeBackToTheNewPop()
+	{
+		Start();
+		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null, null);
+		var screen = Top<CreateSnapAndShopViewController>().gameObject;
+		var manager = screen.GetComponent<CreatePopManager>();
+		Until(() => screen.GetComponentsInChildren<InputFieldCell>().Length == 5);
+		for (int i = 0; i < 2; i++)
+		{
+			manager.TagButtonTapped();
+			Until(() => Top<AddTagViewController>() != null);
+			var tags = Top<AddTagViewController>();
+			Assert.Equal(i == 0 ? "" : "#food, hk", tags.textInputField.text);
+			tags.textInputField.text = "#food, hk";
+			Host.Frames(20);
+			tags.DoneButtonTapped();
+			Until(() => Top<CreateSnapAndShopViewController>() != null);
+			Host.Frames(20);
+		}
+		Assert.Equal("NumberOfTagsFormat", manager.tagsButtonText.text);
+		Type(Field(screen, "EnterPrice"), "3");
+		Type(Field(screen, "EnterPlaceName"), "Stall");
+		screen.GetComponent<CreateSnapAndShopViewController>().SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+		Assert.Equal(new[] { "food", "hk" }, Server.All("pops")[0]["tags"].AsArray().Select(t => (string)t["value"]));
+	}
+
+	[Fact]
+	public void CropKeepsThePartUnderTheFinder()
+	{
+		Host.ScreenSize(270, 480);
+		Start();
+		var picture = new Texture2D(200, 100);
+		for (int y = 0; y < 100; y++)
+			for (int x = 0; x < 200; x++)
+				picture.SetPixel(x, y, x < 100 ? Color.red : Color.blue);
+		main.navigationController.PushGameObject("Prefabs/CropPanel", true, null, go => go.GetComponent<CropViewController>().SetUncroppedTexture(picture, 1));
+		var crop = Top<CropViewController>();
+		Host.Frames(20);
+		// The user drags the finder over the left half of the picture.
+		var finder = (RectTransform)crop.viewFinder.transform;
+		finder.anchoredPosition = Vector2.zero;
+		finder.sizeDelta = new Vector2(crop.rawImage.rectTransform.rect.width / 2, crop.rawImage.rectTransform.rect.height);
+		crop.CropButtonTapped();
+		Until(() => Top<PopList>()?.screenshot != null);
+		var cropped = Top<PopList>().screenshot;
+		Assert.Equal((100, 100), (cropped.width, cropped.height));
+		Assert.Equal(Color.red, cropped.GetPixel(50, 50));
+		string saved = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.persistentDataPath, "DCIM/TalmeRen")).Single();
+		Assert.Contains("talmeren_image", saved);
+
+		// The camera screen's crop control cuts its finder out of the captured screen.
+		new GameObject("Device Change").AddComponent<DeviceChange>();
+		var control = Child<RawImage>(GameObject.Find("Canvas"), "Camera view").gameObject.AddComponent<CropControl>();
+		Stretched((RectTransform)control.transform);
+		control.viewFinderParent = TopLeft((RectTransform)Child<CanvasGroup>(control.gameObject, "Finder area").transform).gameObject;
+		control.viewFinder = Child<Image>(control.viewFinderParent, "Finder").gameObject;
+		control.SetDefaultBounds();
+		Host.Frames(20);
+		main.CaptureScreenshotUsingReadPixels();
+		Until(() => Top<PopList>().screenshot != cropped);
+		Assert.Equal((250, 40), (Top<PopList>().screenshot.width, Top<PopList>().screenshot.height));
 	}
 }
