@@ -294,6 +294,15 @@ public class CreateTests : JobTest
 
 	static string[] Popups() => Shown().Select(p => p.GetText()).ToArray();
 
+	/// <summary>The texts of the popups shown, which are then dismissed.</summary>
+	static string[] Dismissed()
+	{
+		var texts = Popups();
+		foreach (var popup in Shown()) popup.OnCancelButtonTapped();
+		Host.Frames(1);
+		return texts;
+	}
+
 	static JsonObject Attributes(JsonObject popAction) => JsonNode.Parse((string)popAction["json_attributes"]).AsObject();
 
 	static byte[] Png(int size)
@@ -396,15 +405,10 @@ public class CreateTests : JobTest
 		var panel = Top<CreatePanel>();
 		Host.Frames(20);
 		panel.SubmitButtonTapped();
-		Assert.Equal(new[] { "PleaseRecordAudio" }, Popups());
-		Shown()[0].OnCancelButtonTapped();
-
+		Assert.Equal(new[] { "PleaseRecordAudio" }, Dismissed());
 		Record(panel, 0.5f);
-		Assert.Equal(new[] { "AudioTooShort" }, Popups());
 		panel.SubmitButtonTapped();
-		Assert.Equal(new[] { "AudioTooShort", "AudioTooShort" }, Popups());
-		foreach (var popup in Shown()) popup.OnCancelButtonTapped();
-		Host.Frames(2);
+		Assert.Equal(new[] { "AudioTooShort", "AudioTooShort" }, Dismissed());
 		Assert.False(panel.didRecordAudio);
 		Assert.True(panel.recordButton.recordUiButton.activeSelf);
 
@@ -601,5 +605,60 @@ public class CreateTests : JobTest
 		main.CaptureScreenshotUsingReadPixels();
 		Until(() => Top<PopList>().screenshot != cropped);
 		Assert.Equal((250, 40), (Top<PopList>().screenshot.width, Top<PopList>().screenshot.height));
+	}
+
+	[Fact]
+	public void CreateScreensRefuseMissingOrWrongInput()
+	{
+		Start();
+		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null, null);
+		var shop = Top<CreateSnapAndShopViewController>();
+		Until(() => Popups().Contains("LocationDisabled"));
+		Dismissed();
+		shop.SubmitButtonTapped();
+		Assert.Equal(new[] { "FillInPriceAndPlaceName" }, Dismissed());
+		Type(Field(shop.gameObject, "EnterPrice"), "ten");
+		Type(Field(shop.gameObject, "EnterPlaceName"), "Stall");
+		shop.SubmitButtonTapped();
+		Assert.Equal(new[] { "PriceIncorrectFormat" }, Dismissed());
+		shop.BackButtonTapped();
+		Until(() => Top<CreateSnapAndShopViewController>() == null);
+
+		// Multimedia, as the capture screen opens it: some content is needed, a URL excludes the
+		// other tabs and must be a reachable address.
+		main.navigationController.PushGameObject("Prefabs/EnterPopDetailsPanel", true, null, go => go.GetComponent<EnterPopDetailsViewController>().isAllowInputInAllTabs = false);
+		var vc = Top<EnterPopDetailsViewController>();
+		Host.Frames(20);
+		vc.SubmitButtonTapped();
+		Assert.Equal(new[] { "NoContent" }, Dismissed());
+		vc.TabButtonTapped(1);
+		var text = vc.tableViewGameObjectArray[1].GetComponentInChildren<InputField>();
+		text.text = "Hi";
+		vc.TabButtonTapped(2);
+		Assert.Equal(new[] { "EitherOnly" }, Dismissed());
+		text.text = "";
+		vc.TabButtonTapped(2);
+		var url = vc.tableViewGameObjectArray[2].GetComponentInChildren<InputField>();
+		url.text = "menu page";
+		vc.SubmitButtonTapped();
+		Assert.Equal(new[] { "InvalidUrl" }, Dismissed());
+		url.text = "localhost/menu";
+		vc.SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+		Assert.Equal("localhost/menu", (string)Attributes(Server.All("pop_actions").Single())["web"]);
+		Until(() => Top<EnterPopDetailsViewController>() == null);
+
+		// A message needs its title and short message.
+		main.navigationController.PushGameObject("Prefabs/SendMessagePanel", true, null, go => go.GetComponent<EnterPopDetailsViewController>().Init(new MyPopsItem { popID = (string)Server.All("pops")[0]["pop_id"] }));
+		vc = Top<EnterPopDetailsViewController>();
+		Host.Frames(20);
+		Dismissed();
+		vc.SendButtonTapped();
+		Assert.Equal(new[] { "TitleEmpty" }, Dismissed());
+		vc.titleCell.GetComponent<InputField>().text = "Hi";
+		vc.SendButtonTapped();
+		Assert.Equal(new[] { "ShortMessageEmpty" }, Dismissed());
+		Host.Frames(20);
+		Assert.Empty(Server.All("messages"));
 	}
 }
