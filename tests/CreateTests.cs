@@ -117,6 +117,8 @@ public class CreateTests : JobTest
 	{
 		var panel = root.AddComponent<CreatePanel>();
 		Managed(root);
+		panel.aspectImage = Child<RawImage>(root, "Picture");
+		panel.blurredImage = Child<RawImage>(root, "Blurred");
 		panel.navigationBarText = Child<Text>(root, "Title");
 		panel.navigationBarText.gameObject.AddComponent<LocalizedText>();
 		panel.stars = Enumerable.Range(0, 5).Select(i => Child<Image>(root, "Star" + i).gameObject).ToArray();
@@ -147,8 +149,11 @@ public class CreateTests : JobTest
 	/// <summary>The capture screen after a picture was taken, once the picture is uploaded.</summary>
 	CreatePanel Captured()
 	{
-		byte[] png = Png(64);
-		main.navigationController.PushGameObject("Prefabs/ChoosePopTypePanel", true, null, go => go.GetComponent<CreatePanel>().capturedImagePngData = png);
+		var picture = Picture(64);
+		main.navigationController.PushGameObject("Prefabs/ChoosePopTypePanel", true, null, go => {
+			go.GetComponent<CreatePanel>().capturedImagePngData = picture.EncodeToPNG();
+			go.GetComponent<CreatePanel>().SetPopImage(picture);
+		});
 		var panel = Top<CreatePanel>();
 		Until(() => panel.imageJsonData != null);
 		return panel;
@@ -305,20 +310,24 @@ public class CreateTests : JobTest
 
 	static JsonObject Attributes(JsonObject popAction) => JsonNode.Parse((string)popAction["json_attributes"]).AsObject();
 
-	static byte[] Png(int size)
+	static Texture2D Picture(int size)
 	{
 		var texture = new Texture2D(size, size);
 		for (int y = 0; y < size; y++)
 			for (int x = 0; x < size; x++)
 				texture.SetPixel(x, y, new Color(x * 7 % 256 / 255f, y * 13 % 256 / 255f, x * y % 256 / 255f));
-		return texture.EncodeToPNG();
+		return texture;
 	}
+
+	static byte[] Png(int size) => Picture(size).EncodeToPNG();
 
 	[Fact]
 	public void CapturedImageIsUploadedRatedAndRoutedToTheChosenScreen()
 	{
 		Start();
 		var panel = Captured();
+		Until(() => panel.blurredImage.texture != null);
+		Assert.Equal(64, panel.aspectImage.texture.width);
 		var image = Server.All("images").Single();
 		int features = (int)image["extracted_features"];
 		int lit = panel.stars.Count(s => s.GetComponent<Image>().sprite.name.EndsWith("star-on"));
