@@ -71,7 +71,7 @@ public abstract class JobTest : IDisposable
 	protected static T Child<T>(GameObject parent, string name) where T : Component
 	{
 		var go = new GameObject(name);
-		go.transform.SetParent(parent.transform);
+		go.transform.SetParent(parent.transform, false);
 		return go.AddComponent<T>();
 	}
 
@@ -86,6 +86,7 @@ public abstract class JobTest : IDisposable
 			Child<Text>(popup.popup, "Vertically Centered Text");
 			var cancel = Child<Button>(popup.popup, "Cancel Button");
 			var action = Child<Button>(popup.popup, "Action Button");
+			cancel.gameObject.AddComponent<Image>();
 			cancel.onClick.AddListener(popup.OnCancelButtonTapped);
 			action.onClick.AddListener(popup.OnActionButtonTapped);
 			popup.cancelButton = cancel.gameObject;
