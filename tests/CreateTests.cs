@@ -91,8 +91,6 @@ public class CreateTests : JobTest
 		Host.Prefab("Cells/InputFieldCell", root => InputCell(root.AddComponent<InputFieldCell>()));
 		Host.Prefab("Cells/AddressInputFieldCell", root => InputCell(root.AddComponent<AddressInputFieldCell>()));
 		Host.Prefab("Cells/MultiLineInputFieldCell", root => InputCell(root.AddComponent<MultiLineInputFieldCell>()));
-		// The popup's buttons carry an Image, as a Button's object does (Popup.InitPopCreatedPopup sets it).
-		Resources.Load<GameObject>("Prefabs/PopupPanel").GetComponent<Popup>().cancelButton.AddComponent<Image>();
 		Host.Frames(20);
 	}
 
@@ -297,6 +295,8 @@ public class CreateTests : JobTest
 
 	static Popup[] Shown() => Object.FindObjectsOfType<Popup>().Where(p => p.popup).ToArray();
 
+	static string L(string key) => LanguageManager.Instance.Get(key);
+
 	static string[] Popups() => Shown().Select(p => p.GetText()).ToArray();
 
 	/// <summary>The texts of the popups shown, which are then dismissed.</summary>
@@ -391,7 +391,7 @@ public class CreateTests : JobTest
 		Assert.Equal(Global.GetVocabId(Main.POP_TYPE.lucky_draw), (string)pop["pop_type"]);
 		var voice = Server.All("files").Last();
 		Assert.Equal("audio/x-wav", (string)voice["content_type"]);
-		Until(() => Top<CreatePanel>() == null && Popups().Contains("PopCreated"));
+		Until(() => Top<CreatePanel>() == null && Popups().Contains(L("PopCreated")));
 
 		// A reply on the pop's message board (ActionPanel opens the screen in that mode).
 		PlayerPrefs.SetString("current_pop_id", (string)pop["pop_id"]);
@@ -414,15 +414,15 @@ public class CreateTests : JobTest
 		var panel = Top<CreatePanel>();
 		Host.Frames(20);
 		panel.SubmitButtonTapped();
-		Assert.Equal(new[] { "PleaseRecordAudio" }, Dismissed());
+		Assert.Equal(new[] { L("PleaseRecordAudio") }, Dismissed());
 		Record(panel, 0.5f);
 		panel.SubmitButtonTapped();
-		Assert.Equal(new[] { "AudioTooShort", "AudioTooShort" }, Dismissed());
+		Assert.Equal(new[] { L("AudioTooShort"), L("AudioTooShort") }, Dismissed());
 		Assert.False(panel.didRecordAudio);
 		Assert.True(panel.recordButton.recordUiButton.activeSelf);
 
 		Record(panel, 31f);
-		Assert.Equal(new[] { "AudioTooLong" }, Popups());
+		Assert.Equal(new[] { L("AudioTooLong") }, Popups());
 		panel.SubmitButtonTapped();
 		Host.Frames(20);
 		Assert.Empty(Server.All("pops"));
@@ -483,7 +483,7 @@ public class CreateTests : JobTest
 		Assert.Equal("video/mp4", (string)Server.Get("files", (string)Server.All("pop_action_files")[0]["file"])["content_type"]);
 		Assert.Equal("Look at this", (string)Attributes(actions[1])["text"]);
 		Assert.Contains("\"price\":20", (string)actions[2]["json_attributes"]);
-		Until(() => Top<RichImageFillInContentViewController>() == null && Popups().Contains("PopCreated"));
+		Until(() => Top<RichImageFillInContentViewController>() == null && Popups().Contains(L("PopCreated")));
 	}
 
 	[Fact]
@@ -543,7 +543,7 @@ public class CreateTests : JobTest
 		vc.shortMessageCell.GetComponent<InputField>().text = "Half price";
 		vc.tableViewGameObjectArray[1].GetComponentInChildren<InputField>().text = "All week";
 		vc.SendButtonTapped();
-		Until(() => Server.All("messages").Count == 2 && Popups().Contains("MessageSent"));
+		Until(() => Server.All("messages").Count == 2 && Popups().Contains(L("MessageSent")));
 
 		var child = Server.All("pops").Single(p => (string)p["pop_type"] == Global.GetVocabId(Main.POP_TYPE.imageless));
 		Assert.Equal(new[] { "bob", "cat" }, Server.All("messages").Select(m => (string)m["user"]).OrderBy(u => u));
@@ -571,7 +571,7 @@ public class CreateTests : JobTest
 			Until(() => Top<CreateSnapAndShopViewController>() != null);
 			Host.Frames(20);
 		}
-		Assert.Equal("NumberOfTagsFormat", manager.tagsButtonText.text);
+		Assert.Equal(string.Format(L("NumberOfTagsFormat"), 2), manager.tagsButtonText.text);
 		Type(Field(screen, "EnterPrice"), "3");
 		Type(Field(screen, "EnterPlaceName"), "Stall");
 		screen.GetComponent<CreateSnapAndShopViewController>().SubmitButtonTapped();
@@ -609,11 +609,12 @@ public class CreateTests : JobTest
 		Stretched((RectTransform)control.transform);
 		control.viewFinderParent = TopLeft((RectTransform)Child<CanvasGroup>(control.gameObject, "Finder area").transform).gameObject;
 		control.viewFinder = Child<Image>(control.viewFinderParent, "Finder").gameObject;
-		control.SetDefaultBounds();
 		Host.Frames(20);
+		control.SetDefaultBounds();
 		main.CaptureScreenshotUsingReadPixels();
 		Until(() => Top<PopList>().screenshot != cropped);
 		Assert.Equal((250, 40), (Top<PopList>().screenshot.width, Top<PopList>().screenshot.height));
+		control.enabled = false;
 	}
 
 	[Fact]
@@ -622,14 +623,14 @@ public class CreateTests : JobTest
 		Start();
 		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null, null);
 		var shop = Top<CreateSnapAndShopViewController>();
-		Until(() => Popups().Contains("LocationDisabled"));
+		Until(() => Popups().Contains(L("LocationDisabled")));
 		Dismissed();
 		shop.SubmitButtonTapped();
-		Assert.Equal(new[] { "FillInPriceAndPlaceName" }, Dismissed());
+		Assert.Equal(new[] { L("FillInPriceAndPlaceName") }, Dismissed());
 		Type(Field(shop.gameObject, "EnterPrice"), "ten");
 		Type(Field(shop.gameObject, "EnterPlaceName"), "Stall");
 		shop.SubmitButtonTapped();
-		Assert.Equal(new[] { "PriceIncorrectFormat" }, Dismissed());
+		Assert.Equal(new[] { L("PriceIncorrectFormat") }, Dismissed());
 		shop.BackButtonTapped();
 		Until(() => Top<CreateSnapAndShopViewController>() == null);
 
@@ -639,18 +640,18 @@ public class CreateTests : JobTest
 		var vc = Top<EnterPopDetailsViewController>();
 		Host.Frames(20);
 		vc.SubmitButtonTapped();
-		Assert.Equal(new[] { "NoContent" }, Dismissed());
+		Assert.Equal(new[] { L("NoContent") }, Dismissed());
 		vc.TabButtonTapped(1);
 		var text = vc.tableViewGameObjectArray[1].GetComponentInChildren<InputField>();
 		text.text = "Hi";
 		vc.TabButtonTapped(2);
-		Assert.Equal(new[] { "EitherOnly" }, Dismissed());
+		Assert.Equal(new[] { L("EitherOnly") }, Dismissed());
 		text.text = "";
 		vc.TabButtonTapped(2);
 		var url = vc.tableViewGameObjectArray[2].GetComponentInChildren<InputField>();
 		url.text = "menu page";
 		vc.SubmitButtonTapped();
-		Assert.Equal(new[] { "InvalidUrl" }, Dismissed());
+		Assert.Equal(new[] { L("InvalidUrl") }, Dismissed());
 		url.text = "localhost/menu";
 		vc.SubmitButtonTapped();
 		Until(() => Server.All("pops").Count == 1);
@@ -663,11 +664,12 @@ public class CreateTests : JobTest
 		Host.Frames(20);
 		Dismissed();
 		vc.SendButtonTapped();
-		Assert.Equal(new[] { "TitleEmpty" }, Dismissed());
+		Assert.Equal(new[] { L("TitleEmpty") }, Dismissed());
 		vc.titleCell.GetComponent<InputField>().text = "Hi";
 		vc.SendButtonTapped();
-		Assert.Equal(new[] { "ShortMessageEmpty" }, Dismissed());
-		Host.Frames(20);
+		Assert.Equal(new[] { L("ShortMessageEmpty") }, Dismissed());
+		vc.BackButtonTapped();
+		Until(() => Top<EnterPopDetailsViewController>() == null);
 		Assert.Empty(Server.All("messages"));
 	}
 }
