@@ -94,12 +94,6 @@ public class CreateTests : JobTest
 		Host.Frames(20);
 	}
 
-	public override void Dispose()
-	{
-		foreach (var e in Host.Exceptions) System.Console.WriteLine("EXC " + e);
-		base.Dispose();
-	}
-
 	static T Cell<T>(string path) where T : Component => Resources.Load<GameObject>(path).GetComponent<T>();
 
 	static void Managed(GameObject root)
