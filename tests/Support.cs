@@ -30,6 +30,10 @@ public abstract class JobTest : IDisposable
 
 	public virtual void Dispose()
 	{
+		// Deactivating the scene first runs OnDisable, so handlers on static events go with it.
+		foreach (GameObject root in UnityEngine.Object.FindObjectsOfType<GameObject>())
+			if (root != null && root.transform.parent == null)
+				root.SetActive(false);
 		Host.Reset();
 		Server.Dispose();
 		try { Directory.Delete(dataPath, true); } catch (IOException) { }
