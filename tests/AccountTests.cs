@@ -1,0 +1,299 @@
+// Account, sign-in and settings jobs: each screen set up as its prefab sets it up, the button pressed,
+// frames run until the backend stand-in's answer is in.
+using System.Linq;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class AccountTests : JobTest
+{
+	Main main;
+
+	/// <summary>Deactivates the scene (OnDisable) before it goes, so no manager or screen stays subscribed to the static events.</summary>
+	public override void Dispose()
+	{
+		foreach (var e in Host.Exceptions) System.Console.WriteLine("EXC " + e);
+		if (System.Environment.GetEnvironmentVariable("ACCOUNT_LOGS") != null) foreach (var l in Host.Logs) System.Console.WriteLine("LOG " + l);
+		foreach (var t in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null)) t.gameObject.SetActive(false);
+		base.Dispose();
+	}
+
+	/// <summary>The main scene for a signed-out user, with the login screens' prefabs.</summary>
+	void LoginScene()
+	{
+		Host.Prefab("Prefabs/LoginPanelV2", root => root.AddComponent<LoginViewController>().mFacebookButtonCanvasGroup = root.AddComponent<CanvasGroup>());
+		Facebook.Unity.FB.LogOut();
+		main = MainScene();
+		new GameObject("Login Manager").AddComponent<LoginManager>();
+		new GameObject("Facebook Account Upgrade Manager").AddComponent<FacebookAccountUpgradeManager>();
+		Until(() => Top() == "LoginPanelV2(Clone)");
+	}
+
+	string Top()
+	{
+		return main.navigationController != null && main.navigationController.topGameObject != null ? main.navigationController.topGameObject.name : null;
+	}
+
+	T Screen<T>() where T : Component
+	{
+		return main.navigationController.topGameObject.GetComponent<T>();
+	}
+
+	static string[] Popups()
+	{
+		return Object.FindObjectsOfType<Popup>().Select(p => p.GetText()).ToArray();
+	}
+
+	static string Text(string key)
+	{
+		return LanguageManager.Instance.Get(key);
+	}
+
+	void AddUser(string username, string password = "secret", int type = 0)
+	{
+		Server.Add("users", new JsonObject { ["username"] = username, ["email"] = username + "@mail.example", ["password"] = password, ["display_name"] = username.ToUpper(), ["type"] = type });
+	}
+
+	[Fact]
+	public void GuestSignsInAnonymously()
+	{
+		LoginScene();
+		Screen<LoginViewController>().ContinueAsGuestButtonTapped();
+		Until(() => Top() == "TabBar(Clone)");
+		var guest = Server.All("users").Single();
+		Assert.Equal(guest["username"].ToString(), PlayerPrefs.GetString("username"));
+		Assert.Equal(2, PlayerPrefs.GetInt("user_type"));
+		Assert.Equal(1, PlayerPrefs.GetInt("is_anonymous"));
+		Assert.NotEqual("", PlayerPrefs.GetString("refresh_token"));
+	}
+
+	static void LoginWithEmailPrefab()
+	{
+		Host.Prefab("Prefabs/LoginWithEmail", root => {
+			var form = root.AddComponent<LoginWithEmail>();
+			form.email = Child<InputField>(root, "Email");
+			form.password = Child<InputField>(root, "Password");
+		});
+	}
+
+	[Fact]
+	public void EmailLoginStoresTheTokensOrSaysWhatIsWrong()
+	{
+		AddUser("ada");
+		LoginWithEmailPrefab();
+		LoginScene();
+		Screen<LoginViewController>().EmailButtonTapped();
+		Until(() => Top() == "LoginWithEmail(Clone)");
+		var login = Screen<LoginWithEmail>();
+
+		login.Login();
+		Assert.Contains(Text("PleaseEnterEmail"), Popups());
+		login.email.text = "ada@mail.example";
+		login.password.text = "wrong";
+		login.Login();
+		Until(() => Popups().Contains(Text("Error") + Text("InvalidCredentials")));
+		Assert.False(PlayerPrefs.HasKey("access_token"));
+
+		login.password.text = "secret";
+		login.Login();
+		Until(() => Top() == "TabBar(Clone)");
+		Assert.Equal("ada", PlayerPrefs.GetString("username"));
+		Assert.Equal("ADA", PlayerPrefs.GetString("display_name"));
+		Assert.Null(main.navigationController.GameObjectAtIndex(1));
+	}
+
+	static void SignUpPrefabs()
+	{
+		Host.Prefab("Prefabs/SignUp", root => {
+			var form = root.AddComponent<SignUpViewController>();
+			form.email = Child<InputField>(root, "Email");
+			form.password = Child<InputField>(root, "Password");
+			form.displayName = Child<InputField>(root, "Display Name");
+			form.profilePic = Child<RawImage>(root, "Profile Pic");
+			form.navigationBarText = Child<Text>(root, "Title");
+			form.navigationBarText.gameObject.AddComponent<LocalizedText>();
+		});
+		Host.Prefab("Prefabs/EULAViewController", root => root.AddComponent<EULAViewController>());
+	}
+
+	string PictureFile()
+	{
+		string path = Application.persistentDataPath + "/picked.png";
+		System.IO.File.WriteAllBytes(path, new Texture2D(4, 4).EncodeToPNG());
+		ImageVideoContactPicker.AndroidPicker.QueueImage(path);
+		return path;
+	}
+
+	[Fact]
+	public void SignUpCreatesTheUserAndEditProfileChangesIt()
+	{
+		AddUser("taken");
+		SignUpPrefabs();
+		LoginScene();
+		Screen<LoginViewController>().SignUpButtonTapped();
+		Until(() => Top() == "SignUp(Clone)");
+		var form = Screen<SignUpViewController>();
+		form.email.text = "taken@mail.example";
+		form.password.text = "secret";
+		form.SignUpButtonTapped();
+		Assert.Contains(Text("PleaseEnterDisplayName"), Popups());
+		form.displayName.text = "Bea";
+		form.SignUpButtonTapped();
+		Until(() => Top() == "EULAViewController(Clone)");
+		Screen<EULAViewController>().AgreeButtonTapped();
+		Until(() => Popups().Any(p => p.StartsWith(Text("Error") + "Duplicate entry")));
+		Screen<EULAViewController>().DisagreeButtonTapped();
+		Until(() => Top() == "SignUp(Clone)");
+
+		form.email.text = "bea@mail.example";
+		PictureFile();
+		form.ProfilePicButtonTapped();
+		form.SignUpButtonTapped();
+		Until(() => Top() == "EULAViewController(Clone)");
+		Screen<EULAViewController>().AgreeButtonTapped();
+		Until(() => Top() == "TabBar(Clone)");
+		var bea = Server.All("users").Single(u => u["email"].ToString() == "bea@mail.example");
+		Assert.Equal(bea["username"].ToString(), PlayerPrefs.GetString("username"));
+		Assert.Equal("Bea", PlayerPrefs.GetString("display_name"));
+		Assert.NotNull(Server.Get("images", bea["profile_image"].ToString()));
+
+		var myPops = new GameObject("My Pops");
+		myPops.SetActive(false);
+		myPops.AddComponent<MyPopsTableViewController>().EditProfileButtonTapped();
+		Until(() => Top() == "SignUp(Clone)");
+		form = Screen<SignUpViewController>();
+		Assert.Equal("Bea", form.displayName.text);
+		form.displayName.text = "Beatrice";
+		form.SignUpButtonTapped();
+		Until(() => Top() == "TabBar(Clone)");
+		Assert.Equal("Beatrice", Server.All("users").Single(u => u["email"].ToString() == "bea@mail.example")["display_name"].ToString());
+		Assert.Equal("Beatrice", PlayerPrefs.GetString("display_name"));
+	}
+
+	[Fact]
+	public void ForgottenPasswordIsResetWithTheTemporaryOne()
+	{
+		AddUser("ada");
+		LoginWithEmailPrefab();
+		Host.Prefab("Prefabs/ForgotPassword", root => root.AddComponent<ForgotPassword>().email = Child<InputField>(root, "Email"));
+		Host.Prefab("Prefabs/ResetPassword", root => {
+			var form = root.AddComponent<ResetPassword>();
+			form.temporaryPassword = Child<InputField>(root, "Temporary Password");
+			form.password = Child<InputField>(root, "Password");
+			form.reEnterPassword = Child<InputField>(root, "Re-enter Password");
+		});
+		LoginScene();
+		Screen<LoginViewController>().EmailButtonTapped();
+		Until(() => Top() == "LoginWithEmail(Clone)");
+		Screen<LoginWithEmail>().ForgotPasswordButtonTapped();
+		Until(() => Top() == "ForgotPassword(Clone)");
+		var forgot = Screen<ForgotPassword>();
+		forgot.ForgotPasswordButtonTapped();
+		Assert.Contains(Text("PleaseEnterEmail"), Popups());
+		forgot.email.text = "ada@mail.example";
+		forgot.ForgotPasswordButtonTapped();
+		Until(() => Top() == "ResetPassword(Clone)");
+
+		var reset = Screen<ResetPassword>();
+		Assert.Equal("ada@mail.example", reset.username);
+		reset.temporaryPassword.text = "guess";
+		reset.password.text = "fresh";
+		reset.reEnterPassword.text = "fres";
+		reset.ResetPasswordButtonTapped();
+		Assert.Contains(Text("PasswordNotMatch"), Popups());
+		reset.reEnterPassword.text = "fresh";
+		reset.ResetPasswordButtonTapped();
+		Until(() => Popups().Contains(Text("Error") + Text("InvalidCredentials")));
+		reset.temporaryPassword.text = Server.Get("users", "ada")["temporary_password"].ToString();
+		reset.ResetPasswordButtonTapped();
+		Until(() => Top() == "LoginWithEmail(Clone)");
+		Assert.Equal("fresh", Server.Get("users", "ada")["password"].ToString());
+	}
+
+	[Fact]
+	public void FacebookLoginExchangesTheToken()
+	{
+		LoginScene();
+		var login = Screen<LoginViewController>();
+		login.FacebookButtonTapped();
+		Until(() => Top() == "TabBar(Clone)");
+		var user = Server.All("users").Single();
+		Assert.Equal(Facebook.Unity.AccessToken.CurrentAccessToken.TokenString, user["facebook_token"].ToString());
+		Assert.Equal(user["username"].ToString(), PlayerPrefs.GetString("username"));
+		Assert.Equal(1, PlayerPrefs.GetInt("is_from_fb"));
+	}
+
+	/// <summary>A guest signed in through the login screen, on the tab bar, with the upgrade screens' prefabs.</summary>
+	void GuestOnTabBar()
+	{
+		Host.Prefab("Prefabs/Upgrade Account Panel", root => root.AddComponent<UpgradeAccountViewController>());
+		Host.Prefab("Prefabs/Upgrade Account with Email Panel", root => {
+			var form = root.AddComponent<UpgradeAccountWithEmailViewController>();
+			form.email = Child<InputField>(root, "Email");
+			form.password = Child<InputField>(root, "Password");
+			form.displayName = Child<InputField>(root, "Display Name");
+			form.profilePic = Child<RawImage>(root, "Profile Pic");
+			form.navigationBarText = Child<Text>(root, "Title");
+			form.upgradeAccountButtonGameObject = Child<Button>(root, "Upgrade").gameObject;
+			form.signUpButtonGameObject = Child<Button>(root, "Sign Up").gameObject;
+		});
+		Host.Prefab("Prefabs/EULAViewController", root => root.AddComponent<EULAViewController>());
+		LoginScene();
+		Screen<LoginViewController>().ContinueAsGuestButtonTapped();
+		Until(() => Top() == "TabBar(Clone)");
+		var myPops = new GameObject("My Pops");
+		myPops.SetActive(false);
+		myPops.AddComponent<MyPopsTableViewController>().EditProfileButtonTapped();
+		Until(() => Top() == "Upgrade Account Panel(Clone)");
+	}
+
+	static void TapPopupButton(int index)
+	{
+		var popup = Object.FindObjectsOfType<Popup>().Last();
+		if (index == 0) popup.OnCancelButtonTapped(); else popup.OnActionButtonTapped();
+	}
+
+	[Fact]
+	public void GuestUpgradesWithEmail()
+	{
+		GuestOnTabBar();
+		string guest = PlayerPrefs.GetString("username");
+		Screen<UpgradeAccountViewController>().EmailButtonTapped();
+		Until(() => Top() == "Upgrade Account with Email Panel(Clone)");
+		var form = Screen<UpgradeAccountWithEmailViewController>();
+		Assert.False(form.signUpButtonGameObject.activeSelf);
+		form.email.text = "cai@mail.example";
+		form.password.text = "secret";
+		form.displayName.text = "Cai";
+		PictureFile();
+		form.ProfilePicButtonTapped();
+		form.UpgradeAccountButtonTapped();
+		Until(() => Top() == "EULAViewController(Clone)");
+		Screen<EULAViewController>().AgreeButtonTapped();
+		Until(() => Popups().Contains(Text("AccountUpgradeSuccess")));
+		TapPopupButton(0);
+		Until(() => Top() == "TabBar(Clone)");
+		var user = Server.Get("users", guest);
+		Assert.Equal("cai@mail.example", user["email"].ToString());
+		Assert.NotNull(Server.Get("images", user["profile_image"].ToString()));
+		Assert.Equal(0, PlayerPrefs.GetInt("user_type"));
+		Assert.False(Global.CurrentUserIsAnonymous());
+		Assert.Equal("Cai", PlayerPrefs.GetString("display_name"));
+	}
+
+	[Fact]
+	public void GuestUpgradesWithFacebook()
+	{
+		GuestOnTabBar();
+		string guest = PlayerPrefs.GetString("username");
+		Screen<UpgradeAccountViewController>().FacebookButtonTapped();
+		Until(() => Popups().Contains(Text("AccountUpgradeSuccess")));
+		TapPopupButton(0);
+		Until(() => Top() == "TabBar(Clone)");
+		Assert.Equal(Facebook.Unity.AccessToken.CurrentAccessToken.TokenString, Server.Get("users", guest)["facebook_token"].ToString());
+		Assert.Equal(guest, PlayerPrefs.GetString("username"));
+		Assert.Equal(0, PlayerPrefs.GetInt("user_type"));
+		Assert.Equal(1, PlayerPrefs.GetInt("is_from_fb"));
+	}
+}
