@@ -8,7 +8,7 @@ using UnityEngine.UI;
 public class SkipDragHandler : MonoBehaviour, IPointerDownHandler, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler
 {
 	public ScrollRect parentScrollRect;
-	private bool canClick;
+	private bool canClick = true;
 	
 	public int index;
 

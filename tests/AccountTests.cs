@@ -10,6 +10,12 @@ public class AccountTests : JobTest
 {
 	Main main;
 
+	public AccountTests()
+	{
+		// Managers of earlier tests' scenes (killed by Host.Reset without OnDisable) would still answer the Facebook token.
+		typeof(LoginManager).GetField("onGetFBTokenEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+	}
+
 	/// <summary>Deactivates the scene (OnDisable) before it goes, so no manager or screen stays subscribed to the static events.</summary>
 	public override void Dispose()
 	{
@@ -295,5 +301,126 @@ public class AccountTests : JobTest
 		Assert.Equal(guest, PlayerPrefs.GetString("username"));
 		Assert.Equal(0, PlayerPrefs.GetInt("user_type"));
 		Assert.Equal(1, PlayerPrefs.GetInt("is_from_fb"));
+	}
+
+	static readonly Sprite On = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+	static readonly Sprite Off = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+
+	/// <summary>A signed-in user on the tab bar with the settings screen (Prefabs/ProfilePanel) pushed.</summary>
+	SettingsPanel SettingsScene(System.Action signedIn = null)
+	{
+		Host.Prefab("Prefabs/LoginPanelV2", root => root.AddComponent<LoginViewController>().mFacebookButtonCanvasGroup = root.AddComponent<CanvasGroup>());
+		Host.Prefab("Prefabs/ProfilePanel", root => {
+			var panel = root.AddComponent<SettingsPanel>();
+			panel.mNameLabel = Child<Text>(root, "Name");
+			panel.mVersionLabel = Child<Text>(root, "Version");
+			panel.englishButton = Child<Image>(root, "English").gameObject;
+			panel.chineseButton = Child<Image>(root, "Chinese").gameObject;
+			panel.simplifiedChineseButton = Child<Image>(root, "Simplified Chinese").gameObject;
+			panel.mProfilePic = Child<Image>(root, "Profile Pic");
+			panel.savePhotoToGalleryImage = Child<Image>(root, "Save Photo");
+			panel.checkedSprite = On;
+			panel.uncheckedSprite = Off;
+			panel.enableText = Child<Text>(root, "Auto Snap");
+			var title = Child<Text>(root, "Title").gameObject.AddComponent<LocalizedText>();
+			title.localizedID = "Settings";
+		});
+		SignIn("ada");
+		signedIn?.Invoke();
+		main = MainScene();
+		Until(() => Top() == "TabBar(Clone)");
+		main.navigationController.PushGameObject("Prefabs/ProfilePanel", true);
+		Until(() => Top() == "ProfilePanel(Clone)" && Screen<SettingsPanel>().mVersionLabel.text != "" && Screen<SettingsPanel>().enableText.text != "");
+		return Screen<SettingsPanel>();
+	}
+
+	[Fact]
+	public void SettingsShowTheVersionSwitchLanguageAndKeepChoices()
+	{
+		Host.Prefab("Prefabs/AutoSnapSetting", root => {
+			var autoSnap = root.AddComponent<AutoSnapSettingController>();
+			autoSnap.enableAutoSnapImage = Child<Image>(root, "Check");
+			autoSnap.checkedSprite = On;
+			autoSnap.uncheckedSprite = Off;
+		});
+		var settings = SettingsScene();
+		Assert.Equal(Text("Version") + " 1.0.65prod", settings.mVersionLabel.text);
+		Assert.Equal(Text("AutoSnapDisabled"), settings.enableText.text);
+
+		var title = settings.transform.Find("Title").GetComponent<Text>();
+		title.text = "stale";
+		settings.OnLanguageClick(LanguageManager.TRADITIONAL_CHINESE_LANGUAGE);
+		Assert.Equal("TraditionalChinese", PlayerPrefs.GetString("language"));
+		Assert.Equal(Text("Settings"), title.text);
+		Assert.Equal("button_lang_on", settings.chineseButton.GetComponent<Image>().sprite.name);
+		Assert.Equal("button_lang_off", settings.englishButton.GetComponent<Image>().sprite.name);
+
+		var row = Child<Button>(settings.gameObject, "Save Photo Row").gameObject.AddComponent<SkipDragHandler>();
+		row.index = 4;
+		row.OnPointerClick(null);
+		Assert.Equal(0, PlayerPrefs.GetInt("is_save_image_to_gallery", 1));
+		Assert.Same(Off, settings.savePhotoToGalleryImage.sprite);
+		settings.SavePhotoToGalleryButtonTapped();
+		Assert.Equal(1, PlayerPrefs.GetInt("is_save_image_to_gallery"));
+
+		settings.AutoSnapButtonTapped();
+		Until(() => Top() == "AutoSnapSetting(Clone)" && !settings.gameObject.activeSelf);
+		var autoSnapSetting = Screen<AutoSnapSettingController>();
+		Assert.Same(Off, autoSnapSetting.enableAutoSnapImage.sprite);
+		autoSnapSetting.ToogleCheckBox();
+		autoSnapSetting.BackButtonTapped();
+		Until(() => Top() == "ProfilePanel(Clone)" && settings.enableText.text == Text("AutoSnapEnabled"));
+
+		settings.TermsAndConditionsButtonTapped();
+		Until(() => Top() == "TCPanel(Clone)");
+	}
+
+	[Fact]
+	public void SignedInUsersNameAndPictureShowAndAreCached()
+	{
+		var file = Server.AddFile("ada.png", new Texture2D(3, 3).EncodeToPNG(), "image/png");
+		var image = Server.Add("images", new JsonObject { ["file"] = file["file_id"].ToString() });
+		Server.Add("users", new JsonObject { ["username"] = "ada", ["password"] = "secret", ["display_name"] = "Ada", ["profile_image"] = image["image_id"].GetValue<long>() });
+		var settings = SettingsScene();
+		Until(() => settings.mNameLabel.text == "Ada" + Text("PersonalBrackets") && settings.mProfilePic.sprite.texture.width == 3);
+		Assert.Equal("Ada", PlayerPrefs.GetString("display_name_ada"));
+		Assert.Equal(file["file_url"].ToString(), PlayerPrefs.GetString("profile_image_url_ada"));
+	}
+
+	[Fact]
+	public void AnExpiredTokenIsRefreshedAndAFailedRefreshLogsOut()
+	{
+		string refreshToken = null;
+		var settings = SettingsScene(() => {
+			refreshToken = PlayerPrefs.GetString("refresh_token");
+			PlayerPrefs.SetString("access_token", "expired");
+		});
+		Until(() => settings.mNameLabel.text == "ada" + Text("PersonalBrackets"));
+		Assert.NotEqual("expired", PlayerPrefs.GetString("access_token"));
+		Assert.NotEqual(refreshToken, PlayerPrefs.GetString("refresh_token"));
+
+		PlayerPrefs.SetString("access_token", "expired");
+		PlayerPrefs.SetString("refresh_token", refreshToken);
+		PlayerPrefs.DeleteKey("display_name_ada");
+		settings.SetNameAndPicture();
+		Until(() => Top() == "LoginPanelV2(Clone)");
+		Assert.False(PlayerPrefs.HasKey("access_token"));
+		Assert.False(PlayerPrefs.HasKey("username"));
+	}
+
+	[Fact]
+	public void LogoutRevokesTheTokenAndShowsTheLoginScreen()
+	{
+		var settings = SettingsScene();
+		string token = PlayerPrefs.GetString("access_token");
+		settings.LogoutButtonTapped();
+		Assert.Contains(Text("ConfirmLogout"), Popups());
+		TapPopupButton(1);
+		Until(() => Top() == "LoginPanelV2(Clone)");
+		Assert.False(PlayerPrefs.HasKey("access_token"));
+		Assert.False(PlayerPrefs.HasKey("refresh_token"));
+		using var http = new System.Net.Http.HttpClient();
+		http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+		Until(() => http.GetAsync(Server.Url + "/users/ada").Result.StatusCode == System.Net.HttpStatusCode.Unauthorized);
 	}
 }
