@@ -101,10 +101,10 @@ public class LoginManager : MonoBehaviour
 
 	private string GetPrimaryReferenceId(string link, string prefix) {
 		int questionMarkIndex = link.IndexOf("?");
-		if (link.Length > questionMarkIndex) {
-			return link.Substring(prefix.Length, questionMarkIndex - prefix.Length);
+		if (questionMarkIndex < 0) {
+			questionMarkIndex = link.Length;
 		}
-		return null;
+		return link.Substring(prefix.Length, questionMarkIndex - prefix.Length);
 	}
 
 	bool IsFirstGameObjectTabBar() {
@@ -130,6 +130,7 @@ public class LoginManager : MonoBehaviour
 			GetDeepLinkPopFromServer(popId);
 		} else {
 			unhandledDeepLinkId = popId;
+			deepLinkType = DeepLinkType.Pop;
 		}
 	}
 
@@ -139,6 +140,7 @@ public class LoginManager : MonoBehaviour
 			GetDeepLinkPopActionFromServer(popActionId);
 		} else {
 			unhandledDeepLinkId = popActionId;
+			deepLinkType = DeepLinkType.PopAction;
 		}
 	}
 

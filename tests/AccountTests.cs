@@ -22,6 +22,7 @@ public class AccountTests : JobTest
 		foreach (var e in Host.Exceptions) System.Console.WriteLine("EXC " + e);
 		if (System.Environment.GetEnvironmentVariable("ACCOUNT_LOGS") != null) foreach (var l in Host.Logs) System.Console.WriteLine("LOG " + l);
 		foreach (var t in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null)) t.gameObject.SetActive(false);
+		Facebook.Unity.FB.AppLinkUrl = null;
 		base.Dispose();
 	}
 
@@ -48,7 +49,7 @@ public class AccountTests : JobTest
 
 	static string[] Popups()
 	{
-		return Object.FindObjectsOfType<Popup>().Select(p => p.GetText()).ToArray();
+		return Object.FindObjectsOfType<Popup>().Where(p => p.popup != null).Select(p => p.GetText()).ToArray();
 	}
 
 	static string Text(string key)
@@ -256,7 +257,7 @@ public class AccountTests : JobTest
 
 	static void TapPopupButton(int index)
 	{
-		var popup = Object.FindObjectsOfType<Popup>().Last();
+		var popup = Object.FindObjectsOfType<Popup>().Last(p => p.popup != null);
 		if (index == 0) popup.OnCancelButtonTapped(); else popup.OnActionButtonTapped();
 	}
 
@@ -422,5 +423,89 @@ public class AccountTests : JobTest
 		using var http = new System.Net.Http.HttpClient();
 		http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
 		Until(() => http.GetAsync(Server.Url + "/users/ada").Result.StatusCode == System.Net.HttpStatusCode.Unauthorized);
+	}
+
+	[Fact]
+	public void DeepLinksWaitForTheSignInThenOpenThePopOrItsAction()
+	{
+		Server.Add("pops", new JsonObject { ["owner"] = "ada", ["pop_pop_actions"] = new JsonArray(new JsonObject { ["pop_action"] = new JsonObject { ["owner"] = "ada" } }) });
+		string popId = Server.All("pops").Single()["pop_id"].ToString();
+		string popActionId = Server.All("pop_actions").Single()["pop_action_id"].ToString();
+		Facebook.Unity.FB.AppLinkUrl = "talmeren://pages/view_pop_actions/" + popActionId + "?source=share";
+		LoginScene();
+		Until(() => LoginManager.Instance.unhandledDeepLinkId == popActionId);
+
+		Screen<LoginViewController>().ContinueAsGuestButtonTapped();
+		Until(() => Top() == "TabBar(Clone)");
+		LoginManager.Instance.HandlePreviousDeepLinks();
+		Until(() => Top() == "GalleryDetailViewController(Clone)");
+		Assert.Equal("ConsumeMultimediaPopPanel(Clone)", main.navigationController.GameObjectAtIndex(1).name);
+
+		Facebook.Unity.FB.AppLinkUrl = "talmeren://pages/view_pops/" + popId;
+		Facebook.Unity.FB.GetAppLink(LoginManager.Instance.GetAppLinkCallback);
+		Until(() => LoginManager.Instance.unhandledDeepLinkId == popId);
+		main.navigationController.PopToRootGameObject(false);
+		LoginManager.Instance.HandlePreviousDeepLinks();
+		Until(() => Top() == "ConsumeMultimediaPopPanel(Clone)" && PlayerPrefs.GetString("current_pop_id") == popId);
+	}
+
+	[Fact]
+	public void PushRegistrationSendsTheDeviceTokenOnce()
+	{
+		SignIn("ada");
+		main = MainScene();
+		Host.Frame();
+		string token = System.Guid.NewGuid().ToString("N");
+		PlayerPrefs.SetString("PushNotificationKey", token);
+		PlayerPrefs.SetString("PushNotificationProvider", "FCM");
+		main.CheckAndRegisterPushNotification();
+		Until(() => !PlayerPrefs.HasKey("PushNotificationKey"));
+		var device = Server.All("devices").Single();
+		Assert.Equal(token, device["token"].ToString());
+		Assert.Equal("ada", device["owner"].ToString());
+
+		PlayerPrefs.SetString("PushNotificationKey", token);
+		main.CheckAndRegisterPushNotification();
+		Until(() => Host.Logs.Contains("An error occurred in register device"));
+		Assert.Empty(Popups());
+		Assert.True(PlayerPrefs.HasKey("PushNotificationKey"));
+	}
+
+	[Fact]
+	public void SerialCodeIsRecordedAndOpensItsPopThenUnlocks()
+	{
+		var pop = Server.Add("pops", new JsonObject { ["owner"] = "ada" });
+		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "SPRING-1", ["json_attributes"] = new JsonObject {
+			["serial_key"] = "SPRING-1", ["pop_id"] = pop["pop_id"].ToString(), ["unlock_key"] = "open-sesame" } });
+		Host.Prefab("Prefabs/SerialInputPanel", root => {
+			var panel = root.AddComponent<SerialInputPanel>();
+			panel.serialField = Child<InputField>(root, "Serial");
+			panel.currentSerialText = Child<Text>(root, "Current Serial");
+			panel.inputSerialLabels = new[] { Child<Text>(root, "Enter Serial") };
+			panel.inputUnlockSerialLables = new[] { Child<Text>(root, "Enter Unlock Key") };
+		});
+		var settings = SettingsScene();
+		settings.SerialButtonTapped();
+		Until(() => Top() == "SerialInputPanel(Clone)");
+		var serial = Screen<SerialInputPanel>();
+		serial.serialField.text = "WINTER-9";
+		serial.Submit();
+		Until(() => Popups().Contains("The serial code is not valid. "));
+		serial.serialField.text = " SPRING-1 ";
+		serial.Submit();
+		Until(() => Popups().Contains("The serial code has been recorded successfully. ") && serial.currentSerialText.text == "Current Serial: SPRING-1");
+		TapPopupButton(0);
+		Until(() => Top() == "ConsumeMultimediaPopPanel(Clone)" && PlayerPrefs.GetString("current_pop_id") == pop["pop_id"].ToString());
+
+		main.navigationController.PushGameObject("Prefabs/SerialInputPanel", true, null, go => go.GetComponent<SerialInputPanel>().InputForUnlock = true);
+		Until(() => Top() == "SerialInputPanel(Clone)");
+		var unlock = Screen<SerialInputPanel>();
+		Assert.False(unlock.inputSerialLabels[0].gameObject.activeSelf);
+		unlock.serialField.text = "SPRING-1";
+		unlock.Submit();
+		Assert.Equal(2, Popups().Count(p => p == "The serial code is not valid. "));
+		unlock.serialField.text = "open-sesame";
+		unlock.Submit();
+		Until(() => Top() == "TabBar(Clone)");
 	}
 }
