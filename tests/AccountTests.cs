@@ -2,6 +2,7 @@
 // frames run until the backend stand-in's answer is in.
 using System.Linq;
 using System.Text.Json.Nodes;
+using Prinovio;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -16,14 +17,15 @@ public class AccountTests : JobTest
 		typeof(LoginManager).GetField("onGetFBTokenEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 	}
 
-	/// <summary>Deactivates the scene (OnDisable) before it goes, so no manager or screen stays subscribed to the static events.</summary>
+	/// <summary>Deactivates the scene (OnDisable) before it goes, so no manager or screen stays subscribed to the static events;
+	/// no script may have thrown on the way.</summary>
 	public override void Dispose()
 	{
-		foreach (var e in Host.Exceptions) System.Console.WriteLine("EXC " + e);
-		if (System.Environment.GetEnvironmentVariable("ACCOUNT_LOGS") != null) foreach (var l in Host.Logs) System.Console.WriteLine("LOG " + l);
+		var exceptions = Host.Exceptions.ToList();
 		foreach (var t in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null)) t.gameObject.SetActive(false);
 		Facebook.Unity.FB.AppLinkUrl = null;
 		base.Dispose();
+		Assert.Empty(exceptions);
 	}
 
 	/// <summary>The main scene for a signed-out user, with the login screens' prefabs.</summary>
@@ -344,6 +346,7 @@ public class AccountTests : JobTest
 			autoSnap.checkedSprite = On;
 			autoSnap.uncheckedSprite = Off;
 		});
+		Host.Prefab("Prefabs/TCPanel", root => root.AddComponent<TCViewController>().text = Child<Text>(root, "Text"));
 		var settings = SettingsScene();
 		Assert.Equal(Text("Version") + " 1.0.65prod", settings.mVersionLabel.text);
 		Assert.Equal(Text("AutoSnapDisabled"), settings.enableText.text);
@@ -361,6 +364,11 @@ public class AccountTests : JobTest
 		row.OnPointerClick(null);
 		Assert.Equal(0, PlayerPrefs.GetInt("is_save_image_to_gallery", 1));
 		Assert.Same(Off, settings.savePhotoToGalleryImage.sprite);
+		row.parentScrollRect = Child<ScrollRect>(settings.gameObject, "List");
+		row.parentScrollRect.velocity = new Vector2(0, 40);
+		row.OnPointerDown(null);
+		row.OnPointerClick(null);
+		Assert.Equal(0, PlayerPrefs.GetInt("is_save_image_to_gallery"));
 		settings.SavePhotoToGalleryButtonTapped();
 		Assert.Equal(1, PlayerPrefs.GetInt("is_save_image_to_gallery"));
 
@@ -373,7 +381,9 @@ public class AccountTests : JobTest
 		Until(() => Top() == "ProfilePanel(Clone)" && settings.enableText.text == Text("AutoSnapEnabled"));
 
 		settings.TermsAndConditionsButtonTapped();
-		Until(() => Top() == "TCPanel(Clone)");
+		Until(() => Top() == "TCPanel(Clone)" && !settings.gameObject.activeSelf);
+		Screen<TCViewController>().BackButtonTapped();
+		Until(() => Top() == "ProfilePanel(Clone)");
 	}
 
 	[Fact]
@@ -507,5 +517,144 @@ public class AccountTests : JobTest
 		unlock.serialField.text = "open-sesame";
 		unlock.Submit();
 		Until(() => Top() == "TabBar(Clone)");
+	}
+
+	static TableView DateTable(GameObject parent, string name)
+	{
+		var panel = Child<CanvasGroup>(parent, name).gameObject;
+		var scroll = Child<ScrollRect>(panel, "TableView");
+		((RectTransform)scroll.transform).sizeDelta = new Vector2(300, 2400);
+		scroll.content = (RectTransform)new GameObject("Content").transform;
+		scroll.content.SetParent(scroll.transform);
+		return scroll.gameObject.AddComponent<TableView>();
+	}
+
+	static Button DateButton(GameObject parent, string name, string placeholder)
+	{
+		var button = Child<Button>(parent, name);
+		button.gameObject.AddComponent<Image>();
+		Child<Image>(button.gameObject, "Arrow");
+		Child<Text>(button.gameObject, "Label").text = placeholder;
+		return button;
+	}
+
+	[Fact]
+	public void AgeGateLetsAdultsIntoARestrictedPop()
+	{
+		Host.Prefab("Cells/DropDownCell", root => root.AddComponent<DropDownCell>().text = Child<Text>(root, "Text"));
+		Host.Prefab("Prefabs/VerifyAgeViewController", root => {
+			var gate = root.AddComponent<VerifyAgeViewController>();
+			gate.tableViews = new[] { DateTable(root, "Table Date"), DateTable(root, "Table Month"), DateTable(root, "Table Year") };
+			gate.dateButtons = new[] { DateButton(root, "Day", "DD"), DateButton(root, "Month", "MM"), DateButton(root, "Year", "YY") };
+			gate.arrowSprites = new[] { Off, On };
+			gate.cellPrefab = Resources.Load<GameObject>("Cells/DropDownCell").GetComponent<DropDownCell>();
+		});
+		SignIn("ada");
+		main = MainScene();
+		Until(() => Top() == "TabBar(Clone)");
+		Utilities.GoToPopDetail(SimpleJSON.JSON.Parse("{\"pop_id\":\"p1\",\"pop_attributes\":[{\"name\":\"age_restricted\",\"value\":true}]}"));
+		Until(() => Top() == "VerifyAgeViewController(Clone)");
+		var gate = Screen<VerifyAgeViewController>();
+		Until(() => gate.tableViews.All(t => t.GetCellAtRow(0) != null));
+		gate.EnterButtonTapped();
+		Assert.Contains(Text("IncompleteAge"), Popups());
+
+		System.Action<int, int> pick = (table, row) => {
+			gate.DateButtonTapped(table);
+			Assert.Equal(1f, gate.tableViews[table].transform.parent.GetComponent<CanvasGroup>().alpha);
+			((DropDownCell)gate.tableViews[table].GetCellAtRow(row)).CellTapped();
+			Assert.Equal(0f, gate.tableViews[table].transform.parent.GetComponent<CanvasGroup>().alpha);
+		};
+		pick(0, 30);
+		pick(1, 1);
+		pick(2, 11);
+		gate.EnterButtonTapped();
+		Assert.Contains(Text("InvalidAge"), Popups());
+		gate.dateButtons[2].GetComponentInChildren<Text>().text = (System.DateTime.Now.Year - 17).ToString();
+		pick(0, 6);
+		gate.EnterButtonTapped();
+		Assert.Contains(Text("NotOldEnough"), Popups());
+		Assert.False(PlayerPrefs.HasKey("birthday_ada"));
+
+		pick(2, 11);
+		pick(1, 2);
+		gate.EnterButtonTapped();
+		Assert.Equal("07-03-1990", PlayerPrefs.GetString("birthday_ada"));
+		Until(() => Top() == "ConsumeMultimediaPopPanel(Clone)");
+	}
+
+	static RectTransform Marker(GameObject parent, string name, float x)
+	{
+		var marker = Child<Image>(parent, name).rectTransform;
+		marker.anchoredPosition = new Vector2(x, 0);
+		return marker;
+	}
+
+	[Fact]
+	public void TutorialPagesToTheEndAndIsNotShownAgain()
+	{
+		Host.Prefab("Prefabs/Tutorial Page", root => root.AddComponent<TutorialPage>().screenImage = Child<Image>(root, "Screen"));
+		Host.Prefab("Prefabs/Tutorial Panel V2", root => {
+			var panel = root.AddComponent<TutorialPanel>();
+			panel.skipOrStartButtonText = Child<Text>(root, "Skip");
+			panel.spriteArray = Enumerable.Range(0, 5).Select(i => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero)).ToArray();
+			panel.tutorialPagePrefab = Resources.Load<GameObject>("Prefabs/Tutorial Page");
+			panel.scrollRectTransform = Child<Image>(root, "Scroll").rectTransform;
+			panel.scrollRectTransform.sizeDelta = new Vector2(1080, 1920);
+			panel.horizontalLayoutGroupTransform = Child<CanvasGroup>(panel.scrollRectTransform.gameObject, "Pages").transform;
+			panel.scroller = panel.scrollRectTransform.gameObject.AddComponent<HorizontalScroll>();
+			panel.scroller.layoutGroup = (RectTransform)panel.horizontalLayoutGroupTransform;
+			panel.scroller.left = Marker(root, "Left", -100);
+			panel.scroller.center = Marker(root, "Center", 0);
+			panel.scroller.right = Marker(root, "Right", 100);
+			Child<Toggle>(Child<PageControl2>(root, "Page Control").gameObject, "Dot");
+			panel.doneButtonAnimator = Child<Animator>(root, "Done");
+		});
+		main = MainScene();
+		var tutorial = (GameObject)Object.Instantiate(Resources.Load("Prefabs/Tutorial Panel V2"));
+		tutorial.transform.SetParent(GameObject.Find("Canvas").transform);
+		Host.Frame();
+		var panel = tutorial.GetComponent<TutorialPanel>();
+		for (int i = 0; i < 5; i++) panel.scroller.bttn[i].anchoredPosition = new Vector2(i * 1080, 0);
+		var dots = tutorial.GetComponentInChildren<PageControl2>().GetComponentsInChildren<Toggle>();
+		Assert.Equal(5, dots.Length);
+		Assert.True(dots[0].isOn);
+
+		panel.scroller.StartDrag();
+		panel.scroller.layoutGroup.anchoredPosition = new Vector2(-4 * 1080, 0);
+		Host.Frame();
+		panel.scroller.EndDrag();
+		Assert.True(dots[4].isOn && !dots[0].isOn);
+		Assert.Equal("Start", panel.skipOrStartButtonText.text);
+		Assert.True(panel.doneButtonAnimator.GetBool("Show Bool"));
+
+		panel.QuitTutorial();
+		Host.Frame();
+		Assert.True(tutorial == null);
+		Assert.Equal(1, PlayerPrefs.GetInt("has_shown_tutorial"));
+	}
+
+	[Fact]
+	public void RemoteConfigShowsTheMessagesWhoseConditionsHold()
+	{
+		Server.AddFile("talmeren_config.json", System.Text.Encoding.UTF8.GetBytes(@"{""messages"":[
+			{""createddate"":1500000000000,""repeat_count"":1,""body"":[{""language"":""zh"",""text"":""請更新""},{""language"":""en"",""text"":""Please upgrade""}],
+			 ""negative_button"":[{""language"":""en"",""text"":""Later""}],""positive_button"":[{""language"":""en"",""text"":""Upgrade""}],""positive_action"":""market://details?id=app"",
+			 ""parameters"":[{""name"":""version"",""condition"":""<"",""value"":""1.1.0""},{""name"":""platform"",""condition"":""="",""value"":""android""}]},
+			{""createddate"":1500000000001,""body"":[{""language"":""en"",""text"":""Old news""}],""parameters"":[{""name"":""version"",""condition"":""<"",""value"":""1.0.9""}]}]}"));
+		main = MainScene();
+		new GameObject("Configuration").AddComponent<SPConfiguration>();
+		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
+		Until(() => Popups().Length > 0);
+		Host.Frames(5);
+		Assert.Equal(new[] { "Please upgrade" }, Popups());
+		Assert.Equal("2", PlayerPrefs.GetString("app-upgrade-message-1500000000000"));
+		TapPopupButton(1);
+		Assert.Contains("Application.OpenURL: market://details?id=app", Host.Logs);
+
+		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
+		Until(() => Host.Logs.Count(l => l == "Should show message") == 2);
+		Host.Frames(5);
+		Assert.Empty(Popups());
 	}
 }
