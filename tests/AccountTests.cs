@@ -11,18 +11,10 @@ public class AccountTests : JobTest
 {
 	Main main;
 
-	public AccountTests()
-	{
-		// Managers of earlier tests' scenes (killed by Host.Reset without OnDisable) would still answer the Facebook token.
-		typeof(LoginManager).GetField("onGetFBTokenEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-	}
-
-	/// <summary>Deactivates the scene (OnDisable) before it goes, so no manager or screen stays subscribed to the static events;
-	/// no script may have thrown on the way.</summary>
+	/// <summary>No script may have thrown on the way.</summary>
 	public override void Dispose()
 	{
 		var exceptions = Host.Exceptions.ToList();
-		foreach (var t in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null)) t.gameObject.SetActive(false);
 		Facebook.Unity.FB.AppLinkUrl = null;
 		base.Dispose();
 		Assert.Empty(exceptions);

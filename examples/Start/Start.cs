@@ -29,7 +29,9 @@ public static class Start
 			new GameObject("Facebook Manager").AddComponent<FacebookManager>();
 			new GameObject("Facebook Account Upgrade Manager").AddComponent<FacebookAccountUpgradeManager>();
 			new GameObject("IAP").AddComponent<AndroidInAppBillingManager>();
-			new GameObject("Configuration").AddComponent<Configuration>();
+			var configuration = new GameObject("Configuration");
+			configuration.AddComponent<SPConfiguration>();
+			configuration.AddComponent<SPConfigurationRequester>();
 		});
 	}
 
