@@ -194,7 +194,7 @@ public class ARManager : MonoBehaviour
                     string directoryName = Path.GetDirectoryName(entry.Name);
                     string fileName = Path.GetFileName(entry.Name);
                     if (directoryName.Length > 0) {
-                        Directory.CreateDirectory(directoryName);
+                        Directory.CreateDirectory(zipDirName + "/" + directoryName);
                     }
                     if (zipDirName.Length > 0) {
                         Directory.CreateDirectory(zipDirName);

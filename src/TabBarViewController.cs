@@ -254,7 +254,7 @@ public class TabBarViewController : ViewController
 			ScanModeDatasets data = allSets[index];    
 			string datasetName = data.dataset_name;
 
-			string path = PlayerPrefs.GetString("selfie_image_directory_path_key");
+			string path = PlayerPrefs.GetString("selfie_image_directory_path_key", "/StreamingAssets");
 
 			// deactivate
 			DataSet dataSet = Utilities.IsDataSetActivated(datasetName);
@@ -277,8 +277,9 @@ public class TabBarViewController : ViewController
             }
             else // activate
             {
-				// The path is the persistent data folder, then the stored selfie image directory,
-				// then the dataset name, with ".xml" added when the name lacks it.
+				// The path is the persistent data folder, then the stored selfie image directory (the
+				// bundled copy's folder while none is stored), then the dataset name, with ".xml"
+				// added when the name lacks it.
 				string url = Application.persistentDataPath + path + "/" + datasetName;
 				if (!url.EndsWith(".xml"))
 				{
@@ -1087,6 +1088,10 @@ public class TabBarViewController : ViewController
         {
             StartCoroutine(SelfieManager.GetImageMarkersJson());
         }
+		if (CornerManager != null)
+		{
+			StartCoroutine(CornerManager.GetImageMarkersJson());
+		}
     }
     
 	public void OnEnterCameraMode() {

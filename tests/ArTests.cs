@@ -1,0 +1,206 @@
+// Tests of the AR and scanning jobs (issue 10): marker and scan-mode data sets, corner markers, the
+// selfie camera, the AR pop viewer, image-target narration and animation, favourites, downloads.
+// The Vuforia stand-in plays the camera: SetStatus on a target's TrackableBehaviour.
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Text.Json.Nodes;
+using UnityEngine;
+using UnityEngine.UI;
+using Vuforia;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class ArTests : JobTest
+{
+	public override void Dispose()
+	{
+		File.AppendAllLines("/tmp/ar/last.log", Host.Logs.Concat(Host.Exceptions.Select(e => e.ToString())).Append("=================="));
+		base.Dispose();
+	}
+
+	/// <summary>The signed-in camera scene: the marker managers (each with its ARManager), Main, and
+	/// the tab bar Main pushes, with its camera tab "MainPanel".</summary>
+	TabBarViewController CameraScene()
+	{
+		PlayerPrefs.SetInt("has_shown_tutorial", 1);
+		Host.Prefab("Prefabs/TabBar", root => {
+			var tabBar = root.AddComponent<TabBarViewController>();
+			tabBar.flashButtonImageComponent = root.AddComponent<Image>();
+			var flash = Child<SPToggle>(root, "Flash");
+			flash.image = flash.gameObject.AddComponent<Image>();
+			tabBar.dataSetHorizontalLayoutGroupGameObject = Node(Node(root, "H"), "Sets");
+			tabBar.dataSetVerticalLayoutGroupGameObject = Node(Node(root, "V"), "Sets");
+			tabBar.dataSetActivationIndicatorSprites = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero), Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) };
+			tabBar.dataSetLayoutElementPrefab = new GameObject("DataSetLayoutElement");
+			var element = tabBar.dataSetLayoutElementPrefab.AddComponent<DataSetLayoutElement>();
+			element.dataSetImage = Child<Image>(element.gameObject, "Icon");
+			element.activationImage = Child<Image>(element.gameObject, "Activation");
+			var main = Child<MainViewController>(root, "MainPanel");
+			main.dataSetCountBadge = Child<Badge>(main.gameObject, "Sets Badge");
+			main.dataSetCountBadge.badge = Child<Text>(main.dataSetCountBadge.gameObject, "Text");
+			main.messageCountBadge = Child<Badge>(main.gameObject, "Messages Badge");
+			main.messageCountBadge.badge = Child<Text>(main.messageCountBadge.gameObject, "Text");
+			main.scanModeLoadingIndicator = Node(main.gameObject, "Loading");
+			main.controlsHiddenWhileTracking = new GameObject[0];
+		});
+		new GameObject("Device Change").AddComponent<DeviceChange>();
+		new GameObject("Corner Image Marker Manager").AddComponent<ARManager>().gameObject.AddComponent<CornerImageMarkerManager>();
+		new GameObject("Selfie Image Marker Manager").AddComponent<ARManager>().gameObject.AddComponent<SelfieImageMarkerManager>();
+		SignIn("ann");
+		MainScene();
+		Until(() => Object.FindObjectOfType<TabBarViewController>() != null);
+		return Object.FindObjectOfType<TabBarViewController>();
+	}
+
+	static byte[] Zip(params (string name, string text)[] entries)
+	{
+		var bytes = new MemoryStream();
+		using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create, true))
+			foreach (var (name, text) in entries)
+				using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+					writer.Write(text);
+		return bytes.ToArray();
+	}
+
+	static string DataSetXml(params string[] targets)
+	{
+		return "<?xml version=\"1.0\"?><QCARConfig><Tracking>" + string.Concat(targets.Select(t => "<ImageTarget name=\"" + t + "\" size=\"1 1\" />")) + "</Tracking></QCARConfig>";
+	}
+
+	static Sprite[] Sprites(int count)
+	{
+		return Enumerable.Range(0, count).Select(i => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero)).ToArray();
+	}
+
+	static byte[] Png(int width, int height)
+	{
+		return new Texture2D(width, height).EncodeToPNG();
+	}
+
+	/// <summary>The selfie camera as its prefab holds it: the dismiss spinner and the frame thumbnails.</summary>
+	static void SelfiePrefabs()
+	{
+		Host.Prefab("Prefabs/SelfieViewController", root => {
+			var selfie = root.AddComponent<SelfieViewController>();
+			selfie.navigationBarImage = Child<Image>(Node(root, "Navigation Bar"), "Image");
+			selfie.bikeImage = Child<Image>(root, "Bike");
+			selfie.backdropImage = Child<Image>(root, "Backdrop");
+			selfie.backdropImage.gameObject.AddComponent<CanvasGroup>();
+			selfie.verticalLayoutGroupGameObject = Node(Node(root, "Frames"), "Content");
+			selfie.selectionIndicationSpriteArray = Sprites(2);
+			selfie.spinnerPrefab = new GameObject("Dismiss Spinner");
+			selfie.spinnerPrefab.AddComponent<ScanModeDownloadIndicator>();
+			selfie.spinnerPrefab.AddComponent<Button>();
+			Child<Text>(selfie.spinnerPrefab, "Text");
+			selfie.layoutElementPrefab = new GameObject("Frame");
+			selfie.layoutElementPrefab.AddComponent<LayoutElement>();
+			var frame = selfie.layoutElementPrefab.AddComponent<SelfieFrameThumbnailLayoutElement>();
+			frame.image = selfie.layoutElementPrefab.AddComponent<Image>();
+			frame.selectionIndicationImage = Child<Image>(selfie.layoutElementPrefab, "Selection");
+			frame.webImage = selfie.layoutElementPrefab.AddComponent<WebImageBehaviour>();
+			frame.webImage.image = frame.image;
+		});
+		Host.Prefab("Prefabs/SaveImageSuccessPopup", root => {
+			var popup = root.AddComponent<SaveImageSuccessPopup>();
+			popup.titleText = Child<Text>(root, "Title");
+			popup.messageText = Child<Text>(root, "Message");
+			popup.facebookButton = Node(root, "Facebook");
+			popup.galleryButton = Node(root, "Gallery");
+		});
+	}
+
+	/// <summary>Waits until the target's handlers have started (registered), then shows it to the camera.</summary>
+	static TrackableBehaviour Show(string targetName)
+	{
+		TrackableBehaviour target = null;
+		Until(() => (target = TrackerManager.Instance.GetStateManager().GetTrackableBehaviours().FirstOrDefault(t => t.TrackableName == targetName)) != null);
+		Host.Frame();
+		target.SetStatus(TrackableBehaviour.Status.TRACKED);
+		return target;
+	}
+
+	static T Top<T>() where T : Component
+	{
+		var top = Object.FindObjectOfType<NavigationController>()?.topGameObject;
+		return top != null ? top.GetComponent<T>() : null;
+	}
+
+	static GameObject Node(GameObject parent, string name)
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent.transform);
+		return go;
+	}
+
+	[Fact]
+	public void MarkerDataSetIsDownloadedUnzippedAndActivated()
+	{
+		var zip = Server.AddFile("markers_v2.zip", Zip(("markers_v2/", ""), ("markers_v2/TalmeRen.xml", DataSetXml("page1a", "page1b")), ("markers_v2/TalmeRen.dat", "")));
+		Server.Add("archives", new JsonObject { ["lastmoddate"] = 1500000000000, ["file_url"] = (string)zip["file_url"] });
+		CameraScene();
+		Until(() => PlayerPrefs.HasKey("corner_image_marker_lastmoddate"));
+		Assert.Equal(1500000000000, Utilities.GetDouble("corner_image_marker_lastmoddate"));
+		Assert.Equal("/corner_image_markers/markers_v2", PlayerPrefs.GetString("corner_image_directory_path_key"));
+		Assert.NotNull(GameObject.Find("page1a_game_object").GetComponent<CornerTrackableEventHandler>());
+	}
+
+	[Fact]
+	public void ScannableDataSetsAreListedAndSwitchedOnTheTabBar()
+	{
+		var tabBar = CameraScene();
+		Until(() => Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery") != null && tabBar.dataSetHorizontalLayoutGroupGameObject.transform.childCount == 1);
+		Assert.NotNull(Utilities.IsDataSetActivated("TalmeRen-Roadshow-Peltatec"));
+		var element = tabBar.dataSetHorizontalLayoutGroupGameObject.GetComponentInChildren<DataSetLayoutElement>();
+		Assert.Equal("Toy Gallery", element.Dataset.name);
+		Assert.Same(tabBar.dataSetActivationIndicatorSprites[1], element.activationImage.sprite);
+		Assert.Equal("1", tabBar.GetComponentInChildren<MainViewController>().dataSetCountBadge.badge.text);
+
+		element.ButtonTapped();
+		Assert.Null(Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery"));
+		Assert.Same(tabBar.dataSetActivationIndicatorSprites[0], element.activationImage.sprite);
+		element.ButtonTapped();
+		Assert.NotNull(Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery"));
+		Assert.Same(tabBar.dataSetActivationIndicatorSprites[1], element.activationImage.sprite);
+	}
+
+	[Fact]
+	public void ScanModeTargetOpensTheSelfieCameraThatTakesAPhoto()
+	{
+		Server.AddFile("roadshow-frame-1.png", Png(4, 4));
+		Server.AddFile("roadshow-frame-2.png", Png(6, 6));
+		Server.AddFile("roadshow-frame-1-thumb.png", Png(2, 2));
+		Server.AddFile("roadshow-frame-2-thumb.png", Png(2, 2));
+		SelfiePrefabs();
+		var tabBar = CameraScene();
+		Until(() => Utilities.IsDataSetActivated("TalmeRen-Roadshow-Peltatec") != null);
+		Show("roadshow-poster");
+		SelfieViewController selfie = null;
+		Until(() => (selfie = Top<SelfieViewController>()) != null && !tabBar.gameObject.activeSelf);
+		Assert.Equal(1001, selfie.data.ImageId);
+		Host.ScreenSize(1920, 1080);
+		Until(() => selfie.verticalLayoutGroupGameObject.transform.childCount == 2 && selfie.backdropImage.sprite != null);
+		var frames = selfie.verticalLayoutGroupGameObject.GetComponentsInChildren<SelfieFrameThumbnailLayoutElement>();
+		Until(() => frames.All(f => f.image.sprite != null));
+
+		var other = frames.First(f => f.selectionIndicationImage.sprite == selfie.selectionIndicationSpriteArray[0]);
+		other.ButtonTapped();
+		Assert.Same(selfie.selectionIndicationSpriteArray[1], other.selectionIndicationImage.sprite);
+		Until(() => selfie.backdropImage.sprite != null && selfie.backdropImage.sprite.texture.width == 4 + 2 * other.Index);
+		selfie.CameraButtonTapped();
+		Until(() => Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
+		Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "DCIM/TalmeRen")));
+	}
+
+	[Fact]
+	public void Smoke()
+	{
+		var first = new System.Collections.Generic.List<string>();
+		System.AppDomain.CurrentDomain.FirstChanceException += (o, e) => { lock (first) first.Add(e.Exception.ToString()); };
+		var tabBar = CameraScene();
+		Host.RunUntil(() => false, 3);
+		File.WriteAllLines("/tmp/ar/log.txt", Host.Logs.Concat(Host.Exceptions.Select(e => e.ToString())).Concat(first));
+		Assert.Empty(Host.Exceptions);
+	}
+}
