@@ -22,6 +22,8 @@ public class CornerDetection {
 
         topLeftImageMarkerId = topLeft;
         bottomRightImageMarkerId = bottomRight;
+        AddImageId(topLeft);
+        AddImageId(bottomRight);
     }
 
     /// <summary>

@@ -129,15 +129,18 @@ namespace UnityEngine
 		public Texture mainTexture { get; set; }
 	}
 
-	/// <summary>A downloaded bundle: its assets are blank placeholders named as asked.</summary>
+	/// <summary>A downloaded bundle: its bytes are read as its asset names, one a line; its assets are blank
+	/// placeholders named as asked.</summary>
 	public class AssetBundle : Object
 	{
-		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory" } : null;
+		string[] m_names;
+		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory",
+			m_names = System.Text.Encoding.UTF8.GetString(binary).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) } : null;
 		public Object LoadAsset(string name, Type type) => Resources.Placeholder(type, Path.GetFileNameWithoutExtension(name));
 		public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
 		public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
-		public string[] GetAllAssetNames() => new[] { name };
+		public string[] GetAllAssetNames() => m_names;
 		public void Unload(bool unloadAllLoadedObjects) { }
 	}
 	public class AssetBundleRequest : AsyncOperation { public Object asset { get; internal set; } }
