@@ -2416,7 +2416,7 @@ public class AugmentedRealityPanel : PopDetailViewController
       this.favouriteListButton = GameObject.Instantiate(this.favouriteListButtonPrefab);
       ARPlaneOnTouch aRButtonOnTouch = this.favouriteListButton.AddComponent<ARPlaneOnTouch>();
       aRButtonOnTouch.arPanel = this;
-      aRPlaneOnTouch.ARButton = this.favouriteListButton;
+      this.currentPlane.GetComponent<ARPlaneOnTouch>().ARButton = this.favouriteListButton;
     }
     this.favouriteListButton.transform.SetParent(this.myTrackableBehaviour.gameObject.transform);
     this.favouriteListButton.transform.rotation = this.myTrackableBehaviour.gameObject.transform.rotation;

@@ -520,7 +520,7 @@ public class SelfieImageMarkerManager : ImageMarkerManager {
 		return false;
 	}
 
-	protected virtual void OnError(string error) {
+	protected override void OnError(string error) {
 		if (onScanModeDatasetsErrorDelegate != null) {
 			onScanModeDatasetsErrorDelegate (error);
 		}

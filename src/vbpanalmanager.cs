@@ -67,7 +67,7 @@ public class vbPanalManager : MonoBehaviour
 	// Use this for initialization
 	void Start () 
 	{
-		
+		LoadingTable();
 	}
 	
 	public void LoadingTable()

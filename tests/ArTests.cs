@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Vuforia;
 using Xunit;
+using Prinovio;
 using Object = UnityEngine.Object;
 
 public class ArTests : JobTest
@@ -26,6 +27,7 @@ public class ArTests : JobTest
 	/// <summary>The scene's objects are switched off, so their scripts leave the static tracking events.</summary>
 	public override void Dispose()
 	{
+		File.AppendAllLines("/tmp/ar/last.log", Host.Logs.Concat(Host.Exceptions.Select(e => e.ToString())).Append("=================="));
 		foreach (var go in Object.FindObjectsOfType<GameObject>())
 			go.SetActive(false);
 		base.Dispose();
@@ -68,14 +70,27 @@ public class ArTests : JobTest
 		return Object.FindObjectOfType<TabBarViewController>();
 	}
 
-	static byte[] Zip(params (string name, string text)[] entries)
+	/// <summary>A zip of text or byte[] entries.</summary>
+	static byte[] Zip(params (string name, object content)[] entries)
 	{
 		var bytes = new MemoryStream();
 		using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create, true))
-			foreach (var (name, text) in entries)
-				using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
-					writer.Write(text);
+			foreach (var (name, content) in entries)
+				using (var stream = zip.CreateEntry(name).Open())
+					stream.Write(content as byte[] ?? Encoding.UTF8.GetBytes((string)content));
 		return bytes.ToArray();
+	}
+
+	/// <summary>A mono 16-bit PCM WAV file of silence.</summary>
+	static byte[] Wav(float seconds, int frequency = 8000)
+	{
+		int size = (int)(seconds * frequency) * 2;
+		var wav = new MemoryStream();
+		var w = new BinaryWriter(wav);
+		w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + size); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+		w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(frequency); w.Write(frequency * 2); w.Write((short)2); w.Write((short)16);
+		w.Write(Encoding.ASCII.GetBytes("data")); w.Write(size); w.Write(new byte[size]);
+		return wav.ToArray();
 	}
 
 	static string DataSetXml(params string[] targets)
@@ -93,6 +108,19 @@ public class ArTests : JobTest
 		return new Texture2D(width, height).EncodeToPNG();
 	}
 
+	/// <summary>A frame thumbnail of the selfie camera and the AR model selector.</summary>
+	static GameObject FramePrefab()
+	{
+		var prefab = new GameObject("Frame");
+		prefab.AddComponent<LayoutElement>();
+		var frame = prefab.AddComponent<SelfieFrameThumbnailLayoutElement>();
+		frame.image = prefab.AddComponent<Image>();
+		frame.selectionIndicationImage = Child<Image>(prefab, "Selection");
+		frame.webImage = prefab.AddComponent<WebImageBehaviour>();
+		frame.webImage.image = frame.image;
+		return prefab;
+	}
+
 	/// <summary>The selfie camera as its prefab holds it: the dismiss spinner and the frame thumbnails.</summary>
 	static void SelfiePrefabs()
 	{
@@ -108,13 +136,7 @@ public class ArTests : JobTest
 			selfie.spinnerPrefab.AddComponent<ScanModeDownloadIndicator>();
 			selfie.spinnerPrefab.AddComponent<Button>();
 			Child<Text>(selfie.spinnerPrefab, "Text");
-			selfie.layoutElementPrefab = new GameObject("Frame");
-			selfie.layoutElementPrefab.AddComponent<LayoutElement>();
-			var frame = selfie.layoutElementPrefab.AddComponent<SelfieFrameThumbnailLayoutElement>();
-			frame.image = selfie.layoutElementPrefab.AddComponent<Image>();
-			frame.selectionIndicationImage = Child<Image>(selfie.layoutElementPrefab, "Selection");
-			frame.webImage = selfie.layoutElementPrefab.AddComponent<WebImageBehaviour>();
-			frame.webImage.image = frame.image;
+			selfie.layoutElementPrefab = FramePrefab();
 		});
 		Host.Prefab("Prefabs/SaveImageSuccessPopup", root => {
 			var popup = root.AddComponent<SaveImageSuccessPopup>();
@@ -125,12 +147,14 @@ public class ArTests : JobTest
 		});
 	}
 
-	/// <summary>The AR viewer as Prefabs/AugmentedRealityPanelNew holds it: it downloads its bundle itself.</summary>
+	/// <summary>The AR viewers as their prefabs hold them: the new one downloads its bundle itself, the
+	/// audio books' one is opened once the pop's screen has downloaded and unzipped it.</summary>
 	static void ArPanelPrefab()
 	{
-		Host.Prefab("Prefabs/AugmentedRealityPanelNew", root => {
+		foreach (string path in new[] { "Prefabs/AugmentedRealityPanelNew", "Prefabs/AugmentedRealityPanel" })
+			Host.Prefab(path, root => {
 			var panel = root.AddComponent<AugmentedRealityPanel>();
-			panel.downloadMode = 2;
+			panel.downloadMode = path.EndsWith("New") ? 2 : 0;
 			panel.isDownloaded = false;
 			panel.splashImage = Child<Image>(root, "Splash");
 			panel.authorText = Child<Text>(root, "Author");
@@ -143,6 +167,24 @@ public class ArTests : JobTest
 			var toggle = Child<SPToggle>(panel.flashButton, "Toggle");
 			toggle.image = toggle.gameObject.AddComponent<Image>();
 			panel.favouriteListPanel = Node(root, "Favourites");
+			panel.authorMessage = Node(root, "Author Message Bar");
+			panel.scanInnerPageImage = Child<Image>(root, "Scan Inner Page");
+			panel.innerPageMessage = Node(root, "Inner Page Message");
+			panel.innerPageAdditionalText = Child<Text>(panel.innerPageMessage, "Additional Text");
+			Child<TimerLayout>(panel.innerPageMessage, "Timer").gameObject.AddComponent<Text>();
+			panel.playButtonImage = Child<Image>(root, "Play Button");
+			panel.playSprite = Sprites(1)[0];
+			panel.stopSprite = Sprites(1)[0];
+			var list = Child<vbPanalManager>(panel.favouriteListPanel, "List");
+			list.gameObject.SetActive(false);
+			list.tableView = list.gameObject.AddComponent<TableView>();
+			list.GetComponent<ScrollRect>().content = (RectTransform)Node(list.gameObject, "Content").transform;
+			list.m_cellPrefab = new GameObject("Favourite").AddComponent<vbCell>();
+			list.m_cellPrefab.header = Child<Image>(list.m_cellPrefab.gameObject, "Header");
+			var selector = Child<VerticalSelector>(root, "Model Selector");
+			selector.verticalLayoutGroupGameObject = Node(Node(selector.gameObject, "Scroll"), "Content");
+			selector.layoutElementPrefab = FramePrefab();
+			selector.selectionIndicationSpriteArray = Sprites(2);
 		});
 		Host.Prefab("Prefabs/CouponPanel", root => {
 			var coupon = root.AddComponent<CouponViewController>();
@@ -153,9 +195,9 @@ public class ArTests : JobTest
 
 	/// <summary>An AR pop as the server gives it: its detail action's attributes and its bundle (a zip of the
 	/// data set and the asset bundle named after the pop).</summary>
-	SimpleJSON.JSONNode ArPop(string popType, string attributes, params (string name, string text)[] bundle)
+	JsonObject ArPop(string popType, string attributes, params (string name, object content)[] bundle)
 	{
-		var zip = Server.AddFile("robot-pack.zip", Zip(bundle));
+		var zip = Server.AddFile("bundle.zip", Zip(bundle));
 		var pop = new JsonObject {
 			["pop_id"] = "ar-pop-1", ["pop_type"] = popType, ["view_count"] = 3, ["like_count"] = 1,
 			["owner"] = new JsonObject { ["username"] = "bob", ["display_name"] = "Bob" },
@@ -163,12 +205,14 @@ public class ArTests : JobTest
 				new JsonObject { ["pop_action"] = new JsonObject { ["pop_action_type"] = Global.VOCAB_ID_POP_ACTION_DETAIL, ["json_attributes"] = attributes, ["pop_action_contents"] = new JsonArray() } },
 				new JsonObject { ["pop_action"] = new JsonObject { ["pop_action_type"] = Global.VOCAB_ID_POP_ACTION_AR_BUNDLE_UNITY5_3_5_IOS,
 					["pop_action_files"] = new JsonArray(new JsonObject { ["file"] = new JsonObject { ["file_url"] = (string)zip["file_url"] } }), ["pop_action_contents"] = new JsonArray() } }) };
-		return SimpleJSON.JSON.Parse(pop.ToJsonString());
+		return pop;
 	}
 
-	static AugmentedRealityPanel OpenArPop(SimpleJSON.JSONNode pop)
+	/// <summary>Opens the viewer as the pop's screen does; audio books have the original panel.</summary>
+	static AugmentedRealityPanel OpenArPop(JsonObject pop, string prefab = "Prefabs/AugmentedRealityPanelNew")
 	{
-		Object.FindObjectOfType<NavigationController>().PushGameObject("Prefabs/AugmentedRealityPanelNew", true, null, go => go.GetComponent<AugmentedRealityPanel>().popNode = pop);
+		var node = SimpleJSON.JSON.Parse(pop.ToJsonString());
+		Object.FindObjectOfType<NavigationController>().PushGameObject(prefab, true, null, go => go.GetComponent<AugmentedRealityPanel>().popNode = node);
 		return Top<AugmentedRealityPanel>();
 	}
 
@@ -198,6 +242,11 @@ public class ArTests : JobTest
 	{
 		var top = Object.FindObjectOfType<NavigationController>()?.topGameObject;
 		return top != null ? top.GetComponent<T>() : null;
+	}
+
+	static bool Shows(string text)
+	{
+		return Object.FindObjectsOfType<Text>().Any(t => t.text.Contains(text));
 	}
 
 	static GameObject Node(GameObject parent, string name)
@@ -253,29 +302,210 @@ public class ArTests : JobTest
 	public void ArPopShowsItsModelOnTheTargetTakesAPhotoAndProceedsToTheCoupon()
 	{
 		var coupon = Server.Add("pops", new JsonObject { ["pop_type"] = Global.VOCAB_ID_LUCKY_DRAW });
+		Host.Prefab("assets/robot", root => Child<Animator>(root, "Body"));
 		ArPanelPrefab();
 		SelfiePrefabs();
 		CameraScene();
 		Host.ScreenSize(108, 192);
-		var panel = OpenArPop(ArPop(Global.VOCAB_ID_AUGMENTED_REALITY, "{\"model_name\": \"robot\", \"scale_x\": 2, \"coupon_pop_id\": \"" + coupon["pop_id"] + "\"}",
-			("shop.xml", DataSetXml("robot-marker")), ("shop.dat", ""), ("ar-pop-1", "assets/robot.prefab")));
+		var panel = OpenArPop(ArPop(Global.VOCAB_ID_AUGMENTED_REALITY, "{\"coupon_pop_id\": \"" + coupon["pop_id"] + "\", \"items\": [" +
+			"{\"model_name\": \"robot\", \"logo\": \"robot-logo.png\", \"scale_x\": 2, \"scale_y\": 2, \"scale_z\": 2, \"col_size_x\": 2, \"col_size_y\": 2, \"col_size_z\": 2, " +
+			"\"animations\": [\"wave\"], \"triggers\": [{\"trigger_name\": \"on_click\", \"animation_name\": \"wave\"}]}, {\"model_name\": \"cat\", \"logo\": \"cat-logo.png\"}]}",
+			("shop.xml", DataSetXml("robot-marker")), ("shop.dat", ""), ("ar-pop-1", "assets/robot.prefab\nassets/cat.prefab\nassets/robot-logo.png\nassets/cat-logo.png")));
 		Assert.Equal("Bob", panel.authorText.text);
 		var target = Target("robot-marker");
+		target.transform.position = new Vector3(0f, 0f, 10f);
 		Transform model = null;
 		Until(() => (model = target.transform.Find("robot(Clone)")) != null && target.GetComponent<DefaultTrackableEventHandler>() != null);
 		Assert.Equal(2f, model.localScale.x);
-		Assert.True(File.Exists(Application.persistentDataPath + "/ar/robot-pack/ar-pop-1.xml"));
+		Assert.True(File.Exists(Application.persistentDataPath + "/ar/bundle/ar-pop-1.xml"));
 		Host.Frame();
-		target.SetStatus(TrackableBehaviour.Status.TRACKED);
-		Assert.True(model.GetComponent<BoxCollider>().enabled);
 		target.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
 		Assert.False(model.GetComponent<BoxCollider>().enabled);
 		target.SetStatus(TrackableBehaviour.Status.TRACKED);
+		Assert.True(model.GetComponent<BoxCollider>().enabled);
+		Host.Touches(new Touch { phase = TouchPhase.Began, position = new Vector2(54f, 96f) });
+		Host.Frame();
+		Assert.True(model.GetComponentInChildren<Animator>().GetBool("Touch Trigger"));
+
+		var logos = panel.GetComponentInChildren<VerticalSelector>().GetComponentsInChildren<SelfieFrameThumbnailLayoutElement>();
+		Assert.Equal(2, logos.Length);
+		logos[1].ButtonTapped();
+		Until(() => target.transform.Find("cat(Clone)") != null && model == null);
 
 		panel.TakePhotoButtonTapped();
 		Until(() => Top<CouponViewController>() != null && Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
 		Assert.Equal((string)coupon["pop_id"], Top<CouponViewController>().popNode["pop_id"].Value);
 		Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "DCIM/TalmeRen"), "*.jpg"));
+	}
+
+	[Fact]
+	public void AudioBookNarratesThePageItsTargetShows()
+	{
+		ArPanelPrefab();
+		CameraScene();
+		var bundle = new (string, object)[] { ("book.xml", DataSetXml("page1", "page2")), ("book.dat", ""), ("page1.mp3", Wav(1f)), ("page2.mp3", Wav(1f)) };
+		var pop = ArPop(Global.VOCAB_ID_AUDIO_BOOK, "{\"title\": \"Tales\"}", bundle);
+		Directory.CreateDirectory(Application.persistentDataPath + "/audio_books");
+		File.WriteAllBytes(Application.persistentDataPath + "/audio_books/bundle.zip", Zip(bundle));
+		ARManager.Instance.Unzip(Application.persistentDataPath + "/audio_books/bundle.zip");
+		((JsonArray)pop["pop_pop_actions"]).Add(new JsonObject { ["pop_action"] = new JsonObject { ["pop_action_type"] = Global.VOCAB_ID_POP_ACTION_AUDIO_BOOK_PAGE,
+			["json_attributes"] = "{\"page_number\": 1, \"additional_text\": \"Once upon a time\", \"image_id\": \"page1\"}", ["pop_action_contents"] = new JsonArray() } });
+		var panel = OpenArPop(pop, "Prefabs/AugmentedRealityPanel");
+		TrackableBehaviour page1 = Target("page1"), page2 = Target("page2");
+		Until(() => page2.GetComponent<ImageTargetPlayAudio>() != null);
+		Host.Frame();
+
+		page1.SetStatus(TrackableBehaviour.Status.TRACKED);
+		var narration = page1.GetComponent<ImageTargetPlayAudio>();
+		Until(() => narration.IsPlaying());
+		Assert.Equal(1f, page1.GetComponent<AudioSource>().clip.length);
+		Assert.Equal("Once upon a time", panel.innerPageAdditionalText.text);
+		Assert.Same(panel.stopSprite, panel.playButtonImage.sprite);
+		panel.PlayButtonTapped();
+		Assert.False(narration.IsPlaying());
+		panel.PlayButtonTapped();
+		Until(() => narration.IsPlaying());
+
+		page2.SetStatus(TrackableBehaviour.Status.TRACKED);
+		Assert.False(narration.IsPlaying());
+		Until(() => page2.GetComponent<ImageTargetPlayAudio>().IsPlaying());
+		Until(() => !page2.GetComponent<ImageTargetPlayAudio>().IsPlaying());
+	}
+
+	[Fact]
+	public void ArCollectionAddsFavouritesThatItsListShowsAndDeletes()
+	{
+		Host.Prefab("Prefabs/ARPlane", root => {
+			root.AddComponent<BoxCollider>().size = new Vector3(100f, 100f, 1f);
+			Child<MeshRenderer>(root, "Mesh");
+		});
+		Host.Prefab("Prefabs/AddToFavourListButton", root => {
+			root.AddComponent<BoxCollider>().size = new Vector3(20f, 20f, 1f);
+			root.AddComponent<MeshRenderer>();
+			Child<MeshRenderer>(root, "Text");
+		});
+		ArPanelPrefab();
+		CameraScene();
+		Host.ScreenSize(108, 192);
+		var pop = ArPop(Global.VOCAB_ID_AR_POP_COLLECTION, "{}", ("gallery.xml", DataSetXml("toy")), ("gallery.dat", ""), ("toy.png", Png(3, 3)), ("toy-bundle", "assets/toy.prefab"));
+		((JsonArray)pop["pop_pop_actions"][0]["pop_action"]["pop_action_contents"]).Add(new JsonObject { ["ar_file_content"] = new JsonObject {
+			["ar_file_content_id"] = "content-1", ["marker_name"] = "toy", ["file_name"] = "toy-bundle", ["file_type"] = "assetbundle", ["json_attributes"] = "{\"model_name\": \"toy\"}" } });
+		var panel = OpenArPop(pop);
+		var target = Target("toy");
+		target.transform.position = new Vector3(0f, 0f, 200f);
+		Until(() => target.GetComponentInChildren<DefaultTrackableEventHandler>() != null && panel.planeTexture2DList.Count == 1);
+		Host.Frame();
+		target.SetStatus(TrackableBehaviour.Status.TRACKED);
+		Assert.True(panel.favouriteListPanel.activeSelf);
+
+		Host.Touches(new Touch { phase = TouchPhase.Ended, position = new Vector2(54f, 96f) });
+		Until(() => Server.All("user_favoured_ar_file_contents").Count == 1 && GameObject.Find("ARButton") == null);
+		Assert.Equal("content-1", (string)Server.All("user_favoured_ar_file_contents")[0]["ar_file_content"]);
+		target.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
+		target.SetStatus(TrackableBehaviour.Status.TRACKED);
+		Assert.NotNull(GameObject.Find("ARButton"));
+
+		var list = panel.favouriteListPanel.GetComponentInChildren<vbPanalManager>(true);
+		list.gameObject.SetActive(true);
+		vbCell cell = null;
+		Until(() => (cell = list.GetComponentInChildren<vbCell>()) != null);
+		Assert.Equal(3, cell.header.sprite.texture.width);
+		cell.ButtonTapped();
+		Until(() => Server.All("user_favoured_ar_file_contents").Count == 0 && list.GetComponentInChildren<vbCell>() == null);
+
+		Host.Touches(new Touch { phase = TouchPhase.Ended, position = new Vector2(80f, 96f) });
+		Host.Frame();
+		Until(() => target.GetComponentInChildren<Transform>(true).Find("toy(Clone)").gameObject.activeSelf && GameObject.Find("ARPlane") == null);
+	}
+
+	[Fact]
+	public void ScanModeDataSetsFromTheServerFollowTheirRules()
+	{
+		string now = ((long)Utilities.Now()).ToString();
+		var sets = new JsonArray(
+			new JsonObject { ["dataset_name"] = "Open", ["name"] = "Open", ["auto_activate"] = true },
+			new JsonObject { ["dataset_name"] = "Expired", ["name"] = "Expired", ["auto_activate"] = true, ["end_date"] = 1000 },
+			new JsonObject { ["dataset_name"] = "Later", ["name"] = "Later", ["auto_activate"] = true, ["start_date"] = 4102444800000 },
+			new JsonObject { ["dataset_name"] = "Elsewhere", ["name"] = "Elsewhere", ["auto_activate"] = true, ["latitude"] = 22.3, ["longitude"] = 114.2, ["radius"] = 500 },
+			new JsonObject { ["dataset_name"] = "Staff", ["name"] = "Staff", ["auto_activate"] = true, ["permitted_users"] = new JsonArray("bob") },
+			new JsonObject { ["dataset_name"] = "OnRequest", ["name"] = "On request" });
+		var names = new[] { "Open", "Expired", "Later", "Elsewhere", "Staff", "OnRequest" };
+		var zip = Server.AddFile("sets_v3.zip", Zip(names.Select(n => (n + ".xml", (object)DataSetXml(n + "-target"))).Append(("datasets.json", sets.ToJsonString())).ToArray()));
+		Server.Add("scan_mode_datasets_android", new JsonObject { ["lastmoddate"] = 1600000000000, ["file_url"] = (string)zip["file_url"] });
+		var tabBar = CameraScene();
+		Until(() => Utilities.GetDouble("selfie_image_marker_lastmoddate") == 1600000000000 && Utilities.IsDataSetActivated("Open") != null);
+		Assert.Equal(new[] { "Open" }, names.Where(n => Utilities.IsDataSetActivated(n) != null));
+		Assert.Null(Utilities.IsDataSetActivated("TalmeRen-Roadshow-Peltatec"));
+		Until(() => tabBar.dataSetHorizontalLayoutGroupGameObject.transform.childCount == 2);
+		Assert.Equal(new[] { "Open", "OnRequest" }, tabBar.dataSetHorizontalLayoutGroupGameObject.GetComponentsInChildren<DataSetLayoutElement>().Select(e => e.Dataset.dataset_name));
+		Assert.True(Shows("Open" + LanguageManager.Instance.Get("ScannableEnabled")));
+	}
+
+	[Fact]
+	public void ScanModeDownloadErrorsReachTheTabBar()
+	{
+		Server.Add("scan_mode_datasets_android", new JsonObject { ["lastmoddate"] = 1600000000000, ["file_url"] = Server.Url + "/files/none/sets.zip" });
+		CameraScene();
+		Until(() => Shows(LanguageManager.Instance.Get("FailDownloadScanModeFileMessage")));
+		Assert.False(PlayerPrefs.HasKey("selfie_image_marker_lastmoddate"));
+	}
+
+	[Fact]
+	public void ScanModeEffectPlaysBeforeTheSelfieCameraThatDismissesItselfAndIsKeptForTheNextTime()
+	{
+		var effect = Server.AddFile("sparkle.bundle", Encoding.UTF8.GetBytes("assets/sparkle.prefab"));
+		string entries = new JsonArray(new JsonObject { ["target_name"] = "fx-target", ["image_id"] = 7, ["should_show_selfie_camera"] = true, ["dismiss_after_seconds"] = 2,
+			["effect_path"] = (string)effect["file_url"], ["effect_duration"] = 1, ["effect_pos"] = new JsonArray(0, 1, 0) }).ToJsonString();
+		var zip = Server.AddFile("fx.zip", Zip(("datasets.json", "[{\"dataset_name\": \"Fx\", \"is_system\": true}]"), ("Fx.xml", DataSetXml("fx-target")), ("Fx.json", entries)));
+		Server.Add("scan_mode_datasets_android", new JsonObject { ["lastmoddate"] = 1600000000000, ["file_url"] = (string)zip["file_url"] });
+		SelfiePrefabs();
+		var tabBar = CameraScene();
+		Until(() => Utilities.IsDataSetActivated("Fx") != null);
+		var target = Show("fx-target");
+		Transform sparkle = null;
+		Until(() => (sparkle = target.transform.Find("sparkle(Clone)")) != null);
+		Assert.Equal(new Vector3(0f, 1f, 0f), sparkle.localPosition);
+		Assert.Null(Top<SelfieViewController>());
+		Until(() => Top<SelfieViewController>() != null && sparkle == null && !tabBar.gameObject.activeSelf);
+		Assert.Equal(7, Top<SelfieViewController>().data.ImageId);
+
+		Until(() => tabBar.gameObject.activeSelf && Top<TabBarViewController>() != null);
+		Server.Stop();
+		target.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
+		target.SetStatus(TrackableBehaviour.Status.TRACKED);
+		Until(() => target.transform.Find("sparkle(Clone)") != null);
+	}
+
+	[Fact]
+	public void DownloadsAreQueuedAndKeptInTheirCaches()
+	{
+		string a = (string)Server.AddFile("a.png", Png(5, 5))["file_url"], b = (string)Server.AddFile("b.png", Png(7, 7))["file_url"];
+		string note = (string)Server.AddFile("note.wav", Wav(0.5f))["file_url"];
+		MainScene();
+		var manager = new GameObject("Download Manager").AddComponent<DownloadManager>();
+		var images = Enumerable.Range(0, 3).Select(i => Child<RawImage>(manager.gameObject, "Image " + i)).ToArray();
+		var cell = new GameObject("Cell").AddComponent<ImageCell>();
+		cell.aspectImage = Child<RawImage>(cell.gameObject, "Image");
+		cell.aspectImage.gameObject.AddComponent<CanvasRenderer>();
+		var fetcher = new GameObject("Audio").AddComponent<AudioClipFetcher>();
+		AudioClip clip = null;
+		Host.Frame();
+
+		ListViewDownloader.DownloadImageByPathStatic(images[0], a, 0, "/thumbs/", null, manager);
+		ListViewDownloader.DownloadImageByPathStatic(images[1], b, 1, "/thumbs/", null, manager);
+		cell.StartCoroutine(cell.SetImage(b, "/cells/"));
+		fetcher.StartCoroutine(fetcher.FetchAudio(note, c => clip = c));
+		Until(() => images[0].texture != null && images[1].texture != null && cell.aspectImage.texture != null && clip != null);
+		Assert.Equal(new[] { 5, 7 }, images.Take(2).Select(i => i.texture.width));
+		Assert.Equal(0.5f, clip.length);
+		Assert.True(File.Exists(Application.persistentDataPath + "/audio/note.wav"));
+
+		Server.Stop();
+		ListViewDownloader.DownloadImageByPathStatic(images[2], a, 2, "/thumbs/", null, manager);
+		cell.StartCoroutine(cell.SetImage(b, "/cells/"));
+		Until(() => images[2].texture != null && cell.aspectImage.texture != null);
+		Assert.Equal(5, images[2].texture.width);
+		Assert.Equal(7, cell.aspectImage.texture.width);
 	}
 
 	[Fact]

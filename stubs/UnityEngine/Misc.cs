@@ -167,8 +167,29 @@ namespace UnityEngine
 	}
 	public static class Physics
 	{
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = default; return false; }
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+		public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray, out hitInfo, Mathf.Infinity);
+		/// <summary>The nearest enabled BoxCollider of an active object on the ray (boxes only).</summary>
+		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+		{
+			hitInfo = default; bool found = false;
+			foreach (var box in Object.FindObjectsOfType<BoxCollider>())
+			{
+				if (!box.enabled) continue;
+				Vector3 o = box.transform.InverseTransformPoint(ray.origin) - box.center, d = box.transform.InverseTransformPoint(ray.origin + ray.direction) - box.center - o;
+				float near = 0f, far = maxDistance;
+				for (int i = 0; i < 3 && near <= far; i++)
+				{
+					float half = box.size[i] / 2f;
+					if (Mathf.Abs(d[i]) < 1e-6f) { if (Mathf.Abs(o[i]) > half) far = -1f; continue; }
+					float a = (-half - o[i]) / d[i], b = (half - o[i]) / d[i];
+					near = Mathf.Max(near, Mathf.Min(a, b)); far = Mathf.Min(far, Mathf.Max(a, b));
+				}
+				if (!(near <= far)) continue;
+				maxDistance = near; found = true;
+				hitInfo = new RaycastHit { point = ray.origin + ray.direction * near, transform = box.transform };
+			}
+			return found;
+		}
 	}
 
 	public class ParticleSystem : Component

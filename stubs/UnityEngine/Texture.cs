@@ -129,14 +129,16 @@ namespace UnityEngine
 		public Texture mainTexture { get; set; }
 	}
 
-	/// <summary>A downloaded bundle: its bytes are read as its asset names, one a line; its assets are blank
-	/// placeholders named as asked.</summary>
+	/// <summary>A downloaded bundle: its bytes are read as its asset names, one a line; its assets load as
+	/// Resources do (a registered prefab under the name without extension, else a blank placeholder; a
+	/// texture for an image name).</summary>
 	public class AssetBundle : Object
 	{
 		string[] m_names;
 		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory",
 			m_names = System.Text.Encoding.UTF8.GetString(binary).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) } : null;
-		public Object LoadAsset(string name, Type type) => Resources.Placeholder(type, Path.GetFileNameWithoutExtension(name));
+		public Object LoadAsset(string name, Type type) => Resources.Load(Path.ChangeExtension(name, null),
+			type == typeof(Object) && new[] { ".png", ".jpg" }.Contains(Path.GetExtension(name).ToLowerInvariant()) ? typeof(Texture2D) : type);
 		public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
 		public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
