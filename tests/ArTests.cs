@@ -27,7 +27,6 @@ public class ArTests : JobTest
 	/// <summary>The scene's objects are switched off, so their scripts leave the static tracking events.</summary>
 	public override void Dispose()
 	{
-		File.AppendAllLines("/tmp/ar/last.log", Host.Logs.Concat(Host.Exceptions.Select(e => e.ToString())).Append("=================="));
 		foreach (var go in Object.FindObjectsOfType<GameObject>())
 			go.SetActive(false);
 		base.Dispose();
@@ -45,7 +44,7 @@ public class ArTests : JobTest
 			flash.image = flash.gameObject.AddComponent<Image>();
 			tabBar.dataSetHorizontalLayoutGroupGameObject = Node(Node(root, "H"), "Sets");
 			tabBar.dataSetVerticalLayoutGroupGameObject = Node(Node(root, "V"), "Sets");
-			tabBar.dataSetActivationIndicatorSprites = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero), Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) };
+			tabBar.dataSetActivationIndicatorSprites = Sprites(2);
 			tabBar.dataSetLayoutElementPrefab = new GameObject("DataSetLayoutElement");
 			var element = tabBar.dataSetLayoutElementPrefab.AddComponent<DataSetLayoutElement>();
 			element.dataSetImage = Child<Image>(element.gameObject, "Icon");
@@ -153,39 +152,39 @@ public class ArTests : JobTest
 	{
 		foreach (string path in new[] { "Prefabs/AugmentedRealityPanelNew", "Prefabs/AugmentedRealityPanel" })
 			Host.Prefab(path, root => {
-			var panel = root.AddComponent<AugmentedRealityPanel>();
-			panel.downloadMode = path.EndsWith("New") ? 2 : 0;
-			panel.isDownloaded = false;
-			panel.splashImage = Child<Image>(root, "Splash");
-			panel.authorText = Child<Text>(root, "Author");
-			panel.authorMessageText = Child<Text>(root, "Author Message");
-			panel.viewsValueText = Child<Text>(root, "Views");
-			panel.likesValueText = Child<Text>(root, "Likes");
-			panel.switchCameraButton = Node(root, "Switch Camera");
-			panel.takePhotoButton = Node(root, "Take Photo");
-			panel.flashButton = Node(root, "Flash");
-			var toggle = Child<SPToggle>(panel.flashButton, "Toggle");
-			toggle.image = toggle.gameObject.AddComponent<Image>();
-			panel.favouriteListPanel = Node(root, "Favourites");
-			panel.authorMessage = Node(root, "Author Message Bar");
-			panel.scanInnerPageImage = Child<Image>(root, "Scan Inner Page");
-			panel.innerPageMessage = Node(root, "Inner Page Message");
-			panel.innerPageAdditionalText = Child<Text>(panel.innerPageMessage, "Additional Text");
-			Child<TimerLayout>(panel.innerPageMessage, "Timer").gameObject.AddComponent<Text>();
-			panel.playButtonImage = Child<Image>(root, "Play Button");
-			panel.playSprite = Sprites(1)[0];
-			panel.stopSprite = Sprites(1)[0];
-			var list = Child<vbPanalManager>(panel.favouriteListPanel, "List");
-			list.gameObject.SetActive(false);
-			list.tableView = list.gameObject.AddComponent<TableView>();
-			list.GetComponent<ScrollRect>().content = (RectTransform)Node(list.gameObject, "Content").transform;
-			list.m_cellPrefab = new GameObject("Favourite").AddComponent<vbCell>();
-			list.m_cellPrefab.header = Child<Image>(list.m_cellPrefab.gameObject, "Header");
-			var selector = Child<VerticalSelector>(root, "Model Selector");
-			selector.verticalLayoutGroupGameObject = Node(Node(selector.gameObject, "Scroll"), "Content");
-			selector.layoutElementPrefab = FramePrefab();
-			selector.selectionIndicationSpriteArray = Sprites(2);
-		});
+				var panel = root.AddComponent<AugmentedRealityPanel>();
+				panel.downloadMode = path.EndsWith("New") ? 2 : 0;
+				panel.isDownloaded = false;
+				panel.splashImage = Child<Image>(root, "Splash");
+				panel.authorText = Child<Text>(root, "Author");
+				panel.authorMessageText = Child<Text>(root, "Author Message");
+				panel.viewsValueText = Child<Text>(root, "Views");
+				panel.likesValueText = Child<Text>(root, "Likes");
+				panel.switchCameraButton = Node(root, "Switch Camera");
+				panel.takePhotoButton = Node(root, "Take Photo");
+				panel.flashButton = Node(root, "Flash");
+				var toggle = Child<SPToggle>(panel.flashButton, "Toggle");
+				toggle.image = toggle.gameObject.AddComponent<Image>();
+				panel.favouriteListPanel = Node(root, "Favourites");
+				panel.authorMessage = Node(root, "Author Message Bar");
+				panel.scanInnerPageImage = Child<Image>(root, "Scan Inner Page");
+				panel.innerPageMessage = Node(root, "Inner Page Message");
+				panel.innerPageAdditionalText = Child<Text>(panel.innerPageMessage, "Additional Text");
+				Child<TimerLayout>(panel.innerPageMessage, "Timer").gameObject.AddComponent<Text>();
+				panel.playButtonImage = Child<Image>(root, "Play Button");
+				panel.playSprite = Sprites(1)[0];
+				panel.stopSprite = Sprites(1)[0];
+				var list = Child<vbPanalManager>(panel.favouriteListPanel, "List");
+				list.gameObject.SetActive(false);
+				list.tableView = list.gameObject.AddComponent<TableView>();
+				list.GetComponent<ScrollRect>().content = (RectTransform)Node(list.gameObject, "Content").transform;
+				list.m_cellPrefab = new GameObject("Favourite").AddComponent<vbCell>();
+				list.m_cellPrefab.header = Child<Image>(list.m_cellPrefab.gameObject, "Header");
+				var selector = Child<VerticalSelector>(root, "Model Selector");
+				selector.verticalLayoutGroupGameObject = Node(Node(selector.gameObject, "Scroll"), "Content");
+				selector.layoutElementPrefab = FramePrefab();
+				selector.selectionIndicationSpriteArray = Sprites(2);
+			});
 		Host.Prefab("Prefabs/CouponPanel", root => {
 			var coupon = root.AddComponent<CouponViewController>();
 			coupon.storeCodeInputField = Child<InputField>(root, "Store Code");
@@ -268,6 +267,25 @@ public class ArTests : JobTest
 	}
 
 	[Fact]
+	public void ScannableDataSetsAreListedAndSwitchedOnTheTabBar()
+	{
+		var tabBar = CameraScene();
+		Until(() => Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery") != null && tabBar.dataSetHorizontalLayoutGroupGameObject.transform.childCount == 1);
+		Assert.NotNull(Utilities.IsDataSetActivated("TalmeRen-Roadshow-Peltatec"));
+		var element = tabBar.dataSetHorizontalLayoutGroupGameObject.GetComponentInChildren<DataSetLayoutElement>();
+		Assert.Equal("Toy Gallery", element.Dataset.name);
+		Assert.Same(tabBar.dataSetActivationIndicatorSprites[1], element.activationImage.sprite);
+		Assert.Equal("1", tabBar.GetComponentInChildren<MainViewController>().dataSetCountBadge.badge.text);
+
+		element.ButtonTapped();
+		Assert.Null(Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery"));
+		Assert.Same(tabBar.dataSetActivationIndicatorSprites[0], element.activationImage.sprite);
+		element.ButtonTapped();
+		Assert.NotNull(Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery"));
+		Assert.Same(tabBar.dataSetActivationIndicatorSprites[1], element.activationImage.sprite);
+	}
+
+	[Fact]
 	public void CornerMarkersHoldTheFinderAndSearchAfterTwoSteadySeconds()
 	{
 		CornerMarkersOnServer();
@@ -296,6 +314,33 @@ public class ArTests : JobTest
 		Host.Frames(10);
 		Assert.True(Object.FindObjectOfType<Main>().IsSearchButtonClick());
 		Assert.True(Object.FindObjectOfType<CornerImageMarkerManager>().isAutoSnapAndCrop);
+	}
+
+	[Fact]
+	public void ScanModeTargetOpensTheSelfieCameraThatTakesAPhoto()
+	{
+		Server.AddFile("roadshow-frame-1.png", Png(4, 4));
+		Server.AddFile("roadshow-frame-2.png", Png(6, 6));
+		Server.AddFile("roadshow-frame-1-thumb.png", Png(2, 2));
+		Server.AddFile("roadshow-frame-2-thumb.png", Png(2, 2));
+		SelfiePrefabs();
+		var tabBar = CameraScene();
+		Show("roadshow-poster");
+		SelfieViewController selfie = null;
+		Until(() => (selfie = Top<SelfieViewController>()) != null && !tabBar.gameObject.activeSelf);
+		Assert.Equal(1001, selfie.data.ImageId);
+		Host.ScreenSize(192, 108);
+		Until(() => selfie.verticalLayoutGroupGameObject.transform.childCount == 2 && selfie.backdropImage.sprite != null);
+		var frames = selfie.verticalLayoutGroupGameObject.GetComponentsInChildren<SelfieFrameThumbnailLayoutElement>();
+		Until(() => frames.All(f => f.image.sprite != null));
+
+		var other = frames.First(f => f.selectionIndicationImage.sprite == selfie.selectionIndicationSpriteArray[0]);
+		other.ButtonTapped();
+		Assert.Same(selfie.selectionIndicationSpriteArray[1], other.selectionIndicationImage.sprite);
+		Until(() => selfie.backdropImage.sprite != null && selfie.backdropImage.sprite.texture.width == 4 + 2 * other.Index);
+		selfie.CameraButtonTapped();
+		Until(() => Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
+		Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "DCIM/TalmeRen")));
 	}
 
 	[Fact]
@@ -419,9 +464,40 @@ public class ArTests : JobTest
 	}
 
 	[Fact]
+	public void DownloadsAreQueuedAndKeptInTheirCaches()
+	{
+		string a = (string)Server.AddFile("a.png", Png(5, 5))["file_url"], b = (string)Server.AddFile("b.png", Png(7, 7))["file_url"];
+		string note = (string)Server.AddFile("note.wav", Wav(0.5f))["file_url"];
+		MainScene();
+		var manager = new GameObject("Download Manager").AddComponent<DownloadManager>();
+		var images = Enumerable.Range(0, 3).Select(i => Child<RawImage>(manager.gameObject, "Image " + i)).ToArray();
+		var cell = new GameObject("Cell").AddComponent<ImageCell>();
+		cell.aspectImage = Child<RawImage>(cell.gameObject, "Image");
+		cell.aspectImage.gameObject.AddComponent<CanvasRenderer>();
+		var fetcher = new GameObject("Audio").AddComponent<AudioClipFetcher>();
+		AudioClip clip = null;
+		Host.Frame();
+
+		ListViewDownloader.DownloadImageByPathStatic(images[0], a, 0, "/thumbs/", null, manager);
+		ListViewDownloader.DownloadImageByPathStatic(images[1], b, 1, "/thumbs/", null, manager);
+		cell.StartCoroutine(cell.SetImage(b, "/cells/"));
+		fetcher.StartCoroutine(fetcher.FetchAudio(note, c => clip = c));
+		Until(() => images[0].texture != null && images[1].texture != null && cell.aspectImage.texture != null && clip != null);
+		Assert.Equal(new[] { 5, 7 }, images.Take(2).Select(i => i.texture.width));
+		Assert.Equal(0.5f, clip.length);
+		Assert.True(File.Exists(Application.persistentDataPath + "/audio/note.wav"));
+
+		Server.Stop();
+		ListViewDownloader.DownloadImageByPathStatic(images[2], a, 2, "/thumbs/", null, manager);
+		cell.StartCoroutine(cell.SetImage(b, "/cells/"));
+		Until(() => images[2].texture != null && cell.aspectImage.texture != null);
+		Assert.Equal(5, images[2].texture.width);
+		Assert.Equal(7, cell.aspectImage.texture.width);
+	}
+
+	[Fact]
 	public void ScanModeDataSetsFromTheServerFollowTheirRules()
 	{
-		string now = ((long)Utilities.Now()).ToString();
 		var sets = new JsonArray(
 			new JsonObject { ["dataset_name"] = "Open", ["name"] = "Open", ["auto_activate"] = true },
 			new JsonObject { ["dataset_name"] = "Expired", ["name"] = "Expired", ["auto_activate"] = true, ["end_date"] = 1000 },
@@ -474,83 +550,5 @@ public class ArTests : JobTest
 		target.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
 		target.SetStatus(TrackableBehaviour.Status.TRACKED);
 		Until(() => target.transform.Find("sparkle(Clone)") != null);
-	}
-
-	[Fact]
-	public void DownloadsAreQueuedAndKeptInTheirCaches()
-	{
-		string a = (string)Server.AddFile("a.png", Png(5, 5))["file_url"], b = (string)Server.AddFile("b.png", Png(7, 7))["file_url"];
-		string note = (string)Server.AddFile("note.wav", Wav(0.5f))["file_url"];
-		MainScene();
-		var manager = new GameObject("Download Manager").AddComponent<DownloadManager>();
-		var images = Enumerable.Range(0, 3).Select(i => Child<RawImage>(manager.gameObject, "Image " + i)).ToArray();
-		var cell = new GameObject("Cell").AddComponent<ImageCell>();
-		cell.aspectImage = Child<RawImage>(cell.gameObject, "Image");
-		cell.aspectImage.gameObject.AddComponent<CanvasRenderer>();
-		var fetcher = new GameObject("Audio").AddComponent<AudioClipFetcher>();
-		AudioClip clip = null;
-		Host.Frame();
-
-		ListViewDownloader.DownloadImageByPathStatic(images[0], a, 0, "/thumbs/", null, manager);
-		ListViewDownloader.DownloadImageByPathStatic(images[1], b, 1, "/thumbs/", null, manager);
-		cell.StartCoroutine(cell.SetImage(b, "/cells/"));
-		fetcher.StartCoroutine(fetcher.FetchAudio(note, c => clip = c));
-		Until(() => images[0].texture != null && images[1].texture != null && cell.aspectImage.texture != null && clip != null);
-		Assert.Equal(new[] { 5, 7 }, images.Take(2).Select(i => i.texture.width));
-		Assert.Equal(0.5f, clip.length);
-		Assert.True(File.Exists(Application.persistentDataPath + "/audio/note.wav"));
-
-		Server.Stop();
-		ListViewDownloader.DownloadImageByPathStatic(images[2], a, 2, "/thumbs/", null, manager);
-		cell.StartCoroutine(cell.SetImage(b, "/cells/"));
-		Until(() => images[2].texture != null && cell.aspectImage.texture != null);
-		Assert.Equal(5, images[2].texture.width);
-		Assert.Equal(7, cell.aspectImage.texture.width);
-	}
-
-	[Fact]
-	public void ScannableDataSetsAreListedAndSwitchedOnTheTabBar()
-	{
-		var tabBar = CameraScene();
-		Until(() => Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery") != null && tabBar.dataSetHorizontalLayoutGroupGameObject.transform.childCount == 1);
-		Assert.NotNull(Utilities.IsDataSetActivated("TalmeRen-Roadshow-Peltatec"));
-		var element = tabBar.dataSetHorizontalLayoutGroupGameObject.GetComponentInChildren<DataSetLayoutElement>();
-		Assert.Equal("Toy Gallery", element.Dataset.name);
-		Assert.Same(tabBar.dataSetActivationIndicatorSprites[1], element.activationImage.sprite);
-		Assert.Equal("1", tabBar.GetComponentInChildren<MainViewController>().dataSetCountBadge.badge.text);
-
-		element.ButtonTapped();
-		Assert.Null(Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery"));
-		Assert.Same(tabBar.dataSetActivationIndicatorSprites[0], element.activationImage.sprite);
-		element.ButtonTapped();
-		Assert.NotNull(Utilities.IsDataSetActivated("TalmeRen-Toy-Gallery"));
-		Assert.Same(tabBar.dataSetActivationIndicatorSprites[1], element.activationImage.sprite);
-	}
-
-	[Fact]
-	public void ScanModeTargetOpensTheSelfieCameraThatTakesAPhoto()
-	{
-		Server.AddFile("roadshow-frame-1.png", Png(4, 4));
-		Server.AddFile("roadshow-frame-2.png", Png(6, 6));
-		Server.AddFile("roadshow-frame-1-thumb.png", Png(2, 2));
-		Server.AddFile("roadshow-frame-2-thumb.png", Png(2, 2));
-		SelfiePrefabs();
-		var tabBar = CameraScene();
-		Show("roadshow-poster");
-		SelfieViewController selfie = null;
-		Until(() => (selfie = Top<SelfieViewController>()) != null && !tabBar.gameObject.activeSelf);
-		Assert.Equal(1001, selfie.data.ImageId);
-		Host.ScreenSize(192, 108);
-		Until(() => selfie.verticalLayoutGroupGameObject.transform.childCount == 2 && selfie.backdropImage.sprite != null);
-		var frames = selfie.verticalLayoutGroupGameObject.GetComponentsInChildren<SelfieFrameThumbnailLayoutElement>();
-		Until(() => frames.All(f => f.image.sprite != null));
-
-		var other = frames.First(f => f.selectionIndicationImage.sprite == selfie.selectionIndicationSpriteArray[0]);
-		other.ButtonTapped();
-		Assert.Same(selfie.selectionIndicationSpriteArray[1], other.selectionIndicationImage.sprite);
-		Until(() => selfie.backdropImage.sprite != null && selfie.backdropImage.sprite.texture.width == 4 + 2 * other.Index);
-		selfie.CameraButtonTapped();
-		Until(() => Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
-		Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "DCIM/TalmeRen")));
 	}
 }
