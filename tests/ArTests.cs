@@ -347,7 +347,7 @@ public class ArTests : JobTest
 	public void ArPopShowsItsModelOnTheTargetTakesAPhotoAndProceedsToTheCoupon()
 	{
 		var coupon = Server.Add("pops", new JsonObject { ["pop_type"] = Global.VOCAB_ID_LUCKY_DRAW });
-		Host.Prefab("assets/robot", root => Child<Animator>(root, "Body"));
+		Host.Prefab("robot", root => Child<Animator>(root, "Body"));
 		ArPanelPrefab();
 		SelfiePrefabs();
 		CameraScene();
@@ -355,7 +355,7 @@ public class ArTests : JobTest
 		var panel = OpenArPop(ArPop(Global.VOCAB_ID_AUGMENTED_REALITY, "{\"coupon_pop_id\": \"" + coupon["pop_id"] + "\", \"items\": [" +
 			"{\"model_name\": \"robot\", \"logo\": \"robot-logo.png\", \"scale_x\": 2, \"scale_y\": 2, \"scale_z\": 2, \"col_size_x\": 2, \"col_size_y\": 2, \"col_size_z\": 2, " +
 			"\"animations\": [\"wave\"], \"triggers\": [{\"trigger_name\": \"on_click\", \"animation_name\": \"wave\"}]}, {\"model_name\": \"cat\", \"logo\": \"cat-logo.png\"}]}",
-			("shop.xml", DataSetXml("robot-marker")), ("shop.dat", ""), ("ar-pop-1", "assets/robot.prefab\nassets/cat.prefab\nassets/robot-logo.png\nassets/cat-logo.png")));
+			("shop.xml", DataSetXml("robot-marker")), ("shop.dat", ""), ("ar-pop-1", "robot\ncat\nrobot-logo.png\ncat-logo.png")));
 		Assert.Equal("Bob", panel.authorText.text);
 		var target = Target("robot-marker");
 		target.transform.position = new Vector3(0f, 0f, 10f);

@@ -129,16 +129,16 @@ namespace UnityEngine
 		public Texture mainTexture { get; set; }
 	}
 
-	/// <summary>A downloaded bundle: its bytes are read as its asset names, one a line; its assets load as
-	/// Resources do (a registered prefab under the name without extension, else a blank placeholder; a
-	/// texture for an image name).</summary>
+	/// <summary>A downloaded bundle: bytes that are text name its assets, one a line; other bytes make one
+	/// asset, "memory". Its assets are the prefabs registered under their names (Host.Prefab), blank
+	/// placeholders named as asked otherwise (a texture for an image name asked as any asset).</summary>
 	public class AssetBundle : Object
 	{
 		string[] m_names;
-		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory",
-			m_names = System.Text.Encoding.UTF8.GetString(binary).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) } : null;
-		public Object LoadAsset(string name, Type type) => Resources.Load(Path.ChangeExtension(name, null),
-			type == typeof(Object) && new[] { ".png", ".jpg" }.Contains(Path.GetExtension(name).ToLowerInvariant()) ? typeof(Texture2D) : type);
+		public static AssetBundle LoadFromMemory(byte[] binary) => binary != null && binary.Length > 0 ? new AssetBundle { name = "memory", m_names = binary.All(b => b >= 32 || b == '\n' || b == '\r')
+			? System.Text.Encoding.UTF8.GetString(binary).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : new[] { "memory" } } : null;
+		public Object LoadAsset(string name, Type type) => type.IsAssignableFrom(typeof(GameObject)) && Engine.PrefabAsset(name) != null ? Engine.PrefabAsset(name)
+			: Resources.Placeholder(type == typeof(Object) && new[] { ".png", ".jpg" }.Contains(Path.GetExtension(name).ToLowerInvariant()) ? typeof(Texture2D) : type, Path.GetFileNameWithoutExtension(name));
 		public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
 		public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
