@@ -49,6 +49,8 @@ public class ArTests : JobTest
 			var element = tabBar.dataSetLayoutElementPrefab.AddComponent<DataSetLayoutElement>();
 			element.dataSetImage = Child<Image>(element.gameObject, "Icon");
 			element.activationImage = Child<Image>(element.gameObject, "Activation");
+			element.webImage = element.gameObject.AddComponent<WebImageBehaviour>();
+			element.webImage.image = element.dataSetImage;
 			var main = Child<MainViewController>(root, "MainPanel");
 			main.dataSetCountBadge = Child<Badge>(main.gameObject, "Sets Badge");
 			main.dataSetCountBadge.badge = Child<Text>(main.dataSetCountBadge.gameObject, "Text");
@@ -499,7 +501,7 @@ public class ArTests : JobTest
 	public void ScanModeDataSetsFromTheServerFollowTheirRules()
 	{
 		var sets = new JsonArray(
-			new JsonObject { ["dataset_name"] = "Open", ["name"] = "Open", ["auto_activate"] = true },
+			new JsonObject { ["dataset_name"] = "Open", ["name"] = "Open", ["auto_activate"] = true, ["icon_url"] = (string)Server.AddFile("open.png", Png(3, 3))["file_url"] },
 			new JsonObject { ["dataset_name"] = "Expired", ["name"] = "Expired", ["auto_activate"] = true, ["end_date"] = 1000 },
 			new JsonObject { ["dataset_name"] = "Later", ["name"] = "Later", ["auto_activate"] = true, ["start_date"] = 4102444800000 },
 			new JsonObject { ["dataset_name"] = "Elsewhere", ["name"] = "Elsewhere", ["auto_activate"] = true, ["latitude"] = 22.3, ["longitude"] = 114.2, ["radius"] = 500 },
@@ -513,7 +515,9 @@ public class ArTests : JobTest
 		Assert.Equal(new[] { "Open" }, names.Where(n => Utilities.IsDataSetActivated(n) != null));
 		Assert.Null(Utilities.IsDataSetActivated("TalmeRen-Roadshow-Peltatec"));
 		Until(() => tabBar.dataSetHorizontalLayoutGroupGameObject.transform.childCount == 2);
-		Assert.Equal(new[] { "Open", "OnRequest" }, tabBar.dataSetHorizontalLayoutGroupGameObject.GetComponentsInChildren<DataSetLayoutElement>().Select(e => e.Dataset.dataset_name));
+		var elements = tabBar.dataSetHorizontalLayoutGroupGameObject.GetComponentsInChildren<DataSetLayoutElement>();
+		Assert.Equal(new[] { "Open", "OnRequest" }, elements.Select(e => e.Dataset.dataset_name));
+		Until(() => elements[0].dataSetImage.sprite != null && File.Exists(Application.persistentDataPath + "/dataset_thumbnails/open.png"));
 		Assert.True(Shows("Open" + LanguageManager.Instance.Get("ScannableEnabled")));
 	}
 
