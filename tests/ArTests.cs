@@ -24,14 +24,6 @@ public class ArTests : JobTest
 		tracker.Start();
 	}
 
-	/// <summary>The scene's objects are switched off, so their scripts leave the static tracking events.</summary>
-	public override void Dispose()
-	{
-		foreach (var go in Object.FindObjectsOfType<GameObject>())
-			go.SetActive(false);
-		base.Dispose();
-	}
-
 	/// <summary>The signed-in camera scene: the marker managers (each with its ARManager), Main, and
 	/// the tab bar Main pushes, with its camera tab "MainPanel".</summary>
 	TabBarViewController CameraScene()
