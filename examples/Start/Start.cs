@@ -29,6 +29,9 @@ public static class Start
 			new GameObject("Facebook Manager").AddComponent<FacebookManager>();
 			new GameObject("Facebook Account Upgrade Manager").AddComponent<FacebookAccountUpgradeManager>();
 			new GameObject("IAP").AddComponent<AndroidInAppBillingManager>();
+			new GameObject("Device Change").AddComponent<DeviceChange>();
+			new GameObject("Corner Image Marker Manager").AddComponent<ARManager>().gameObject.AddComponent<CornerImageMarkerManager>();
+			new GameObject("Selfie Image Marker Manager").AddComponent<ARManager>().gameObject.AddComponent<SelfieImageMarkerManager>();
 			var configuration = new GameObject("Configuration");
 			configuration.AddComponent<SPConfiguration>();
 			configuration.AddComponent<SPConfigurationRequester>();

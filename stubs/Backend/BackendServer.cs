@@ -237,7 +237,7 @@ namespace Backend
 			"images", "files", "users", "friends", "friend_requests", "histories", "access_control_entries", "messages",
 			"vocabularies", "tags", "coupon_templates", "coupon_instances", "products", "product_variants", "purchasable_items",
 			"devices", "user_favoured_ar_file_contents", "ar_file_contents", "serial_keys", "reports", "pop_overview",
-			"archives", "scan_mode_datasets", "scan_mode_datasets_android", "payments", "purchases" };
+			"archives", "scan_mode_datasets", "scan_mode_datasets_android", "payments", "purchases", "logs" };
 
 		Reply Route(Req q)
 		{
