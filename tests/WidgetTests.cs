@@ -242,4 +242,79 @@ public class WidgetTests : JobTest
 		Host.Frames(60);
 		Assert.True(nextLoaded);
 	}
+
+	[Fact]
+	public void CameraHelpersMirrorTheViewAndKeepAutofocus()
+	{
+		var cameraObject = new GameObject("AR Camera");
+		Camera camera = cameraObject.AddComponent<Camera>();
+		cameraObject.AddComponent<MirrorFlipCamera>().flipHorizontal = true;
+		cameraObject.AddComponent<Vuforia.VuforiaBehaviour>();
+		cameraObject.AddComponent<FocusMode>();
+		Host.Frames(2);
+		Assert.Equal(-1f, camera.projectionMatrix[0, 0]);
+		Assert.False(GL.invertCulling);
+		Assert.Contains("Successfully enabled Continuous Autofocus mode", Host.Logs);
+		Host.Logs.Clear();
+		Host.ApplicationPause(true);
+		Host.ApplicationPause(false);
+		Assert.Contains("Successfully enabled Continuous Autofocus mode", Host.Logs);
+	}
+
+	[Fact]
+	public void ResizeHandleGrowsItsPanelWithinTheLimits()
+	{
+		var canvas = new GameObject("Canvas").AddComponent<Canvas>();
+		RectTransform area = TopLeft(Child<Image>(canvas.gameObject, "View Finder Parent").rectTransform, Vector2.zero, 1000);
+		RectTransform panel = TopLeft(Child<Image>(area.gameObject, "View Finder").rectTransform, new Vector2(100, -100), 200);
+		var handle = Child<ResizePanel>(panel.gameObject, "LR Panel");
+		Vector2 corner = new Vector2(300, 1620);
+		handle.OnPointerDown(new PointerEventData(null) { position = corner });
+		handle.OnDrag(new PointerEventData(null) { position = corner + new Vector2(100, -50) });
+		Assert.Equal(new Vector2(300, 250), panel.sizeDelta);
+		handle.OnDrag(new PointerEventData(null) { position = corner + new Vector2(300, 150) });
+		Assert.Equal(new Vector2(400, 100), panel.sizeDelta);
+	}
+
+	static RectTransform TopLeft(RectTransform rect, Vector2 position, float size)
+	{
+		rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0, 1);
+		rect.anchoredPosition = position;
+		rect.sizeDelta = new Vector2(size, size);
+		return rect;
+	}
+
+	[Fact]
+	public void SmallHelpersDoWhatTheirNamesSay()
+	{
+		PlayerPrefs.SetString("username", "ada");
+		new GameObject("Clear").AddComponent<ClearPref>();
+		Host.Frame();
+		Assert.False(PlayerPrefs.HasKey("username"));
+
+		new GameObject("Canvas").AddComponent<Canvas>();
+		new GameObject("Contacts").AddComponent<MessageHandler>().OnContactAddFail("no access");
+		Assert.Equal("Add contact error\nno access", Object.FindObjectOfType<Popup>().GetText());
+
+		var events = new GameObject("EventSystem");
+		EventSystem eventSystem = events.AddComponent<EventSystem>();
+		events.AddComponent<DragCorrector>();
+		Host.Frame();
+		Assert.Equal(6 * 440 / 210, eventSystem.pixelDragThreshold);
+
+		var eye = new GameObject("Eye").AddComponent<Eye>();
+		Text count = Child<Text>(eye.gameObject, "Count");
+		eye.SetText("12");
+		Assert.Equal("12", count.text);
+
+		var corner = new GameObject("Corner");
+		Image frame = corner.AddComponent<Image>();
+		var pin = corner.AddComponent<CornerAnimatedImage>();
+		pin.Play();
+		Host.Frames(8);
+		Sprite first = frame.sprite;
+		Host.Frames(7);
+		Assert.NotNull(first);
+		Assert.NotSame(first, frame.sprite);
+	}
 }

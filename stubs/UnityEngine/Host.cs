@@ -23,7 +23,7 @@ namespace UnityEngine
 		public static bool QuitRequested { get; internal set; }
 
 		/// <summary>One frame in Unity's order: posted main-thread work, Start, FixedUpdate, Update, animators,
-		/// coroutines, Invoke, LateUpdate, OnPostRender of the cameras' scripts, OnGUI, end-of-frame coroutines, deferred destroys, scene load;
+		/// coroutines, Invoke, LateUpdate, OnPreCull/OnPreRender/OnPostRender of the cameras' scripts, OnGUI, end-of-frame coroutines, deferred destroys, scene load;
 		/// then game time advances by DeltaTime * timeScale and frameCount by one.</summary>
 		public static void Frame() => Engine.Frame();
 		public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
@@ -286,7 +286,8 @@ namespace UnityEngine
 				}
 			}
 			Each("LateUpdate");
-			foreach (var b in behaviours.ToList()) if (b.m_started && b.isActiveAndEnabled && b.GetComponent<Camera>() is Camera c && c.enabled) Call(b, "OnPostRender");
+			foreach (var message in new[] { "OnPreCull", "OnPreRender", "OnPostRender" })
+				foreach (var b in behaviours.ToList()) if (b.m_started && b.isActiveAndEnabled && b.GetComponent<Camera>() is Camera c && c.enabled) Call(b, message);
 			Each("OnGUI");
 			RunRoutines(true);
 			foreach (var d in pendingDestroys.ToList())
