@@ -273,7 +273,7 @@ public class ConsumeTests : JobTest
 
 		navigation.PushGameObject("Prefabs/SerialInputPanel");
 		Until(() => Top<SerialInputPanel>() != null && Shown());
-		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "S-1", ["json_attributes"] = "{\"serial_key\":\"S-1\",\"unlock_key\":\"4321\",\"pop_id\":\"" + popId + "\"}" });
+		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "S-1", ["json_attributes"] = new JsonObject { ["serial_key"] = "S-1", ["unlock_key"] = "4321", ["pop_id"] = popId } });
 		Top<SerialInputPanel>().serialField.text = "S-1";
 		Top<SerialInputPanel>().Submit();
 		Until(() => PopupText() == "The serial code has been recorded successfully. ");
