@@ -245,6 +245,11 @@ public class ConsumeTests : JobTest
 		Until(() => view.currentUrl == "http://shop.example/offers");
 		Assert.True(view.Visible);
 		Assert.False(web.multimediaPanel.activeSelf);
+		var broken = Open<ConsumeMultimediaPopPanel>(Pop(Global.VOCAB_ID_POSTER, Act(Detail, "{\"web\":\"shop example\"}")));
+		Until(() => PopupText() == "Cannot load http://shop example");
+		Assert.False(broken.GetComponent<UniWebView>().Visible);
+		Tap(0);
+		Until(() => navigation.topGameObject == web.gameObject && Shown());
 	}
 
 	[Fact]
