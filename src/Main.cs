@@ -894,6 +894,7 @@ public class Main : MonoBehaviour
                     HTTPMethods.Post, null, null,
                     (request, response) =>
                     {
+                        HideProcessingPopup();
                         var shouldCheckLogInFailure = true;
                         if (HandleRequestError(request, response, shouldCheckLogInFailure))
                         {

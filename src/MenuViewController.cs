@@ -3,8 +3,8 @@ using UnityEngine;
 /// <summary>
 /// The menu (Prefabs/MenuPanel) that slides over the tab bar: one cell per screen and a camera
 /// button, with the view-history and message counts the tab bar last fetched. A tap closes the menu
-/// and is announced through the static events; the tab bar switches tabs before the menu is gone,
-/// so the chosen tab gets the appear calls when the tab bar shows again.
+/// and is then announced through the static events: the tab bar, shown again, switches tabs while
+/// the menu slides away, so the chosen tab gets the appear call when the slide ends.
 /// </summary>
 public class MenuViewController : ViewController
 {
@@ -33,20 +33,20 @@ public class MenuViewController : ViewController
 	/// </summary>
 	public void MenuCellButtonTapped(int index)
 	{
+		PopGameObject();
 		if (OnMenuCellButtonTappedEvent != null)
 		{
 			OnMenuCellButtonTappedEvent(index);
 		}
-		PopGameObject();
 	}
 
 	public void CameraButtonTapped()
 	{
+		PopGameObject();
 		if (OnMenuCameraButtonTappedEvent != null)
 		{
 			OnMenuCameraButtonTappedEvent();
 		}
-		PopGameObject();
 	}
 
 	public void CloseButtonTapped()

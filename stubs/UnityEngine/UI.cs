@@ -68,6 +68,7 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+	[RequireComponent(typeof(CanvasRenderer))]
 	public class Graphic : UIBehaviour
 	{
 		[SerializeField] Color m_Color = Color.white;

@@ -1,0 +1,227 @@
+// Tests of issue 9: the tab bar, the message center, friends, My Pops and buying days for a pop.
+// Each screen is built as its prefab holds it (the helpers below) and run from its start.
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Prinovio;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class SocialTests : JobTest
+{
+	// ---- the host's part: the prefabs and scene objects of these screens ----
+
+	/// <summary>Gives every unset public Text, Image, RawImage, Button, InputField, Badge and GameObject
+	/// field a child of that kind, as the prefab wires them; texts carry a LocalizedText.</summary>
+	static T Wire<T>(T c) where T : Component
+	{
+		foreach (var f in c.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+		{
+			if (f.GetValue(c) as UnityEngine.Object != null) continue;
+			Component made = null;
+			if (f.FieldType == typeof(GameObject)) { f.SetValue(c, Child<Image>(c.gameObject, f.Name).gameObject); continue; }
+			if (f.FieldType == typeof(Text)) (made = Child<Text>(c.gameObject, f.Name)).gameObject.AddComponent<LocalizedText>();
+			else if (f.FieldType == typeof(Badge)) made = Wire(Child<Badge>(c.gameObject, f.Name));
+			else if (f.FieldType == typeof(Image) || f.FieldType == typeof(RawImage) || f.FieldType == typeof(Button) || f.FieldType == typeof(InputField))
+				made = (Component)typeof(JobTest).GetMethod("Child", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(f.FieldType).Invoke(null, new object[] { c.gameObject, f.Name });
+			if (made != null) f.SetValue(c, made);
+		}
+		return c;
+	}
+
+	/// <summary>A page (Image, CanvasGroup) holding a screen-tall TableView over a ScrollRect.</summary>
+	static GameObject Page(GameObject parent)
+	{
+		var page = Child<Image>(parent, "Page").gameObject;
+		page.AddComponent<CanvasGroup>();
+		var scroll = Child<ScrollRect>(page, "Table");
+		((RectTransform)scroll.transform).sizeDelta = new Vector2(1080, 1920);
+		scroll.content = (RectTransform)new GameObject("Content").transform;
+		scroll.content.SetParent(scroll.transform);
+		scroll.gameObject.AddComponent<TableView>();
+		return page;
+	}
+
+	/// <summary>A cell prefab of its own, wired, as the screens' cell fields point at.</summary>
+	static T Cell<T>(string path) where T : Component
+	{
+		Host.Prefab(path, root => Wire(root.AddComponent<T>()));
+		return Resources.Load<T>(path);
+	}
+
+	static Text Badge(Badge badge) => badge.badge;
+
+	/// <summary>Runs frames for half a second, for answers that show nowhere until later.</summary>
+	static void Settle() => Host.RunUntil(() => false, 0.5f);
+
+	/// <summary>The main scene with a signed-in user: Main pushes Prefabs/TabBar, whose camera tab
+	/// "MainPanel" holds the MainViewController. Returns once the tab bar has appeared.</summary>
+	TabBarViewController TabBarScene(string user = "ann")
+	{
+		Host.Prefab("Prefabs/TabBar", root => {
+			var tabBar = root.AddComponent<TabBarViewController>();
+			foreach (var name in new[] { "Horizontal", "Vertical" })
+			{
+				var group = new GameObject(name);
+				group.transform.SetParent(Child<Image>(root, name + " Data Sets").transform);
+				if (name == "Horizontal") tabBar.dataSetHorizontalLayoutGroupGameObject = group; else tabBar.dataSetVerticalLayoutGroupGameObject = group;
+			}
+			var flash = Child<Image>(root, "Flash Button");
+			tabBar.flashButtonImageComponent = flash;
+			Child<Image>(flash.gameObject, "Torch").gameObject.AddComponent<SPToggle>().image = flash;
+			Wire(tabBar);
+			var mainPanel = Child<CanvasGroup>(root, "MainPanel").gameObject;
+			Wire(mainPanel.AddComponent<MainViewController>());
+		});
+		Host.Prefab("Prefabs/MenuPanel", root => Wire(root.AddComponent<MenuViewController>()));
+		FriendListPrefab();
+		MessageCenterPrefab();
+		new GameObject("Device Change").AddComponent<DeviceChange>();
+		var arManager = new GameObject("ARManager");
+		arManager.AddComponent<ARManager>();
+		arManager.AddComponent<SelfieImageMarkerManager>();
+		SignIn(user);
+		Main main = MainScene();
+		Until(() => main.navigationController != null && main.navigationController.topGameObject != null && main.navigationController.topGameObject.GetComponent<TabBarViewController>() != null);
+		var bar = main.navigationController.topGameObject.GetComponent<TabBarViewController>();
+		Host.Frames(30);
+		return bar;
+	}
+
+	static void FriendListPrefab()
+	{
+		Host.Prefab("Prefabs/FriendListViewController", root => {
+			root.AddComponent<CanvasGroup>();
+			var list = root.AddComponent<FriendListViewController>();
+			list.tableViewGameObjectArray = new[] { Page(root) };
+			list.indicators = new[] { Child<Image>(root, "Indicator").gameObject };
+			list.cellPrefab = Cell<FriendListItem>("Prefabs/Cells/FriendListItem");
+			list.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
+			Wire(list);
+		});
+	}
+
+	static void MessageCenterPrefab()
+	{
+		Host.Prefab("Prefabs/MessageCenterPanel", root => {
+			var center = root.AddComponent<MessageCenterViewController>();
+			center.tableView = Page(root).GetComponentInChildren<TableView>(true);
+			center.friendRequestCellPrefab = Cell<FriendRequestCell>("Prefabs/Cells/FriendRequestCell");
+			center.accessRequestMessageCellPrefab = Cell<AccessRequestMessageCell>("Prefabs/Cells/AccessRequestMessageCell");
+			center.newPopsMessageCellPrefab = Cell<NewPopsMessageCell>("Prefabs/Cells/NewPopsMessageCell");
+			center.generalMessageCellPrefab = Cell<GeneralMessageCell>("Prefabs/Cells/GeneralMessageCell");
+		});
+	}
+
+	// ---- jobs ----
+
+	[Fact]
+	public void TabBarBuildsTabsLazilyShowsCountsMenuAndTutorial()
+	{
+		Server.Add("users", new JsonObject { ["username"] = "bob", ["display_name"] = "Bob", ["type"] = 0 });
+		for (int i = 0; i < 3; i++)
+			Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["json_attributes"] = "{}", ["title"] = "hi " + i });
+		Server.Add("messages", new JsonObject { ["user"] = "bob", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["json_attributes"] = "{}" });
+		for (int i = 0; i < 2; i++)
+			Server.Add("histories", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_VIEW, ["resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["primary_reference_id"] = "p" + i });
+
+		var tabBar = TabBarScene();
+		var camera = tabBar.GetComponentInChildren<MainViewController>();
+		Until(() => Badge(camera.messageCountBadge).text == "3");
+		Settle();
+		Assert.NotNull(tabBar.transform.Find("Tutorial Panel V2(Clone)"));
+
+		tabBar.SetTabBarIndex(1);
+		var friends = tabBar.GetComponentInChildren<FriendListViewController>();
+		Assert.NotNull(friends);
+		Assert.False(camera.gameObject.activeSelf);
+		tabBar.SetTabBarIndex(2);
+		tabBar.SetTabBarIndex(1);
+		Assert.True(camera.gameObject.activeSelf == false && friends.gameObject.activeSelf);
+		Assert.Single(tabBar.GetComponentsInChildren<FriendListViewController>(true));
+
+		tabBar.MenuButtonTapped();
+		MenuViewController menu = null;
+		Until(() => (menu = UnityEngine.Object.FindObjectOfType<MenuViewController>()) != null && !tabBar.gameObject.activeSelf);
+		Assert.Equal("3", Badge(menu.messageCenterCountBadge).text);
+		Assert.Equal("2", Badge(menu.popHistoryCountBadge).text);
+		menu.MenuCellButtonTapped(3);
+		Until(() => tabBar.GetNav().topGameObject == tabBar.gameObject);
+		var messages = tabBar.GetComponentInChildren<MessageCenterViewController>();
+		Assert.True(messages.fromMenu && messages.gameObject.activeSelf && !friends.gameObject.activeSelf);
+		Assert.Equal(3, tabBar.tabbarIndex);
+	}
+
+	/// <summary>A friend request from another user to ann, with the message the backend sends with it.</summary>
+	string FriendRequest(string from, int state = 0)
+	{
+		Server.Add("users", new JsonObject { ["username"] = from, ["display_name"] = from.ToUpper(), ["type"] = 0 });
+		string id = (string)Server.Add("friend_requests", new JsonObject { ["owner"] = from, ["user"] = "ann", ["state"] = state })["friend_request_id"];
+		Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_FRIEND_REQUEST, ["parent_resource"] = "friend_requests",
+			["parent_primary_reference_id"] = id, ["json_attributes"] = "{\"user_display_name\":\"" + from.ToUpper() + "\",\"user_type\":0}" });
+		return id;
+	}
+
+	MessageCenterViewController MessageCenter(TabBarViewController tabBar, int rows)
+	{
+		tabBar.SetTabBarIndex(3);
+		var center = tabBar.GetComponentInChildren<MessageCenterViewController>();
+		Until(() => center.GetNumberOfRowsForTableView(center.tableView) == rows && center.tableView.GetCellAtRow(rows - 1) != null);
+		return center;
+	}
+
+	[Fact]
+	public void MessageCenterListsTheUsersMessagesAndOpensTheirPop()
+	{
+		string pop = (string)Server.Add("pops", new JsonObject { ["owner"] = "ann", ["pop_type"] = Global.VOCAB_ID_POSTER })["pop_id"];
+		FriendRequest("bob");
+		Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["title"] = "Sale", ["content"] = "Half price",
+			["parent_resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["parent_primary_reference_id"] = pop, ["json_attributes"] = "{\"user_display_name\":\"Shop\",\"user_type\":1}" });
+		Server.Add("messages", new JsonObject { ["user"] = "bob", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["json_attributes"] = "{}" });
+
+		var center = MessageCenter(TabBarScene(), 2);
+		var message = Assert.IsType<GeneralMessageCell>(center.tableView.GetCellAtRow(0));
+		Assert.Equal(new[] { "Shop", "Sale", "Half price" }, new[] { message.nameText.text, message.messageTitle.text, message.messageContent.text });
+		Assert.True(message.userTypeImage.gameObject.activeSelf);
+		Assert.Equal("BOB", Assert.IsType<FriendRequestCell>(center.tableView.GetCellAtRow(1)).nameText.text);
+
+		message.ParentPopTapped();
+		Until(() => center.navigationController.topGameObject.name == "ConsumeMultimediaPopPanel(Clone)");
+		Assert.Equal(pop, PlayerPrefs.GetString("current_pop_id"));
+	}
+
+	[Fact]
+	public void FriendRequestsAreApprovedAndRejectedFromTheirMessages()
+	{
+		string fromBob = FriendRequest("bob");
+		string fromCarl = FriendRequest("carl");
+		var center = MessageCenter(TabBarScene(), 2);
+
+		((FriendRequestCell)center.tableView.GetCellAtRow(1)).AllowButtonTapped();
+		Until(() => center.GetNumberOfRowsForTableView(center.tableView) == 1);
+		Assert.Equal(1, (int)Server.Get("friend_requests", fromBob)["state"]);
+		Assert.Contains(Server.All("friends"), f => (string)f["user"] == "ann" && (string)f["friend"] == "bob");
+
+		((FriendRequestCell)center.tableView.GetCellAtRow(0)).DenyButtonTapped();
+		Until(() => center.GetNumberOfRowsForTableView(center.tableView) == 0);
+		Assert.Equal(2, (int)Server.Get("friend_requests", fromCarl)["state"]);
+		Assert.DoesNotContain(Server.All("friends"), f => (string)f["friend"] == "carl");
+		Assert.DoesNotContain(Server.All("messages"), m => (string)m["user"] == "ann");
+	}
+
+	[Fact]
+	public void AnAnsweredFriendRequestKeepsItsMessageAndFreesTheScreen()
+	{
+		FriendRequest("bob", 2);
+		var center = MessageCenter(TabBarScene(), 1);
+
+		((FriendRequestCell)center.tableView.GetCellAtRow(0)).AllowButtonTapped();
+		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null);
+		Settle();
+		Assert.Equal(1, center.GetNumberOfRowsForTableView(center.tableView));
+		Assert.False(Spinner.Instance.IsShowing());
+		Assert.Empty(Server.All("friends"));
+	}
+}
