@@ -66,8 +66,7 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
       Spinner.Instance.Show();
 
       addFriendButton.gameObject.SetActive(showAddFriendButton);
-      // This listener is added each time the screen appears while posts still need fetching, so
-      // repeated appearances stack extra handlers on the button.
+      // This listener is added on each appearance until the first page of posts has arrived.
       addFriendButton.onClick.AddListener( () => {
         RequestFriend(userId);
       });
@@ -120,6 +119,7 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
             popNumber.text = totalCount + "";
           }
           _didGetContentRange = true;
+          tableViewStates.shouldGetPops = false;
         }
       }
 

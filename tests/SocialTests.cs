@@ -11,6 +11,17 @@ using Xunit;
 
 public class SocialTests : JobTest
 {
+	/// <summary>Unity calls OnDestroy when the scene goes, where the tab bar drops its handlers of the
+	/// menu's static events; Host.Reset calls no script, so the tab bars go first.</summary>
+	public override void Dispose()
+	{
+		var canvas = GameObject.Find("Canvas");
+		if (canvas != null)
+			foreach (var tabBar in canvas.GetComponentsInChildren<TabBarViewController>(true))
+				UnityEngine.Object.DestroyImmediate(tabBar.gameObject);
+		base.Dispose();
+	}
+
 	// ---- the host's part: the prefabs and scene objects of these screens ----
 
 	/// <summary>Gives every unset public Text, Image, RawImage, Button, InputField, Badge and GameObject
@@ -97,10 +108,70 @@ public class SocialTests : JobTest
 			var list = root.AddComponent<FriendListViewController>();
 			list.tableViewGameObjectArray = new[] { Page(root) };
 			list.indicators = new[] { Child<Image>(root, "Indicator").gameObject };
-			list.cellPrefab = Cell<FriendListItem>("Prefabs/Cells/FriendListItem");
+			list.cellPrefab = FriendCell();
 			list.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
 			Wire(list);
 		});
+		Host.Prefab("Prefabs/SearchFriendResult", root => {
+			root.AddComponent<CanvasGroup>();
+			var result = root.AddComponent<SearchFriendResult>();
+			result.tableView = Page(root).GetComponentInChildren<TableView>(true);
+			result.cellPrefab = FriendCell();
+		});
+		Host.Prefab("Prefabs/FindFriendPrefab", root => {
+			var find = root.AddComponent<FindFriendViewController>();
+			find.tableViewGameObjects = Page(root);
+			find.cellPrefab = FriendCell();
+			find.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
+			Wire(find);
+		});
+		Host.Prefab("Prefabs/UserProfile", root => {
+			root.AddComponent<CanvasGroup>();
+			var profile = root.AddComponent<UserProfilePanel>();
+			profile.tableView = Page(root).GetComponentInChildren<TableView>(true);
+			profile.cellPrefab = Cell<DiscoverCell>("Prefabs/Cells/DiscoverCell");
+			profile.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
+			Wire(profile);
+		});
+	}
+
+	static FriendListItem FriendCell()
+	{
+		Host.Prefab("Prefabs/Cells/FriendListItem", root => Wire(root.AddComponent<FriendListItem>()).requestFriendButton.gameObject.AddComponent<CanvasGroup>());
+		return Resources.Load<FriendListItem>("Prefabs/Cells/FriendListItem");
+	}
+
+	void Users(params string[] names)
+	{
+		foreach (var name in names)
+			Server.Add("users", new JsonObject { ["username"] = name.ToLower(), ["display_name"] = name, ["type"] = 0 });
+	}
+
+	void Friends(params string[] names)
+	{
+		foreach (var name in names)
+		{
+			Users(name);
+			Server.Add("friends", new JsonObject { ["user"] = "ann", ["friend"] = name.ToLower() });
+			Server.Add("friends", new JsonObject { ["user"] = name.ToLower(), ["friend"] = "ann" });
+		}
+	}
+
+	/// <summary>The screen pushed over the one given, once it has moved in (the one under is hidden).</summary>
+	static T Top<T>(Component under) where T : Component
+	{
+		T screen = null;
+		Until(() => (screen = TopScreen<T>()) != null && !under.gameObject.activeSelf);
+		return screen;
+	}
+
+	static T TopScreen<T>() where T : Component => UnityEngine.Object.FindObjectOfType<NavigationController>().topGameObject.GetComponent<T>();
+
+	static FriendListItem Row(TableView table, string name)
+	{
+		for (int row = 0; table.GetCellAtRow(row) != null; row++)
+			if (((FriendListItem)table.GetCellAtRow(row)).userName.text == name) return (FriendListItem)table.GetCellAtRow(row);
+		return null;
 	}
 
 	static void MessageCenterPrefab()
@@ -143,8 +214,7 @@ public class SocialTests : JobTest
 		Assert.Single(tabBar.GetComponentsInChildren<FriendListViewController>(true));
 
 		tabBar.MenuButtonTapped();
-		MenuViewController menu = null;
-		Until(() => (menu = UnityEngine.Object.FindObjectOfType<MenuViewController>()) != null && !tabBar.gameObject.activeSelf);
+		var menu = Top<MenuViewController>(tabBar);
 		Assert.Equal("3", Badge(menu.messageCenterCountBadge).text);
 		Assert.Equal("2", Badge(menu.popHistoryCountBadge).text);
 		menu.MenuCellButtonTapped(3);
@@ -223,5 +293,107 @@ public class SocialTests : JobTest
 		Assert.Equal(1, center.GetNumberOfRowsForTableView(center.tableView));
 		Assert.False(Spinner.Instance.IsShowing());
 		Assert.Empty(Server.All("friends"));
+	}
+
+	[Fact]
+	public void FriendListPagesUnfriendsSearchesAndOpensAProfile()
+	{
+		Friends(Enumerable.Range(1, 12).Select(i => "Friend " + i.ToString("00")).ToArray());
+		Users("Stranger");
+		var tabBar = TabBarScene();
+		tabBar.SetTabBarIndex(1);
+		var list = tabBar.GetComponentInChildren<FriendListViewController>();
+		var table = list.GetComponentInChildren<TableView>();
+		Until(() => list.GetNumberOfRowsForTableView(table) == 12 && table.GetCellAtRow(11) != null);
+		Assert.Equal("Friend 12", ((FriendListItem)table.GetCellAtRow(11)).userName.text);
+
+		Row(table, "Friend 03").requestFriendButton.onClick.Invoke();
+		Until(() => list.GetNumberOfRowsForTableView(table) == 11);
+		Assert.Null(Row(table, "Friend 03"));
+		Assert.DoesNotContain(Server.All("friends"), f => (string)f["friend"] == "friend 03" || (string)f["user"] == "friend 03");
+
+		Row(table, "Friend 07").button.onClick.Invoke();
+		Assert.Equal("friend 07", Top<UserProfilePanel>(tabBar).userId);
+		Top<UserProfilePanel>(tabBar).BackButtonTapped();
+		Until(() => tabBar.GetNav().topGameObject == tabBar.gameObject);
+
+		list.searchField.text = "nd 1";
+		list.searchField.onEndEdit.Invoke(list.searchField.text);
+		var result = Top<SearchFriendResult>(tabBar);
+		Until(() => result.friendItems.Count == 3);
+		Assert.Equal(new[] { "Friend 10", "Friend 11", "Friend 12" }, result.friendItems.Select(f => f.name).OrderBy(n => n));
+	}
+
+	FindFriendViewController FindFriends(string text)
+	{
+		var tabBar = TabBarScene();
+		tabBar.SetTabBarIndex(1);
+		tabBar.GetComponentInChildren<FriendListViewController>().GoToFindFriend();
+		var find = Top<FindFriendViewController>(tabBar);
+		find.searchField.text = text;
+		find.searchField.onEndEdit.Invoke(text);
+		return find;
+	}
+
+	[Fact]
+	public void FindFriendsSearchesUsersAndSendsAFriendRequest()
+	{
+		Users("Bob", "Bobby", "Carl");
+		var find = FindFriends("bo");
+		var table = find.GetComponentInChildren<TableView>();
+		Until(() => find.GetNumberOfRowsForTableView(table) == 2 && table.GetCellAtRow(1) != null);
+		var bob = Row(table, "Bob");
+		Assert.Equal(1, bob.requestFriendButton.GetComponent<CanvasGroup>().alpha);
+
+		bob.requestFriendButton.onClick.Invoke();
+		Until(() => Row(table, "Bob").requestFriendButton.GetComponent<CanvasGroup>().alpha == 0);
+		Assert.Contains(Server.All("friend_requests"), r => (string)r["owner"] == "ann" && (string)r["user"] == "bob" && (int)r["state"] == 0);
+		Assert.Contains(Server.All("messages"), m => (string)m["user"] == "bob" && (string)m["action_type"] == Global.VOCAB_ID_ACTION_TYPE_FRIEND_REQUEST);
+		Assert.Equal(1, Row(table, "Bobby").requestFriendButton.GetComponent<CanvasGroup>().alpha);
+	}
+
+	[Fact]
+	public void ARefusedFriendRequestShowsTheErrorAndKeepsTheButton()
+	{
+		Users("Bob");
+		var find = FindFriends("Bob");
+		var table = find.GetComponentInChildren<TableView>();
+		Until(() => table.GetCellAtRow(0) != null);
+		Server.Add("friend_requests", new JsonObject { ["owner"] = "ann", ["user"] = "bob", ["state"] = 0 });
+
+		Row(table, "Bob").requestFriendButton.onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null && !Spinner.Instance.IsShowing());
+		Assert.Equal(1, Row(table, "Bob").requestFriendButton.GetComponent<CanvasGroup>().alpha);
+		Assert.Single(Server.All("friend_requests"));
+	}
+
+	[Fact]
+	public void ProfileListsPostsOpensOneAndSendsOneFriendRequest()
+	{
+		Users("Bob");
+		for (int i = 0; i < 3; i++)
+			Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Global.VOCAB_ID_POSTER });
+		var find = FindFriends("Bob");
+		var table = find.GetComponentInChildren<TableView>();
+		Until(() => table.GetCellAtRow(0) != null);
+		Row(table, "Bob").button.onClick.Invoke();
+		var profile = Top<UserProfilePanel>(find);
+		Until(() => profile.tableView.GetCellAtRow(2) != null);
+		Assert.Equal(new[] { "Bob", "3" }, new[] { profile.userName.text, profile.popNumber.text });
+		Assert.True(profile.addFriendButton.gameObject.activeSelf);
+
+		((DiscoverCell)profile.tableView.GetCellAtRow(1)).button.onClick.Invoke();
+		var post = Top<RectTransform>(profile);
+		Assert.Equal("ConsumeMultimediaPopPanel(Clone)", post.name);
+		profile.navigationController.PopGameObject();
+		Until(() => TopScreen<UserProfilePanel>() != null && !post);
+		Settle();
+		Assert.Equal(3, profile.GetNumberOfRowsForTableView(profile.tableView));
+
+		profile.addFriendButton.onClick.Invoke();
+		Until(() => !profile.addFriendButton.gameObject.activeSelf);
+		Settle();
+		Assert.Single(Server.All("friend_requests"));
+		Assert.Null(UnityEngine.Object.FindObjectOfType<Popup>());
 	}
 }
