@@ -1583,7 +1583,7 @@ public class Main : MonoBehaviour
     void OnGetPopRequestFinished(HTTPRequest request, HTTPResponse response)
     {
         var jsonString = response.DataAsText;
-        JSONNode json = JSONNode.Parse(jsonString);
+        JSONNode json = JSONNode.Parse(jsonString)[0];
 
         mCurrentPopId = json["pop_id"];
         JSONNode popActionsNode = json["pop_pop_actions"];

@@ -46,7 +46,7 @@ public class Utilities : MonoBehaviour
 	private const string POP_TYPE_ART_PATH = Global.RESOURCE_IMAGE_BASE_PATH + "type-";
 	private const string POP_ATTRIBUTE_AGE_RESTRICTED = "age_restricted";
 	private const int IMAGE_MAX_HEIGHT = 839;
-	private const double MILLISECONDS_PER_DAY = 24 * 60 * 60 * 1000;
+	private const double SECONDS_PER_DAY = 24 * 60 * 60;
 	private static readonly DateTime EPOCH = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 	/// <summary>
@@ -1027,11 +1027,11 @@ public class Utilities : MonoBehaviour
 	#region Time, prefs, location
 
 	/// <summary>
-	/// Milliseconds since the Unix epoch, the unit of the server's dates.
+	/// Seconds since the Unix epoch, the unit of the server's expire_date.
 	/// </summary>
 	public static double Now()
 	{
-		return (DateTime.UtcNow - EPOCH).TotalMilliseconds;
+		return (DateTime.UtcNow - EPOCH).TotalSeconds;
 	}
 
 	/// <summary>
@@ -1039,7 +1039,7 @@ public class Utilities : MonoBehaviour
 	/// </summary>
 	public static string DaysLeft(double expireDate)
 	{
-		return Math.Max(0, Math.Ceiling((expireDate - Now()) / MILLISECONDS_PER_DAY)).ToString(CultureInfo.InvariantCulture);
+		return Math.Max(0, Math.Ceiling((expireDate - Now()) / SECONDS_PER_DAY)).ToString(CultureInfo.InvariantCulture);
 	}
 
 	public static string ConvertToDateString(long milliseconds)

@@ -19,6 +19,8 @@ public class SocialTests : JobTest
 		if (canvas != null)
 			foreach (var tabBar in canvas.GetComponentsInChildren<TabBarViewController>(true))
 				UnityEngine.Object.DestroyImmediate(tabBar.gameObject);
+		UnityEngine.Object.DestroyImmediate(GameObject.Find("IAP"));
+		GoogleIAB.SimulatePurchaseSucceeds = false;
 		base.Dispose();
 	}
 
@@ -37,6 +39,7 @@ public class SocialTests : JobTest
 			else if (f.FieldType == typeof(Badge)) made = Wire(Child<Badge>(c.gameObject, f.Name));
 			else if (f.FieldType == typeof(Image) || f.FieldType == typeof(RawImage) || f.FieldType == typeof(Button) || f.FieldType == typeof(InputField))
 				made = (Component)typeof(JobTest).GetMethod("Child", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(f.FieldType).Invoke(null, new object[] { c.gameObject, f.Name });
+			if (made is Button) made.gameObject.AddComponent<Image>();
 			if (made != null) f.SetValue(c, made);
 		}
 		return c;
@@ -69,7 +72,7 @@ public class SocialTests : JobTest
 
 	/// <summary>The main scene with a signed-in user: Main pushes Prefabs/TabBar, whose camera tab
 	/// "MainPanel" holds the MainViewController. Returns once the tab bar has appeared.</summary>
-	TabBarViewController TabBarScene(string user = "ann")
+	TabBarViewController TabBarScene()
 	{
 		Host.Prefab("Prefabs/TabBar", root => {
 			var tabBar = root.AddComponent<TabBarViewController>();
@@ -89,16 +92,16 @@ public class SocialTests : JobTest
 		Host.Prefab("Prefabs/MenuPanel", root => Wire(root.AddComponent<MenuViewController>()));
 		FriendListPrefab();
 		MessageCenterPrefab();
+		MyPopsPrefab();
 		new GameObject("Device Change").AddComponent<DeviceChange>();
 		var arManager = new GameObject("ARManager");
 		arManager.AddComponent<ARManager>();
 		arManager.AddComponent<SelfieImageMarkerManager>();
-		SignIn(user);
+		SignIn("ann");
 		Main main = MainScene();
 		Until(() => main.navigationController != null && main.navigationController.topGameObject != null && main.navigationController.topGameObject.GetComponent<TabBarViewController>() != null);
-		var bar = main.navigationController.topGameObject.GetComponent<TabBarViewController>();
-		Host.Frames(30);
-		return bar;
+		Host.Frames(30); // the push slides in for 0.3 s of game time, then the tab bar has appeared
+		return main.navigationController.topGameObject.GetComponent<TabBarViewController>();
 	}
 
 	static void FriendListPrefab()
@@ -134,6 +137,55 @@ public class SocialTests : JobTest
 			Wire(profile);
 		});
 	}
+
+	static void MyPopsPrefab()
+	{
+		Host.Prefab("Prefabs/MyPopsPanel", root => {
+			root.AddComponent<CanvasGroup>();
+			root.AddComponent<PopIAPManager>();
+			var myPops = root.AddComponent<MyPopsTableViewController>();
+			myPops.tableViewGameObjectArray = new[] { Page(root), Page(root) };
+			myPops.indicators = new[] { Child<Image>(root, "Mine").gameObject, Child<Image>(root, "Interested").gameObject };
+			foreach (var indicator in myPops.indicators) indicator.AddComponent<CanvasGroup>();
+			myPops.m_cellPrefab = Cell<MyPopsButtonPrefab_v2>("Prefabs/Cells/MyPopsButtonPrefab_v2");
+			myPops.discoverCell = Cell<DiscoverCell>("Prefabs/Cells/DiscoverCell");
+			myPops.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
+			myPops.m_ChangePricePanelPrefab = Cell<EnterPriceChangePanel>("Prefabs/EnterPriceChangePanel").gameObject;
+			Wire(myPops);
+		});
+		Host.Prefab("Prefabs/IapDialog", root => {
+			var dialog = Wire(root.AddComponent<IapDialog>());
+			Page(root).GetComponentInChildren<ScrollRect>(true).content.gameObject.AddComponent<VerticalLayoutGroup>();
+			dialog.cellPrefab = Cell<IAPCell>("Prefabs/Cells/IAPCell");
+			dialog.dialogRectTransform = (RectTransform)root.transform;
+			dialog.bottomBarRectTransform = (RectTransform)Child<Image>(root, "Bottom Bar").transform;
+		});
+	}
+
+	string Pop(string owner, JsonArray popActions = null)
+	{
+		var pop = new JsonObject { ["owner"] = owner, ["pop_type"] = Global.VOCAB_ID_POSTER, ["expire_date"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 5 * 86400 - 60 };
+		if (popActions != null) pop["pop_pop_actions"] = popActions;
+		return (string)Server.Add("pops", pop)["pop_id"];
+	}
+
+	void History(string actionType, string pop)
+	{
+		Server.Add("histories", new JsonObject { ["user"] = "ann", ["action_type"] = actionType, ["resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["primary_reference_id"] = pop });
+	}
+
+	/// <summary>The My Pops tab, once its own-pops list shows the rows.</summary>
+	static MyPopsTableViewController MyPops(TabBarViewController tabBar, int rows)
+	{
+		tabBar.SetTabBarIndex(4);
+		var myPops = tabBar.GetComponentInChildren<MyPopsTableViewController>();
+		Until(() => myPops.GetNumberOfRowsForTableView(Table(myPops, 0)) == rows && Table(myPops, 0).GetCellAtRow(rows - 1) != null);
+		return myPops;
+	}
+
+	static TableView Table(ListViewDownloader screen, int tab) => screen.tableViewGameObjectArray[tab].GetComponentInChildren<TableView>();
+
+	static MyPopsButtonPrefab_v2 MyPop(MyPopsTableViewController myPops, int row) => (MyPopsButtonPrefab_v2)Table(myPops, 0).GetCellAtRow(row);
 
 	static FriendListItem FriendCell()
 	{
@@ -243,6 +295,13 @@ public class SocialTests : JobTest
 	}
 
 	[Fact]
+	public void TheTutorialShowsOnlyOnTheFirstRun()
+	{
+		PlayerPrefs.SetInt("has_shown_tutorial", 1);
+		Assert.Null(TabBarScene().transform.Find("Tutorial Panel V2(Clone)"));
+	}
+
+	[Fact]
 	public void MessageCenterListsTheUsersMessagesAndOpensTheirPop()
 	{
 		string pop = (string)Server.Add("pops", new JsonObject { ["owner"] = "ann", ["pop_type"] = Global.VOCAB_ID_POSTER })["pop_id"];
@@ -260,6 +319,23 @@ public class SocialTests : JobTest
 		message.ParentPopTapped();
 		Until(() => center.navigationController.topGameObject.name == "ConsumeMultimediaPopPanel(Clone)");
 		Assert.Equal(pop, PlayerPrefs.GetString("current_pop_id"));
+	}
+
+	[Fact]
+	public void AnAccessRequestIsApprovedFromItsMessage()
+	{
+		Users("Carl");
+		string pop = Pop("ann");
+		string entry = (string)Server.Add("access_control_entries", new JsonObject { ["resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["primary_reference_id"] = pop, ["user"] = "carl", ["state"] = 0 })["access_control_entry_id"];
+		Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_REQUEST_ACCESS, ["parent_primary_reference_id"] = pop, ["child_resource"] = "access_control_entries",
+			["child_primary_reference_id"] = entry, ["json_attributes"] = "{\"user_display_name\":\"Carl\",\"pop_type\":\"" + Global.VOCAB_ID_POSTER + "\"}" });
+		var center = MessageCenter(TabBarScene(), 1);
+		var request = Assert.IsType<AccessRequestMessageCell>(center.tableView.GetCellAtRow(0));
+		Assert.Equal("Carl", request.nameText.text);
+
+		request.AllowButtonTapped();
+		Until(() => center.GetNumberOfRowsForTableView(center.tableView) == 0);
+		Assert.Equal((int)Global.ACCESS_CONTROL_ENTRY_STATE.APPROVED, (int)Server.Get("access_control_entries", entry)["state"]);
 	}
 
 	[Fact]
@@ -395,5 +471,138 @@ public class SocialTests : JobTest
 		Settle();
 		Assert.Single(Server.All("friend_requests"));
 		Assert.Null(UnityEngine.Object.FindObjectOfType<Popup>());
+	}
+
+	[Fact]
+	public void MyPopsListsOwnAndInterestedPopsWithCountsAndOpensOne()
+	{
+		Friends("Bob");
+		Pop("ann");
+		Pop("ann");
+		string bobs = Pop("bob");
+		History(Global.VOCAB_ID_ACTION_TYPE_INTERESTED, bobs);
+		History(Global.VOCAB_ID_ACTION_TYPE_LIKE, bobs);
+		var myPops = MyPops(TabBarScene(), 2);
+		Assert.Equal("5", MyPop(myPops, 0).daysLeftText.text);
+		Until(() => myPops.popCountText.text == "2" && myPops.friendCountText.text == "1" && myPops.likeCountText.text == "1");
+
+		myPops.TabButtonTapped(1);
+		Until(() => Table(myPops, 1).GetCellAtRow(0) != null);
+		Assert.Equal(1, myPops.GetNumberOfRowsForTableView(Table(myPops, 1)));
+		((DiscoverCell)Table(myPops, 1).GetCellAtRow(0)).button.onClick.Invoke();
+		Assert.Equal("ConsumeMultimediaPopPanel(Clone)", Top<RectTransform>(myPops.tabBarViewController).name);
+		Assert.Equal(bobs, PlayerPrefs.GetString("current_pop_id"));
+	}
+
+	[Fact]
+	public void APopIsDisabledAndEnabledAgain()
+	{
+		string pop = Pop("ann");
+		var myPops = MyPops(TabBarScene(), 1);
+		Assert.Equal("Disable", MyPop(myPops, 0).disableLocalizedText.localizedID);
+
+		MyPop(myPops, 0).disabledButton.onClick.Invoke();
+		Until(() => MyPop(myPops, 0).disableLocalizedText.localizedID == "Enable");
+		Assert.True(MyPop(myPops, 0).disableOverlay.gameObject.activeSelf);
+		Assert.False((bool)Server.Get("pops", pop)["enabled"]);
+
+		MyPop(myPops, 0).disabledButton.onClick.Invoke();
+		Until(() => MyPop(myPops, 0).disableLocalizedText.localizedID == "Disable");
+		Assert.True((bool)Server.Get("pops", pop)["enabled"]);
+	}
+
+	[Fact]
+	public void APopsPriceIsChangedThroughItsPurchasableItem()
+	{
+		string product = (string)Server.Add("products", new JsonObject { ["name"] = "Cake" })["product_id"];
+		Server.Add("product_variants", new JsonObject { ["product"] = product, ["payment_processor_item_id"] = "cake-item" });
+		Server.Add("purchasable_items", new JsonObject { ["purchasable_item_id"] = "cake-item", ["price"] = 25, ["currency"] = "HKD" });
+		Pop("ann", new JsonArray(new JsonObject { ["pop_action"] = new JsonObject {
+			["pop_action_type"] = Global.VOCAB_ID_POP_ACTION_BUY_BUTTON, ["json_attributes"] = "{\"product_id\":\"" + product + "\"}" } }));
+		new GameObject("Bottom Canvas").AddComponent<Canvas>();
+		var myPops = MyPops(TabBarScene(), 1);
+
+		MyPop(myPops, 0).changePriceButton.onClick.Invoke();
+		EnterPriceChangePanel panel = null;
+		Until(() => (panel = UnityEngine.Object.FindObjectOfType<EnterPriceChangePanel>()) != null);
+		Assert.Equal("25", panel.inputField.text);
+		panel.inputField.text = "30";
+		panel.OnOKClicked();
+		Until(() => !panel);
+		Assert.Equal("30", (string)Server.Get("purchasable_items", "cake-item")["price"]);
+	}
+
+	/// <summary>A store product giving days, offered for posters.</summary>
+	void DaysProduct(string sku, int days)
+	{
+		string variant = (string)Server.Add("product_variants", new JsonObject { ["payment_processor_item_id"] = sku, ["days"] = days, ["type"] = 0,
+			["payment_method"] = new JsonObject { ["text_value"] = "google-play" } })["product_variant_id"];
+		Server.Add("pop_products", new JsonObject { ["pop_type"] = Global.VOCAB_ID_POSTER, ["product_variant"] = variant });
+	}
+
+	static IapDialog BuyDays(MyPopsTableViewController myPops)
+	{
+		MyPop(myPops, 0).buyTimeButton.onClick.Invoke();
+		IapDialog dialog = null;
+		Until(() => (dialog = UnityEngine.Object.FindObjectOfType<IapDialog>()) != null && dialog.GetComponentInChildren<IAPCell>() != null);
+		dialog.GetComponentInChildren<IAPCell>().OnButtonClicked();
+		dialog.OnOkClicked();
+		return dialog;
+	}
+
+	[Fact]
+	public void DaysAreBoughtOnlyWhenTheStoreTakesThePayment()
+	{
+		DaysProduct("days_30", 30);
+		string pop = Pop("ann");
+		long expires = (long)Server.Get("pops", pop)["expire_date"];
+		var myPops = MyPops(TabBarScene(), 1);
+
+		var dialog = BuyDays(myPops);
+		Assert.Equal("days_30 - ", dialog.GetComponentInChildren<IAPCell>().MainText.text);
+		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null && !dialog);
+		Assert.Empty(Server.All("purchases"));
+		Assert.Equal(expires, (long)Server.Get("pops", pop)["expire_date"]);
+
+		GoogleIAB.SimulatePurchaseSucceeds = true;
+		BuyDays(myPops);
+		Until(() => MyPop(myPops, 0).daysLeftText.text == "35");
+		Assert.Equal(expires + 30 * 86400, (long)Server.Get("pops", pop)["expire_date"]);
+		Assert.Equal("days_30", (string)Server.Get("product_variants", (string)Server.All("purchases").Single()["product_variant"])["payment_processor_item_id"]);
+	}
+
+	[Fact]
+	public void APopTypeWithoutProductsSellsNothing()
+	{
+		Pop("ann");
+		var myPops = MyPops(TabBarScene(), 1);
+		MyPop(myPops, 0).buyTimeButton.onClick.Invoke();
+		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null);
+		Assert.Null(UnityEngine.Object.FindObjectOfType<IapDialog>());
+		Assert.False(Spinner.Instance.IsShowing());
+	}
+
+	[Fact]
+	public void TheOlderBillingPathExtendsTheCurrentPopWithAVerifiedReceipt()
+	{
+		DaysProduct("android.test.purchased", 30);
+		string pop = Pop("ann");
+		long expires = (long)Server.Get("pops", pop)["expire_date"];
+		new GameObject("IAP").AddComponent<AndroidInAppBillingManager>();
+		SignIn("ann");
+		Main main = MainScene();
+		Host.Frames(2);
+		main.GetPopFromServer(pop);
+		Until(() => !Spinner.Instance.IsShowing());
+
+		main.BuyProduct();
+		Settle();
+		Assert.Empty(Server.All("purchases"));
+
+		GoogleIAB.SimulatePurchaseSucceeds = true;
+		main.BuyProduct();
+		Until(() => Server.All("purchases").Count == 1);
+		Assert.Equal(expires + 30 * 86400, (long)Server.Get("pops", pop)["expire_date"]);
+		main.ConsumeProduct();
 	}
 }
