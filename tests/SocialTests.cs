@@ -238,17 +238,35 @@ public class SocialTests : JobTest
 		});
 	}
 
+	/// <summary>A friend request from another user to ann, with the message the backend sends with it.</summary>
+	string FriendRequest(string from, int state = 0)
+	{
+		Users(from.ToUpper());
+		string id = (string)Server.Add("friend_requests", new JsonObject { ["owner"] = from.ToLower(), ["user"] = "ann", ["state"] = state })["friend_request_id"];
+		Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_FRIEND_REQUEST, ["parent_resource"] = "friend_requests",
+			["parent_primary_reference_id"] = id, ["json_attributes"] = "{\"user_display_name\":\"" + from.ToUpper() + "\",\"user_type\":0}" });
+		return id;
+	}
+
+	MessageCenterViewController MessageCenter(TabBarViewController tabBar, int rows)
+	{
+		tabBar.SetTabBarIndex(3);
+		var center = tabBar.GetComponentInChildren<MessageCenterViewController>();
+		Until(() => center.GetNumberOfRowsForTableView(center.tableView) == rows && center.tableView.GetCellAtRow(rows - 1) != null);
+		return center;
+	}
+
 	// ---- jobs ----
 
 	[Fact]
 	public void TabBarBuildsTabsLazilyShowsCountsMenuAndTutorial()
 	{
-		Server.Add("users", new JsonObject { ["username"] = "bob", ["display_name"] = "Bob", ["type"] = 0 });
+		Users("Bob");
 		for (int i = 0; i < 3; i++)
 			Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["json_attributes"] = "{}", ["title"] = "hi " + i });
 		Server.Add("messages", new JsonObject { ["user"] = "bob", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["json_attributes"] = "{}" });
-		for (int i = 0; i < 2; i++)
-			Server.Add("histories", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_VIEW, ["resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["primary_reference_id"] = "p" + i });
+		History(Global.VOCAB_ID_ACTION_TYPE_VIEW, "p1");
+		History(Global.VOCAB_ID_ACTION_TYPE_VIEW, "p2");
 
 		var tabBar = TabBarScene();
 		var camera = tabBar.GetComponentInChildren<MainViewController>();
@@ -276,24 +294,6 @@ public class SocialTests : JobTest
 		Assert.Equal(3, tabBar.tabbarIndex);
 	}
 
-	/// <summary>A friend request from another user to ann, with the message the backend sends with it.</summary>
-	string FriendRequest(string from, int state = 0)
-	{
-		Server.Add("users", new JsonObject { ["username"] = from, ["display_name"] = from.ToUpper(), ["type"] = 0 });
-		string id = (string)Server.Add("friend_requests", new JsonObject { ["owner"] = from, ["user"] = "ann", ["state"] = state })["friend_request_id"];
-		Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_FRIEND_REQUEST, ["parent_resource"] = "friend_requests",
-			["parent_primary_reference_id"] = id, ["json_attributes"] = "{\"user_display_name\":\"" + from.ToUpper() + "\",\"user_type\":0}" });
-		return id;
-	}
-
-	MessageCenterViewController MessageCenter(TabBarViewController tabBar, int rows)
-	{
-		tabBar.SetTabBarIndex(3);
-		var center = tabBar.GetComponentInChildren<MessageCenterViewController>();
-		Until(() => center.GetNumberOfRowsForTableView(center.tableView) == rows && center.tableView.GetCellAtRow(rows - 1) != null);
-		return center;
-	}
-
 	[Fact]
 	public void TheTutorialShowsOnlyOnTheFirstRun()
 	{
@@ -304,7 +304,7 @@ public class SocialTests : JobTest
 	[Fact]
 	public void MessageCenterListsTheUsersMessagesAndOpensTheirPop()
 	{
-		string pop = (string)Server.Add("pops", new JsonObject { ["owner"] = "ann", ["pop_type"] = Global.VOCAB_ID_POSTER })["pop_id"];
+		string pop = Pop("ann");
 		FriendRequest("bob");
 		Server.Add("messages", new JsonObject { ["user"] = "ann", ["action_type"] = Global.VOCAB_ID_ACTION_TYPE_MESSAGE_TO_ALL_POP_VIEWERS, ["title"] = "Sale", ["content"] = "Half price",
 			["parent_resource"] = Global.VOCAB_ID_RESOURCE_POPS, ["parent_primary_reference_id"] = pop, ["json_attributes"] = "{\"user_display_name\":\"Shop\",\"user_type\":1}" });
