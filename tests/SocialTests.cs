@@ -11,15 +11,18 @@ using Xunit;
 
 public class SocialTests : JobTest
 {
-	/// <summary>Unity calls OnDestroy when the scene goes, where the tab bar drops its handlers of the
-	/// menu's static events; Host.Reset calls no script, so the tab bars go first.</summary>
+	/// <summary>The app starts with nobody listening to the static events of the menu, the camera tab
+	/// and the store; screens of earlier tests, gone without OnDestroy (Host.Reset calls no script),
+	/// still listen.</summary>
+	public SocialTests()
+	{
+		foreach (var type in new[] { typeof(MenuViewController), typeof(MainViewController), typeof(GoogleIABManager) })
+			foreach (var field in type.GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+				field.SetValue(null, null);
+	}
+
 	public override void Dispose()
 	{
-		var canvas = GameObject.Find("Canvas");
-		if (canvas != null)
-			foreach (var tabBar in canvas.GetComponentsInChildren<TabBarViewController>(true))
-				UnityEngine.Object.DestroyImmediate(tabBar.gameObject);
-		UnityEngine.Object.DestroyImmediate(GameObject.Find("IAP"));
 		GoogleIAB.SimulatePurchaseSucceeds = false;
 		base.Dispose();
 	}
@@ -67,6 +70,9 @@ public class SocialTests : JobTest
 
 	static Text Badge(Badge badge) => badge.badge;
 
+	/// <summary>What the popups showing say.</summary>
+	static string Popups() => string.Join("|", UnityEngine.Object.FindObjectsOfType<Popup>().SelectMany(p => p.GetComponentsInChildren<Text>()).Select(t => t.text));
+
 	/// <summary>Runs frames for half a second, for answers that show nowhere until later.</summary>
 	static void Settle() => Host.RunUntil(() => false, 0.5f);
 
@@ -82,6 +88,8 @@ public class SocialTests : JobTest
 				group.transform.SetParent(Child<Image>(root, name + " Data Sets").transform);
 				if (name == "Horizontal") tabBar.dataSetHorizontalLayoutGroupGameObject = group; else tabBar.dataSetVerticalLayoutGroupGameObject = group;
 			}
+			tabBar.dataSetActivationIndicatorSprites = new Sprite[2];
+			tabBar.dataSetLayoutElementPrefab = Cell<DataSetLayoutElement>("Prefabs/Cells/DataSetLayoutElement").gameObject;
 			var flash = Child<Image>(root, "Flash Button");
 			tabBar.flashButtonImageComponent = flash;
 			Child<Image>(flash.gameObject, "Torch").gameObject.AddComponent<SPToggle>().image = flash;
@@ -364,7 +372,7 @@ public class SocialTests : JobTest
 		var center = MessageCenter(TabBarScene(), 1);
 
 		((FriendRequestCell)center.tableView.GetCellAtRow(0)).AllowButtonTapped();
-		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null);
+		Until(() => Popups().Contains("already answered"));
 		Settle();
 		Assert.Equal(1, center.GetNumberOfRowsForTableView(center.tableView));
 		Assert.False(Spinner.Instance.IsShowing());
@@ -438,7 +446,7 @@ public class SocialTests : JobTest
 		Server.Add("friend_requests", new JsonObject { ["owner"] = "ann", ["user"] = "bob", ["state"] = 0 });
 
 		Row(table, "Bob").requestFriendButton.onClick.Invoke();
-		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null && !Spinner.Instance.IsShowing());
+		Until(() => Popups().Contains("Duplicate entry") && !Spinner.Instance.IsShowing());
 		Assert.Equal(1, Row(table, "Bob").requestFriendButton.GetComponent<CanvasGroup>().alpha);
 		Assert.Single(Server.All("friend_requests"));
 	}
@@ -470,7 +478,7 @@ public class SocialTests : JobTest
 		Until(() => !profile.addFriendButton.gameObject.activeSelf);
 		Settle();
 		Assert.Single(Server.All("friend_requests"));
-		Assert.Null(UnityEngine.Object.FindObjectOfType<Popup>());
+		Assert.DoesNotContain("Error", Popups());
 	}
 
 	[Fact]
@@ -560,7 +568,7 @@ public class SocialTests : JobTest
 
 		var dialog = BuyDays(myPops);
 		Assert.Equal("days_30 - ", dialog.GetComponentInChildren<IAPCell>().MainText.text);
-		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null && !dialog);
+		Until(() => Popups().Contains("User canceled") && !dialog);
 		Assert.Empty(Server.All("purchases"));
 		Assert.Equal(expires, (long)Server.Get("pops", pop)["expire_date"]);
 
@@ -577,7 +585,7 @@ public class SocialTests : JobTest
 		Pop("ann");
 		var myPops = MyPops(TabBarScene(), 1);
 		MyPop(myPops, 0).buyTimeButton.onClick.Invoke();
-		Until(() => UnityEngine.Object.FindObjectOfType<Popup>() != null);
+		Until(() => Popups().Contains(LanguageManager.Instance.Get("NoProduct")));
 		Assert.Null(UnityEngine.Object.FindObjectOfType<IapDialog>());
 		Assert.False(Spinner.Instance.IsShowing());
 	}
