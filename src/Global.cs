@@ -1095,8 +1095,8 @@ public static class Global
 
         set 
         {
-            // The node is stored as its JSON text.
-            PlayerPrefs.SetString(Global.PLAYER_PREFS_KEY_SERIAL_DETAIL, value.ToString());
+            // The node is stored as its JSON text through SimpleJSON's string conversion.
+            PlayerPrefs.SetString(Global.PLAYER_PREFS_KEY_SERIAL_DETAIL, value);
             PlayerPrefs.Save();
         }   
     }

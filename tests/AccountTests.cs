@@ -478,7 +478,7 @@ public class AccountTests : JobTest
 	{
 		var pop = Server.Add("pops", new JsonObject { ["owner"] = "ada" });
 		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "SPRING-1", ["json_attributes"] = new JsonObject {
-			["serial_key"] = "SPRING-1", ["pop_id"] = pop["pop_id"].ToString(), ["unlock_key"] = "open-sesame" } });
+			["serial_key"] = "SPRING-1", ["pop_id"] = pop["pop_id"].ToString(), ["unlock_key"] = "open-sesame" }.ToJsonString() });
 		Host.Prefab("Prefabs/SerialInputPanel", root => {
 			var panel = root.AddComponent<SerialInputPanel>();
 			panel.serialField = Child<InputField>(root, "Serial");

@@ -16,21 +16,6 @@ public class ConsumeTests : JobTest
 
 	NavigationController navigation;
 
-	public override void Dispose()
-	{
-		Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", null);
-		base.Dispose();
-	}
-
-	/// <summary>Art the code loads by path without a type, as Unity finds it among the project's Resources.</summary>
-	static void Art(string path)
-	{
-		string root = System.IO.Path.Combine(Application.persistentDataPath, "Resources");
-		Environment.SetEnvironmentVariable("UNITY_RESOURCES_PATH", root);
-		System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(root, path)));
-		System.IO.File.WriteAllBytes(System.IO.Path.Combine(root, path + ".png"), new Texture2D(4, 4).EncodeToPNG());
-	}
-
 
 	/// <summary>The main scene with "ada" signed in, the tab bar at the root.</summary>
 	NavigationController Scene()
@@ -278,7 +263,7 @@ public class ConsumeTests : JobTest
 
 		navigation.PushGameObject("Prefabs/SerialInputPanel");
 		Until(() => Top<SerialInputPanel>() != null && Shown());
-		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "S-1", ["json_attributes"] = new JsonObject { ["serial_key"] = "S-1", ["unlock_key"] = "4321", ["pop_id"] = popId } });
+		Server.Add("serial_keys", new JsonObject { ["serial_key_id"] = "S-1", ["json_attributes"] = new JsonObject { ["serial_key"] = "S-1", ["unlock_key"] = "4321", ["pop_id"] = popId }.ToJsonString() });
 		Top<SerialInputPanel>().serialField.text = "S-1";
 		Top<SerialInputPanel>().Submit();
 		Until(() => PopupText() == "The serial code has been recorded successfully. ");
@@ -348,7 +333,6 @@ public class ConsumeTests : JobTest
 			Child<Text>(rich.buyButton.gameObject, "Text");
 			Inspect(rich);
 		});
-		Art("Graphics/demo/2x/type-richimage");
 		Scene();
 		Server.Add("products", new JsonObject { ["product_id"] = "print", ["product_variants"] = new JsonArray(new JsonObject { ["payment_processor_item_id"] = "print-a4" }) });
 		Server.Add("purchasable_items", new JsonObject { ["purchasable_item_id"] = "print-a4", ["description"] = "An A4 print", ["price"] = "4.99", ["currency"] = "USD" });
