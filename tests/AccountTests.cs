@@ -513,12 +513,7 @@ public class AccountTests : JobTest
 
 	static TableView DateTable(GameObject parent, string name)
 	{
-		var panel = Child<CanvasGroup>(parent, name).gameObject;
-		var scroll = Child<ScrollRect>(panel, "TableView");
-		((RectTransform)scroll.transform).sizeDelta = new Vector2(300, 2400);
-		scroll.content = (RectTransform)new GameObject("Content").transform;
-		scroll.content.SetParent(scroll.transform);
-		return scroll.gameObject.AddComponent<TableView>();
+		return Table(Child<CanvasGroup>(parent, name).gameObject, "TableView", 300, 2400);
 	}
 
 	static Button DateButton(GameObject parent, string name, string placeholder)

@@ -111,26 +111,6 @@ public class ConsumeTests : JobTest
 		return text;
 	}
 
-	/// <summary>What a prefab's inspector holds: each public UI field still unset gets a child named after it (a
-	/// button or plain object with its Image, a LocalizedText or TimerLayout on a Text), each Sprite a blank one.</summary>
-	static T Inspect<T>(T c) where T : Component
-	{
-		var ui = new[] { typeof(Graphic), typeof(Selectable), typeof(LocalizedText), typeof(TimerLayout), typeof(GameObject), typeof(RectTransform) };
-		foreach (var f in c.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => f.GetValue(c) == null))
-		{
-			Type t = f.FieldType;
-			if (t == typeof(Sprite)) f.SetValue(c, Art());
-			if (!ui.Any(u => u.IsAssignableFrom(t))) continue;
-			var go = new GameObject(f.Name);
-			go.transform.SetParent(c.transform);
-			bool onText = t == typeof(LocalizedText) || t == typeof(TimerLayout);
-			Component part = go.AddComponent(typeof(Graphic).IsAssignableFrom(t) ? t : onText ? typeof(Text) : typeof(Image));
-			if (onText || typeof(Selectable).IsAssignableFrom(t)) part = go.AddComponent(t);
-			f.SetValue(c, t == typeof(GameObject) ? go : t == typeof(RectTransform) ? go.transform : (object)part);
-		}
-		return c;
-	}
-
 	/// <summary>The multimedia pop prefab (also under the business card).</summary>
 	static ConsumeMultimediaPopPanel Multimedia(ConsumeMultimediaPopPanel p)
 	{
@@ -154,10 +134,7 @@ public class ConsumeTests : JobTest
 	/// <summary>A table as tall as the screen, so every row has its cell.</summary>
 	static Prinovio.TableView Table(GameObject parent, string name)
 	{
-		var scroll = Child<ScrollRect>(parent, name);
-		scroll.content = Child<Image>(scroll.gameObject, "Content").rectTransform;
-		scroll.GetComponent<RectTransform>().sizeDelta = new Vector2(1080, 4000);
-		return scroll.gameObject.AddComponent<Prinovio.TableView>();
+		return Table(parent, name, 1080, 4000);
 	}
 
 	/// <summary>The tabs of a list screen (DiscoverViewController): a tab with or without its table, and its indicator.</summary>

@@ -153,11 +153,7 @@ public class CreateTests : JobTest
 
 	static TableView Table(GameObject parent, string name)
 	{
-		var scroll = Child<ScrollRect>(parent, name);
-		((RectTransform)scroll.transform).sizeDelta = new Vector2(1080, 1500);
-		scroll.content = (RectTransform)new GameObject("Content").transform;
-		scroll.content.SetParent(scroll.transform);
-		return scroll.gameObject.AddComponent<TableView>();
+		return Table(parent, name, 1080, 1500);
 	}
 
 	static void InputCell(InputFieldCell cell)

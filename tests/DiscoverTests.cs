@@ -22,11 +22,11 @@ public class DiscoverTests : JobTest
 		SignIn("ann");
 		main = MainScene();
 		Host.Frames(20); // the tab bar slides in
-		Host.Prefab("Prefabs/DiscoverCell", root => Wired<DiscoverCell>(root));
+		Host.Prefab("Prefabs/DiscoverCell", root => Inspect(root.AddComponent<DiscoverCell>()));
 		Host.Prefab("Prefabs/LoadMoreCell", root => root.AddComponent<LoadMoreCell>());
-		Host.Prefab("Prefabs/TagCell", root => Wired<TagCell>(root).checkBox = Child<CheckBox>(root, "checkBox"));
+		Host.Prefab("Prefabs/TagCell", root => Inspect(root.AddComponent<TagCell>()).checkBox = Child<CheckBox>(root, "checkBox"));
 		Host.Prefab("Prefabs/SelectTagPanel", root => {
-			var tags = Wired<SearchTagViewController>(root);
+			var tags = Inspect(root.AddComponent<SearchTagViewController>());
 			tags.tableViewGameObject = Table(root, "Tags");
 			tags.cellPrefab = Asset<TagCell>("Prefabs/TagCell");
 			tags.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
@@ -39,8 +39,8 @@ public class DiscoverTests : JobTest
 			result.cellPrefab = Asset<DiscoverCell>("Prefabs/DiscoverCell");
 			result.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
 		});
-		Host.Prefab("Prefabs/PopListCell", root => Wired<PopListCell>(root));
-		Host.Prefab("Prefabs/PopListCapturedImageCell", root => Wired<PopListCapturedImageCell>(root));
+		Host.Prefab("Prefabs/PopListCell", root => Inspect(root.AddComponent<PopListCell>()));
+		Host.Prefab("Prefabs/PopListCapturedImageCell", root => Inspect(root.AddComponent<PopListCapturedImageCell>()));
 		Host.Prefab("Prefabs/PopListPanel", root => {
 			root.AddComponent<CanvasGroup>();
 			var list = root.AddComponent<PopList>();
@@ -59,7 +59,7 @@ public class DiscoverTests : JobTest
 			list.capturedImageCellPrefab = Asset<PopListCapturedImageCell>("Prefabs/PopListCapturedImageCell");
 			list.loadMoreCellPrefab = Asset<LoadMoreCell>("Prefabs/LoadMoreCell");
 		});
-		Host.Prefab("Prefabs/FullSizeImagePanel", root => Wired<FullSizeImageViewController>(root));
+		Host.Prefab("Prefabs/FullSizeImagePanel", root => Inspect(root.AddComponent<FullSizeImageViewController>()));
 		Host.Prefab("Prefabs/DiscoverPanelV4", root => {
 			var discover = root.AddComponent<DiscoverViewController>();
 			root.AddComponent<CanvasGroup>();
@@ -77,20 +77,6 @@ public class DiscoverTests : JobTest
 		base.Dispose();
 	}
 
-	/// <summary>Adds T and gives each of its unset UI fields a child of that type named after the field.</summary>
-	static T Wired<T>(GameObject root) where T : Component
-	{
-		var component = root.AddComponent<T>();
-		foreach (var field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.Instance))
-			if (field.FieldType.Namespace == "UnityEngine.UI" && typeof(Component).IsAssignableFrom(field.FieldType) && field.GetValue(component) == null)
-			{
-				var child = new GameObject(field.Name);
-				child.transform.SetParent(root.transform);
-				field.SetValue(component, child.AddComponent(field.FieldType));
-			}
-		return component;
-	}
-
 	static T Asset<T>(string path) where T : Component
 	{
 		return ((GameObject)Resources.Load(path)).GetComponent<T>();
@@ -101,11 +87,7 @@ public class DiscoverTests : JobTest
 	{
 		var panel = Child<Image>(parent, name).gameObject;
 		panel.AddComponent<CanvasGroup>();
-		var scroll = Child<ScrollRect>(panel, "TableView");
-		((RectTransform)scroll.transform).sizeDelta = new Vector2(1080, 1500);
-		scroll.content = (RectTransform)new GameObject("Content").transform;
-		scroll.content.SetParent(scroll.transform);
-		scroll.gameObject.AddComponent<TableView>();
+		Table(panel, "TableView", 1080, 1500);
 		return panel;
 	}
 
@@ -254,9 +236,9 @@ public class DiscoverTests : JobTest
 		ViewFinder();
 		PicturePop(Shot(viaJpg: false), unique: false);
 		Host.Prefab("Prefabs/AutoSnapImageItem", root => {
-			var item = Wired<AutoSnapItem>(root);
+			var item = Inspect(root.AddComponent<AutoSnapItem>());
 			item.progressBar = Child<Image>(root, "Progress").gameObject;
-			item.badge = Wired<Badge>(Child<Image>(root, "Badge").gameObject);
+			item.badge = Inspect(Child<Image>(root, "Badge").gameObject.AddComponent<Badge>());
 		});
 		Host.Prefab("Test/AutoSnap", root => {
 			var snap = root.AddComponent<AutoSnapController>();
@@ -326,7 +308,7 @@ public class DiscoverTests : JobTest
 	{
 		var pop = AddPop(views: 4);
 		PlayerPrefs.SetString("current_pop_id", Id(pop));
-		Host.Prefab("Test/PopDetail", root => Wired<PopDetailViewController>(root).likeButton.gameObject.AddComponent<Image>());
+		Host.Prefab("Test/PopDetail", root => Inspect(root.AddComponent<PopDetailViewController>()));
 		main.navigationController.PushGameObject("Test/PopDetail");
 		var detail = main.navigationController.topGameObject.GetComponent<PopDetailViewController>();
 		Until(() => detail.viewsValueText.text == "5" && detail.likeButton.interactable);
@@ -338,7 +320,7 @@ public class DiscoverTests : JobTest
 		Assert.Equal("btn-liked-author", detail.likeButton.GetComponent<Image>().sprite.name);
 
 		// The info bar over a shared picture reads the same counts and takes the like back.
-		var bar = Wired<PopInfoBar>(new GameObject("Info Bar"));
+		var bar = Inspect(new GameObject("Info Bar").AddComponent<PopInfoBar>());
 		bar.primaryReferenceId = Id(pop);
 		bar.resourceName = "pops";
 		Until(() => bar.likesValueText.text == "1 " + LanguageManager.Instance.Get("Likes") && bar.likeButton.interactable);

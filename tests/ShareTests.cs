@@ -65,12 +65,7 @@ public class ShareTests : JobTest
 
 	static TableView Table(GameObject parent)
 	{
-		var list = new GameObject("List");
-		list.transform.SetParent(parent.transform);
-		var table = Child<TableView>(list, "Table");
-		((RectTransform)table.transform).sizeDelta = new Vector2(1000, 2000);
-		table.GetComponent<ScrollRect>().content = Child<RectTransform>(table.gameObject, "Content");
-		return table;
+		return Table(Child<RectTransform>(parent, "List").gameObject, "Table", 1000, 2000);
 	}
 
 	static Button LabelledButton(GameObject parent, string name)

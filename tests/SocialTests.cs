@@ -29,42 +29,19 @@ public class SocialTests : JobTest
 
 	// ---- the host's part: the prefabs and scene objects of these screens ----
 
-	/// <summary>Gives every unset public Text, Image, RawImage, Button, InputField, Badge and GameObject
-	/// field a child of that kind, as the prefab wires them; texts carry a LocalizedText.</summary>
-	static T Wire<T>(T c) where T : Component
-	{
-		foreach (var f in c.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-		{
-			if (f.GetValue(c) as UnityEngine.Object != null) continue;
-			Component made = null;
-			if (f.FieldType == typeof(GameObject)) { f.SetValue(c, Child<Image>(c.gameObject, f.Name).gameObject); continue; }
-			if (f.FieldType == typeof(Text)) (made = Child<Text>(c.gameObject, f.Name)).gameObject.AddComponent<LocalizedText>();
-			else if (f.FieldType == typeof(Badge)) made = Wire(Child<Badge>(c.gameObject, f.Name));
-			else if (f.FieldType == typeof(Image) || f.FieldType == typeof(RawImage) || f.FieldType == typeof(Button) || f.FieldType == typeof(InputField))
-				made = (Component)typeof(JobTest).GetMethod("Child", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(f.FieldType).Invoke(null, new object[] { c.gameObject, f.Name });
-			if (made is Button) made.gameObject.AddComponent<Image>();
-			if (made != null) f.SetValue(c, made);
-		}
-		return c;
-	}
-
 	/// <summary>A page (Image, CanvasGroup) holding a screen-tall TableView over a ScrollRect.</summary>
 	static GameObject Page(GameObject parent)
 	{
 		var page = Child<Image>(parent, "Page").gameObject;
 		page.AddComponent<CanvasGroup>();
-		var scroll = Child<ScrollRect>(page, "Table");
-		((RectTransform)scroll.transform).sizeDelta = new Vector2(1080, 1920);
-		scroll.content = (RectTransform)new GameObject("Content").transform;
-		scroll.content.SetParent(scroll.transform);
-		scroll.gameObject.AddComponent<TableView>();
+		Table(page, "Table", 1080, 1920);
 		return page;
 	}
 
 	/// <summary>A cell prefab of its own, wired, as the screens' cell fields point at.</summary>
 	static T Cell<T>(string path) where T : Component
 	{
-		Host.Prefab(path, root => Wire(root.AddComponent<T>()));
+		Host.Prefab(path, root => Inspect(root.AddComponent<T>()));
 		return Resources.Load<T>(path);
 	}
 
@@ -93,11 +70,11 @@ public class SocialTests : JobTest
 			var flash = Child<Image>(root, "Flash Button");
 			tabBar.flashButtonImageComponent = flash;
 			Child<Image>(flash.gameObject, "Torch").gameObject.AddComponent<SPToggle>().image = flash;
-			Wire(tabBar);
+			Inspect(tabBar);
 			var mainPanel = Child<CanvasGroup>(root, "MainPanel").gameObject;
-			Wire(mainPanel.AddComponent<MainViewController>());
+			Inspect(mainPanel.AddComponent<MainViewController>());
 		});
-		Host.Prefab("Prefabs/MenuPanel", root => Wire(root.AddComponent<MenuViewController>()));
+		Host.Prefab("Prefabs/MenuPanel", root => Inspect(root.AddComponent<MenuViewController>()));
 		FriendListPrefab();
 		MessageCenterPrefab();
 		MyPopsPrefab();
@@ -121,7 +98,7 @@ public class SocialTests : JobTest
 			list.indicators = new[] { Child<Image>(root, "Indicator").gameObject };
 			list.cellPrefab = FriendCell();
 			list.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
-			Wire(list);
+			Inspect(list);
 		});
 		Host.Prefab("Prefabs/SearchFriendResult", root => {
 			root.AddComponent<CanvasGroup>();
@@ -134,7 +111,7 @@ public class SocialTests : JobTest
 			find.tableViewGameObjects = Page(root);
 			find.cellPrefab = FriendCell();
 			find.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
-			Wire(find);
+			Inspect(find);
 		});
 		Host.Prefab("Prefabs/UserProfile", root => {
 			root.AddComponent<CanvasGroup>();
@@ -142,7 +119,7 @@ public class SocialTests : JobTest
 			profile.tableView = Page(root).GetComponentInChildren<TableView>(true);
 			profile.cellPrefab = Cell<DiscoverCell>("Prefabs/Cells/DiscoverCell");
 			profile.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
-			Wire(profile);
+			Inspect(profile);
 		});
 	}
 
@@ -159,10 +136,10 @@ public class SocialTests : JobTest
 			myPops.discoverCell = Cell<DiscoverCell>("Prefabs/Cells/DiscoverCell");
 			myPops.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
 			myPops.m_ChangePricePanelPrefab = Cell<EnterPriceChangePanel>("Prefabs/EnterPriceChangePanel").gameObject;
-			Wire(myPops);
+			Inspect(myPops);
 		});
 		Host.Prefab("Prefabs/IapDialog", root => {
-			var dialog = Wire(root.AddComponent<IapDialog>());
+			var dialog = Inspect(root.AddComponent<IapDialog>());
 			Page(root).GetComponentInChildren<ScrollRect>(true).content.gameObject.AddComponent<VerticalLayoutGroup>();
 			dialog.cellPrefab = Cell<IAPCell>("Prefabs/Cells/IAPCell");
 			dialog.dialogRectTransform = (RectTransform)root.transform;
@@ -197,7 +174,7 @@ public class SocialTests : JobTest
 
 	static FriendListItem FriendCell()
 	{
-		Host.Prefab("Prefabs/Cells/FriendListItem", root => Wire(root.AddComponent<FriendListItem>()).requestFriendButton.gameObject.AddComponent<CanvasGroup>());
+		Host.Prefab("Prefabs/Cells/FriendListItem", root => Inspect(root.AddComponent<FriendListItem>()).requestFriendButton.gameObject.AddComponent<CanvasGroup>());
 		return Resources.Load<FriendListItem>("Prefabs/Cells/FriendListItem");
 	}
 

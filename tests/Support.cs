@@ -5,8 +5,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Backend;
+using Prinovio;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -77,6 +79,38 @@ public abstract class JobTest : IDisposable
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform, false);
 		return go.AddComponent<T>();
+	}
+
+	/// <summary>A TableView over a ScrollRect of the given size, as a list prefab holds it.</summary>
+	protected static TableView Table(GameObject parent, string name, float width, float height)
+	{
+		var scroll = Child<ScrollRect>(parent, name);
+		((RectTransform)scroll.transform).sizeDelta = new Vector2(width, height);
+		scroll.content = Child<RectTransform>(scroll.gameObject, "Content");
+		return scroll.gameObject.AddComponent<TableView>();
+	}
+
+	/// <summary>What a prefab's inspector holds: each public field of a UI kind still unset gets a child named
+	/// after it (a text with its LocalizedText, a button or plain object with its Image, a badge wired the same
+	/// way), each Sprite a blank one.</summary>
+	protected static T Inspect<T>(T c) where T : Component
+	{
+		foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+		{
+			Type t = f.FieldType;
+			if (f.GetValue(c) as UnityEngine.Object != null) continue;
+			if (t == typeof(Sprite)) { f.SetValue(c, Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero)); continue; }
+			bool onText = t == typeof(LocalizedText) || t == typeof(TimerLayout);
+			if (!(t.Namespace == "UnityEngine.UI" && typeof(Component).IsAssignableFrom(t)) && !onText && t != typeof(Badge) && t != typeof(GameObject) && t != typeof(RectTransform)) continue;
+			var go = new GameObject(f.Name);
+			go.transform.SetParent(c.transform, false);
+			Component part = go.AddComponent(typeof(Graphic).IsAssignableFrom(t) ? t : onText ? typeof(Text) : typeof(Image));
+			if (part is Text) go.AddComponent<LocalizedText>();
+			if (!typeof(Graphic).IsAssignableFrom(t) && t != typeof(GameObject) && t != typeof(RectTransform)) part = go.GetComponent(t) ?? go.AddComponent(t);
+			if (part is Badge) Inspect(part);
+			f.SetValue(c, t == typeof(GameObject) ? go : t == typeof(RectTransform) ? go.transform : (object)part);
+		}
+		return c;
 	}
 
 	/// <summary>Prefabs/PopupPanel and Prefabs/spinner, which most screens open.</summary>
