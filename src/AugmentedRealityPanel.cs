@@ -749,9 +749,8 @@ public class AugmentedRealityPanel : PopDetailViewController
       if(cnt > 1)
       {
           this.modelCount = cnt;
-          // Random.Range with int arguments excludes the upper bound, so the first pick is between
-          // 0 and count-2. For example, with 3 items the starting index is 0 or 1.
-          this.modelIndex = UnityEngine.Random.Range(0, this.modelCount - 1);
+          // Random.Range with int arguments excludes the upper bound, so any item can come first.
+          this.modelIndex = UnityEngine.Random.Range(0, this.modelCount);
           List<string> myList = new List<string>();
           for (int i = 0; i < this.modelCount; i++)
           {
@@ -1343,7 +1342,7 @@ public class AugmentedRealityPanel : PopDetailViewController
         ctrl.m_bLoop = false;
         ctrl.OnEnd += this.OnVideoEnd;
         ctrl.OnResize += this.OnVideoResize;
-        if (String.Equals(_popType, "75f4e795-8859-48a7-b85d-8b99ce6afa83"))
+        if (String.Equals(_popType, Global.VOCAB_ID_AR_VIDEO))
         {
           ctrl.m_bAutoPlay = true;
         }

@@ -1045,7 +1045,7 @@ public class ConsumeMultimediaPopPanel : SharePopViewController {
 
         var sharingParam = new Dictionary<string, object>();
         var sharingType = TalmeRenFacebookUtils.SharingType.ExtendedMediaPop;
-        if (string.Equals(_popTypeString, "dbcfe430-4d00-4501-a491-058771a6d120")) {
+        if (string.Equals(_popTypeString, Global.VOCAB_ID_BUSINESS_CARD)) {
             sharingType = TalmeRenFacebookUtils.SharingType.SnapAndContactPop;
         }
         sharingParam.Add ("sharing_type", sharingType);
