@@ -543,6 +543,15 @@ public class AccountTests : JobTest
 		Until(() => Top() == "VerifyAgeViewController(Clone)");
 		var gate = Screen<VerifyAgeViewController>();
 		Until(() => gate.tableViews.All(t => t.GetCellAtRow(0) != null));
+		TableView years = gate.tableViews[2];
+		int cells = years.GetComponentsInChildren<DropDownCell>(true).Length;
+		years.scrollY = 75 * 60;
+		Host.Frame();
+		Assert.Null(years.GetCellAtRow(0));
+		Assert.Equal("1941", ((DropDownCell)years.GetCellAtRow(60)).text.text);
+		Assert.Equal(cells, years.GetComponentsInChildren<DropDownCell>(true).Length);
+		years.scrollY = 0;
+		Host.Frame();
 		gate.EnterButtonTapped();
 		Assert.Contains(Text("IncompleteAge"), Popups());
 
