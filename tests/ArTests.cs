@@ -354,7 +354,12 @@ public class ArTests : JobTest
 		var target = Target("robot-marker");
 		target.transform.position = new Vector3(0f, 0f, 10f);
 		Transform model = null;
-		Until(() => (model = target.transform.Find("robot(Clone)")) != null && target.GetComponent<DefaultTrackableEventHandler>() != null);
+		Until(() => target.GetComponent<DefaultTrackableEventHandler>() != null);
+		var logos = panel.GetComponentInChildren<VerticalSelector>().GetComponentsInChildren<SelfieFrameThumbnailLayoutElement>();
+		Assert.Equal(2, logos.Length);
+		if (target.transform.Find("robot(Clone)") == null)
+			logos[0].ButtonTapped();
+		Until(() => (model = target.transform.Find("robot(Clone)")) != null);
 		Assert.Equal(2f, model.localScale.x);
 		Assert.True(File.Exists(Application.persistentDataPath + "/ar/bundle/ar-pop-1.xml"));
 		Host.Frame();
@@ -366,8 +371,6 @@ public class ArTests : JobTest
 		Host.Frame();
 		Assert.True(model.GetComponentInChildren<Animator>().GetBool("Touch Trigger"));
 
-		var logos = panel.GetComponentInChildren<VerticalSelector>().GetComponentsInChildren<SelfieFrameThumbnailLayoutElement>();
-		Assert.Equal(2, logos.Length);
 		logos[1].ButtonTapped();
 		Until(() => target.transform.Find("cat(Clone)") != null && model == null);
 
