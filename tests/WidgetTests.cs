@@ -317,4 +317,20 @@ public class WidgetTests : JobTest
 		Assert.NotNull(first);
 		Assert.NotSame(first, frame.sprite);
 	}
+
+	[Fact]
+	public void ActionSheetOpensAndHandsTheTappedActionBack()
+	{
+		var parent = new GameObject("Screen");
+		var sheet = Child<ActionSheet>(parent, "ActionSheet");
+		sheet.animator = sheet.gameObject.AddComponent<Animator>();
+		int tapped = -1;
+		sheet.onActionButtonTappedDelegate += index => tapped = index;
+		Host.Frames(3);
+		Assert.True(sheet.animator.GetCurrentAnimatorStateInfo(0).IsName("Open"));
+		sheet.ActionButtonTapped(1);
+		Host.Frame();
+		Assert.Equal(1, tapped);
+		Assert.True(sheet == null);
+	}
 }
