@@ -294,7 +294,7 @@ public class WidgetTests : JobTest
 
 		new GameObject("Canvas").AddComponent<Canvas>();
 		new GameObject("Contacts").AddComponent<MessageHandler>().OnContactAddFail("no access");
-		Assert.Equal("Add contact error\nno access", Object.FindObjectOfType<Popup>().GetText());
+		Assert.Equal(LanguageManager.Instance.Get("AddContactError") + "\nno access", Object.FindObjectOfType<Popup>().GetText());
 
 		var events = new GameObject("EventSystem");
 		EventSystem eventSystem = events.AddComponent<EventSystem>();
