@@ -78,12 +78,6 @@ namespace Backend
 			}
 		}
 
-		/// <summary>Bytes of an uploaded file by file_id, or null.</summary>
-		public byte[] FileBytes(string fileId)
-		{
-			lock (gate) return blobs.TryGetValue(fileId ?? "", out var b) ? b.Bytes : null;
-		}
-
 		void Loop()
 		{
 			while (true)

@@ -17,7 +17,6 @@ namespace UnityEngine
 		internal static RuntimePlatform s_platform = RuntimePlatform.LinuxPlayer;
 		static readonly Dictionary<string, string> s_found = new Dictionary<string, string>();
 		public static RuntimePlatform platform => s_platform;
-		public static bool isEditor => false;
 		public static string version => "1.0";
 
 		/// <summary>UNITY_PERSISTENT_DATA_PATH, else a folder under the system temp dir (created).</summary>
@@ -90,10 +89,8 @@ namespace UnityEngine
 		static T Get<T>(Dictionary<string, T> d, string key, T v) { lock (s_lock) return d.TryGetValue(key, out var x) ? x : v; }
 		public static void SetString(string key, string value) => Set(Values.strings, key, value ?? "");
 		public static void SetInt(string key, int value) => Set(Values.ints, key, value);
-		public static void SetFloat(string key, float value) => Set(Values.floats, key, value);
 		public static string GetString(string key, string defaultValue = "") => Get(Values.strings, key, defaultValue);
 		public static int GetInt(string key, int defaultValue = 0) => Get(Values.ints, key, defaultValue);
-		public static float GetFloat(string key, float defaultValue = 0f) => Get(Values.floats, key, defaultValue);
 		public static bool HasKey(string key) { lock (s_lock) return Values.strings.ContainsKey(key) || Values.ints.ContainsKey(key) || Values.floats.ContainsKey(key); }
 		public static void DeleteKey(string key) { lock (s_lock) { Values.strings.Remove(key); Values.ints.Remove(key); Values.floats.Remove(key); } }
 		public static void DeleteAll() { lock (s_lock) s_store = new Store(); }
@@ -125,7 +122,6 @@ namespace UnityEngine
 		}
 		public static void Log(object message) => Write("", message);
 		public static void Log(object message, Object context) => Write("", message);
-		public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
 		public static void LogWarning(object message) => Write("Warning: ", message);
 		public static void LogWarning(object message, Object context) => Write("Warning: ", message);
 		public static void LogError(object message) => Write("Error: ", message);
@@ -218,7 +214,6 @@ namespace UnityEngine
 		public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
 		public static bool GetKey(KeyCode key) => s_down.Contains(key);
 		public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-		public static bool GetMouseButton(int button) => s_buttons[button];
 		public static bool GetMouseButtonDown(int button) => s_buttonsDown[button];
 		public static bool GetMouseButtonUp(int button) => s_buttonsUp[button];
 		public static Vector3 mousePosition => s_mousePosition;
@@ -244,6 +239,5 @@ namespace UnityEngine.SceneManagement
 		/// <summary>Applied at the end of the current frame, as Unity does.</summary>
 		public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Engine.pendingScene = sceneName;
 		public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Engine.pendingScene = sceneBuildIndex;
-		public static Scene GetActiveScene() => Engine.activeScene;
 	}
 }

@@ -84,7 +84,6 @@ namespace UnityEngine
 		public static void Acceleration(Vector3 value) => Input.s_acceleration = value;
 		public static void DeviceOrientation(DeviceOrientation value) => Input.s_deviceOrientation = value;
 		public static void ScreenSize(int width, int height) { Screen.s_width = width; Screen.s_height = height; }
-		public static void Platform(RuntimePlatform platform) => Application.s_platform = platform;
 		/// <summary>The app goes to the background (true) or comes back (false): OnApplicationFocus and OnApplicationPause.</summary>
 		public static void ApplicationPause(bool paused)
 		{

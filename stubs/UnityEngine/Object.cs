@@ -18,7 +18,6 @@ namespace UnityEngine
 
 		internal static int NewId() => System.Threading.Interlocked.Increment(ref s_nextId);
 		public virtual string name { get => m_name; set => m_name = value ?? ""; }
-		public int GetInstanceID() => m_id;
 		public override int GetHashCode() => m_id;
 		public override bool Equals(object o) => o is Object u ? this == u : o == null && m_destroyed;
 		public override string ToString() => name + " (" + GetType().FullName + ")";

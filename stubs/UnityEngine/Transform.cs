@@ -57,13 +57,11 @@ namespace UnityEngine
 		}
 		public Transform FindChild(string path) => Find(path);
 		List<Transform> Siblings => m_parent != null ? m_parent.m_children : null;
-		public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? 0;
 		public void SetSiblingIndex(int index)
 		{
 			var s = Siblings; if (s == null) return;
 			s.Remove(this); s.Insert(Mathf.Clamp(index, 0, s.Count), this);
 		}
-		public void SetAsFirstSibling() => SetSiblingIndex(0);
 		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
 		// ---- local and world ----

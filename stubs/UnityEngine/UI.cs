@@ -57,11 +57,6 @@ namespace UnityEngine
 			localPoint = rect.InverseTransformPoint(world);
 			return true;
 		}
-		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
-		{
-			ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local);
-			return rect.rect.Contains(local);
-		}
 		public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
 	}
 }

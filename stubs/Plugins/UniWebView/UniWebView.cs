@@ -1,5 +1,5 @@
 // Stand-in for UniWebView 2: a web view that shows no page. Load() reports in the next frame (success for
-// an absolute URL); the Simulate* hooks let a host or test play what the page or the user does.
+// an absolute URL); SimulateNavigation lets a host or test play the page moving on to another URL.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -79,40 +79,12 @@ public class UniWebView : MonoBehaviour
 				OnLoadComplete(this, success, success ? null : "Cannot load " + pageUrl);
 		});
 	}
-
-	/// <summary>Host/test hook: the page opens a "uniwebview://path?key=value" URL.</summary>
-	public void SimulateMessage(string rawMessage)
-	{
-		if (OnReceivedMessage != null)
-			OnReceivedMessage(this, new UniWebViewMessage(rawMessage));
-	}
-
-	/// <summary>Host/test hook: the user presses close or back. The view closes (and this component goes)
-	/// unless OnWebViewShouldClose answers false.</summary>
-	public void SimulateCloseButton()
-	{
-		if (OnWebViewShouldClose != null && !OnWebViewShouldClose(this))
-			return;
-		Visible = false;
-		Destroy(this);
-	}
 }
 
+/// <summary>A message a page sends by opening a "uniwebview://" URL; the app only logs it.</summary>
 public class UniWebViewMessage
 {
 	public string rawMessage { get; private set; }
-	public string path { get; private set; }
-	public Dictionary<string, string> args { get; private set; }
-
-	public UniWebViewMessage(string rawMessage)
-	{
-		this.rawMessage = rawMessage;
-		int schemeEnd = rawMessage.IndexOf("://");
-		var parts = (schemeEnd < 0 ? rawMessage : rawMessage.Substring(schemeEnd + 3)).Split(new[] { '?' }, 2);
-		path = Uri.UnescapeDataString(parts[0]);
-		args = (parts.Length > 1 ? parts[1] : string.Empty).Split('&').Where(a => a.Length > 0).Select(a => a.Split(new[] { '=' }, 2))
-			.GroupBy(a => Uri.UnescapeDataString(a[0])).ToDictionary(g => g.Key, g => g.Last().Length > 1 ? Uri.UnescapeDataString(g.Last()[1]) : string.Empty);
-	}
 }
 
 public class UniWebViewEdgeInsets

@@ -90,12 +90,6 @@ namespace Vuforia
 			return behaviours.ToArray();
 		}
 
-		public IEnumerable<TrackableBehaviour> GetActiveTrackableBehaviours()
-		{
-			return GetTrackableBehaviours().Where(b => b.CurrentStatus == TrackableBehaviour.Status.DETECTED
-				|| b.CurrentStatus == TrackableBehaviour.Status.TRACKED || b.CurrentStatus == TrackableBehaviour.Status.EXTENDED_TRACKED).ToArray();
-		}
-
 		public void DestroyTrackableBehavioursForTrackable(Trackable trackable, bool destroyGameObject)
 		{
 			foreach (var behaviour in GetTrackableBehaviours())
