@@ -41,15 +41,6 @@ public class AccountTests : JobTest
 		return main.navigationController.topGameObject.GetComponent<T>();
 	}
 
-	static string[] Popups()
-	{
-		return Object.FindObjectsOfType<Popup>().Where(p => p.popup != null).Select(p => p.GetText()).ToArray();
-	}
-
-	static string Text(string key)
-	{
-		return LanguageManager.Instance.Get(key);
-	}
 
 	void AddUser(string username, string password = "secret", int type = 0)
 	{
@@ -89,11 +80,11 @@ public class AccountTests : JobTest
 		var login = Screen<LoginWithEmail>();
 
 		login.Login();
-		Assert.Contains(Text("PleaseEnterEmail"), Popups());
+		Assert.Contains(L("PleaseEnterEmail"), PopupTexts());
 		login.email.text = "ada@mail.example";
 		login.password.text = "wrong";
 		login.Login();
-		Until(() => Popups().Contains(Text("Error") + Text("InvalidCredentials")));
+		Until(() => PopupTexts().Contains(L("Error") + L("InvalidCredentials")));
 		Assert.False(PlayerPrefs.HasKey("access_token"));
 
 		login.password.text = "secret";
@@ -138,12 +129,12 @@ public class AccountTests : JobTest
 		form.email.text = "taken@mail.example";
 		form.password.text = "secret";
 		form.SignUpButtonTapped();
-		Assert.Contains(Text("PleaseEnterDisplayName"), Popups());
+		Assert.Contains(L("PleaseEnterDisplayName"), PopupTexts());
 		form.displayName.text = "Bea";
 		form.SignUpButtonTapped();
 		Until(() => Top() == "EULAViewController(Clone)");
 		Screen<EULAViewController>().AgreeButtonTapped();
-		Until(() => Popups().Any(p => p.StartsWith(Text("Error") + "Duplicate entry")));
+		Until(() => PopupTexts().Any(p => p.StartsWith(L("Error") + "Duplicate entry")));
 		Screen<EULAViewController>().DisagreeButtonTapped();
 		Until(() => Top() == "SignUp(Clone)");
 
@@ -191,7 +182,7 @@ public class AccountTests : JobTest
 		Until(() => Top() == "ForgotPassword(Clone)");
 		var forgot = Screen<ForgotPassword>();
 		forgot.ForgotPasswordButtonTapped();
-		Assert.Contains(Text("PleaseEnterEmail"), Popups());
+		Assert.Contains(L("PleaseEnterEmail"), PopupTexts());
 		forgot.email.text = "ada@mail.example";
 		forgot.ForgotPasswordButtonTapped();
 		Until(() => Top() == "ResetPassword(Clone)");
@@ -202,10 +193,10 @@ public class AccountTests : JobTest
 		reset.password.text = "fresh";
 		reset.reEnterPassword.text = "fres";
 		reset.ResetPasswordButtonTapped();
-		Assert.Contains(Text("PasswordNotMatch"), Popups());
+		Assert.Contains(L("PasswordNotMatch"), PopupTexts());
 		reset.reEnterPassword.text = "fresh";
 		reset.ResetPasswordButtonTapped();
-		Until(() => Popups().Contains(Text("Error") + Text("InvalidCredentials")));
+		Until(() => PopupTexts().Contains(L("Error") + L("InvalidCredentials")));
 		reset.temporaryPassword.text = Server.Get("users", "ada")["temporary_password"].ToString();
 		reset.ResetPasswordButtonTapped();
 		Until(() => Top() == "LoginWithEmail(Clone)");
@@ -272,7 +263,7 @@ public class AccountTests : JobTest
 		form.UpgradeAccountButtonTapped();
 		Until(() => Top() == "EULAViewController(Clone)");
 		Screen<EULAViewController>().AgreeButtonTapped();
-		Until(() => Popups().Contains(Text("AccountUpgradeSuccess")));
+		Until(() => PopupTexts().Contains(L("AccountUpgradeSuccess")));
 		TapPopupButton(0);
 		Until(() => Top() == "TabBar(Clone)");
 		var user = Server.Get("users", guest);
@@ -289,7 +280,7 @@ public class AccountTests : JobTest
 		GuestOnTabBar();
 		string guest = PlayerPrefs.GetString("username");
 		Screen<UpgradeAccountViewController>().FacebookButtonTapped();
-		Until(() => Popups().Contains(Text("AccountUpgradeSuccess")));
+		Until(() => PopupTexts().Contains(L("AccountUpgradeSuccess")));
 		TapPopupButton(0);
 		Until(() => Top() == "TabBar(Clone)");
 		Assert.Equal(Facebook.Unity.AccessToken.CurrentAccessToken.TokenString, Server.Get("users", guest)["facebook_token"].ToString());
@@ -340,14 +331,14 @@ public class AccountTests : JobTest
 		});
 		Host.Prefab("Prefabs/TCPanel", root => root.AddComponent<TCViewController>().text = Child<Text>(root, "Text"));
 		var settings = SettingsScene();
-		Assert.Equal(Text("Version") + " 1.0.65prod", settings.mVersionLabel.text);
-		Assert.Equal(Text("AutoSnapDisabled"), settings.enableText.text);
+		Assert.Equal(L("Version") + " 1.0.65prod", settings.mVersionLabel.text);
+		Assert.Equal(L("AutoSnapDisabled"), settings.enableText.text);
 
 		var title = settings.transform.Find("Title").GetComponent<Text>();
 		title.text = "stale";
 		settings.OnLanguageClick(LanguageManager.TRADITIONAL_CHINESE_LANGUAGE);
 		Assert.Equal("TraditionalChinese", PlayerPrefs.GetString("language"));
-		Assert.Equal(Text("Settings"), title.text);
+		Assert.Equal(L("Settings"), title.text);
 		Assert.Equal("button_lang_on", settings.chineseButton.GetComponent<Image>().sprite.name);
 		Assert.Equal("button_lang_off", settings.englishButton.GetComponent<Image>().sprite.name);
 
@@ -370,7 +361,7 @@ public class AccountTests : JobTest
 		Assert.Same(Off, autoSnapSetting.enableAutoSnapImage.sprite);
 		autoSnapSetting.ToogleCheckBox();
 		autoSnapSetting.BackButtonTapped();
-		Until(() => Top() == "ProfilePanel(Clone)" && settings.enableText.text == Text("AutoSnapEnabled"));
+		Until(() => Top() == "ProfilePanel(Clone)" && settings.enableText.text == L("AutoSnapEnabled"));
 
 		settings.TermsAndConditionsButtonTapped();
 		Until(() => Top() == "TCPanel(Clone)" && !settings.gameObject.activeSelf);
@@ -385,7 +376,7 @@ public class AccountTests : JobTest
 		var image = Server.Add("images", new JsonObject { ["file"] = file["file_id"].ToString() });
 		Server.Add("users", new JsonObject { ["username"] = "ada", ["password"] = "secret", ["display_name"] = "Ada", ["profile_image"] = image["image_id"].GetValue<long>() });
 		var settings = SettingsScene();
-		Until(() => settings.mNameLabel.text == "Ada" + Text("PersonalBrackets") && settings.mProfilePic.sprite.texture.width == 3);
+		Until(() => settings.mNameLabel.text == "Ada" + L("PersonalBrackets") && settings.mProfilePic.sprite.texture.width == 3);
 		Assert.Equal("Ada", PlayerPrefs.GetString("display_name_ada"));
 		Assert.Equal(file["file_url"].ToString(), PlayerPrefs.GetString("profile_image_url_ada"));
 	}
@@ -398,7 +389,7 @@ public class AccountTests : JobTest
 			refreshToken = PlayerPrefs.GetString("refresh_token");
 			PlayerPrefs.SetString("access_token", "expired");
 		});
-		Until(() => settings.mNameLabel.text == "ada" + Text("PersonalBrackets"));
+		Until(() => settings.mNameLabel.text == "ada" + L("PersonalBrackets"));
 		Assert.NotEqual("expired", PlayerPrefs.GetString("access_token"));
 		Assert.NotEqual(refreshToken, PlayerPrefs.GetString("refresh_token"));
 
@@ -417,7 +408,7 @@ public class AccountTests : JobTest
 		var settings = SettingsScene();
 		string token = PlayerPrefs.GetString("access_token");
 		settings.LogoutButtonTapped();
-		Assert.Contains(Text("ConfirmLogout"), Popups());
+		Assert.Contains(L("ConfirmLogout"), PopupTexts());
 		TapPopupButton(1);
 		Until(() => Top() == "LoginPanelV2(Clone)");
 		Assert.False(PlayerPrefs.HasKey("access_token"));
@@ -469,7 +460,7 @@ public class AccountTests : JobTest
 		PlayerPrefs.SetString("PushNotificationKey", token);
 		main.CheckAndRegisterPushNotification();
 		Until(() => Host.Logs.Contains("An error occurred in register device"));
-		Assert.Empty(Popups());
+		Assert.Empty(PopupTexts());
 		Assert.True(PlayerPrefs.HasKey("PushNotificationKey"));
 	}
 
@@ -492,10 +483,10 @@ public class AccountTests : JobTest
 		var serial = Screen<SerialInputPanel>();
 		serial.serialField.text = "WINTER-9";
 		serial.Submit();
-		Until(() => Popups().Contains("The serial code is not valid. "));
+		Until(() => PopupTexts().Contains("The serial code is not valid. "));
 		serial.serialField.text = " SPRING-1 ";
 		serial.Submit();
-		Until(() => Popups().Contains("The serial code has been recorded successfully. ") && serial.currentSerialText.text == "Current Serial: SPRING-1");
+		Until(() => PopupTexts().Contains("The serial code has been recorded successfully. ") && serial.currentSerialText.text == "Current Serial: SPRING-1");
 		TapPopupButton(0);
 		Until(() => Top() == "ConsumeMultimediaPopPanel(Clone)" && PlayerPrefs.GetString("current_pop_id") == pop["pop_id"].ToString());
 
@@ -505,7 +496,7 @@ public class AccountTests : JobTest
 		Assert.False(unlock.inputSerialLabels[0].gameObject.activeSelf);
 		unlock.serialField.text = "SPRING-1";
 		unlock.Submit();
-		Assert.Equal(2, Popups().Count(p => p == "The serial code is not valid. "));
+		Assert.Equal(2, PopupTexts().Count(p => p == "The serial code is not valid. "));
 		unlock.serialField.text = "open-sesame";
 		unlock.Submit();
 		Until(() => Top() == "TabBar(Clone)");
@@ -553,7 +544,7 @@ public class AccountTests : JobTest
 		years.scrollY = 0;
 		Host.Frame();
 		gate.EnterButtonTapped();
-		Assert.Contains(Text("IncompleteAge"), Popups());
+		Assert.Contains(L("IncompleteAge"), PopupTexts());
 
 		System.Action<int, int> pick = (table, row) => {
 			gate.DateButtonTapped(table);
@@ -565,11 +556,11 @@ public class AccountTests : JobTest
 		pick(1, 1);
 		pick(2, 11);
 		gate.EnterButtonTapped();
-		Assert.Contains(Text("InvalidAge"), Popups());
+		Assert.Contains(L("InvalidAge"), PopupTexts());
 		gate.dateButtons[2].GetComponentInChildren<Text>().text = (System.DateTime.Now.Year - 17).ToString();
 		pick(0, 6);
 		gate.EnterButtonTapped();
-		Assert.Contains(Text("NotOldEnough"), Popups());
+		Assert.Contains(L("NotOldEnough"), PopupTexts());
 		Assert.False(PlayerPrefs.HasKey("birthday_ada"));
 
 		pick(2, 11);
@@ -641,9 +632,9 @@ public class AccountTests : JobTest
 		main = MainScene();
 		new GameObject("Configuration").AddComponent<SPConfiguration>();
 		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
-		Until(() => Popups().Length > 0);
+		Until(() => PopupTexts().Length > 0);
 		Host.Frames(5);
-		Assert.Equal(new[] { "Please upgrade" }, Popups());
+		Assert.Equal(new[] { "Please upgrade" }, PopupTexts());
 		Assert.Equal("2", PlayerPrefs.GetString("app-upgrade-message-1500000000000"));
 		TapPopupButton(1);
 		Assert.Contains("Application.OpenURL: market://details?id=app", Host.Logs);
@@ -651,6 +642,6 @@ public class AccountTests : JobTest
 		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
 		Until(() => Host.Logs.Count(l => l == "Should show message") == 2);
 		Host.Frames(5);
-		Assert.Empty(Popups());
+		Assert.Empty(PopupTexts());
 	}
 }

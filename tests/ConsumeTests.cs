@@ -95,13 +95,6 @@ public class ConsumeTests : JobTest
 		return Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), Vector2.zero);
 	}
 
-	/// <summary>The text of the newest popup still open.</summary>
-	static string PopupText()
-	{
-		Popup popup = UnityEngine.Object.FindObjectsOfType<Popup>().LastOrDefault(p => p.popup != null);
-		return popup == null ? null : popup.GetText();
-	}
-
 	// ---- prefabs ----
 
 	static Text Label(GameObject parent, string name)

@@ -285,14 +285,10 @@ public class CreateTests : JobTest
 
 	static Popup[] Shown() => Object.FindObjectsOfType<Popup>().Where(p => p.popup).ToArray();
 
-	static string L(string key) => LanguageManager.Instance.Get(key);
-
-	static string[] Popups() => Shown().Select(p => p.GetText()).ToArray();
-
 	/// <summary>The texts of the popups shown, which are then dismissed.</summary>
 	static string[] Dismissed()
 	{
-		var texts = Popups();
+		var texts = PopupTexts();
 		foreach (var popup in Shown()) popup.OnCancelButtonTapped();
 		Host.Frames(1);
 		return texts;
@@ -381,7 +377,7 @@ public class CreateTests : JobTest
 		Assert.Equal(Global.GetVocabId(Main.POP_TYPE.lucky_draw), (string)pop["pop_type"]);
 		var voice = Server.All("files").Last();
 		Assert.Equal("audio/x-wav", (string)voice["content_type"]);
-		Until(() => Top<CreatePanel>() == null && Popups().Contains(L("PopCreated")));
+		Until(() => Top<CreatePanel>() == null && PopupTexts().Contains(L("PopCreated")));
 
 		// A reply on the pop's message board (ActionPanel opens the screen in that mode).
 		PlayerPrefs.SetString("current_pop_id", (string)pop["pop_id"]);
@@ -412,7 +408,7 @@ public class CreateTests : JobTest
 		Assert.True(panel.recordButton.recordUiButton.activeSelf);
 
 		Record(panel, 31f);
-		Assert.Equal(new[] { L("AudioTooLong") }, Popups());
+		Assert.Equal(new[] { L("AudioTooLong") }, PopupTexts());
 		panel.SubmitButtonTapped();
 		Host.Frames(20);
 		Assert.Empty(Server.All("pops"));
@@ -473,7 +469,7 @@ public class CreateTests : JobTest
 		Assert.Equal("video/mp4", (string)Server.Get("files", (string)Server.All("pop_action_files")[0]["file"])["content_type"]);
 		Assert.Equal("Look at this", (string)Attributes(actions[1])["text"]);
 		Assert.Contains("\"price\":20", (string)actions[2]["json_attributes"]);
-		Until(() => Top<RichImageFillInContentViewController>() == null && Popups().Contains(L("PopCreated")));
+		Until(() => Top<RichImageFillInContentViewController>() == null && PopupTexts().Contains(L("PopCreated")));
 	}
 
 	[Fact]
@@ -533,7 +529,7 @@ public class CreateTests : JobTest
 		vc.shortMessageCell.GetComponent<InputField>().text = "Half price";
 		vc.tableViewGameObjectArray[1].GetComponentInChildren<InputField>().text = "All week";
 		vc.SendButtonTapped();
-		Until(() => Server.All("messages").Count == 2 && Popups().Contains(L("MessageSent")));
+		Until(() => Server.All("messages").Count == 2 && PopupTexts().Contains(L("MessageSent")));
 
 		var child = Server.All("pops").Single(p => (string)p["pop_type"] == Global.GetVocabId(Main.POP_TYPE.imageless));
 		Assert.Equal(new[] { "bob", "cat" }, Server.All("messages").Select(m => (string)m["user"]).OrderBy(u => u));
@@ -613,7 +609,7 @@ public class CreateTests : JobTest
 		Start();
 		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null, null);
 		var shop = Top<CreateSnapAndShopViewController>();
-		Until(() => Popups().Contains(L("LocationDisabled")));
+		Until(() => PopupTexts().Contains(L("LocationDisabled")));
 		Dismissed();
 		shop.SubmitButtonTapped();
 		Assert.Equal(new[] { L("FillInPriceAndPlaceName") }, Dismissed());

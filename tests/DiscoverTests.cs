@@ -174,7 +174,7 @@ public class DiscoverTests : JobTest
 
 	string Top => main.navigationController.topGameObject?.name;
 
-	static bool PopupSays(string key) => UnityEngine.Object.FindObjectsOfType<Popup>().Any(p => p.popup != null && p.GetText().Contains(LanguageManager.Instance.Get(key)));
+	static bool PopupSays(string key) => PopupTexts().Any(text => text.Contains(L(key)));
 
 	[Fact]
 	public void OpenPopFromListOrAskForAccess()

@@ -155,16 +155,6 @@ public class ShareTests : JobTest
 		return Rows(table).Single(c => c.friendName.text == name).tickButtonImage.sprite == tick;
 	}
 
-	static string L(string key)
-	{
-		return LanguageManager.Instance.Get(key);
-	}
-
-	static string PopupText()
-	{
-		var popup = Object.FindObjectsOfType<Popup>().LastOrDefault();
-		return popup == null ? null : popup.GetText();
-	}
 
 	string Pop(string owner, string type = null, params string[] permitted)
 	{

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -79,6 +80,23 @@ public abstract class JobTest : IDisposable
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform, false);
 		return go.AddComponent<T>();
+	}
+
+	protected static string L(string key)
+	{
+		return LanguageManager.Instance.Get(key);
+	}
+
+	/// <summary>The texts of the popups still open, oldest first.</summary>
+	protected static string[] PopupTexts()
+	{
+		return UnityEngine.Object.FindObjectsOfType<Popup>().Where(p => p.popup != null).Select(p => p.GetText()).ToArray();
+	}
+
+	/// <summary>The text of the newest popup still open.</summary>
+	protected static string PopupText()
+	{
+		return PopupTexts().LastOrDefault();
 	}
 
 	/// <summary>A TableView over a ScrollRect of the given size, as a list prefab holds it.</summary>
