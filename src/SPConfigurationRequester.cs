@@ -187,6 +187,11 @@ public class SPConfigurationRequester : MonoBehaviour
 			var shouldShow = repeatCount == -1 || (repeatCount >= 0 && (string.IsNullOrEmpty(messageShownCount) || int.Parse(messageShownCount) <= repeatCount));
 			if (!shouldShow)
 			{
+				// Past its repeat count: the chain moves on to the next queued message.
+				if (++_indexMessageShowed < _messageArray.Count)
+				{
+					ShowMessageAtIndex(_indexMessageShowed);
+				}
 				return;
 			}
 			
@@ -217,6 +222,7 @@ public class SPConfigurationRequester : MonoBehaviour
 					null, 
 					delegate (int theIndex) 
 					{
+						_appMessageAlert = null;
 						var theMessage = _messageArray[_indexMessageShowed];
 						var negativeURLString = theMessage.negativeAction;
 						var positiveURLString = theMessage.positiveAction;

@@ -644,4 +644,23 @@ public class AccountTests : JobTest
 		Host.Frames(5);
 		Assert.Empty(PopupTexts());
 	}
+
+	[Fact]
+	public void MessagesShowOneAfterAnotherPastOnesShownEnough()
+	{
+		PlayerPrefs.SetString("app-upgrade-message-1500000000000", "2");
+		Server.AddFile("talmeren_config.json", System.Text.Encoding.UTF8.GetBytes(@"{""messages"":[
+			{""createddate"":1500000000000,""repeat_count"":1,""body"":[{""language"":""en"",""text"":""Seen""}]},
+			{""createddate"":1500000000001,""body"":[{""language"":""en"",""text"":""First""}]},
+			{""createddate"":1500000000002,""body"":[{""language"":""en"",""text"":""Second""}]}]}"));
+		main = MainScene();
+		new GameObject("Configuration").AddComponent<SPConfiguration>();
+		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
+		Until(() => PopupTexts().Length > 0);
+		Assert.Equal(new[] { "First" }, PopupTexts());
+		TapPopupButton(0);
+		Until(() => PopupTexts().SequenceEqual(new[] { "Second" }));
+		TapPopupButton(0);
+		Until(() => PopupTexts().Length == 0);
+	}
 }
