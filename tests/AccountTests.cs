@@ -289,6 +289,22 @@ public class AccountTests : JobTest
 		Assert.Equal(1, PlayerPrefs.GetInt("is_from_fb"));
 	}
 
+	[Fact]
+	public void GuestUpgradingWithARegisteredFacebookUserSwitchesToThatAccount()
+	{
+		Facebook.Unity.FB.LogInWithReadPermissions(new[] { "email" }, null);
+		Host.Frame();
+		Server.Add("users", new JsonObject { ["username"] = "fay", ["facebook_token"] = Facebook.Unity.AccessToken.CurrentAccessToken.TokenString, ["type"] = 0 });
+		GuestOnTabBar();
+		Screen<UpgradeAccountViewController>().FacebookButtonTapped();
+		Until(() => PopupTexts().Contains(L("SwitchToFacebookAccountMessage")));
+		TapPopupButton(1);
+		Until(() => PopupTexts().Contains(L("SwitchAccountSuccess")));
+		Assert.Equal("fay", PlayerPrefs.GetString("username"));
+		Assert.Equal(1, PlayerPrefs.GetInt("is_from_fb"));
+		Assert.Equal(2, Server.All("users").Count);
+	}
+
 	static readonly Sprite On = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
 	static readonly Sprite Off = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
 

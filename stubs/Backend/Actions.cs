@@ -73,7 +73,7 @@ namespace Backend
 				case "urn:ietf:params:oauth:grant-type:token-exchange":
 					string outside = Str(f["token"]);
 					if (string.IsNullOrEmpty(outside)) throw Fail(400, "Cannot authenticate user.", "invalid_grant");
-					user = Table("users").FirstOrDefault(u => Str(u["facebook_token"]) == outside);
+					user = Table("users").FirstOrDefault(u => FacebookUser(Str(u["facebook_token"])) == FacebookUser(outside));
 					if (user == null && !Bool(f["create_new_user"])) throw Fail(400, "Cannot authenticate user.", "invalid_grant");
 					user ??= Insert("users", new JsonObject { ["username"] = "fb-" + Guid.NewGuid().ToString("N"), ["facebook_token"] = outside, ["type"] = 0 }, null);
 					break;
@@ -81,6 +81,12 @@ namespace Backend
 					throw Fail(400, "Unsupported grant type.", "unsupported_grant_type");
 			}
 			return Json(Tokens(user));
+		}
+
+		/// <summary>The Facebook user a token of the Facebook stand-in belongs to: the part before its first '.'.</summary>
+		static string FacebookUser(string token)
+		{
+			return token?.Split('.')[0];
 		}
 
 		JsonObject Tokens(JsonObject user)
@@ -183,7 +189,7 @@ namespace Backend
 			string facebook = Str(q.Body["facebook_token"]);
 			if (facebook != null)
 			{
-				if (Table("users").Any(u => u != user && Str(u["facebook_token"]) == facebook))
+				if (Table("users").Any(u => u != user && FacebookUser(Str(u["facebook_token"])) == FacebookUser(facebook)))
 					throw Fail(400, "Parameter Facebook user already registered is invalid.", "Parameter Facebook user already registered is invalid.");
 				user["facebook_token"] = facebook;
 			}

@@ -1,5 +1,6 @@
 // Stand-in for the Facebook SDK for Unity: nothing leaves the machine. Logging in always succeeds for one
-// generated user, who grants every permission asked for and gets a new token; Graph calls, app links and
+// generated user, who grants every permission asked for and gets a new token, "<user id>.<random>", so the
+// backend stand-in can tell whose token it is as the real service asks Facebook; Graph calls, app links and
 // shares are answered from that state. Every answer comes in the next frame.
 using System;
 using System.Collections.Generic;
@@ -104,7 +105,7 @@ namespace Facebook.Unity
 			var asked = permissions.ToArray();
 			Host.Post(() => {
 				var granted = IsLoggedIn ? AccessToken.CurrentAccessToken.Permissions.Union(asked).ToArray() : asked;
-				AccessToken.CurrentAccessToken = new AccessToken(Guid.NewGuid().ToString("N"), userId, granted);
+				AccessToken.CurrentAccessToken = new AccessToken(userId + "." + Guid.NewGuid().ToString("N"), userId, granted);
 				Debug.Log("Facebook: user " + userId + " logged in with " + string.Join(",", granted));
 				var result = new Result();
 				result.AccessToken = AccessToken.CurrentAccessToken;
