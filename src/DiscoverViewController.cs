@@ -775,6 +775,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 
 		_clicked = false;
 		this.GetComponent<CanvasGroup>().interactable = true;
+		LockTableViews(false);
 	}
 
 	public void OnButtonClicked(int index)

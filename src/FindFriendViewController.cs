@@ -74,7 +74,7 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 		RestStore.Instance.SendJSONRequest (url, BestHTTP.HTTPMethods.Get, null, null, delegate(BestHTTP.HTTPRequest request, BestHTTP.HTTPResponse response) {
 			JSONNode jsonData = null;
 			if (!HTTPStatus.IsError(request, response)) {			
-				// The first successful response reads the total from Content-Range, such as
+				// A search's first successful response reads the total from Content-Range, such as
 				// "0-9/23" giving 23 rows and ceil(23/10) = 3 pages, then clears the list and
 				// resets paging.
 				if(!_didGetContentRange)
@@ -371,12 +371,14 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 	}
 
 	/// <summary>
-	/// The query stays in searchText so later pages use the same filter; results are appended, not
-	/// cleared.
+	/// The query stays in searchText so later pages use the same filter and are appended; a new
+	/// search starts a fresh list from page 0.
 	/// </summary>
 	private void Search(string text) {
 		Spinner.Instance.Show ();
 		searchText = text;
+		_didGetContentRange = false;
+		_tableViewState.nextPage = 0;
 		GetDataFromServer(this._index, text, this.ReceiveJSON);
 	}
 

@@ -82,17 +82,39 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
     
     public int GetNumberOfRowsForTableView(TableView tableView)
     {
+        TableViewStates states = tableViewStates;
+        // One extra row is the load-more cell while pages remain after the current one.
+        if (friendItems.Count > 0 && states.numberOfPages > 1 && states.currentPage < states.numberOfPages - 1)
+        {
+            return friendItems.Count + 1;
+        }
         return friendItems.Count;
     }
 
     public float GetHeightForRowInTableView(TableView tableView, int row)
     {
+            if (tableViewStates.currentPage < tableViewStates.numberOfPages - 1 && row == friendItems.Count)
+            {
+                return (loadMoreCellPrefab.transform as RectTransform).rect.height;
+            }
             RectTransform rowTransform = cellPrefab.transform as RectTransform;
             return rowTransform.rect.height;
     }
 
     public TableViewCell GetCellForRowInTableView(TableView tableView, int row)
     {
+            // The row just past the items is the load-more cell, as counted in
+            // GetNumberOfRowsForTableView.
+            if (tableViewStates.currentPage < tableViewStates.numberOfPages - 1 && row == friendItems.Count)
+            {
+                LoadMoreCell loadMoreCell = (LoadMoreCell) tableView.GetReusableCell(loadMoreCellPrefab.reuseIdentifier);
+                if (loadMoreCell == null)
+                {
+                    loadMoreCell = (LoadMoreCell)Instantiate(loadMoreCellPrefab);
+                    loadMoreCell.name = "LoadMoreCell";
+                }
+                return loadMoreCell;
+            }
             // Reuses a recycled row when the table has one; a new instance is made only when none
             // is free.
             FriendListItem testCell = (FriendListItem) tableView.GetReusableCell(cellPrefab.reuseIdentifier);
@@ -150,7 +172,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
         // Clears listeners from the previous use of this recycled row so one tap opens only one
         // profile.
         cell.button.onClick.RemoveAllListeners();
-        cell.button.onClick.AddListener(delegate { GoToProfile(item.userId); });
+        cell.button.onClick.AddListener(delegate { GoToProfile(item); });
     }
     
     #endregion
@@ -319,9 +341,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
                         // nextPage is what GetFriendDetail reads for $skip; currentPage is moved
                         // to it only once the response arrives.
                         states.nextPage = states.currentPage + 1;
-                        // Later pages are fetched with a null name, so they are not filtered by
-                        // searchText.
-                        GetFriendDetail(ReceiveJSON, null);
+                        GetFriendDetail(ReceiveJSON, searchText);
                     } 
                 }
                 else
@@ -359,10 +379,13 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
     
     #region Profile Page
     
-    public void GoToProfile(string userId) {
+    public void GoToProfile(SPFriendItem item) {
         navigationController.PushGameObject("Prefabs/UserProfile", true, null, delegate(GameObject gObject) {
             UserProfilePanel profilePanel = gObject.GetComponent<UserProfilePanel>();
-            profilePanel.userId = userId;
+            profilePanel.userId = item.userId;
+            profilePanel.userType = item.userType;
+            profilePanel.profileImageUrl = item.profileImageUrl;
+            profilePanel.userNameText = item.name;
         });
     }
     

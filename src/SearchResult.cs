@@ -636,9 +636,20 @@ public class SearchResult : ListViewDownloader, ITableViewDataSource
         if (cell != null)
         {
             System.Type cellType = cell.GetType();
+            // The load-more row asks for the next page once, while no page is loading.
+            if (cellType == typeof(LoadMoreCell))
+            {
+                TableViewStates states = _tableViewStates;
+                if (isVisible && !states.isLoading && states.currentPage != states.numberOfPages - 1)
+                {
+                    states.isLoading = true;
+                    states.nextPage = states.currentPage + 1;
+                    GetPopsFromServer(ReceiveJSON, _index);
+                }
+            }
             // Only post rows are filled, which keeps the load-more row from indexing past
             // _itemLists.
-            if (cellType == typeof(DiscoverCell))
+            else if (cellType == typeof(DiscoverCell))
             {
                 if (isVisible)
                 {

@@ -218,6 +218,27 @@ public class DiscoverTests : JobTest
 	}
 
 	[Fact]
+	public void TagResultsLoadTheNextPage()
+	{
+		for (int i = 0; i < 6; i++) AddPop(views: i, tag: "food");
+		main.navigationController.PushGameObject("Prefabs/SearchResult", true, null, go => go.GetComponent<SearchResult>().tagValue = "food");
+		var pops = main.navigationController.topGameObject.GetComponent<SearchResult>().tableViewGameObjects;
+		Until(() => Row(pops, 5) != null);
+		Assert.Equal("0", Row(pops, 5).viewCount.text);
+	}
+
+	[Fact]
+	public void AnsweredPermissionPopupUnlocksTheList()
+	{
+		AddPop(restricted: true);
+		var tab = OpenDiscover().tableViewGameObjectArray[0];
+		Until(() => Row(tab, 0) != null);
+		Row(tab, 0).button.onClick.Invoke();
+		Tap("Cancel Button");
+		Assert.True(tab.GetComponentInChildren<ScrollRect>().enabled);
+	}
+
+	[Fact]
 	public void SnapAndSearchOpensUniqueMatch()
 	{
 		ViewFinder();

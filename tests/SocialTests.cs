@@ -105,6 +105,7 @@ public class SocialTests : JobTest
 			var result = root.AddComponent<SearchFriendResult>();
 			result.tableView = Page(root).GetComponentInChildren<TableView>(true);
 			result.cellPrefab = FriendCell();
+			result.loadMoreCellPrefab = Cell<LoadMoreCell>("Prefabs/Cells/LoadMoreCell");
 		});
 		Host.Prefab("Prefabs/FindFriendPrefab", root => {
 			var find = root.AddComponent<FindFriendViewController>();
@@ -385,6 +386,25 @@ public class SocialTests : JobTest
 		Assert.Equal(new[] { "Friend 10", "Friend 11", "Friend 12" }, result.friendItems.Select(f => f.name).OrderBy(n => n));
 	}
 
+	static string[] Nadias() => Enumerable.Range(1, 11).Select(i => "Nadia " + i.ToString("00")).ToArray();
+
+	[Fact]
+	public void FriendSearchResultsPageWithTheSearchAndOpenAProfileWithItsName()
+	{
+		Friends(Nadias().Append("Omar").ToArray());
+		var tabBar = TabBarScene();
+		tabBar.SetTabBarIndex(1);
+		var list = tabBar.GetComponentInChildren<FriendListViewController>();
+		list.searchField.text = "nad";
+		list.searchField.onEndEdit.Invoke(list.searchField.text);
+		var result = Top<SearchFriendResult>(tabBar);
+		Until(() => result.friendItems.Count == 11 && Row(result.tableView, "Nadia 11") != null);
+
+		Row(result.tableView, "Nadia 11").button.onClick.Invoke();
+		var profile = Top<UserProfilePanel>(result);
+		Until(() => profile.userName.text == "Nadia 11");
+	}
+
 	FindFriendViewController FindFriends(string text)
 	{
 		var tabBar = TabBarScene();
@@ -411,6 +431,19 @@ public class SocialTests : JobTest
 		Assert.Contains(Server.All("friend_requests"), r => (string)r["owner"] == "ann" && (string)r["user"] == "bob" && (int)r["state"] == 0);
 		Assert.Contains(Server.All("messages"), m => (string)m["user"] == "bob" && (string)m["action_type"] == Global.VOCAB_ID_ACTION_TYPE_FRIEND_REQUEST);
 		Assert.Equal(1, Row(table, "Bobby").requestFriendButton.GetComponent<CanvasGroup>().alpha);
+	}
+
+	[Fact]
+	public void ANewFindFriendsSearchStartsAFreshList()
+	{
+		Users(Nadias().Append("Omar").ToArray());
+		var find = FindFriends("nad");
+		var table = find.GetComponentInChildren<TableView>();
+		Until(() => table.GetCellAtRow(10) is FriendListItem);
+		find.searchField.text = "oma";
+		find.searchField.onEndEdit.Invoke("oma");
+		Until(() => Row(table, "Omar") != null);
+		Assert.Equal(1, find.GetNumberOfRowsForTableView(table));
 	}
 
 	[Fact]
