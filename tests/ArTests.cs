@@ -166,6 +166,7 @@ public class ArTests : JobTest
 				panel.innerPageAdditionalText = Child<Text>(panel.innerPageMessage, "Additional Text");
 				Child<TimerLayout>(panel.innerPageMessage, "Timer").gameObject.AddComponent<Text>();
 				panel.playButtonImage = Child<Image>(root, "Play Button");
+				panel.videoManagerPrefab = new GameObject("Video Manager").AddComponent<MediaPlayerCtrl>().gameObject;
 				panel.playSprite = Sprites(1)[0];
 				panel.stopSprite = Sprites(1)[0];
 				var list = Child<vbPanalManager>(panel.favouriteListPanel, "List");
@@ -378,6 +379,23 @@ public class ArTests : JobTest
 		Until(() => Top<CouponViewController>() != null && Object.FindObjectOfType<SaveImageSuccessPopup>() != null);
 		Assert.Equal((string)coupon["pop_id"], Top<CouponViewController>().popNode["pop_id"].Value);
 		Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "DCIM/TalmeRen"), "*.jpg"));
+	}
+
+	[Fact]
+	public void ArVideoPlaysOnItsTargetWithTheViewersControls()
+	{
+		ArPanelPrefab();
+		CameraScene();
+		var panel = OpenArPop(ArPop(Global.VOCAB_ID_AR_VIDEO, "{}", ("clip.xml", DataSetXml("clip-marker")), ("clip.dat", ""), ("clip.mp4", new byte[64])));
+		var target = Target("clip-marker");
+		Until(() => target.GetComponent<DefaultTrackableEventHandler>() != null);
+		Host.Frame();
+		target.SetStatus(TrackableBehaviour.Status.TRACKED);
+		var video = GameObject.Find("clip-marker").GetComponent<MediaPlayerCtrl>();
+		Until(() => video.GetCurrentState() == MediaPlayerCtrl.MEDIAPLAYER_STATE.PLAYING);
+		Host.Frames(2);
+		Assert.Same(target.transform, video.transform.parent);
+		Assert.True(panel.authorText.gameObject.activeInHierarchy);
 	}
 
 	[Fact]

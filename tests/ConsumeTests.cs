@@ -54,9 +54,9 @@ public class ConsumeTests : JobTest
 		return Server.Add("pops", new JsonObject { ["pop_type"] = type, ["owner"] = "ada", ["pop_pop_actions"] = new JsonArray(actions) })["pop_id"].GetValue<string>();
 	}
 
-	JsonObject Png(string name)
+	JsonObject Png(string name, int size = 4)
 	{
-		return Server.AddFile(name, new Texture2D(4, 4).EncodeToPNG());
+		return Server.AddFile(name, new Texture2D(size, size).EncodeToPNG());
 	}
 
 	/// <summary>Fetches the pop as Main does and opens it; returns when its screen is on top.</summary>
@@ -178,6 +178,21 @@ public class ConsumeTests : JobTest
 	}
 
 	[Fact]
+	public void EachPictureOfAPopShowsItself()
+	{
+		MultimediaPrefab();
+		Scene();
+		// both named as the app uploads every picture
+		var panel = Open<ConsumeMultimediaPopPanel>(Pop(Global.VOCAB_ID_POSTER, Act(Image, file: Png("image.png", 4)), Act(Image, file: Png("image.png", 6))));
+		Image image = panel.imageObject.GetComponent<Image>();
+		Until(() => image.sprite != null);
+		int first = image.sprite.texture.width;
+		panel.LoadData(true);
+		Until(() => image.sprite != null);
+		Assert.Equal(new[] { 4, 6 }, new[] { first, image.sprite.texture.width }.OrderBy(width => width));
+	}
+
+	[Fact]
 	public void ArPopDownloadsItsBundleThenOpensTheArPanelAndAWebPopShowsItsPage()
 	{
 		MultimediaPrefab();
@@ -288,8 +303,10 @@ public class ConsumeTests : JobTest
 		Assert.Equal("ada.l", rows[5].valueText.text);
 		Assert.Null(card.tableView.GetCellAtRow(10));
 
+		new GameObject("MessageHandler").AddComponent<MessageHandler>();
 		card.AddToContactsButtonTapped();
 		Assert.Contains("CRBinding: add contact Ada Lovelace (Engines) emails ada@engines.example, ada@home.example phones 555 0101 address  skype ada.l linkedin  website ", Host.Logs);
+		Until(() => PopupText() == LanguageManager.Instance.Get("ContactAdded"));
 	}
 
 	// ---- job 11: rich image ----

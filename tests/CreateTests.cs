@@ -504,6 +504,49 @@ public class CreateTests : JobTest
 	}
 
 	[Fact]
+	public void CapturedCardPictureFillsTheCardFields()
+	{
+		Start();
+		string picture = (string)Server.AddFile("card.png", Png(64))["file_id"];
+		Server.Add("business_cards", JsonNode.Parse("{\"file\":\"" + picture + "\",\"name\":[{\"first_name\":\"Ann\",\"last_name\":\"Lee\"}],\"company\":[{\"value\":\"Lee Ltd\"}],"
+			+ "\"email_address\":[{\"value\":\"ann@lee.example\"}],\"phone\":[{\"value\":\"5550100\"}],\"address\":[{\"street_address\":\"1 Main St\",\"city\":\"Hong Kong\"}]}").AsObject());
+		Captured().BusinessCardButtonTapped();
+		Until(() => Top<EnterPopDetailsViewController>() != null);
+		var card = Top<EnterPopDetailsViewController>().businessCardTableView;
+		Until(() => card.GetComponentsInChildren<NewItemTableViewCell>().Length == 2);
+		Assert.Equal("Ann Lee", Field(card, "EnterNameAndSurname").text);
+		Assert.Equal("Lee Ltd", Field(card, "EnterCompanyName").text);
+		Assert.Equal("1 Main St, Hong Kong", Field(card, "EnterOfficeAddress").text);
+		Assert.Equal(new[] { "ann@lee.example", "5550100" }, card.GetComponentsInChildren<NewItemTableViewCell>().Select(c => c.inputField.text));
+	}
+
+	[Fact]
+	public void PopRestrictedToFriendsAtCreationGrantsThemAccess()
+	{
+		foreach (var friend in new[] { "bob", "cat" })
+		{
+			Server.Add("users", new JsonObject { ["username"] = friend, ["display_name"] = friend });
+			Server.Add("friends", new JsonObject { ["user"] = "ann", ["friend"] = friend });
+		}
+		Start();
+		main.navigationController.PushGameObject("Prefabs/CreateSnapAndShopViewController", true, null, null);
+		var screen = Top<CreateSnapAndShopViewController>().gameObject;
+		Until(() => screen.GetComponentsInChildren<InputFieldCell>().Length == 5);
+		Type(Field(screen, "EnterPrice"), "3");
+		Type(Field(screen, "EnterPlaceName"), "Stall");
+		screen.GetComponent<CreatePopManager>().ShareSettingsButtonTapped();
+		Until(() => Top<ShareViewController>()?.m_tableView.GetCellAtRow(3) != null);
+		Host.Frames(20);
+		((ShareCellPrefab)Top<ShareViewController>().m_tableView.GetCellAtRow(1)).tickButton.onClick.Invoke();  // "All"
+		Top<ShareViewController>().ShareButtonTapped();
+		Until(() => Top<CreateSnapAndShopViewController>() != null);
+		screen.GetComponent<CreateSnapAndShopViewController>().SubmitButtonTapped();
+		Until(() => Server.All("pops").Count == 1);
+		Assert.True((bool)Server.All("pops")[0]["restricted"]);
+		Assert.Equal(new[] { "ann", "bob", "cat" }, Server.All("access_control_entries").Select(e => (string)e["user"]));
+	}
+
+	[Fact]
 	public void MessageGoesToTheViewersOfTheChosenPops()
 	{
 		Start();

@@ -158,7 +158,7 @@ public class ShareTests : JobTest
 
 	string Pop(string owner, string type = null, params string[] permitted)
 	{
-		var pop = new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["permitted"] = new JsonArray(permitted.Select(p => (JsonNode)p).ToArray()) };
+		var pop = new JsonObject { ["owner"] = owner, ["pop_type"] = type, ["permitted"] = new JsonObject { ["users"] = new JsonArray(permitted.Select(p => (JsonNode)p).ToArray()) } };
 		return (string)Server.Add("pops", pop)["pop_id"];
 	}
 

@@ -30,6 +30,7 @@ public static class Start
 			new GameObject("Facebook Account Upgrade Manager").AddComponent<FacebookAccountUpgradeManager>();
 			new GameObject("IAP").AddComponent<AndroidInAppBillingManager>();
 			new GameObject("Device Change").AddComponent<DeviceChange>();
+			new GameObject("MessageHandler").AddComponent<MessageHandler>();
 			new GameObject("Corner Image Marker Manager").AddComponent<ARManager>().gameObject.AddComponent<CornerImageMarkerManager>();
 			new GameObject("Selfie Image Marker Manager").AddComponent<ARManager>().gameObject.AddComponent<SelfieImageMarkerManager>();
 			var configuration = new GameObject("Configuration");

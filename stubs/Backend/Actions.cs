@@ -1,5 +1,6 @@
 // Stand-in for the app's REST backend: the token endpoint (unsigned JWTs), users, uploads served back
-// as files, search by picture, and the action endpoints (like, view, request_access, friend_request,
+// as files, search by picture, reading a business card (the card the host stored in "business_cards"
+// for that picture), and the action endpoints (like, view, request_access, friend_request,
 // extend, issue, redeem, ...), each recorded in the store the way the app reads it back; and the
 // Facebook Graph API posts the app sends over HTTP (they come here like every request).
 using System;
@@ -409,7 +410,7 @@ namespace Backend
 			var bytes = Decode(Str((q.Body["image"] as JsonObject)?["url"]) ?? Str(q.Body["url"]), out _, out _) ?? throw Fail(400, "The picture to search with is missing.");
 			var scores = new Dictionary<string, double>();
 			foreach (var image in Table("images"))
-				if (blobs.TryGetValue(Str(image["file"]) ?? "", out var blob) && blob.Bytes.AsSpan().SequenceEqual(bytes))
+				if (Holds(Str(image["file"]), bytes))
 					scores[Str(image["image_id"])] = Math.Max(1, Num(image["extracted_features"]));
 			var get = new Req { Method = "GET", Path = q.Path, Query = q.Query, Caller = q.Caller };
 			string rowColl = "pops";
@@ -426,12 +427,22 @@ namespace Backend
 			return Json(found);
 		}
 
-		/// <summary>Text detection is not done here: every feature asked for answers with no result.</summary>
-		static Reply Annotate(Req q)
+		/// <summary>No text is read here: BUSINESS_CARD_DETECTION answers the card the host stored in "business_cards" whose
+		/// "file" is the same picture (same bytes) as the one at the URL given; other features and other pictures, no result.</summary>
+		Reply Annotate(Req q)
 		{
 			var types = (q.Body["features"] as JsonArray)?.Select(f => Str((f as JsonObject)?["type"])).Where(t => t != null).ToList();
 			if (types == null || types.Count == 0) types = new List<string> { "BUSINESS_CARD_DETECTION" };
-			return Json(new JsonObject { ["responses"] = new JsonArray(types.Select(t => (JsonNode)new JsonObject { ["type"] = t, ["result"] = new JsonArray() }).ToArray()) });
+			var file = Table("files").FirstOrDefault(f => Str(f["file_url"]) == Str((q.Body["image"] as JsonObject)?["url"]));
+			var card = file != null && blobs.TryGetValue(Str(file["file_id"]), out var picture) ? Table("business_cards").FirstOrDefault(c => Holds(Str(c["file"]), picture.Bytes)) : null;
+			return Json(new JsonObject { ["responses"] = new JsonArray(types.Select(t => (JsonNode)new JsonObject { ["type"] = t,
+				["result"] = t == "BUSINESS_CARD_DETECTION" && card != null ? new JsonArray(Render("business_cards", card, Tree.Empty)) : new JsonArray() }).ToArray()) });
+		}
+
+		/// <summary>Whether the stored file holds these bytes.</summary>
+		bool Holds(string fileId, byte[] bytes)
+		{
+			return blobs.TryGetValue(fileId ?? "", out var blob) && blob.Bytes.AsSpan().SequenceEqual(bytes);
 		}
 
 		/// <summary>Bytes of an upload written as "headers CRLF CRLF base64", a data: URL or bare base64; null for a link.</summary>
@@ -477,7 +488,10 @@ namespace Backend
 			file["file_name"] = name;
 			file["file_size"] = bytes.Length;
 			file["content_type"] = type;
-			file["file_url"] = Url + "/files/" + id + "/" + Uri.EscapeDataString(name);
+			string stored = name;  // a name already in a file URL gets a number, "image_0.png", "image_1.png", ...
+			for (int n = 0; Table("files").Any(f => Str(f["file_url"])?.EndsWith("/" + Uri.EscapeDataString(stored)) == true); n++)
+				stored = Path.GetFileNameWithoutExtension(name) + "_" + n + Path.GetExtension(name);
+			file["file_url"] = Url + "/files/" + id + "/" + Uri.EscapeDataString(stored);
 		}
 
 		static string TypeOf(string name)

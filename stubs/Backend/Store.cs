@@ -128,7 +128,7 @@ namespace Backend
 			Defaults(coll, o, caller);
 			Table(coll).Add(o);
 			AddKids(coll, o, kids, caller);
-			if (coll == "pops" && o["permitted"] is JsonArray permitted)
+			if (coll == "pops" && (o["permitted"] as JsonObject)?["users"] is JsonArray permitted)
 				foreach (var u in permitted.Select(Str).Where(u => u != null).Distinct())
 					Insert("access_control_entries", new JsonObject { ["resource"] = ResourceId(coll), ["primary_reference_id"] = id, ["user"] = u, ["state"] = 3 }, caller);
 			return o;

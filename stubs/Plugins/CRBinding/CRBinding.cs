@@ -1,4 +1,5 @@
 // Stand-in for the native address-book binding: there is no address book, so the contact is only logged.
+// The binding answers as UnitySendMessage does, in the next frame, to the scene's "MessageHandler" object.
 using UnityEngine;
 
 public static class CRBinding
@@ -7,5 +8,6 @@ public static class CRBinding
 	{
 		Debug.Log("CRBinding: add contact " + name + " (" + company + ") emails " + string.Join(", ", emails) + " phones " + string.Join(", ", phones)
 			+ " address " + address + " skype " + skype + " linkedin " + linkedIn + " website " + website);
+		Host.Post(() => GameObject.Find("MessageHandler")?.GetComponent<MessageHandler>()?.OnContactAddSuccess(""));
 	}
 }

@@ -1,6 +1,6 @@
 // Stand-in for Easy Movie Texture's MediaPlayerCtrl: no video decoder. A "file://" movie that exists on
-// disk (or any other URL) opens as READY and reports its size through OnResize; Play and Stop move the
-// state. Playback never reaches its end.
+// disk (or any other URL) opens as READY and, as the player does once the video has opened, reports its
+// size through OnResize in the next frame; Play and Stop move the state. Playback never reaches its end.
 using System.IO;
 using UnityEngine;
 
@@ -35,8 +35,8 @@ public class MediaPlayerCtrl : MonoBehaviour
 		state = missing ? MEDIAPLAYER_STATE.ERROR : MEDIAPLAYER_STATE.READY;
 		if (missing)
 			Debug.LogError("MediaPlayerCtrl: cannot open " + m_strFileName);
-		else if (OnResize != null)
-			OnResize();
+		else
+			Host.Post(() => OnResize?.Invoke());
 	}
 
 	public MEDIAPLAYER_STATE GetCurrentState()
