@@ -147,9 +147,9 @@ public class FacebookManager : MonoBehaviour
 		{
 			string aResourceEndpoint = ABOUT_ME_RESOURCE_ENDPOINT + "/" + facebookApplicationNamespace + ":" + actionName;
 			
-			string aQueryString = objectType + "=" + objectId +
+			string aQueryString = objectType + "=" + Uri.EscapeDataString(objectId) +
 				AMPERSAND + FIELD_NAME_FB_EXPLICITLY_SHARED + "=" + (explicitlyShared == false ? "false" : "true") +
-				AMPERSAND + FIELD_NAME_ACCESS_TOKEN + "=" + AccessToken.CurrentAccessToken.TokenString;
+				AMPERSAND + FIELD_NAME_ACCESS_TOKEN + "=" + Uri.EscapeDataString(AccessToken.CurrentAccessToken.TokenString);
 			
 			// Mention tags turn a null message into an empty one, so the message field is sent
 			// whenever tags exist. Example: "hi" with tags a and b becomes "hi @[a] @[b]".
@@ -166,7 +166,7 @@ public class FacebookManager : MonoBehaviour
 			
 			if (message != null)
 			{
-				aQueryString += AMPERSAND + FIELD_NAME_MESSAGE + "=" + message;
+				aQueryString += AMPERSAND + FIELD_NAME_MESSAGE + "=" + Uri.EscapeDataString(message);
 			}
 			
 			// Each image adds two indexed fields: image[0][url]=... and
@@ -177,7 +177,7 @@ public class FacebookManager : MonoBehaviour
 				int aIndex = 0;
 				foreach (string aImageURL in imageURLs)
 				{
-					aQueryString += AMPERSAND + FIELD_NAME_IMAGE + "[" + aIndex + "][" + FIELD_NAME_URL + "]=" + aImageURL;
+					aQueryString += AMPERSAND + FIELD_NAME_IMAGE + "[" + aIndex + "][" + FIELD_NAME_URL + "]=" + Uri.EscapeDataString(aImageURL);
 					aQueryString += AMPERSAND + FIELD_NAME_IMAGE + "[" + aIndex + "][" + FIELD_NAME_USER_GENERATED + "]=" + userGenerated;
 					aIndex++;
 				}
@@ -202,9 +202,9 @@ public class FacebookManager : MonoBehaviour
 			aPrivacyJsonData[FIELD_NAME_VALUE] = privacy;
 			
 			string aResourceEndpoint = OPEN_GRAPH_OBJECTS_RESOURCE_ENDPOINT + "/" + facebookApplicationNamespace + ":" + objectType;
-			string aQueryString = FIELD_NAME_ACCESS_TOKEN + "=" + facebookUserAccessToken +
-				AMPERSAND + FIELD_NAME_PRIVACY + "=" + aPrivacyJsonData.ToJson() +
-				AMPERSAND + FIELD_NAME_OBJECT + "=" + payload.ToJson();
+			string aQueryString = FIELD_NAME_ACCESS_TOKEN + "=" + Uri.EscapeDataString(facebookUserAccessToken) +
+				AMPERSAND + FIELD_NAME_PRIVACY + "=" + Uri.EscapeDataString(aPrivacyJsonData.ToJson()) +
+				AMPERSAND + FIELD_NAME_OBJECT + "=" + Uri.EscapeDataString(payload.ToJson());
 
             // The token is masked in logs by plain text replacement of every occurrence in the
             // query.
@@ -261,10 +261,6 @@ public class FacebookManager : MonoBehaviour
 		byte[] postData, 
 		Action<string, string> theDelegate)
     {
-		// Escapes the whole assembled URL once, so values added by callers must not already be
-		// percent-encoded; "&" and "=" inside values are left as they are and split the query.
-		url = Uri.EscapeUriString(url);
-	
 		HTTPRequest req = null; 
 
 		req = new HTTPRequest(new Uri(url), method);
@@ -727,15 +723,15 @@ public class FacebookManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Requires a current access token; a null token throws here. The caption and URL go into the
-	/// query string unencoded apart from the escaping in RequestCoroutine.
+	/// Requires a current access token; a null token throws here. The caption, URL and token are
+	/// each percent-encoded into the query string.
 	/// </summary>
 	private void ExecuteShareSinglePhotoStory()
 	{
 		string aResourceEndpoint = "me/photos";
-		string aQueryString = "url=" + photoUrl;
-		aQueryString += AMPERSAND + "caption=" + caption;
-		aQueryString += AMPERSAND + FIELD_NAME_ACCESS_TOKEN + "=" + AccessToken.CurrentAccessToken.TokenString;
+		string aQueryString = "url=" + Uri.EscapeDataString(photoUrl);
+		aQueryString += AMPERSAND + "caption=" + Uri.EscapeDataString(caption);
+		aQueryString += AMPERSAND + FIELD_NAME_ACCESS_TOKEN + "=" + Uri.EscapeDataString(AccessToken.CurrentAccessToken.TokenString);
 		string url = GRAPH_API_URI + aResourceEndpoint + "?" + aQueryString;
 		HTTPMethods method = HTTPMethods.Post;
 		if(mSinglePhotoStoryCallback == null)

@@ -423,6 +423,22 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
+	public void FacebookTextsWithAmpersandAndHashArriveWhole()
+	{
+		Start();
+		var pop = PictureAndPop(out _);
+		var story = CreateStory();
+		story["sharing_type"] = TalmeRenFacebookUtils.SharingType.SnapAndShopPop;
+		FacebookManager.Instance.SharePopToFB(pop, story, null);
+		Until(() => PopupText() == L("FacebookShareSucceeded"));
+		Assert.Equal("Ann's Snap & Shop Pop by TalmeRen", (string)JsonNode.Parse((string)GraphPost("me/objects/talmeren_production:pops")["object"])["title"]);
+
+		FacebookManager.Instance.PublishSinglePhotoStory("https://files.example/tea.png", "Tea & cake #popfair");
+		Until(() => GraphPost("me/photos") != null);
+		Assert.Equal("Tea & cake #popfair", (string)GraphPost("me/photos")["caption"]);
+	}
+
+	[Fact]
 	public void Job12_SelfieSharePageShowsTheInstructionsAndSharesThePhoto()
 	{
 		Start();
