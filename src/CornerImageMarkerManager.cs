@@ -134,7 +134,7 @@ public class CornerImageMarkerManager: ImageMarkerManager
         var navCtrl = _main.navigationController;
         if (navCtrl != null && navCtrl.topGameObject != null && navCtrl.topGameObject.GetComponent<TabBarViewController>() != null && detection != null)
         {
-            detection.RemoveTrackableBehaviour(trackableBehaviour);
+            detections.ForEach(pair => pair.RemoveTrackableBehaviour(trackableBehaviour));
             if (!detection.isBothCornersDetected)
             {
                 _isPlayCropAnimation = false;

@@ -13,6 +13,6 @@ public class PopContent {
     public string[] pop_action_contents;
     public string created_by;
     public string modified_by;
-    public string createddate;
-    public string lastmoddate;
+    public long? createddate;
+    public long? lastmoddate;
 }

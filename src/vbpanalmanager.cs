@@ -80,8 +80,9 @@ public class vbPanalManager : MonoBehaviour
 
 	void GetListInformation()
 	{
-		string url = string.Format("https://api.photoshare.example/cynero/user_favoured_ar_file_contents?user={0}",
-			PlayerPrefs.GetString("username")
+		string url = string.Format("https://api.photoshare.example/cynero/user_favoured_ar_file_contents?user={0}&ar_file_content[in]={1}",
+			PlayerPrefs.GetString("username"),
+			string.Join(",", augmentedRealityPanelManger.popContentList.ConvertAll(x => x.ar_file_content_id).ToArray())
 		);
 
 		RestStore.Instance.SendJSONRequest(url, HTTPMethods.Get, null, null,
@@ -129,8 +130,8 @@ public class vbPanalManager : MonoBehaviour
 		if (row < arFileContentList.Count) {
 			arFileContent arFileContentObject = arFileContentList[row];
 			cell.arFileContentObject = arFileContentObject;
-			// Each favourite is matched to its pop content by id, and the texture by that pop's
-			// marker name; with no matching pop, reading marker_name throws.
+			// Each favourite (only this pop's are listed) is matched to its pop content by id, and
+			// the texture by that content's marker name.
 			PopContent arPopcontent =  augmentedRealityPanelManger.popContentList.Find(x => x.ar_file_content_id == arFileContentObject.ar_file_content);
 			Texture2D planTexture = augmentedRealityPanelManger.planeTexture2DList.Find(x=>x.name == arPopcontent.marker_name);
 			cell.thisTexture = planTexture;

@@ -186,25 +186,28 @@ public class ArTests : JobTest
 		});
 	}
 
-	/// <summary>An AR pop as the server gives it: its detail action's attributes and its bundle (a zip of the
-	/// data set and the asset bundle named after the pop).</summary>
+	/// <summary>An AR pop of bob's: its detail action's attributes and its bundle (a zip of the data set and the
+	/// asset bundle named after the pop).</summary>
 	JsonObject ArPop(string popType, string attributes, params (string name, object content)[] bundle)
 	{
 		var zip = Server.AddFile("bundle.zip", Zip(bundle));
+		Server.Add("users", new JsonObject { ["username"] = "bob", ["display_name"] = "Bob" });
 		var pop = new JsonObject {
 			["pop_id"] = "ar-pop-1", ["pop_type"] = popType, ["view_count"] = 3, ["like_count"] = 1,
-			["owner"] = new JsonObject { ["username"] = "bob", ["display_name"] = "Bob" },
+			["owner"] = "bob",
 			["pop_pop_actions"] = new JsonArray(
 				new JsonObject { ["pop_action"] = new JsonObject { ["pop_action_type"] = Global.VOCAB_ID_POP_ACTION_DETAIL, ["json_attributes"] = attributes, ["pop_action_contents"] = new JsonArray() } },
 				new JsonObject { ["pop_action"] = new JsonObject { ["pop_action_type"] = Global.VOCAB_ID_POP_ACTION_AR_BUNDLE_UNITY5_3_5_IOS,
-					["pop_action_files"] = new JsonArray(new JsonObject { ["file"] = new JsonObject { ["file_url"] = (string)zip["file_url"] } }), ["pop_action_contents"] = new JsonArray() } }) };
+					["pop_action_files"] = new JsonArray(new JsonObject { ["file"] = (string)zip["file_id"] }), ["pop_action_contents"] = new JsonArray() } }) };
 		return pop;
 	}
 
-	/// <summary>Opens the viewer as the pop's screen does; audio books have the original panel.</summary>
-	static AugmentedRealityPanel OpenArPop(JsonObject pop, string prefab = "Prefabs/AugmentedRealityPanelNew")
+	/// <summary>Opens the viewer as the pop's screen does, with the pop as the server stores and sends it; audio
+	/// books have the original panel.</summary>
+	AugmentedRealityPanel OpenArPop(JsonObject pop, string prefab = "Prefabs/AugmentedRealityPanelNew")
 	{
-		var node = SimpleJSON.JSON.Parse(pop.ToJsonString());
+		Server.Add("pops", pop);
+		var node = SimpleJSON.JSON.Parse(new System.Net.Http.HttpClient().GetStringAsync(Server.Url + "/pops/" + pop["pop_id"] + Global.GET_POP_EXPAND).Result);
 		Object.FindObjectOfType<NavigationController>().PushGameObject(prefab, true, null, go => go.GetComponent<AugmentedRealityPanel>().popNode = node);
 		return Top<AugmentedRealityPanel>();
 	}
@@ -227,7 +230,7 @@ public class ArTests : JobTest
 
 	void CornerMarkersOnServer()
 	{
-		var zip = Server.AddFile("markers_v2.zip", Zip(("markers_v2/", ""), ("markers_v2/TalmeRen.xml", DataSetXml("page1a", "page1b")), ("markers_v2/TalmeRen.dat", "")));
+		var zip = Server.AddFile("markers_v2.zip", Zip(("markers_v2/", ""), ("markers_v2/TalmeRen.xml", DataSetXml("page1a", "page1b", "flyer2a", "flyer2b")), ("markers_v2/TalmeRen.dat", "")));
 		Server.Add("archives", new JsonObject { ["lastmoddate"] = 1500000000000, ["file_url"] = (string)zip["file_url"] });
 	}
 
@@ -308,6 +311,20 @@ public class ArTests : JobTest
 		Host.Frames(10);
 		Assert.True(Object.FindObjectOfType<Main>().IsSearchButtonClick());
 		Assert.True(Object.FindObjectOfType<CornerImageMarkerManager>().isAutoSnapAndCrop);
+	}
+
+	[Fact]
+	public void CornerMarkersSeenAndLostCountInNoPair()
+	{
+		CornerMarkersOnServer();
+		var main = CameraScene().GetComponentInChildren<MainViewController>();
+		TrackableBehaviour a = Show("page1a"), b = Show("flyer2b");
+		a.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
+		b.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
+		Show("page1b");
+		Assert.True(main.controlsHiddenWhileTracking[0].activeSelf);
+		Host.Frames(105);
+		Assert.False(Object.FindObjectOfType<Main>().IsSearchButtonClick());
 	}
 
 	[Fact]
@@ -428,6 +445,8 @@ public class ArTests : JobTest
 		});
 		ArPanelPrefab();
 		CameraScene();
+		// ann's favourite from another collection, which this collection's list leaves out
+		Server.Add("user_favoured_ar_file_contents", new JsonObject { ["user"] = "ann", ["ar_file_content"] = new JsonObject { ["ar_file_content_id"] = "mug-elsewhere", ["marker_name"] = "mug" } });
 		Host.ScreenSize(108, 192);
 		var pop = ArPop(Global.VOCAB_ID_AR_POP_COLLECTION, "{}", ("gallery.xml", DataSetXml("toy")), ("gallery.dat", ""), ("toy.png", Png(3, 3)), ("toy-bundle", "assets/toy.prefab"));
 		((JsonArray)pop["pop_pop_actions"][0]["pop_action"]["pop_action_contents"]).Add(new JsonObject { ["ar_file_content"] = new JsonObject {
@@ -441,8 +460,8 @@ public class ArTests : JobTest
 		Assert.True(panel.favouriteListPanel.activeSelf);
 
 		Host.Touches(new Touch { phase = TouchPhase.Ended, position = new Vector2(54f, 96f) });
-		Until(() => Server.All("user_favoured_ar_file_contents").Count == 1 && GameObject.Find("ARButton") == null);
-		Assert.Equal("content-1", (string)Server.All("user_favoured_ar_file_contents")[0]["ar_file_content"]);
+		Until(() => Server.All("user_favoured_ar_file_contents").Count == 2 && GameObject.Find("ARButton") == null);
+		Assert.Equal("content-1", (string)Server.All("user_favoured_ar_file_contents")[1]["ar_file_content"]);
 		target.SetStatus(TrackableBehaviour.Status.NOT_FOUND);
 		target.SetStatus(TrackableBehaviour.Status.TRACKED);
 		Assert.NotNull(GameObject.Find("ARButton"));
@@ -453,7 +472,7 @@ public class ArTests : JobTest
 		Until(() => (cell = list.GetComponentInChildren<vbCell>()) != null);
 		Assert.Equal(3, cell.header.sprite.texture.width);
 		cell.ButtonTapped();
-		Until(() => Server.All("user_favoured_ar_file_contents").Count == 0 && list.GetComponentInChildren<vbCell>() == null);
+		Until(() => Server.All("user_favoured_ar_file_contents").Count == 1 && list.GetComponentInChildren<vbCell>() == null);
 
 		Host.Touches(new Touch { phase = TouchPhase.Ended, position = new Vector2(80f, 96f) });
 		Host.Frame();
