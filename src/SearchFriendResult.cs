@@ -93,7 +93,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
 
     public float GetHeightForRowInTableView(TableView tableView, int row)
     {
-            if (tableViewStates.currentPage < tableViewStates.numberOfPages - 1 && row == friendItems.Count)
+            if (row == friendItems.Count)
             {
                 return (loadMoreCellPrefab.transform as RectTransform).rect.height;
             }
@@ -105,7 +105,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
     {
             // The row just past the items is the load-more cell, as counted in
             // GetNumberOfRowsForTableView.
-            if (tableViewStates.currentPage < tableViewStates.numberOfPages - 1 && row == friendItems.Count)
+            if (row == friendItems.Count)
             {
                 LoadMoreCell loadMoreCell = (LoadMoreCell) tableView.GetReusableCell(loadMoreCellPrefab.reuseIdentifier);
                 if (loadMoreCell == null)
