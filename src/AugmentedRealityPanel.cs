@@ -680,6 +680,7 @@ public class AugmentedRealityPanel : PopDetailViewController
       fullPath = contentDirectoryPath + "/" + popNode["pop_id"].Value;
     }
     yield return StartCoroutine(LoadModel(trackableBehaviour, fullPath, jsonAttributes));
+    this.assigningModelInProgress = false;
     this.modelGetAndAssignDone++;
   }
 
@@ -1157,9 +1158,9 @@ public class AugmentedRealityPanel : PopDetailViewController
         IEnumerable<TrackableBehaviour> tbs = TrackerManager.Instance.GetStateManager().GetTrackableBehaviours();
         foreach (var trackableBehaviour in tbs)
         {
-          // _dataSet must already be loaded here. Each trackable of the data set is passed to the
-          // player controller once.
-          if (this._dataSet.Contains(trackableBehaviour.Trackable))
+          // Without a loaded _dataSet no trackable is passed. Each trackable of the data set is
+          // passed to the player controller once.
+          if (this._dataSet != null && this._dataSet.Contains(trackableBehaviour.Trackable))
           {
             if(!targetList.Contains(trackableBehaviour))
             {
@@ -1725,8 +1726,8 @@ public class AugmentedRealityPanel : PopDetailViewController
                     {
                       this.pageAdditionalTextDict = new Dictionary<string, Dictionary<string, object>>();
                     }
-                    // Dictionary.Add throws if two page actions share the same image_id.
-                    pageAdditionalTextDict.Add(imageIdNode.Value, dict);
+                    // If two page actions share the same image_id, the last one wins.
+                    pageAdditionalTextDict[imageIdNode.Value] = dict;
                   }
                 }
                 if (String.Equals(typeId, "8fabfbdb-87f1-4071-a86e-6b9a58f26657") || (Global.isBigScreen && String.Equals(typeId, "fc4aa187-a664-4769-b38d-551a6b791af5")))
@@ -2548,7 +2549,7 @@ public class AugmentedRealityPanel : PopDetailViewController
         // children that were active are recorded, so restoring re-enables just what was hidden
         // here.
         if (t.gameObject != this.downloadProgressPanel.gameObject
-          && t.gameObject != this.bookFairBackButton.gameObject)
+          && (null == this.bookFairBackButton || t.gameObject != this.bookFairBackButton.gameObject))
         {
           if (t.gameObject.activeSelf)
           {
