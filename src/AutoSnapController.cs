@@ -110,9 +110,9 @@ public class AutoSnapController : MonoBehaviour, Main.IAutoSnap {
                     isCheckSteadyCoroutineRunning = false;
                 }
             }
-            // This starts a new removal coroutine every frame while the flag is set; the flag is
-            // only cleared when a removal coroutine finishes, so several may overlap.
-            if (triggerRemoveItemDelay) {
+            // This starts a removal coroutine while the flag is set and none is already waiting;
+            // the flag is only cleared when a removal coroutine finishes.
+            if (triggerRemoveItemDelay && !itemWaitingForRemove) {
                 StartCoroutine(RemoveItemAfterDelay(itemRemoveDelayInterval));
             }
         } else {
@@ -285,6 +285,7 @@ public class AutoSnapController : MonoBehaviour, Main.IAutoSnap {
         if (isCheckSteadyCoroutineRunning && IsInAutoSnapMode()) {
             isCheckSteadyCoroutineRunning = false;
         }
+        itemWaitingForRemove = false;
 
         DeviceChange.OnOrientationChange += OnOrientationChange;
         DeviceChange.OnResolutionChange += OnResolutionChange;
