@@ -74,8 +74,8 @@ public class Configuration : MonoBehaviour
 
 	/// <summary>
 	/// Starts an asynchronous download and returns at once whether a config file already exists,
-	/// not whether the download worked. With no base URL the delegate is called with false but
-	/// execution still goes on into Path.Combine with a null argument.
+	/// not whether the download worked. With no base URL the delegate is called with false and
+	/// no request is sent.
 	/// </summary>
 	public bool DownloadConfigFile(DownloadConfigFileDelegate theDelegate) {
 		string baseUrlString = GetConfigBaseUrlString();
@@ -84,9 +84,14 @@ public class Configuration : MonoBehaviour
 		{
 			baseUri = new System.Uri(baseUrlString);
 		}
-		else if(theDelegate != null)
+		else
 		{
-			theDelegate(false);
+			if(theDelegate != null)
+			{
+				theDelegate(false);
+			}
+			string existingConfigFilePath = FileUtil.GetPathOfFile(GetConfigFile(), FileUtil.PathType.PersistentData);
+			return existingConfigFilePath != null && FileUtil.FileExistAtPath(existingConfigFilePath);
 		}
 		string remoteUrlString = Path.Combine(baseUrlString, Path.Combine(Path.Combine(GetConfigResourcePath(), GetApiVersion()), GetConfigFile()));
 		RestStore.Instance.SendJSONRequest(remoteUrlString, BestHTTP.HTTPMethods.Get, null, null, delegate(BestHTTP.HTTPRequest theReq, BestHTTP.HTTPResponse theResp){
