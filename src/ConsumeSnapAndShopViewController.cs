@@ -185,8 +185,8 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 
 	public void OnFinishAddQuotedPrice(){
 		
-		// Reload now only while the price tab (index 0) is showing; otherwise the flag makes the
-		// base controller fetch when the user switches tabs.
+		// Reload now only while the price tab (index 0) is showing; otherwise the stale price tab
+		// and the flag make the base controller fetch when the user switches tabs.
 		if (_index == 0) {
 			Spinner.Instance.Show();
 
@@ -194,6 +194,7 @@ public class ConsumeSnapAndShopViewController : DiscoverViewController
 
 			GetDataFromServer (OnFinishGetPopJsonNode, _index);
 		} else {
+			_tableViewStateArray[0].shouldGetPops = true;
 			_shouldGetPopsWhenChangeTab = true;
 		}
 	}
