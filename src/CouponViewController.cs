@@ -257,9 +257,9 @@ public class CouponViewController : PopDetailViewController {
 
 		JSONNode theItem = couponArray[0];
 		int rate = Mathf.Clamp(theItem.GetValueAsInt("percentage"), 0, 100);
-		int r = Random.Range(0, 101);
+		int r = Random.Range(0, 100);
 
-		if(r >= rate){
+		if(r < rate){
 			Debug.Log("% coupon - win: " + r);
 			IssueCoupon(theItem);
 		}else{

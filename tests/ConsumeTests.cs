@@ -595,6 +595,16 @@ public class ConsumeTests : JobTest
 		coupon.OnStoreCodeInputFieldEndEdit(coupon.storeCodeInputField.text);
 		Until(() => PopupText() != null && PopupText().Contains("Invalid store code"));
 		Assert.Equal("issued", (string)Server.All("coupon_instances").Single()["status"]);
+		Tap(0);
+
+		// A percentage coupon wins with the percentage as its chance: never at 0, always at 100.
+		System.Func<int, string> chancePop = percentage => Pop(Global.VOCAB_ID_COUPON, Act(Detail, new JsonObject { ["coupon"] = JsonNode.Parse(
+			"{\"type\":1,\"coupon_templates\":[{\"coupon_template_id\":\"gold\",\"title\":\"Gold\",\"percentage\":" + percentage + "}],\"default\":{\"title\":\"Thanks for playing\"}}") }.ToJsonString()));
+		coupon = ShowCoupon(chancePop(0), 0);
+		Until(() => coupon.titleText.text == "Thanks for playing");
+		coupon = ShowCoupon(chancePop(100), 0);
+		Until(() => coupon.titleText.text == "Gold");
+		Assert.Equal("gold", (string)Server.All("coupon_instances").Last()["coupon_template"]);
 	}
 
 	// ---- job 16: snap and win ----
