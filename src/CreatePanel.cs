@@ -518,6 +518,7 @@ public class CreatePanel : ViewController {
 	
 	public void SetState(STATE state)
 	{
+		mState = state;
 		ConfigurePanels();		
 	}
 	
