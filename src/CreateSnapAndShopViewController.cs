@@ -282,7 +282,7 @@ public class CreateSnapAndShopViewController : ViewController, Prinovio.ITableVi
 
 				Spinner.Instance.Hide();
 			} else {
-				string endPoint = "https://maps.googleapis.com/maps/api/geocode/json?latlng=" + lat + "," + log + "&language=en&" + "key=" + GOOGLE_API_KEY;
+				string endPoint = "https://maps.googleapis.com/maps/api/geocode/json?latlng=" + lat.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + log.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&language=en&" + "key=" + GOOGLE_API_KEY;
 				if (gameObject.activeInHierarchy) {
 					StartCoroutine(PerformRequestCoroutine(endPoint, OnFinishGeocodeJsonRequest));
 				}
@@ -305,7 +305,7 @@ public class CreateSnapAndShopViewController : ViewController, Prinovio.ITableVi
 					}, true);
 				}
 			} else {
-				string endPoint = "https://maps.googleapis.com/maps/api/place/nearbysearch/json?location=" + lat + "," + log + "&language=en" + "&radius=500&types=establishment&" + "key=" + GOOGLE_API_KEY;
+				string endPoint = "https://maps.googleapis.com/maps/api/place/nearbysearch/json?location=" + lat.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + log.ToString(System.Globalization.CultureInfo.InvariantCulture) + "&language=en" + "&radius=500&types=establishment&" + "key=" + GOOGLE_API_KEY;
 				if (gameObject.activeInHierarchy) {
 					StartCoroutine(PerformRequestCoroutine(endPoint, OnFinishGetPlaceJsonRequest));
 				}
