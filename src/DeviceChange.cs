@@ -10,8 +10,8 @@ public class DeviceChange : MonoBehaviour {
 	public DeviceOrientation testOrientation = DeviceOrientation.Portrait;
 
 	/// <summary>
-	/// Static, so destroying any instance stops the polling loop, and a later instance's loop exits
-	/// at once because the flag is never reset.
+	/// Static, so destroying any instance stops the polling loop; a later instance sets it again
+	/// when it starts.
 	/// </summary>
 	private static bool isAlive = true;
 	private static Vector2 resolution;
@@ -40,6 +40,7 @@ public class DeviceChange : MonoBehaviour {
 	void Start()
 	{
 		orientation = Input.deviceOrientation;
+		isAlive = true;
 		StartCoroutine (CheckForChange ());
 	}
 
