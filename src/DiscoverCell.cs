@@ -25,6 +25,7 @@ public class DiscoverCell : ImageCell
     public Image popTypeImage;
     public Image userTypeImage;
     public Image profilePicImage;
+    private string currentProfileImageUrl;
 
     public Text nameText;
     public Text popTypeText;
@@ -115,12 +116,14 @@ public class DiscoverCell : ImageCell
         // Default picture first, so it stays when the URL is empty or the fetch returns no sprite,
         // and shows until the download ends.
         profilePicImage.sprite = Utilities.Instance.defaultProfilePicSprite;
+        currentProfileImageUrl = item.profileImageUrl;
+        string requestedProfileUrl = item.profileImageUrl;
         if (item.profileImageUrl != null && !item.profileImageUrl.Equals(string.Empty))
         {
             if (this.gameObject.activeSelf && this.gameObject.activeInHierarchy)
             {
                 StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, delegate (Sprite theSprite) {
-                    if (theSprite != null)
+                    if (theSprite != null && requestedProfileUrl == currentProfileImageUrl)
                     {
                         profilePicImage.sprite = theSprite;
                     }
