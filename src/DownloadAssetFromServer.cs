@@ -220,9 +220,20 @@ public class DownloadAssetFromServer : MonoBehaviour {
 					AssetBundleRef abRef = new AssetBundleRef(url, version);
 					abRef.assetBundle = www.assetBundle;
 					
-					// A second load of the same key that overlaps this one would throw here,
-					// because Add rejects duplicate keys.
-					DictAssetBundleRefs.Add(key, abRef);
+					// A second load of the same key that overlaps this one keeps the entry already
+					// stored and unloads its own copy, because Add rejects duplicate keys.
+					AssetBundleRef existingRef = null;
+					if(DictAssetBundleRefs.TryGetValue(key, out existingRef))
+					{
+						if(abRef.assetBundle != null && abRef.assetBundle != existingRef.assetBundle)
+						{
+							abRef.assetBundle.Unload(true);
+						}
+					}
+					else
+					{
+						DictAssetBundleRefs.Add(key, abRef);
+					}
 					Debug.Log("LoadAssetBundle 6");
 				}
 			}
