@@ -163,14 +163,21 @@ namespace Examples
 				buttonText = @"Clicking a column header will sort (click here to change)";
 			}
 			
-			toggleColumnClickModeButton.GetComponentInChildren<Text>().text = buttonText;
+			if(toggleColumnClickModeButton != null)
+			{
+				toggleColumnClickModeButton.GetComponentInChildren<Text>().text = buttonText;
+			}
 		}
 		
 		public void OnChangeItemBackgroundColorButtonClicked()
 		{
 			Endgame.ListViewItem item;
 			
-			// Expects at least one selected item.
+			// Does nothing when no item is selected.
+			if(ListView.SelectedIndices.Count == 0)
+			{
+				return;
+			}
 			item = ListView.SelectedItems[0];
 			
 			// Toggles between red and transparent. Any other colour is also reset to transparent.
@@ -188,6 +195,10 @@ namespace Examples
 		{
 			Endgame.ListViewItem item;
 			
+			if(ListView.SelectedIndices.Count == 0)
+			{
+				return;
+			}
 			item = ListView.SelectedItems[0];
 			
 			if(item.ForeColor == defaultItemTextColor)
