@@ -69,8 +69,7 @@ public class FacebookManager : MonoBehaviour
 	private static FacebookManager mInstance = null;
 	
 	/// <summary>
-	/// Never assigned in the shown code, so SharePopToFB reads the username from this field rather
-	/// than from its popNode argument.
+	/// Never assigned in the shown code.
 	/// </summary>
 	private SimpleJSON.JSONNode popActionNode;
 	private int width;			
@@ -541,7 +540,7 @@ public class FacebookManager : MonoBehaviour
         }
 
         this.creatorDisplayName = this.GetCreatorDisplayName(popNode);
-        this.creatorUsername = popActionNode.GetUsername();
+        this.creatorUsername = popNode.GetUsername();
 
         this.primaryReferenceId = popNode["pop_id"].Value;
         this.sharingType = (TalmeRenFacebookUtils.SharingType)sharingParams["sharing_type"];
@@ -642,6 +641,7 @@ public class FacebookManager : MonoBehaviour
 	{
 		UnregisterPublicActionsPermissionVerifyEvents();
 		Popup.Alloc().Init(LanguageManager.Instance.Get("FacebookVerifyPublishActionsPermissionsFailed") + " " + error, LanguageManager.Instance.Get("Close"), null, null, null);
+		ResetPostFormat();
 		Spinner.Instance.Hide();
 	}
 
@@ -736,11 +736,11 @@ public class FacebookManager : MonoBehaviour
 		HTTPMethods method = HTTPMethods.Post;
 		if(mSinglePhotoStoryCallback == null)
 		{
-			// A null error here counts as success, so a request with no response (both values
-			// null) also shows the success popup.
+			// A null error with a body counts as success; a request with no response (both values
+			// null) shows the failure popup.
 			mSinglePhotoStoryCallback = (string rawResult, string error) =>
 			{
-				if (error == null)
+				if (error == null && rawResult != null)
 				{
 					Popup.Alloc().Init(LanguageManager.Instance.Get("FacebookShareSucceeded"), LanguageManager.Instance.Get("Close"), null, null, null);
 				}
