@@ -212,6 +212,13 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
                     }
                 });
             }
+            else
+            {
+                Popup.Alloc().Init(LanguageManager.Instance.Get("OfflineMessage"), LanguageManager.Instance.Get("Close"), null, null, null, true);
+
+                Spinner.HideStatic();
+                LockTableViews(false);
+            }
         }));
     }
 
@@ -268,11 +275,11 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
                         string response_string = response.DataAsText;
                         jsonNode = JSON.Parse(response_string).AsArray;
                         _tableViewStateArray[index].shouldGetPops = false;
+                        _tableViewStateArray[index].currentPage = _tableViewStateArray[index].nextPage;
                     }
 
-                    // currentPage advances even when the request failed, and the delegate then
-                    // receives a null node.
-                    _tableViewStateArray[index].currentPage = _tableViewStateArray[index].nextPage;
+                    // currentPage advances only when the request succeeded; on failure the
+                    // delegate receives a null node.
                     if (theDelegate != null)
                     {
 
@@ -446,9 +453,12 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
             {
                 if (theSprite != null)
                 {
-                    // The download can finish after the cell was reused for another row, and the
-                    // sprite is still applied to it.
-                    cell.profileImage.sprite = theSprite;
+                    // The download can finish after the cell was reused for another row, so the
+                    // sprite is applied only while the cell still shows this row.
+                    if (cell.row == row)
+                    {
+                        cell.profileImage.sprite = theSprite;
+                    }
                 }
             }, "/images/profile_images/"));
         }
@@ -528,7 +538,7 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
 				_didTriggerSlideToReload = false;
 				LockTableViews (true);
 				Spinner.ShowStatic (true);
-				GetFriendDetail (ReceiveJSON, _index, null);
+				GetCountFromServer (_index);
 			} else if (_tableViews [_index].scrollY < RELOAD_Y_OFFSET && !_didTriggerSlideToReload) {
 				_didTriggerSlideToReload = true;
 			}

@@ -373,6 +373,12 @@ public class SocialTests : JobTest
 		Until(() => list.GetNumberOfRowsForTableView(table) == 11);
 		Assert.Null(Row(table, "Friend 03"));
 		Assert.DoesNotContain(Server.All("friends"), f => (string)f["friend"] == "friend 03" || (string)f["user"] == "friend 03");
+		// Pull to reload refills the list instead of adding a page to it.
+		table.scrollY = -200;
+		table.scrollY = 0;
+		Settle();
+		Until(() => table.GetCellAtRow(10) is FriendListItem);
+		Assert.Equal(11, list.GetNumberOfRowsForTableView(table));
 
 		Row(table, "Friend 07").button.onClick.Invoke();
 		Assert.Equal("friend 07", Top<UserProfilePanel>(tabBar).userId);
