@@ -120,9 +120,10 @@ public class HorizontalScroll : MonoBehaviour
             {
                 if (i != minButtonNum)
                 {
-                    // pageControl is used without a null check, so Setup must have found a
-                    // PageControl2 before a page changes.
-                    pageControl.SetPage(i);
+                    // pageControl is null when Setup found no PageControl2, so it is only
+                    // updated when present.
+                    if (pageControl != null)
+                        pageControl.SetPage(i);
                     if (onChangePage != null)
                         onChangePage(i);
                 }
