@@ -141,6 +141,7 @@ public class ImageMarkerManager : MonoBehaviour {
     public void OnDownloadError(string error)
     {
         _isDownloading = false;
+        _tempLastModDate = 0;
         OnError(DOWNLOAD_ZIP_FILE_ERROR);
     }
 
