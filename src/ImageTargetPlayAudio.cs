@@ -181,6 +181,10 @@ public class ImageTargetPlayAudio : MonoBehaviour, ITrackableEventHandler
     public void StopAudio()
     {
         var src = GetComponent<AudioSource>();
+        if (src == null)
+        {
+            return;
+        }
         src.Stop();
 
         // Stopping the pending callback keeps it from stopping a clip started later.
