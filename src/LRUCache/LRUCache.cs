@@ -32,6 +32,12 @@ public class LRUCache<K,V> {
   [MethodImpl(MethodImplOptions.Synchronized)]
   public void add(K key, V val)
   {
+    LinkedListNode<LRUCacheItem<K,V>> existing;
+    if (cacheMap.TryGetValue(key, out existing)) {
+      lruList.Remove(existing);
+      cacheMap.Remove(key);
+    }
+
     // Evicts the oldest entry once full; with capacity 0 this reads First on an empty list and
     // fails.
     if (cacheMap.Count >= capacity) {
@@ -40,7 +46,7 @@ public class LRUCache<K,V> {
 
     LRUCacheItem<K,V> cacheItem = new LRUCacheItem<K,V>(key, val);
     LinkedListNode<LRUCacheItem<K,V>> node = new LinkedListNode<LRUCacheItem<K,V>>(cacheItem);
-    // Adding an existing key throws, after the eviction has already happened.
+    // An existing entry for this key was removed above, so the key is new to the map here.
     cacheMap.Add(key, node);
     lruList.AddLast(node);
   }
