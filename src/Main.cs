@@ -537,6 +537,7 @@ public class Main : MonoBehaviour
             var shouldCheckLogInFailure = true;
             if (!HandleRequestError(request, response, shouldCheckLogInFailure))
             {
+                HideProcessingPopup();
                 return;
             }
 
@@ -1835,6 +1836,7 @@ public class Main : MonoBehaviour
             var shouldCheckLogInFailure = true;
             if (!HandleRequestError(request, response, shouldCheckLogInFailure))
             {
+				HideProcessingPopup();
 				return;
             }
 
