@@ -330,7 +330,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	public override void ViewDidAppear(){
 		base.ViewDidAppear();
 		RefreshViewsOrLikes();
-		// This re-arms OnButtonClicked, which ignores taps until the view appears again.
+		// This re-arms OnButtonClicked, which ignores taps until the view appears again or the
+		// single-pop request fails.
 		_clicked = false;
 
 		GetComponent<CanvasGroup>().interactable = true;
@@ -853,7 +854,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 		
 	/// <summary>
 	/// Histories give only ids. Items appear only after the second fetch by primary_reference_id.
-	/// With no ids, only the spinner is hidden and the list is left as it was.
+	/// With no ids, the table is reloaded with the list as it now stands and the spinner is hidden.
 	/// </summary>
 	private void OnFinishGetHistoriesJsonNode( JSONNode json, int index )
 	{
@@ -876,6 +877,10 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 			GetPopOverviewsFromServer( primaryReferenceIdList, index );
 		}
 		else {
+			_tableViews[index].ReloadData ();
+			if (json != null) {
+				AfterReceiveJson(index);
+			}
 			Spinner.Instance.Hide ();
 		}
 	}
@@ -1161,7 +1166,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	}
 	
 	/// <summary>
-	/// _clicked keeps a double tap from opening the detail twice. It stays set until ViewDidAppear.
+	/// _clicked keeps a double tap from opening the detail twice. It stays set until ViewDidAppear,
+	/// or until the single-pop request fails or is aborted.
 	/// </summary>
 	public void OnButtonClicked( int index )
 	{
@@ -1188,7 +1194,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
             }
 
 			// Important line to remember the index of the current presenting pop
-			_presentingPopIndex = index;
+			_presentingPopIndex = (_index == 0) ? index : -1;
 
             Spinner.ShowStatic(true);
             _currentRequest = Main.Instance.GetSinglePopFromServer(popID, OnFinishGetSinglePop);            
@@ -1202,10 +1208,14 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
     {
         if (HTTPStatus.IsAborted(request))
         {
+            _clicked = false;
+            LockTableViews(false);
         }
         else if (HTTPStatus.IsError(request, response))
         {
             Popup.ShowWithOneButton(HTTPStatus.GetErrorDescription(request, response), null, "Close");
+            _clicked = false;
+            LockTableViews(false);
         }
         else
         {
@@ -1219,6 +1229,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
             catch (Exception e)
             {
                 Popup.ShowWithOneButton("Parse json error: " + e.Message, null, "Close");
+                _clicked = false;
+                LockTableViews(false);
             }
         }
         Spinner.Instance.Hide();
