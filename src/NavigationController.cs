@@ -220,7 +220,11 @@ public class NavigationController : MonoBehaviour
 			else if (index == gameObjects.Count - 1) 
 			{
 				// The visible top stays the same, so the stack is rebuilt with no animation.
+				System.Predicate<GameObject> isKept = g => newGameObjects.Contains(g);
+				List<GameObject> keptInstantiated = instantiatedGameObjects.FindAll(isKept);
+				instantiatedGameObjects.RemoveAll(isKept);
 				RemoveGameObjectsRange(0, gameObjects.Count);
+				instantiatedGameObjects.AddRange(keptInstantiated);
 				foreach (GameObject gameObject in newGameObjects) 
 				{
 					PushGameObject(gameObject, false);
@@ -230,7 +234,11 @@ public class NavigationController : MonoBehaviour
 			{
 				// The old top is pushed back above the new list and then popped, so the change
 				// looks like a pop back to the new top.
+				System.Predicate<GameObject> isKept = g => newGameObjects.Contains(g) || g == prevTop;
+				List<GameObject> keptInstantiated = instantiatedGameObjects.FindAll(isKept);
+				instantiatedGameObjects.RemoveAll(isKept);
 				RemoveGameObjectsRange(0, gameObjects.Count);
+				instantiatedGameObjects.AddRange(keptInstantiated);
 				foreach (GameObject gameObject in newGameObjects) 
 				{
 					gameObjects.Add(gameObject);
@@ -766,11 +774,11 @@ public class NavigationController : MonoBehaviour
 
 	public void RemovePrevious()
 	{
-		// Drops only the list entry for the top screen; the screen is neither hidden nor
+		// Drops only the list entry for the screen below the top; the screen is neither hidden nor
 		// destroyed.
 		if (gameObjects.Count > 2) 
 		{
-			gameObjects.RemoveAt(gameObjects.Count - 1);
+			gameObjects.RemoveAt(gameObjects.Count - 2);
 		}
 	}
 }
