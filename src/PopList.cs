@@ -197,15 +197,18 @@ public class PopList : ViewController, ITableViewDataSource
 			} else if (galleryPops.Count == 0) {
 				itemList = new List<Item> ();
 				tableView.ReloadData ();
-			} else {
+			} else if (_shouldSearchPop) {
 				ReceivePopJSON (galleryPops, null);
 				HandleUnique ();
+				_shouldSearchPop = false;
 			}
 
 		} else if (_mode == POP_LIST_MODE.SEARCH) {
 			// auto trigger search
 			if (isAutoSnap) {
-				HandleSearchResult (searchResult);
+				if (_shouldSearchPop) {
+					HandleSearchResult (searchResult);
+				}
 			} else {
 				SearchPopWithImage ();
 			}

@@ -247,6 +247,17 @@ public class DiscoverTests : JobTest
 		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
 		Assert.Equal(Id(pop), PlayerPrefs.GetString("current_pop_id"));
 		Assert.NotNull(main.navigationController.GameObjectAtIndex(1).GetComponent<PopList>());
+
+		// An auto-snapped unique match opens once: back from it, the list stays.
+		string result = main.navigationController.GameObjectAtIndex(1).GetComponent<PopList>().mJson.ToString();
+		main.ShowViewController("Prefabs/PopListPanel", go => {
+			go.GetComponent<PopList>().searchResult = result;
+			go.GetComponent<PopList>().isAutoSnap = true;
+		});
+		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)" && main.navigationController.GameObjectAtIndex(3) != null);
+		main.navigationController.PopGameObject(false, null);
+		Host.Frames(30);
+		Assert.Equal("PopListPanel(Clone)", Top);
 	}
 
 	[Fact]
