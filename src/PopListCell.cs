@@ -27,6 +27,7 @@ public class PopListCell : ImageCell {
 	public Image popImageBackground;
 	public Button moreButton;
 	public Text moreText;
+	private string currentProfileImageUrl;
 
 	public void MoreButtonTapped() {
 
@@ -90,11 +91,13 @@ public class PopListCell : ImageCell {
 		// The default picture is set first so a reused cell never shows the previous user until
 		// the fetch completes; a null or empty URL keeps the default.
 		profilePicImage.sprite = Utilities.Instance.defaultProfilePicSprite;
+		string requestedProfileImageUrl = item.profileImageUrl;
+		currentProfileImageUrl = requestedProfileImageUrl;
 
 		if (item.profileImageUrl != null && !(string.Equals(item.profileImageUrl, string.Empty))) {
 			string folder = "/images/profile_images/";
 			StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, (Sprite theSprite) => {
-				if (theSprite != null) {
+				if (theSprite != null && string.Equals(requestedProfileImageUrl, currentProfileImageUrl)) {
 					this.profilePicImage.sprite = theSprite;
 				}
 			}, folder));
