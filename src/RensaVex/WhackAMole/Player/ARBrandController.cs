@@ -133,7 +133,7 @@ namespace RensaVex.WhackAMole.Player
         {
             // Moves the hammer back to its start position; the target must have a HummerController
             // child.
-            tb.GetComponentInChildren<HummerController>(). gameObject.transform.position = tb.GetComponentInChildren<HummerController>().StartPosition;
+            tb.GetComponentInChildren<HummerController>(). gameObject.transform.localPosition = tb.GetComponentInChildren<HummerController>().StartPosition;
 			
         }
 
