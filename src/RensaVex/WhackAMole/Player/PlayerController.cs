@@ -178,8 +178,10 @@ namespace RensaVex.WhackAMole.Player
 		
 		private void OnStateChange(State previousState, State currentState)
 		{
-			foreach (var tb in trackables) {
-				tb.enabled = (currentState == State.IN_GAME);
+			if (trackables != null) {
+				foreach (var tb in trackables) {
+					tb.enabled = (currentState == State.IN_GAME);
+				}
 			}
 
 			if (currentState == State.IN_GAME) {
