@@ -60,6 +60,7 @@ namespace RensaVex.WhackAMole.Server
 		{
 			brandNames.Clear();
 			brandTextures.Clear();
+			brandImageUrls.Clear();
 		}
 
 		public void SetBrands(string baseUrl, JSONArray jsonArray, int version)
