@@ -115,6 +115,12 @@ public class RestStore : MonoBehaviour
                                     // refresh, and its logout flag decides whether the user is
                                     // logged out.
                                     if (reauthenticateFailedHandler != null) reauthenticateFailedHandler(req, resp, prop.RequestShouldLogoutIfReauthenticateFailed());
+                                    List<RestStoreRequestProperties> failedQueue = new List<RestStoreRequestProperties>(GetRequestQueue());
+                                    GetRequestQueue().Clear();
+                                    foreach (RestStoreRequestProperties queued in failedQueue) {
+                                        OnRequestFinishedDelegate queuedCallback = queued.RequestCallback();
+                                        if (queuedCallback != null) queuedCallback(req, resp);
+                                    }
                                 }
                                 else
                                 {
@@ -128,11 +134,14 @@ public class RestStore : MonoBehaviour
                                     }
                                     
                                     
+                                    foreach (RestStoreRequestProperties queued in GetRequestQueue()) {
+                                        queued.tokenDidRefresh = true;
+                                    }
                                     ExecutePendingOperations();
                                 }
                                 
-                                // Marks only the request that triggered the refresh, so only that
-                                // one skips a second refresh on another 401.
+                                // Marks the request that triggered the refresh, so it skips a
+                                // second refresh on another 401.
                                 prop.tokenDidRefresh = true;
                                 isReauthenticating = false;
 
@@ -146,6 +155,11 @@ public class RestStore : MonoBehaviour
                 } else {
                     Debug.Log("Reauthenticate failed");
                     if(reauthenticateFailedHandler != null) reauthenticateFailedHandler(req,resp,prop.RequestShouldLogoutIfReauthenticateFailed());
+                    if (callback != null)
+                    {
+                        callback(req, resp);
+                    }
+                    GetRequestQueue().Remove(prop);
                 }
             }
             else

@@ -413,7 +413,10 @@ public class AccountTests : JobTest
 		PlayerPrefs.SetString("refresh_token", refreshToken);
 		PlayerPrefs.DeleteKey("display_name_ada");
 		settings.SetNameAndPicture();
-		Until(() => Top() == "LoginPanelV2(Clone)");
+		// A request queued behind the failed refresh still hears back.
+		int status = 0;
+		RestStore.Instance.SendJSONRequest(Server.Url + "/users/ada", BestHTTP.HTTPMethods.Get, null, null, (request, response) => status = response.StatusCode);
+		Until(() => Top() == "LoginPanelV2(Clone)" && status == 401);
 		Assert.False(PlayerPrefs.HasKey("access_token"));
 		Assert.False(PlayerPrefs.HasKey("username"));
 	}
