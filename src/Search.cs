@@ -102,6 +102,7 @@ public class Search : MonoBehaviour {
    public void YoutubeV3Call(string searchType) {
         // Clearing generated, the list and the counter stops OnGUI drawing the previous results
         // and restarts the completion count for the new search.
+        StopAllCoroutines();
         generated = false;
         videos = new List<vData>();
         currentLoadCounter = 0;
@@ -158,23 +159,26 @@ public class Search : MonoBehaviour {
 
         WWW ncal = new WWW("https://www.googleapis.com/youtube/v3/videos?key=" + YourAPIKey + "&part=contentDetails,statistics&id=" + videoId);
         yield return ncal;
-        JSONNode youtubeNewReturn = JSON.Parse(ncal.text);
-        JSONNode data = JSON.Parse(youtubeNewReturn["items"][0].ToString());
+        JSONNode youtubeNewReturn = string.IsNullOrEmpty(ncal.error) ? JSON.Parse(ncal.text) : null;
+        // A request that fails or returns no items is still counted so the search can complete.
+        if (youtubeNewReturn != null && youtubeNewReturn["items"].Count > 0) {
+            JSONNode data = JSON.Parse(youtubeNewReturn["items"][0].ToString());
 
-        string title = videoTitle;
-        string desc = videoDescription;
-        string id = videoId;
-        string thumb = videoThumb;
-        // The API returns an ISO 8601 duration, e.g. "PT4M13S", which becomes "4M13S".
-        string duration = (string)data["contentDetails"]["duration"]; duration = duration.Replace("PT", string.Empty);// Remove irrelevant "PT" text 
+            string title = videoTitle;
+            string desc = videoDescription;
+            string id = videoId;
+            string thumb = videoThumb;
+            // The API returns an ISO 8601 duration, e.g. "PT4M13S", which becomes "4M13S".
+            string duration = (string)data["contentDetails"]["duration"]; duration = duration.Replace("PT", string.Empty);// Remove irrelevant "PT" text 
 
-        string views = (string)data["statistics"]["viewCount"];
-        string likes = (string)data["statistics"]["likeCount"];
-        string dislikes = (string)data["statistics"]["dislikeCount"];
-        string favorites = (string)data["statistics"]["favoriteCount"];
-        string comments = (string)data["statistics"]["commentCount"];
+            string views = (string)data["statistics"]["viewCount"];
+            string likes = (string)data["statistics"]["likeCount"];
+            string dislikes = (string)data["statistics"]["dislikeCount"];
+            string favorites = (string)data["statistics"]["favoriteCount"];
+            string comments = (string)data["statistics"]["commentCount"];
 
-        videos.Add(new vData(title, duration, thumb, id, desc, views, likes, dislikes, favorites, comments));
+            videos.Add(new vData(title, duration, thumb, id, desc, views, likes, dislikes, favorites, comments));
+        }
         currentLoadCounter++;
         // The last response to arrive starts the thumbnail downloads; thumbs is resized to
         // videos.Count so its indexes line up with the list.
