@@ -141,7 +141,7 @@ public class SearchResult : ListViewDownloader, ITableViewDataSource
                          if (Main.Instance.HandleRequestError(request, response, true))
                          {
                              List<string> rangesHeader = response.GetHeaderValues("Content-Range");
-                             if (rangesHeader.Count > 0)
+                             if (rangesHeader != null && rangesHeader.Count > 0)
                              {
                                  string ranges = rangesHeader[0];
                                  int slashIndex = ranges.LastIndexOf("/");
