@@ -170,7 +170,7 @@ public class SearchTagViewController : ListViewDownloader, ITableViewDataSource
 		RestStore.Instance.SendJSONRequest(uri, HTTPMethods.Get, null, null,
 			(request, response) =>
 			{
-				Debug.Log(response.DataAsText);
+				if (response != null) Debug.Log(response.DataAsText);
 				var main = GameObject.FindObjectOfType<Main>();
 
 				JSONNode jsonResult = null;
@@ -224,6 +224,7 @@ public class SearchTagViewController : ListViewDownloader, ITableViewDataSource
 				if (_tableViewStates.shouldGetPops)
 				{
 					Spinner.Instance.Show(); Debug.Log("OnApplicationPause Discover is active"); 
+					GetPredefineTagsCount();
 				}
 			}
 			else
