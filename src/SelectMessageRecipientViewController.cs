@@ -118,6 +118,7 @@ public class SelectMessageRecipientViewController : ViewController, ITableViewDa
 	private void OnRetrieveDataFromServer (JSONNode node)
 	{
 		if (node == null) {
+			Spinner.HideStatic ();
 			return;
 		}
 		int count = node.Count;
