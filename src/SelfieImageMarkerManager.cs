@@ -427,6 +427,7 @@ public class SelfieImageMarkerManager : ImageMarkerManager {
 		Utilities.Instance.IsLocationDirty = true;
 
 		bool didGoToSettings = false;
+		bool didShowPopup = false;
 
 		yield return StartCoroutine(Utilities.Instance.GetLocationCoroutine(delegate(float lat, float log, string error) {
 			// Show Popup if necessary
@@ -454,12 +455,16 @@ public class SelfieImageMarkerManager : ImageMarkerManager {
 						}
 					, true);
 					_didShowLocationErrorPopup = true;
+					didShowPopup = true;
 				}
 			}
 		}, editorDelay));
 			
-		// The delegate runs here unless the settings path was taken before the location lookup
-		// finished.
+		// The delegate runs here, after any popup shown above is closed, unless the settings
+		// path was taken from that popup.
+		while (didShowPopup && _locationErrorPopup != null) {
+			yield return null;
+		}
 		if (!didGoToSettings) {
 			if (theDelegate != null) {
 				theDelegate ();
