@@ -31,6 +31,7 @@ public class SelfieViewController : PopDetailViewController {
 	private Text dismissText;
 
 	private bool _isCameraButtonTapped;
+	private bool _isLoadingBackdrop;
 
 	#region Auto dismiss feature
 	private float _time;
@@ -98,6 +99,11 @@ public class SelfieViewController : PopDetailViewController {
 
 		if (shouldDisableQCARBehaviourWhenDismiss) {
 			Utilities.SetQCARBehaviourEnabled (false);
+		}
+
+		if (_isLoadingBackdrop) {
+			_isLoadingBackdrop = false;
+			Spinner.Instance.Hide();
 		}
 	}
 
@@ -490,6 +496,7 @@ public class SelfieViewController : PopDetailViewController {
 
 		if (!string.IsNullOrEmpty(url)) {
 			Spinner.Instance.Show();
+			_isLoadingBackdrop = true;
 			
 			StartCoroutine(Utilities.FetchNetworkImage(url, delegate(Sprite theSprite) {
 				if (theSprite != null && base.gameObject.activeSelf && base.gameObject.activeInHierarchy) {
@@ -498,6 +505,7 @@ public class SelfieViewController : PopDetailViewController {
 					CanvasGroup canvasGroup = backdropImage.GetComponent <CanvasGroup >();
 					canvasGroup.alpha = 1;
 				}
+				_isLoadingBackdrop = false;
 				Spinner.Instance.Hide();
 			}, "/images/selfie_backdrop_images/"));
 		}
