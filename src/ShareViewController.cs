@@ -555,6 +555,7 @@ public class ShareViewController : ViewController, ITableViewDataSource
 					}
 					else
 					{
+						Spinner.Instance.Hide();
 						shareButton.interactable = true;
 					}
 				});
@@ -662,6 +663,7 @@ public class ShareViewController : ViewController, ITableViewDataSource
 			if(HTTPStatus.IsError(request, response))
 			{
 				Popup.Alloc().Init(HTTPStatus.GetErrorDescription(request, response), LanguageManager.Instance.Get("Close"), null, null, null, true);
+				shareButton.interactable = true;
 			}
 			else
 			{
@@ -761,6 +763,7 @@ public class ShareViewController : ViewController, ITableViewDataSource
 			if(HTTPStatus.IsError(request, response))
 			{
 				Popup.Alloc().Init(HTTPStatus.GetErrorDescription(request, response), LanguageManager.Instance.Get("Close"), null, null, null, true);
+				shareButton.interactable = true;
 			}
 			else
 			{
