@@ -32,9 +32,9 @@ public class ShopItem
 			}
 			
 			string type = ownerNode["type"].Value;
-			// The literal text "null" counts as type 0. Any other non-numeric text makes int.Parse
-			// throw.
-			if (type == null || string.Equals(type, "null")) {
+			// An absent type or the literal text "null" counts as type 0. Any other non-numeric text
+			// makes int.Parse throw.
+			if (string.IsNullOrEmpty(type) || string.Equals(type, "null")) {
 				item.ownerUserType = 0;
 			}
 			else {
