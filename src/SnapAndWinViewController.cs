@@ -254,9 +254,9 @@ public class SnapAndWinViewController : DiscoverViewController
 
         writer.WritePropertyName("personal_information");
         writer.WriteObjectStart();
-        // Reads _requiredUserInformationJSONArray without a null check, so a pop without that
-        // attribute cannot be submitted.
-        int count = _requiredUserInformationJSONArray.Count;
+        // A pop without _requiredUserInformationJSONArray sends an empty personal_information
+        // object.
+        int count = _requiredUserInformationJSONArray == null ? 0 : _requiredUserInformationJSONArray.Count;
         for (int i = 0; i < count; i++)
         {
             JSONNode node = _requiredUserInformationJSONArray[i];
