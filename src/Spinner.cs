@@ -21,8 +21,8 @@ public class Spinner : SpinnerBase {
 	{
 		get
 		{
-			// Once any Spinner is destroyed the flag stays set, so Instance returns null from then
-			// on. Callers that dereference it directly will throw.
+			// Once the application starts quitting the flag stays set, so Instance returns null from
+			// then on. Callers that dereference it directly will throw.
 			if (applicationIsQuitting) {
 				Debug.LogWarning("[Singleton] Instance '"+ typeof(Spinner) +
 				                 "' already destroyed on application quit." +
@@ -81,8 +81,14 @@ public class Spinner : SpinnerBase {
 		}
 	}
 
-	public void OnDestroy () {
+	public void OnApplicationQuit () {
 		applicationIsQuitting = true;
+	}
+
+	public void OnDestroy () {
+		if (_instance == this) {
+			_instance = null;
+		}
 	}
 
 	#endregion Singleton
