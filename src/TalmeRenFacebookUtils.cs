@@ -124,10 +124,13 @@ public class TalmeRenFacebookUtils : MonoBehaviour {
 					appAccessToken,
 					urlTemplate,
 					(rawResult, error) => {
-						// The id of the new app link host becomes the story object's URL. The
-						// error argument is not checked here, so a failed host creation continues
-						// with a null id.
+						// The id of the new app link host becomes the story object's URL. A failed
+						// host creation or a missing id ends the share with the failure callback.
 						string appLinkHostId = GetStringValueOfField(FIELD_NAME_ID, rawResult);
+						if (!string.IsNullOrEmpty(error) || appLinkHostId == null) {
+							if (theDelegate != null) theDelegate(false, error);
+							return;
+						}
 						CreateOpenGraphObjectAndShare(
 							creatorName,
 							imageObj,
@@ -188,7 +191,7 @@ public class TalmeRenFacebookUtils : MonoBehaviour {
 		{
 			JsonData jd = JsonMapper.ToObject(jsonObjectString);
 
-			if (jd != null)
+			if (jd != null && jd.IsObject && jd.ContainsKey(field))
 			{
 				JsonData jdField = jd[field];
 				if (jdField != null)
@@ -435,10 +438,9 @@ public class TalmeRenFacebookUtils : MonoBehaviour {
 					
 					if (extraParams != null)
 					{
-						// Dictionary indexing throws KeyNotFoundException when "product_name" or
-						// "price" is absent.
-						productName = extraParams["product_name"];
-						price = extraParams["price"];
+						// An absent "product_name" or "price" keeps its default value.
+						if (extraParams.ContainsKey("product_name")) productName = extraParams["product_name"];
+						if (extraParams.ContainsKey("price")) price = extraParams["price"];
 					}
 
 					if (productName == null || string.Equals(productName, string.Empty))
