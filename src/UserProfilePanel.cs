@@ -127,9 +127,12 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
       if (response != null &&
           response.DataAsText != null) {
         JSONArray jsonArr = JSON.Parse(response.DataAsText).AsArray;
+        if (jsonArr != null) {
+          tableViewStates.currentPage = tableViewStates.nextPage;
+        }
         ReceiveJSON(jsonArr);
 
-        if (setUserInfo) {
+        if (setUserInfo && jsonArr != null) {
           SetUserInfo(jsonArr);
         }
       }
@@ -338,10 +341,14 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
   }
 
   private void OnFinishGetSinglePop(HTTPRequest request, HTTPResponse response) {
-    // An aborted request, from the back button, shows no error and only hides the spinner.
+    // An aborted request, from the back button, shows no error; it unlocks the list and hides the spinner.
     if (HTTPStatus.IsAborted(request)) {
+      _clicked = false;
+      this.GetComponent<CanvasGroup>().interactable = true;
     }
     else if (HTTPStatus.IsError(request, response)) {
+      _clicked = false;
+      this.GetComponent<CanvasGroup>().interactable = true;
       Popup.ShowWithOneButton(HTTPStatus.GetErrorDescription(request, response), null, "Close");
     }
     else {
@@ -351,6 +358,8 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
         Utilities.GoToPopDetail(json, false);
       }
       catch (Exception ex) {
+        _clicked = false;
+        this.GetComponent<CanvasGroup>().interactable = true;
         Popup.ShowWithOneButton("Parse json error: " + ex.Message, null, "Close");
       }
     }
@@ -387,11 +396,13 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
   public void TableViewScrollYChanged(float yPos) {
     if (null != tableView) {
       // Pull-to-reload has two steps: dragging above RELOAD_Y_OFFSET arms it, and the reload fires
-      // once the view settles back to 0. _didGetContentRange is not reset, so the list is not
-      // cleared and page data is appended again.
+      // once the view settles back to 0. _didGetContentRange is reset, so the list is cleared and
+      // refilled from the first page.
       if (_didTriggerSlideToReload &&
          Mathf.Round(tableView.scrollY) == 0) {
         _didTriggerSlideToReload = false;
+        _didGetContentRange = false;
+        tableViewStates.nextPage = 0;
         Spinner.Instance.Show();
         GetPopOverviewsFromServer(false);
       }

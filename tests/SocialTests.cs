@@ -495,6 +495,15 @@ public class SocialTests : JobTest
 		Settle();
 		Assert.Single(Server.All("friend_requests"));
 		Assert.DoesNotContain("Error", Popups());
+
+		// Pull to reload refills the list from the first page, and the second page loads once.
+		for (int i = 0; i < 8; i++)
+			Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Global.VOCAB_ID_POSTER });
+		profile.tableView.scrollY = -200;
+		profile.tableView.scrollY = 0;
+		Until(() => profile.tableView.GetCellAtRow(10) is DiscoverCell);
+		Settle();
+		Assert.Equal(11, profile.GetNumberOfRowsForTableView(profile.tableView));
 	}
 
 	[Fact]
