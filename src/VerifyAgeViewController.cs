@@ -78,9 +78,9 @@ public class VerifyAgeViewController : ViewController, ITableViewDataSource {
         };
 
         _years = new List<string>();
-        // Fixed span from 2001 down to 1913, not tied to the current year.
-        for (int i = 0; i < 89; i++) {
-            _years.Add(string.Format("{0}", (2001 - i)));
+        // Span from eighteen years before the current year down to 1913.
+        for (int year = DateTime.Now.Year - 18; year >= 1913; year--) {
+            _years.Add(string.Format("{0}", year));
         }
     }
 

@@ -558,7 +558,7 @@ public class AccountTests : JobTest
 		years.scrollY = 75 * 60;
 		Host.Frame();
 		Assert.Null(years.GetCellAtRow(0));
-		Assert.Equal("1941", ((DropDownCell)years.GetCellAtRow(60)).text.text);
+		Assert.Equal((System.DateTime.Now.Year - 18 - 60).ToString(), ((DropDownCell)years.GetCellAtRow(60)).text.text);
 		Assert.Equal(cells, years.GetComponentsInChildren<DropDownCell>(true).Length);
 		years.scrollY = 0;
 		Host.Frame();
@@ -585,7 +585,7 @@ public class AccountTests : JobTest
 		pick(2, 11);
 		pick(1, 2);
 		gate.EnterButtonTapped();
-		Assert.Equal("07-03-1990", PlayerPrefs.GetString("birthday_ada"));
+		Assert.Equal("07-03-" + (System.DateTime.Now.Year - 18 - 11), PlayerPrefs.GetString("birthday_ada"));
 		Until(() => Top() == "ConsumeMultimediaPopPanel(Clone)");
 	}
 
