@@ -240,7 +240,9 @@ public class WebImageBehaviour : MonoBehaviour {
             if (www.isDone && www.error == null) {
                 if (!File.Exists(path)) {
 					string flder = imageCachePath != null ? imageCachePath : string.Empty;
-					Global.SaveTextureToFile(www.texture, flder, filename);
+					Texture2D tex = www.texture;
+					Global.SaveTextureToFile(tex, flder, filename);
+					Destroy(tex);
                 }
 
                 if (theDelegate != null) {
