@@ -156,12 +156,12 @@ public class WheelOfFortuneCameraPanel : ViewController
 		float popupHeight = popupBackground.height * scaleRatio * scaleRatio;
 		float popupX = Screen.width / 2 - popupWidth / 2;
 		float popupY = Screen.height / 2 - popupHeight / 2;
-		popupRect = new Rect(popupY, popupX, popupWidth, popupHeight); 
+		popupRect = new Rect(popupX, popupY, popupWidth, popupHeight); 
 
 		float backButtonWidth = backButton.normal.background.width * scaleRatio;
 		float backButtonHeight = backButton.normal.background.height * scaleRatio;
 		float backButtonX = x + d * 0.5f;
-		float backButtonY = Screen.width - buttonHeight + y - d;
+		float backButtonY = Screen.height - backButtonHeight + y - d;
 		backButtonRect = new Rect(backButtonX, backButtonY, backButtonWidth, backButtonHeight);
 	}
 
@@ -200,10 +200,18 @@ public class WheelOfFortuneCameraPanel : ViewController
 		FocusMode.EnableAutoFocusMode ();
 
 		byte[] rawData = File.ReadAllBytes (frameFolderPath + "/certFinal_" + index + ".png");
+		if(this.tex != null)
+		{
+			Destroy(this.tex);
+		}
 		this.tex = new Texture2D(2560, 1600);
 		this.tex.LoadImage(rawData);
 
 		scaleRatio = Screen.width / THREE_X_WIDTH_RATIO;
+		if(popupBGTexture != null)
+		{
+			Destroy(popupBGTexture);
+		}
 		popupBGTexture = new Texture2D((int)popupBackground.width,(int)popupBackground.height);
 		popupBGTexture.SetPixel(0,0, Color.white);
 		popupBGTexture.Apply();
