@@ -11,7 +11,7 @@ public class WheelOfFortunePanel : ViewController
 
 	public override void ViewWillAppear ()
 	{
-		base.ViewDidAppear ();
+		base.ViewWillAppear ();
 	}
 
 	public override void ViewDidAppear ()
@@ -21,12 +21,12 @@ public class WheelOfFortunePanel : ViewController
 
 	public override void ViewWillDisappear ()
 	{
-		base.ViewDidAppear ();
+		base.ViewWillDisappear ();
 	}
 
 	public override void ViewDidDisappear ()
 	{
-		base.ViewDidAppear ();
+		base.ViewDidDisappear ();
 		// Resets the wheel each time this screen leaves view.
 		manager.Reset();
 	}
