@@ -272,7 +272,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 						{
 							List<string> theValues = response.GetHeaderValues("Content-Range");
 							
-							if (theValues.Count > 0)
+							if (theValues != null && theValues.Count > 0)
 							{
 								string theContentRange = theValues[0]; //1-10/25
 								string theCountString = theContentRange.Substring(theContentRange.LastIndexOf("/")+1);

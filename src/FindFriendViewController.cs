@@ -80,7 +80,7 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 				if(!_didGetContentRange)
 				{
 					List<string> contentRanges = response.GetHeaderValues("Content-Range");
-					if(contentRanges.Count > 0)
+					if(contentRanges != null && contentRanges.Count > 0)
 					{
 						string aContentRange = contentRanges[0];
 						int slashLocation = aContentRange.LastIndexOf("/");

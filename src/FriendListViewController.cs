@@ -176,7 +176,7 @@ public class FriendListViewController : ListViewDownloader, ITableViewDataSource
                     if (main.HandleRequestError(request, response))
                     {
                         List<string> contentRanges = response.GetHeaderValues("Content-Range");
-                        if (contentRanges.Count > 0)
+                        if (contentRanges != null && contentRanges.Count > 0)
                         {
                             string contentRange = contentRanges[0];
 

@@ -225,7 +225,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 				if (!_didGetContentRangeArray[index])
 				{
 					List<string> contentRangeValues = theResp.GetHeaderValues("Content-Range");
-					if( contentRangeValues.Count > 0 )
+					if( contentRangeValues != null && contentRangeValues.Count > 0 )
 					{
 						string contentRangeString = contentRangeValues[0];	//e.g. "0-10/201"
 						int lastForwardSlashIndex = contentRangeString.LastIndexOf("/");
@@ -684,7 +684,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	int GetCount (HTTPResponse response)
 	{
 		List<string> contentRangeValues = response.GetHeaderValues("Content-Range");
-		if (contentRangeValues.Count > 0) {
+		if (contentRangeValues != null && contentRangeValues.Count > 0) {
 			string contentRangeString = contentRangeValues[0];	//e.g. "0-10/201"
 			int lastForwardSlashIndex = contentRangeString.LastIndexOf("/");
 			string totalCountString = contentRangeString.Substring (lastForwardSlashIndex + 1);	//"204"

@@ -216,7 +216,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
                              // header nothing is loaded and the spinner shown in ViewDidAppear
                              // stays up.
                              List<string> rangesHeader = response.GetHeaderValues("Content-Range");
-                             if (rangesHeader.Count > 0)
+                             if (rangesHeader != null && rangesHeader.Count > 0)
                              {
                                  string ranges = rangesHeader[0];
                                  int slashIndex = ranges.LastIndexOf("/");

@@ -134,7 +134,7 @@ public class SearchTagViewController : ListViewDownloader, ITableViewDataSource
 				if (main.HandleRequestError(request, response, true))
 				{
 					List<string> contentRange = response.GetHeaderValues("Content-Range");
-					if(contentRange.Count>0){
+					if(contentRange != null && contentRange.Count>0){
 						string value = contentRange[0];
 						int slashIndex = value.LastIndexOf("/");
 						// Takes the text after the last slash as the total, e.g. "0-0/12" gives

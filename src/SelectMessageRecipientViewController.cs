@@ -85,7 +85,7 @@ public class SelectMessageRecipientViewController : ViewController, ITableViewDa
 				// pages reuse that count.
 				if (!_didGetDataOnViewAppear) {
 					List<string> rangeHeaders = response.GetHeaderValues ("Content-Range");
-					if (rangeHeaders.Count > 0) {
+					if (rangeHeaders != null && rangeHeaders.Count > 0) {
 						string range = rangeHeaders [0];
 						// Takes the text after the last slash of Content-Range as the total; a
 						// total of 23 gives 3 pages. If the header is missing, the count stays

@@ -98,7 +98,7 @@ public class UserProfilePanel : ListViewDownloader, ITableViewDataSource {
       if (!HTTPStatus.IsError(request, response) &&
           !_didGetContentRange) {
         List<string> res = response.GetHeaderValues("Content-Range");
-        if (res.Count > 0) {
+        if (res != null && res.Count > 0) {
           string r = res[0];
           int slashIndex = r.LastIndexOf("/");
           string number = r.Substring(slashIndex + 1);
