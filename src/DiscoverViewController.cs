@@ -735,7 +735,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 		{
 			StartCoroutine(Utilities.FetchNetworkImage(theItemPop.profileImageUrl, delegate(Sprite theSprite)
 			                                             {
-                if (theSprite != null)
+                if (theSprite != null && cell.row == row)
                 {
                     cell.profilePicImage.sprite = theSprite;
                 }

@@ -236,7 +236,7 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 		// profile picture image
 		if (item.profileImageUrl != null && !string.Equals(item.profileImageUrl, string.Empty)) {
 			StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, delegate(Sprite theSprite) {
-				if (theSprite != null) {
+				if (theSprite != null && cell.row == row) {
 					cell.profileImage.sprite = theSprite;
 				}
 			}, "/images/profile_images/"));

@@ -728,7 +728,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 		// previous row's face.
 		cell.profilePicImage.sprite = Utilities.Instance.defaultProfilePicSprite;
 		StartCoroutine( Utilities.FetchNetworkImage (item.profileImageUrl, delegate(Sprite theSprite) {
-			cell.profilePicImage.sprite = theSprite;
+			if (cell.row == row)
+				cell.profilePicImage.sprite = theSprite;
 		}, "/images/profile_images/", true) );
 
 		int theType = item.userType;

@@ -149,7 +149,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
         if (item.profileImageUrl != null && !string.Equals(item.profileImageUrl, string.Empty))
         {
             StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, delegate(Sprite theSprite) {
-                if (theSprite != null) {
+                if (theSprite != null && cell.row == row) {
                     // A failed download (null sprite) leaves the default picture in place.
                     cell.profileImage.sprite = theSprite;
                 }

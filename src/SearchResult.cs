@@ -557,7 +557,8 @@ public class SearchResult : ListViewDownloader, ITableViewDataSource
         cell.profilePicImage.sprite = Utilities.Instance.defaultProfilePicSprite;
         StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, delegate (Sprite theSprite)
         {
-            cell.profilePicImage.sprite = theSprite;
+            if (cell.row == row)
+                cell.profilePicImage.sprite = theSprite;
         },
             "/images/profile_images/"
         ));
