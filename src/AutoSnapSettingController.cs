@@ -38,7 +38,7 @@ public class AutoSnapSettingController : ViewController {
 	}
 
 	public override void ViewWillAppear() {
-		base.ViewDidAppear ();
+		base.ViewWillAppear ();
         int isCheck = PlayerPrefs.GetInt("enable_auto_snap", 0);
         enableAutoSnapImage.sprite = isCheck == 1 ? checkedSprite : uncheckedSprite;
     }
