@@ -80,7 +80,7 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 				if(!_didGetContentRange)
 				{
 					List<string> contentRanges = response.GetHeaderValues("Content-Range");
-					if(contentRanges.Count > 0)
+					if(contentRanges != null && contentRanges.Count > 0)
 					{
 						string aContentRange = contentRanges[0];
 						int slashLocation = aContentRange.LastIndexOf("/");
@@ -236,7 +236,7 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 		// profile picture image
 		if (item.profileImageUrl != null && !string.Equals(item.profileImageUrl, string.Empty)) {
 			StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, delegate(Sprite theSprite) {
-				if (theSprite != null) {
+				if (theSprite != null && cell.row == row) {
 					cell.profileImage.sprite = theSprite;
 				}
 			}, "/images/profile_images/"));

@@ -225,7 +225,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 				if (!_didGetContentRangeArray[index])
 				{
 					List<string> contentRangeValues = theResp.GetHeaderValues("Content-Range");
-					if( contentRangeValues.Count > 0 )
+					if( contentRangeValues != null && contentRangeValues.Count > 0 )
 					{
 						string contentRangeString = contentRangeValues[0];	//e.g. "0-10/201"
 						int lastForwardSlashIndex = contentRangeString.LastIndexOf("/");
@@ -330,7 +330,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	public override void ViewDidAppear(){
 		base.ViewDidAppear();
 		RefreshViewsOrLikes();
-		// This re-arms OnButtonClicked, which ignores taps until the view appears again.
+		// This re-arms OnButtonClicked, which ignores taps until the view appears again or the
+		// single-pop request fails.
 		_clicked = false;
 
 		GetComponent<CanvasGroup>().interactable = true;
@@ -683,7 +684,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	int GetCount (HTTPResponse response)
 	{
 		List<string> contentRangeValues = response.GetHeaderValues("Content-Range");
-		if (contentRangeValues.Count > 0) {
+		if (contentRangeValues != null && contentRangeValues.Count > 0) {
 			string contentRangeString = contentRangeValues[0];	//e.g. "0-10/201"
 			int lastForwardSlashIndex = contentRangeString.LastIndexOf("/");
 			string totalCountString = contentRangeString.Substring (lastForwardSlashIndex + 1);	//"204"
@@ -727,7 +728,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 		// previous row's face.
 		cell.profilePicImage.sprite = Utilities.Instance.defaultProfilePicSprite;
 		StartCoroutine( Utilities.FetchNetworkImage (item.profileImageUrl, delegate(Sprite theSprite) {
-			cell.profilePicImage.sprite = theSprite;
+			if (cell.row == row)
+				cell.profilePicImage.sprite = theSprite;
 		}, "/images/profile_images/", true) );
 
 		int theType = item.userType;
@@ -853,7 +855,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 		
 	/// <summary>
 	/// Histories give only ids. Items appear only after the second fetch by primary_reference_id.
-	/// With no ids, only the spinner is hidden and the list is left as it was.
+	/// With no ids, the table is reloaded with the list as it now stands and the spinner is hidden.
 	/// </summary>
 	private void OnFinishGetHistoriesJsonNode( JSONNode json, int index )
 	{
@@ -876,6 +878,10 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 			GetPopOverviewsFromServer( primaryReferenceIdList, index );
 		}
 		else {
+			_tableViews[index].ReloadData ();
+			if (json != null) {
+				AfterReceiveJson(index);
+			}
 			Spinner.Instance.Hide ();
 		}
 	}
@@ -1161,7 +1167,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
 	}
 	
 	/// <summary>
-	/// _clicked keeps a double tap from opening the detail twice. It stays set until ViewDidAppear.
+	/// _clicked keeps a double tap from opening the detail twice. It stays set until ViewDidAppear,
+	/// or until the single-pop request fails or is aborted.
 	/// </summary>
 	public void OnButtonClicked( int index )
 	{
@@ -1188,7 +1195,7 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
             }
 
 			// Important line to remember the index of the current presenting pop
-			_presentingPopIndex = index;
+			_presentingPopIndex = (_index == 0) ? index : -1;
 
             Spinner.ShowStatic(true);
             _currentRequest = Main.Instance.GetSinglePopFromServer(popID, OnFinishGetSinglePop);            
@@ -1202,10 +1209,14 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
     {
         if (HTTPStatus.IsAborted(request))
         {
+            _clicked = false;
+            LockTableViews(false);
         }
         else if (HTTPStatus.IsError(request, response))
         {
             Popup.ShowWithOneButton(HTTPStatus.GetErrorDescription(request, response), null, "Close");
+            _clicked = false;
+            LockTableViews(false);
         }
         else
         {
@@ -1219,6 +1230,8 @@ public class MyPopsTableViewController : ListViewDownloader, ITableViewDataSourc
             catch (Exception e)
             {
                 Popup.ShowWithOneButton("Parse json error: " + e.Message, null, "Close");
+                _clicked = false;
+                LockTableViews(false);
             }
         }
         Spinner.Instance.Hide();

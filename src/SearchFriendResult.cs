@@ -149,7 +149,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
         if (item.profileImageUrl != null && !string.Equals(item.profileImageUrl, string.Empty))
         {
             StartCoroutine(Utilities.FetchNetworkImage(item.profileImageUrl, delegate(Sprite theSprite) {
-                if (theSprite != null) {
+                if (theSprite != null && cell.row == row) {
                     // A failed download (null sprite) leaves the default picture in place.
                     cell.profileImage.sprite = theSprite;
                 }
@@ -216,7 +216,7 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
                              // header nothing is loaded and the spinner shown in ViewDidAppear
                              // stays up.
                              List<string> rangesHeader = response.GetHeaderValues("Content-Range");
-                             if (rangesHeader.Count > 0)
+                             if (rangesHeader != null && rangesHeader.Count > 0)
                              {
                                  string ranges = rangesHeader[0];
                                  int slashIndex = ranges.LastIndexOf("/");

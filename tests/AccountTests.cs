@@ -413,7 +413,10 @@ public class AccountTests : JobTest
 		PlayerPrefs.SetString("refresh_token", refreshToken);
 		PlayerPrefs.DeleteKey("display_name_ada");
 		settings.SetNameAndPicture();
-		Until(() => Top() == "LoginPanelV2(Clone)");
+		// A request queued behind the failed refresh still hears back.
+		int status = 0;
+		RestStore.Instance.SendJSONRequest(Server.Url + "/users/ada", BestHTTP.HTTPMethods.Get, null, null, (request, response) => status = response.StatusCode);
+		Until(() => Top() == "LoginPanelV2(Clone)" && status == 401);
 		Assert.False(PlayerPrefs.HasKey("access_token"));
 		Assert.False(PlayerPrefs.HasKey("username"));
 	}
@@ -555,7 +558,7 @@ public class AccountTests : JobTest
 		years.scrollY = 75 * 60;
 		Host.Frame();
 		Assert.Null(years.GetCellAtRow(0));
-		Assert.Equal("1941", ((DropDownCell)years.GetCellAtRow(60)).text.text);
+		Assert.Equal((System.DateTime.Now.Year - 18 - 60).ToString(), ((DropDownCell)years.GetCellAtRow(60)).text.text);
 		Assert.Equal(cells, years.GetComponentsInChildren<DropDownCell>(true).Length);
 		years.scrollY = 0;
 		Host.Frame();
@@ -582,7 +585,7 @@ public class AccountTests : JobTest
 		pick(2, 11);
 		pick(1, 2);
 		gate.EnterButtonTapped();
-		Assert.Equal("07-03-1990", PlayerPrefs.GetString("birthday_ada"));
+		Assert.Equal("07-03-" + (System.DateTime.Now.Year - 18 - 11), PlayerPrefs.GetString("birthday_ada"));
 		Until(() => Top() == "ConsumeMultimediaPopPanel(Clone)");
 	}
 

@@ -373,6 +373,12 @@ public class SocialTests : JobTest
 		Until(() => list.GetNumberOfRowsForTableView(table) == 11);
 		Assert.Null(Row(table, "Friend 03"));
 		Assert.DoesNotContain(Server.All("friends"), f => (string)f["friend"] == "friend 03" || (string)f["user"] == "friend 03");
+		// Pull to reload refills the list instead of adding a page to it.
+		table.scrollY = -200;
+		table.scrollY = 0;
+		Settle();
+		Until(() => table.GetCellAtRow(10) is FriendListItem);
+		Assert.Equal(11, list.GetNumberOfRowsForTableView(table));
 
 		Row(table, "Friend 07").button.onClick.Invoke();
 		Assert.Equal("friend 07", Top<UserProfilePanel>(tabBar).userId);
@@ -489,6 +495,15 @@ public class SocialTests : JobTest
 		Settle();
 		Assert.Single(Server.All("friend_requests"));
 		Assert.DoesNotContain("Error", Popups());
+
+		// Pull to reload refills the list from the first page, and the second page loads once.
+		for (int i = 0; i < 8; i++)
+			Server.Add("pops", new JsonObject { ["owner"] = "bob", ["pop_type"] = Global.VOCAB_ID_POSTER });
+		profile.tableView.scrollY = -200;
+		profile.tableView.scrollY = 0;
+		Until(() => profile.tableView.GetCellAtRow(10) is DiscoverCell);
+		Settle();
+		Assert.Equal(11, profile.GetNumberOfRowsForTableView(profile.tableView));
 	}
 
 	[Fact]
