@@ -1,4 +1,4 @@
-// Tests of the AR and scanning jobs (issue 10): marker and scan-mode data sets, corner markers, the
+// Tests of the AR and scanning jobs: marker and scan-mode data sets, corner markers, the
 // selfie camera, the AR pop viewer, image-target narration and animation, favourites, downloads.
 // The Vuforia stand-in plays the camera: SetStatus on a target's TrackableBehaviour.
 using System.IO;

@@ -1,4 +1,4 @@
-// The pop screens (issue 7, jobs 9-17): each pop is stored in the backend stand-in, fetched as the
+// The pop screens: each pop is stored in the backend stand-in, fetched as the
 // app fetches it and opened through Utilities.GoToPopDetail; the prefabs are built with the fields
 // their inspectors set.
 using System;
@@ -148,7 +148,7 @@ public class ConsumeTests : JobTest
 		return found.ToArray();
 	}
 
-	// ---- job 9: multimedia pop ----
+	// ---- multimedia pop ----
 
 	[Fact]
 	public void MultimediaPopStepsThroughItsMediaAndTogglesInterest()
@@ -272,7 +272,7 @@ public class ConsumeTests : JobTest
 		Until(() => navigation.topGameObject.name == "TabBar(Clone)" && Shown());
 	}
 
-	// ---- job 10: business card ----
+	// ---- business card ----
 
 	[Fact]
 	public void BusinessCardListsItsRowsAndAddsToContacts()
@@ -309,7 +309,7 @@ public class ConsumeTests : JobTest
 		Until(() => PopupText() == LanguageManager.Instance.Get("ContactAdded"));
 	}
 
-	// ---- job 11: rich image ----
+	// ---- rich image ----
 
 	[Fact]
 	public void RichImageShowsItsPriceAndBuysThroughThePaymentPage()
@@ -341,7 +341,7 @@ public class ConsumeTests : JobTest
 		Assert.Equal("Payment is successful", PopupText());
 	}
 
-	// ---- job 12: snap and shop ----
+	// ---- snap and shop ----
 
 	static JsonObject Quote(string owner, string price, string place)
 	{
@@ -410,7 +410,7 @@ public class ConsumeTests : JobTest
 		Assert.False(Spinner.Instance.IsShowing());
 	}
 
-	// ---- job 13: message board ----
+	// ---- message board ----
 
 	static void MessageBoardPrefabs()
 	{
@@ -459,7 +459,7 @@ public class ConsumeTests : JobTest
 		Assert.Equal("bea", ((MessageBoardButtonPrefab)board.m_tableView.GetCellAtRow(0)).authorName.text);
 	}
 
-	// ---- job 14: report ----
+	// ---- report ----
 
 	static void ReportPrefabs()
 	{
@@ -511,7 +511,7 @@ public class ConsumeTests : JobTest
 		Until(() => navigation.topGameObject.name == "TabBar(Clone)" && Shown());
 	}
 
-	// ---- job 15: coupons ----
+	// ---- coupons ----
 
 	static void CouponPrefab()
 	{
@@ -607,7 +607,7 @@ public class ConsumeTests : JobTest
 		Assert.Equal("gold", (string)Server.All("coupon_instances").Last()["coupon_template"]);
 	}
 
-	// ---- job 16: snap and win ----
+	// ---- snap and win ----
 
 	static string En(string text)
 	{
@@ -670,7 +670,7 @@ public class ConsumeTests : JobTest
 		Until(() => PopupText() == LanguageManager.Instance.Get("CanOnlyParticipateOnceMessage"));
 	}
 
-	// ---- job 17: gallery ----
+	// ---- gallery ----
 
 	static void GalleryPrefabs()
 	{

@@ -1,4 +1,4 @@
-// Jobs of the create screens (issue 8, jobs 1-8): each test builds the screens as their prefabs hold
+// Jobs of the create screens: each test builds the screens as their prefabs hold
 // them, calls the handler the button calls, runs frames and checks what the backend stand-in stored.
 using System.Linq;
 using System.Text.Json.Nodes;

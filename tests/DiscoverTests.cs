@@ -1,4 +1,4 @@
-// Jobs 1-8 of issue 7: discover tabs, opening a pop from a list, tags, snap and search, auto-snap,
+// Discover jobs: discover tabs, opening a pop from a list, tags, snap and search, auto-snap,
 // related pops, the full-size image, likes and views. The screens are built as their prefabs hold
 // them: each inspector field of a UI type gets a child of that type.
 using System;

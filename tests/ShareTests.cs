@@ -1,4 +1,4 @@
-// Share jobs (issue 8, jobs 9-12): the share options screen in its modes, who has access, Facebook
+// Share jobs: the share options screen in its modes, who has access, Facebook
 // sharing through the SDK stand-in (Graph posts land in the backend stand-in's "graph_posts"), and
 // the selfie share page.
 using System.Collections.Generic;
@@ -183,7 +183,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job9_CreateModeHandsTheChosenFriendsBack()
+	public void CreateModeHandsTheChosenFriendsBack()
 	{
 		Friend("bob");
 		Friend("cat");
@@ -233,7 +233,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job9_GrantAccessModeGivesTheTickedFriendAccess()
+	public void GrantAccessModeGivesTheTickedFriendAccess()
 	{
 		Friend("bob");
 		Friend("cat");
@@ -257,7 +257,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job9_GalleryPopActionModeAddsTheSelfieToTheGalleryAndPostsTheStory()
+	public void GalleryPopActionModeAddsTheSelfieToTheGalleryAndPostsTheStory()
 	{
 		Start();
 		string galleryPopId = Pop("ann", GalleryPopType);
@@ -287,7 +287,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job9_FacebookOnlyModePostsTheImageAsASinglePhoto()
+	public void FacebookOnlyModePostsTheImageAsASinglePhoto()
 	{
 		Start();
 		var vc = Push<ShareViewController>("Prefabs/SharePanel", v => v.Selfie = Selfie(Mode.SHARE_TO_FACEBOOK_ONLY, FacebookManager.PostFormat.SinglePhotoStory));
@@ -304,7 +304,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job10_WhoHasAccessListsRevokesApprovesAndRejects()
+	public void WhoHasAccessListsRevokesApprovesAndRejects()
 	{
 		User("bob");
 		User("dan");
@@ -388,7 +388,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job11_SharePopToFBPostsAnAppLinkAStoryObjectAndTheAction()
+	public void SharePopToFBPostsAnAppLinkAStoryObjectAndTheAction()
 	{
 		Start();
 		var pop = PictureAndPop(out string popId);
@@ -439,7 +439,7 @@ public class ShareTests : JobTest
 	}
 
 	[Fact]
-	public void Job12_SelfieSharePageShowsTheInstructionsAndSharesThePhoto()
+	public void SelfieSharePageShowsTheInstructionsAndSharesThePhoto()
 	{
 		Start();
 		var pop = PictureAndPop(out string popId);

@@ -1,4 +1,4 @@
-// Tests of issue 9: the tab bar, the message center, friends, My Pops and buying days for a pop.
+// Social jobs: the tab bar, the message center, friends, My Pops and buying days for a pop.
 // Each screen is built as its prefab holds it (the helpers below) and run from its start.
 using System;
 using System.Linq;
