@@ -69,7 +69,7 @@ public class FacebookManager : MonoBehaviour
 	private static FacebookManager mInstance = null;
 	
 	/// <summary>
-	/// Never assigned in the shown code.
+	/// Never assigned.
 	/// </summary>
 	private SimpleJSON.JSONNode popActionNode;
 	private int width;			
