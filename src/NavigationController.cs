@@ -220,11 +220,7 @@ public class NavigationController : MonoBehaviour
 			else if (index == gameObjects.Count - 1) 
 			{
 				// The visible top stays the same, so the stack is rebuilt with no animation.
-				System.Predicate<GameObject> isKept = g => newGameObjects.Contains(g);
-				List<GameObject> keptInstantiated = instantiatedGameObjects.FindAll(isKept);
-				instantiatedGameObjects.RemoveAll(isKept);
-				RemoveGameObjectsRange(0, gameObjects.Count);
-				instantiatedGameObjects.AddRange(keptInstantiated);
+				RemoveAllGameObjectsKeeping(g => newGameObjects.Contains(g));
 				foreach (GameObject gameObject in newGameObjects) 
 				{
 					PushGameObject(gameObject, false);
@@ -234,11 +230,7 @@ public class NavigationController : MonoBehaviour
 			{
 				// The old top is pushed back above the new list and then popped, so the change
 				// looks like a pop back to the new top.
-				System.Predicate<GameObject> isKept = g => newGameObjects.Contains(g) || g == prevTop;
-				List<GameObject> keptInstantiated = instantiatedGameObjects.FindAll(isKept);
-				instantiatedGameObjects.RemoveAll(isKept);
-				RemoveGameObjectsRange(0, gameObjects.Count);
-				instantiatedGameObjects.AddRange(keptInstantiated);
+				RemoveAllGameObjectsKeeping(g => newGameObjects.Contains(g) || g == prevTop);
 				foreach (GameObject gameObject in newGameObjects) 
 				{
 					gameObjects.Add(gameObject);
@@ -647,6 +639,18 @@ public class NavigationController : MonoBehaviour
 				DestoryInstantiatedGameObject(gameObject);
 			}
 		}
+	}
+
+	/// <summary>
+	/// Empties the stack like RemoveGameObjectsRange, but the screens that isKept picks are not
+	/// destroyed, since they go back on the stack.
+	/// </summary>
+	private void RemoveAllGameObjectsKeeping(System.Predicate<GameObject> isKept)
+	{
+		List<GameObject> keptInstantiated = instantiatedGameObjects.FindAll(isKept);
+		instantiatedGameObjects.RemoveAll(isKept);
+		RemoveGameObjectsRange(0, gameObjects.Count);
+		instantiatedGameObjects.AddRange(keptInstantiated);
 	}
 
 	private GameObject InstantiateGameObject(string path, OnGameObjectInstantiated theDelegate)
