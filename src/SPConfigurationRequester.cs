@@ -182,8 +182,8 @@ public class SPConfigurationRequester : MonoBehaviour
 		var messageShownCount = PlayerPrefs.GetString(createdKey);
 		if (repeatCount >= -1)
 		{
-			// Example: repeatCount 2, nothing stored: shown and stored as 3; next check 3 <= 2
-			// fails, so it is not shown again. The stored value starts from repeatCount, not zero.
+			// The stored value is the number of the next showing. Example: repeatCount 2, nothing
+			// stored: shown and stored as 2; shown again and stored as 3; next check 3 <= 2 fails.
 			var shouldShow = repeatCount == -1 || (repeatCount >= 0 && (string.IsNullOrEmpty(messageShownCount) || int.Parse(messageShownCount) <= repeatCount));
 			if (!shouldShow)
 			{
@@ -263,7 +263,7 @@ public class SPConfigurationRequester : MonoBehaviour
 			{
 				if (messageShownCount == null || string.Equals(messageShownCount, string.Empty))
 				{
-					messageShownCount = repeatCount.ToString();
+					messageShownCount = "1";
 				}
 				
 				if (repeatCount != -1)

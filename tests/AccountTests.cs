@@ -644,7 +644,7 @@ public class AccountTests : JobTest
 	public void RemoteConfigShowsTheMessagesWhoseConditionsHold()
 	{
 		Server.AddFile("talmeren_config.json", System.Text.Encoding.UTF8.GetBytes(@"{""messages"":[
-			{""createddate"":1500000000000,""repeat_count"":1,""body"":[{""language"":""zh"",""text"":""請更新""},{""language"":""en"",""text"":""Please upgrade""}],
+			{""createddate"":1500000000000,""repeat_count"":2,""body"":[{""language"":""zh"",""text"":""請更新""},{""language"":""en"",""text"":""Please upgrade""}],
 			 ""negative_button"":[{""language"":""en"",""text"":""Later""}],""positive_button"":[{""language"":""en"",""text"":""Upgrade""}],""positive_action"":""market://details?id=app"",
 			 ""parameters"":[{""name"":""version"",""condition"":""<"",""value"":""1.1.0""},{""name"":""platform"",""condition"":""="",""value"":""android""}]},
 			{""createddate"":1500000000001,""body"":[{""language"":""en"",""text"":""Old news""}],""parameters"":[{""name"":""version"",""condition"":""<"",""value"":""1.0.9""}]}]}"));
@@ -659,7 +659,11 @@ public class AccountTests : JobTest
 		Assert.Contains("Application.OpenURL: market://details?id=app", Host.Logs);
 
 		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
-		Until(() => Host.Logs.Count(l => l == "Should show message") == 2);
+		Until(() => Host.Logs.Count(l => l == "Should show message") == 2 && PopupTexts().Length > 0);
+		Assert.Equal("3", PlayerPrefs.GetString("app-upgrade-message-1500000000000"));
+		TapPopupButton(0);
+		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
+		Until(() => Host.Logs.Count(l => l == "Should show message") == 3);
 		Host.Frames(5);
 		Assert.Empty(PopupTexts());
 	}
