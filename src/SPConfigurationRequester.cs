@@ -216,7 +216,7 @@ public class SPConfigurationRequester : MonoBehaviour
 				
 				// Delegate upon dismissal
 				_appMessageAlert = Popup.Alloc().Init(
-					GetLocalizedAppMessageText(message.bodyArray), 
+					GetLocalizedAppMessageText(message.bodyArray ?? message.titleArray), 
 					negativeButtonString, 
 					positiveButtonString, 
 					null, 

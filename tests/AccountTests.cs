@@ -675,7 +675,7 @@ public class AccountTests : JobTest
 		Server.AddFile("talmeren_config.json", System.Text.Encoding.UTF8.GetBytes(@"{""messages"":[
 			{""createddate"":1500000000000,""repeat_count"":1,""body"":[{""language"":""en"",""text"":""Seen""}]},
 			{""createddate"":1500000000001,""body"":[{""language"":""en"",""text"":""First""}]},
-			{""createddate"":1500000000002,""body"":[{""language"":""en"",""text"":""Second""}]}]}"));
+			{""createddate"":1500000000002,""title"":[{""language"":""en"",""text"":""Second""}]}]}"));
 		main = MainScene();
 		new GameObject("Configuration").AddComponent<SPConfiguration>();
 		new GameObject("Configuration Requester").AddComponent<SPConfigurationRequester>();
