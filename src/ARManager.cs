@@ -348,6 +348,10 @@ public class ARManager : MonoBehaviour
             Debug.LogError("datasets.json not found");
         }
 
+        if (activeBefore) {
+            Utilities.SetTrackerStart(true);
+        }
+
         // The delegate runs even when datasets.json is missing, with an empty list in that case.
         if (onMultipleDataSetActivatedDelegate != null) {
             onMultipleDataSetActivatedDelegate(activatedDataSets, containingFolder);

@@ -284,6 +284,17 @@ public class ArTests : JobTest
 	}
 
 	[Fact]
+	public void LoadingDataSetsLeavesARunningTrackerRunning()
+	{
+		string folder = Application.persistentDataPath + "/sets";
+		Directory.CreateDirectory(folder);
+		File.WriteAllText(folder + "/datasets.json", "[{\"dataset_name\": \"Sys\", \"is_system\": true}]");
+		File.WriteAllText(folder + "/Sys.xml", DataSetXml("sys-target"));
+		Assert.Single(ARManager.Instance.LoadDataSets(folder));
+		Assert.True(Utilities.IsTrackerActive());
+	}
+
+	[Fact]
 	public void CornerMarkersHoldTheFinderAndSearchAfterTwoSteadySeconds()
 	{
 		CornerMarkersOnServer();
