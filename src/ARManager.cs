@@ -476,6 +476,9 @@ public class ARManager : MonoBehaviour
                 if (onDataSetActivatedDelegate != null) {
                     onDataSetActivatedDelegate(null, null);
                 }
+                if (activeBefore) {
+                    Utilities.SetTrackerStart(true);
+                }
                 return null;
             } else {
                 Debug.Log("LoadDataSet create new " + dataSetPath);
@@ -494,6 +497,9 @@ public class ARManager : MonoBehaviour
                 onDataSetActivatedDelegate(null, null);
             }
 		}
+        if (activeBefore) {
+            Utilities.SetTrackerStart(true);
+        }
         return dataSet;
     }
 

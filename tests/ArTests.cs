@@ -290,7 +290,12 @@ public class ArTests : JobTest
 		Directory.CreateDirectory(folder);
 		File.WriteAllText(folder + "/datasets.json", "[{\"dataset_name\": \"Sys\", \"is_system\": true}]");
 		File.WriteAllText(folder + "/Sys.xml", DataSetXml("sys-target"));
+		File.WriteAllText(folder + "/Broken.xml", "not a data set");
 		Assert.Single(ARManager.Instance.LoadDataSets(folder));
+		Assert.True(Utilities.IsTrackerActive());
+		Assert.NotNull(ARManager.Instance.LoadDataSet(folder + "/Sys.xml", VuforiaUnity.StorageType.STORAGE_ABSOLUTE));
+		Assert.True(Utilities.IsTrackerActive());
+		Assert.Null(ARManager.Instance.LoadDataSet(folder + "/Broken.xml", VuforiaUnity.StorageType.STORAGE_ABSOLUTE));
 		Assert.True(Utilities.IsTrackerActive());
 	}
 
