@@ -85,6 +85,9 @@ public class ARManager : MonoBehaviour
     /// Downloads the content of the "url" link to the local filesystem at a file path relative to the application data persistent path.
     /// </summary>
 	public HTTPRequest Download(string path, string url = null) {
+        if (url == null) {
+            return null;
+        }
         Uri uri = new Uri(url);
         string resultStoragePath = Application.persistentDataPath + path;
         if (!Directory.Exists(resultStoragePath)) {

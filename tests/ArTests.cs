@@ -262,6 +262,7 @@ public class ArTests : JobTest
 		Assert.Equal(1500000000000, Utilities.GetDouble("corner_image_marker_lastmoddate"));
 		Assert.Equal("/corner_image_markers/markers_v2", PlayerPrefs.GetString("corner_image_directory_path_key"));
 		Assert.NotNull(GameObject.Find("page1a_game_object").GetComponent<CornerTrackableEventHandler>());
+		Assert.Null(ARManager.Instance.Download("/corner_image_markers"));
 	}
 
 	[Fact]
