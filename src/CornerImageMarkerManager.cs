@@ -163,12 +163,13 @@ public class CornerImageMarkerManager: ImageMarkerManager
         if (navCtrl != null && navCtrl.topGameObject != null && navCtrl.topGameObject.GetComponent<TabBarViewController>() != null)
         {
             var imageMarkerId = trackableBehaviour.TrackableName;
-            // Each found marker replaces the current detection with the pair that contains it, or
-            // with null.
-            detection = detections.Find(obj => obj.topLeftImageMarkerId.Equals(imageMarkerId) || obj.bottomRightImageMarkerId.Equals(imageMarkerId));
+            // Each found marker replaces the current detection with the pair that contains it; a
+            // marker in no pair leaves the current detection as it is.
+            var found = detections.Find(obj => obj.topLeftImageMarkerId.Equals(imageMarkerId) || obj.bottomRightImageMarkerId.Equals(imageMarkerId));
             
-            if (detection != null)
+            if (found != null)
             {
+                detection = found;
                 detection.AddTrackableBehaviour(trackableBehaviour);
                 
                 if (detection.isBothCornersDetected)

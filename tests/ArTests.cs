@@ -231,7 +231,7 @@ public class ArTests : JobTest
 
 	void CornerMarkersOnServer()
 	{
-		var zip = Server.AddFile("markers_v2.zip", Zip(("markers_v2/", ""), ("markers_v2/TalmeRen.xml", DataSetXml("page1a", "page1b", "flyer2a", "flyer2b")), ("markers_v2/TalmeRen.dat", "")));
+		var zip = Server.AddFile("markers_v2.zip", Zip(("markers_v2/", ""), ("markers_v2/TalmeRen.xml", DataSetXml("page1a", "page1b", "flyer2a", "flyer2b", "logo")), ("markers_v2/TalmeRen.dat", "")));
 		Server.Add("archives", new JsonObject { ["lastmoddate"] = 1500000000000, ["file_url"] = (string)zip["file_url"] });
 	}
 
@@ -307,7 +307,7 @@ public class ArTests : JobTest
 		var tabBar = CameraScene();
 		var main = tabBar.GetComponentInChildren<MainViewController>();
 		var finder = main.cropControl.viewFinder.GetComponent<RectTransform>();
-		TrackableBehaviour a = Target("page1a"), b = Target("page1b");
+		TrackableBehaviour a = Target("page1a"), b = Target("page1b"), logo = Target("logo");
 		a.transform.position = new Vector3(-1.5f, 2f, 10f);
 		b.transform.position = new Vector3(1.5f, -2f, 10f);
 		a.SetStatus(TrackableBehaviour.Status.TRACKED);
@@ -324,6 +324,7 @@ public class ArTests : JobTest
 		Assert.False(Object.FindObjectOfType<Main>().IsSearchButtonClick());
 
 		b.SetStatus(TrackableBehaviour.Status.TRACKED);
+		logo.SetStatus(TrackableBehaviour.Status.TRACKED);
 		Host.Frames(95);
 		Assert.False(Object.FindObjectOfType<Main>().IsSearchButtonClick());
 		Host.Frames(10);
