@@ -976,9 +976,8 @@ public class TabBarViewController : ViewController
 		{
 			Texture2D tex = www.texture;
 			PushCropPanel(tex);
-			Spinner.Instance.Hide();
 		}
-	
+		Spinner.Instance.Hide();
 	}
 
 	public void PushCropPanel(Texture2D tex)

@@ -285,6 +285,16 @@ public class ArTests : JobTest
 	}
 
 	[Fact]
+	public void AGalleryPictureThatCannotBeReadTakesTheSpinnerAway()
+	{
+		CameraScene();
+		ImageVideoContactPicker.AndroidPicker.QueueImage(Application.persistentDataPath + "/missing.jpg");
+		ImageVideoContactPicker.AndroidPicker.BrowseImage();
+		Assert.True(Spinner.Instance.IsShowing());
+		Until(() => !Spinner.Instance.IsShowing());
+	}
+
+	[Fact]
 	public void LoadingDataSetsLeavesARunningTrackerRunning()
 	{
 		string folder = Application.persistentDataPath + "/sets";
