@@ -785,8 +785,8 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 			return;
 		}
 
-		// _clicked blocks a second tap until the view appears again or the permission popup is
-		// closed; OnFinishGetSinglePop does not reset it.
+		// _clicked blocks a second tap until the view appears again, the permission popup is
+		// closed or opening the post fails.
 		_clicked = true;
 
 		LockTableViews(true);
@@ -957,6 +957,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 		else if (HTTPStatus.IsError(request, response))
 		{
 			Popup.ShowWithOneButton(HTTPStatus.GetErrorDescription(request, response), null, "Close");
+			_clicked = false;
 		}
 		else
 		{
@@ -969,6 +970,7 @@ public class DiscoverViewController : ListViewDownloader, ITableViewDataSource
 			catch (Exception e)
 			{
 				Popup.ShowWithOneButton("Parse json error: " + e.Message, null, "Close");
+				_clicked = false;
 			}
 		}
 

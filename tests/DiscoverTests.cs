@@ -189,6 +189,13 @@ public class DiscoverTests : JobTest
 		Tap("Action Button");
 		Until(() => Server.All("access_control_entries").Any(e => e["user"]?.ToString() == "ann" && e["primary_reference_id"]?.ToString() == Id(locked)));
 
+		// When the server cannot be reached, the next tap on the post still opens it.
+		Server.Stop();
+		Row(tab, 1).button.onClick.Invoke();
+		Until(() => tab.GetComponentInChildren<ScrollRect>().enabled);
+		Tap("Cancel Button");
+		Server.Start();
+		Environment.SetEnvironmentVariable("BACKEND_URL", Server.Url);
 		Row(tab, 1).button.onClick.Invoke();
 		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
 		Assert.Equal(Id(open), PlayerPrefs.GetString("current_pop_id"));
