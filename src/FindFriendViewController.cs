@@ -316,6 +316,8 @@ public class FindFriendViewController : ListViewDownloader, ITableViewDataSource
 				// we should run reload function
 				Debug.Log("Start reloading from slide");
 				Spinner.Instance.Show();
+				_didGetContentRange = false;
+				_tableViewState.nextPage = 0;
 				GetDataFromServer(this._index, searchText, this.ReceiveJSON);
 			} else if (this._tableView.scrollY < RELOAD_Y_OFFSET && !_didTriggerSlideToReload) {
 				Debug.Log("Triggered slide to reload");

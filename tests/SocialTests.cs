@@ -437,6 +437,12 @@ public class SocialTests : JobTest
 		Assert.Contains(Server.All("friend_requests"), r => (string)r["owner"] == "ann" && (string)r["user"] == "bob" && (int)r["state"] == 0);
 		Assert.Contains(Server.All("messages"), m => (string)m["user"] == "bob" && (string)m["action_type"] == Global.VOCAB_ID_ACTION_TYPE_FRIEND_REQUEST);
 		Assert.Equal(1, Row(table, "Bobby").requestFriendButton.GetComponent<CanvasGroup>().alpha);
+
+		// Pull to reload refills the list instead of adding the same users again.
+		table.scrollY = -200;
+		table.scrollY = 0;
+		Until(() => !Spinner.Instance.IsShowing());
+		Assert.Equal(2, find.GetNumberOfRowsForTableView(table));
 	}
 
 	[Fact]
