@@ -363,9 +363,9 @@ public class SearchFriendResult : ListViewDownloader, ITableViewDataSource
                 _didTriggerSlideToReload = false;
                 Debug.Log("Start reloading from slide");
                 Spinner.Instance.Show();
-                // The reload fetches the page held in nextPage with no name filter and appends it
-                // to the rows already listed.
-                GetFriendDetail(ReceiveJSON, null);
+                // The reload refills the list from the first page with the same search, as
+                // ViewDidAppear does.
+                GetCountFromServer(searchText);
             }
             else if (tableView.scrollY < RELOAD_Y_OFFSET && !_didTriggerSlideToReload)
             {

@@ -405,6 +405,12 @@ public class SocialTests : JobTest
 		list.searchField.onEndEdit.Invoke(list.searchField.text);
 		var result = Top<SearchFriendResult>(tabBar);
 		Until(() => result.friendItems.Count == 11 && Row(result.tableView, "Nadia 11") != null);
+		// Pull to reload refills the list with the same search.
+		result.tableView.scrollY = -200;
+		result.tableView.scrollY = 0;
+		Settle();
+		Until(() => result.friendItems.Count >= 11 && !Spinner.Instance.IsShowing());
+		Assert.Equal(Nadias(), result.friendItems.Select(f => f.name).OrderBy(n => n));
 
 		Row(result.tableView, "Nadia 11").button.onClick.Invoke();
 		var profile = Top<UserProfilePanel>(result);
