@@ -194,8 +194,7 @@ public class DiscoverTests : JobTest
 		Row(tab, 1).button.onClick.Invoke();
 		Until(() => tab.GetComponentInChildren<ScrollRect>().enabled);
 		Tap("Cancel Button");
-		Server.Start();
-		Environment.SetEnvironmentVariable("BACKEND_URL", Server.Url);
+		StartServer();
 		Row(tab, 1).button.onClick.Invoke();
 		Until(() => Top == "ConsumeMultimediaPopPanel(Clone)");
 		Assert.Equal(Id(open), PlayerPrefs.GetString("current_pop_id"));

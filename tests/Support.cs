@@ -26,9 +26,15 @@ public abstract class JobTest : IDisposable
 		Directory.CreateDirectory(dataPath);
 		Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dataPath);
 		Host.Reset();
+		StartServer();
+		SharedPrefabs();
+	}
+
+	/// <summary>Starts the backend stand-in on a free port and points the app's HTTP at it.</summary>
+	protected void StartServer()
+	{
 		Server.Start();
 		Environment.SetEnvironmentVariable("BACKEND_URL", Server.Url);
-		SharedPrefabs();
 	}
 
 	public virtual void Dispose()
